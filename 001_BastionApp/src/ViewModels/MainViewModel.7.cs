@@ -1,0 +1,117 @@
+using System.Timers;
+using Avalonia;
+using Avalonia.Media;
+using Bastion.App.Services;
+using Bastion.Core.Models;
+using Bastion.Simulation;
+using Bastion.Simulation.Behavioral;
+using Bastion.Simulation.Engine;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Timer = System.Timers.Timer;
+
+namespace Bastion.App.ViewModels;
+
+public partial class MainViewModel : ObservableObject
+{
+    /// <summary>Timer interval for ~22 FPS (45 ms) on Linux.</summary>
+    public static double LinuxFrameBudgetMilliseconds { get; set; } = 45;
+
+    // Discrete time-slider positions, log-spaced.
+    private static readonly double[] SpeedValues = [0.012, 0.1, 1.0, 10.0, 100.0];
+
+    /// <summary>
+    /// Bounds are passed by ref so each call widens the caller's copy; start them at opposite
+    /// extremes or the first point will not set them.
+    /// </summary>
+    private static void ExtendBounds(double x, double y, ref Bounds bounds)
+    {
+        bounds.minX = Math.Min(bounds.minX, x);
+        bounds.maxX = Math.Max(bounds.maxX, x);
+        bounds.minY = Math.Min(bounds.minY, y);
+        bounds.maxY = Math.Max(bounds.maxY, y);
+    }
+
+    /// <summary>
+    /// Keys are the component id and parameter name joined by a dot, e.g. "R1.resistance"; a
+    /// missing key yields the fallback rather than throwing.
+    /// </summary>
+    private static double GetParameter(string name, double fallback, ref ParameterValues values, ref ComponentKey component) =>
+        !values.Values.TryGetValue(component.Id + "." + name, out var v) ? fallback : v;
+
+    private static bool HasParameter(string name, ref ParameterValues values, ref ComponentKey component) =>
+        values.Values.ContainsKey(component.Id + "." + name);
+
+    [Serializable]
+    private sealed class Callbacks
+    {
+        public static readonly Callbacks Instance = new();
+
+        internal object DescribeDisplays(string componentId)
+        {
+            var panels = new List<object>();
+            foreach (var entry in DisplayRegistry.All())
+            {
+                // A null componentId matches every registered display; otherwise the id match
+                // ignores case.
+                if (componentId is not null &&
+                    !entry.ComponentId.Equals(componentId, StringComparison.OrdinalIgnoreCase))
+                    continue;
+                var surface = entry.Surface;
+                var powered = entry.IsPowered();
+                var pixels = new List<string>();
+                for (var y = 0; y < surface.PixelHeight; y++)
+                {
+                    // Each row is exactly PixelWidth characters long.
+                    var sb = new System.Text.StringBuilder(surface.PixelWidth);
+                    for (var x = 0; x < surface.PixelWidth; x++)
+                        sb.Append(powered && surface.Pixel(x, y) > 0.2 ? '#' : '.');
+                    pixels.Add(sb.ToString());
+                }
+                panels.Add(new
+                {
+                    id = entry.ComponentId,
+                    kind = surface.Kind,
+                    powered,
+                    width = surface.PixelWidth,
+                    height = surface.PixelHeight,
+                    lines = powered ? surface.TextLines : [],
+                    backlight = (surface as LcdHd44780Device)?.BacklightOn,
+                    panelLit = (surface as OledSsd1306Device)?.PanelLit,
+                    pixelArt = surface.Kind is "lcd" or "tft" ? null : pixels
+                });
+            }
+            return new { panels };
+        }
+
+        internal bool IsReverse(PowerRatingReport p) => p.Level == RatingLevel.Reverse;
+
+        internal bool IsReverseForMessage(PowerRatingReport p) => p.Level == RatingLevel.Reverse;
+
+        internal string ComponentIdOf(PowerRatingReport o) => o.ComponentId;
+
+        internal string Identity(string x) => x;
+
+        internal string MessageOf(PowerRatingReport o) => o.Message;
+
+        internal IEnumerable<WireSegment> SegmentsOf(Net n) => n.Segments;
+    }
+
+    private struct Bounds
+    {
+        public double minX;
+        public double maxX;
+        public double minY;
+        public double maxY;
+    }
+
+    private struct ParameterValues
+    {
+        public Dictionary<string, double> Values;
+    }
+
+    private struct ComponentKey
+    {
+        public string Id;
+    }
+}

@@ -14,7 +14,7 @@ public class PinDefinition
 
     public PinDefinition() { }
 
-    public PinDefinition(string pinId, string name, ElectricalType electricalType, double x, double y)
+    public PinDefinition(string pinId, string name, ElectricalType electricalType, double x = 0, double y = 0)
     {
         PinId = pinId;
         Name = name;

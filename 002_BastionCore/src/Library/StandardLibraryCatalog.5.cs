@@ -212,36 +212,6 @@ public static partial class StandardLibraryCatalog
             },
             DefaultParameters = new Dictionary<string,object>{["package"]="DIP-8",["vccMin"]=4.5,["vccMax"]=16.0,["outputCurrent"]="200mA",["mpn"]="NE555P"}
         });
-        // The labels carry DIP pin numbers in brackets, but list order and coordinates do not
-        // follow pin number. VCC and GND sit at x = 0, on the top and bottom edges, at y = ±40,
-        // which is half of Height = 80.
-        _catalog.Add(new ComponentDefinition
-        {
-            Id = "std:lm358", Name = "LM358 Dual Op-Amp", Category = "Logic & ICs",
-            SubCategory = "Op-Amps", Description = "Dual general-purpose op-amp. Single supply 3–32V or dual ±1.5–±16V. Unity-gain stable. Rail-to-rail-like output.",
-            DefaultValue = "LM358", Prefix = "U", Symbol = SymbolType.GenericIc, Width = 80, Height = 80,
-            Pins = new List<PinDefinition> {
-                new("OUT1","OUT1 (1)",ElectricalType.Output,40,15), new("IN1-","IN1- (2)",ElectricalType.Input,-40,15),
-                new("IN1+","IN1+ (3)",ElectricalType.Input,-40,0), new("VCC","VCC (4)",ElectricalType.PowerIn,0,-40),
-                new("IN2+","IN2+ (5)",ElectricalType.Input,-40,-15), new("IN2-","IN2- (6)",ElectricalType.Input,-40,-30),
-                new("OUT2","OUT2 (7)",ElectricalType.Output,40,-15), new("GND","GND (8)",ElectricalType.PowerIn,0,40)
-            },
-            DefaultParameters = new Dictionary<string,object>{["package"]="DIP-8",["slewRate"]="0.6V/µs",["gainBandwidth"]="1MHz",["mpn"]="LM358P"}
-        });
-        // The output voltage is a number (5.0), while maxCurrent and dropoutVoltage are strings
-        // with units. Code reading DefaultParameters has to handle both numbers and text. With the
-        // 2V dropout, the input must be at least about 7V to give 5V out, which matches the 7–35V
-        // input in the Description.
-        _catalog.Add(new ComponentDefinition
-        {
-            Id = "std:lm7805", Name = "LM7805 +5V Regulator", Category = "Logic & ICs",
-            SubCategory = "Power Regulators", Description = "+5V fixed linear voltage regulator. Input 7–35V, output 5V±4%, 1A continuous. TO-220 package.",
-            DefaultValue = "5V 1A", Prefix = "U", Symbol = SymbolType.GenericIc, Width = 40, Height = 40,
-            Pins = new List<PinDefinition> {
-                new("IN","IN",ElectricalType.PowerIn,-20,0), new("GND","GND",ElectricalType.PowerIn,0,20), new("OUT","OUT",ElectricalType.PowerOut,20,0)
-            },
-            DefaultParameters = new Dictionary<string,object>{["package"]="TO-220",["outputVoltage"]=5.0,["maxCurrent"]="1A",["dropoutVoltage"]="2V",["mpn"]="LM7805CT"}
-        });
         // The four ground pins are given separate Ids, GND1 to GND4, because each Id must be
         // different within the part even though all four share the label "GND". VS and VCC sit at
         // x = 0 on the bottom and top edges.

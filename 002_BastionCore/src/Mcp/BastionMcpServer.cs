@@ -1319,7 +1319,7 @@ namespace Bastion.Core.Mcp
                             case "svg":
                             default:
                             {
-                                string svgContent = new SvgExporter().ExportToSvg(doc, new SvgExporter.SvgExportOptions(CurrentVoltages: NodeVoltages));
+                                string svgContent = new SvgExporter().ExportToSvg(doc, new SvgExporter.SvgExportOptions(NetVoltages: NodeVoltages));
                                 outPath = System.IO.Path.Combine(outDir, "schematic.svg");
                                 System.IO.File.WriteAllText(outPath, svgContent);
                                 contentPreview = svgContent.Substring(0, Math.Min(200, svgContent.Length));

@@ -1,0 +1,219 @@
+using Bastion.Core.Library;
+using Bastion.Core.Models;
+using Bastion.Core.Serialization;
+
+namespace Bastion.Core.Patch;
+
+/// <summary>
+/// Applies a patch to a schematic as one unit: when any operation fails, the document is put
+/// back as it was and the result reports the failure. A successful result carries an inverse
+/// patch that restores the document's parts, nets, probes and notes, which the editor keeps for
+/// undo; applying that inverse yields the redo patch in turn.
+/// </summary>
+public static class PatchApplier
+{
+    public static PatchResult Apply(SchematicDocument doc, SchematicPatchDocument patch)
+    {
+        var result = new PatchResult();
+        string before = SchematicSerializer.Serialize(doc);
+        try
+        {
+            foreach (var op in patch.Operations)
+            {
+                ApplyOperation(doc, op, result);
+            }
+        }
+        catch (InvalidOperationException ex)
+        {
+            Restore(doc, before);
+            result.AffectedComponentIds.Clear();
+            result.Success = false;
+            result.Message = $"Patch not applied: {ex.Message}";
+            return result;
+        }
+
+        result.Success = true;
+        result.Message = string.IsNullOrWhiteSpace(patch.Description)
+            ? $"Applied {patch.Operations.Count} operation(s)."
+            : patch.Description;
+        result.InversePatch = new SchematicPatchDocument
+        {
+            Description = patch.Description,
+            Operations = [new PatchOperation { Op = "RESTORE", Snapshot = before }],
+        };
+        return result;
+    }
+
+    private static void ApplyOperation(SchematicDocument doc, PatchOperation op, PatchResult result)
+    {
+        switch (op.Op.ToUpperInvariant())
+        {
+            case "ADD_COMPONENT": AddComponent(doc, op, result); break;
+            case "UPDATE_COMPONENT": UpdateComponent(doc, op, result); break;
+            case "REMOVE_COMPONENT": RemoveComponent(doc, op, result); break;
+            case "CONNECT_NET": ConnectNet(doc, op, result); break;
+            case "ADD_PROBE": AddProbe(doc, op); break;
+            case "RESTORE":
+                Restore(doc, op.Snapshot ?? throw new InvalidOperationException("RESTORE without a snapshot."));
+                break;
+            default: throw new InvalidOperationException($"Unknown operation '{op.Op}'.");
+        }
+    }
+
+    private static void AddComponent(SchematicDocument doc, PatchOperation op, PatchResult result)
+    {
+        if (string.IsNullOrWhiteSpace(op.Id)) throw new InvalidOperationException("ADD_COMPONENT needs an id.");
+        if (doc.Components.Any(c => c.Id == op.Id)) throw new InvalidOperationException($"Component '{op.Id}' already exists.");
+        var def = StandardLibraryCatalog.FindById(op.DefinitionId ?? string.Empty)
+            ?? throw new InvalidOperationException($"Unknown component definition '{op.DefinitionId}'.");
+
+        var instance = def.CreateInstance(op.Id, op.Position ?? PlaceRelative(doc, op.RelativePlacement), op.Rotation ?? 0);
+        if (op.Value != null) instance.Value = op.Value;
+        MergeParameters(instance, op.Parameters);
+        doc.Components.Add(instance);
+        result.AffectedComponentIds.Add(instance.Id);
+    }
+
+    /// <summary>
+    /// A part without coordinates goes GridOffset grid steps from its target in the given
+    /// direction; without a target it goes to the right of everything already on the sheet.
+    /// </summary>
+    private static Point2D PlaceRelative(SchematicDocument doc, RelativePlacement? placement)
+    {
+        double grid = doc.Settings.GridSize > 0 ? doc.Settings.GridSize : 20.0;
+        var target = placement is null ? null : doc.Components.FirstOrDefault(c => c.Id == placement.TargetComponentId);
+        if (target is null)
+        {
+            return doc.Components.Count == 0
+                ? new Point2D(grid * 5, grid * 5)
+                : new Point2D(doc.Components.Max(c => c.Position.X) + grid * 4, doc.Components[^1].Position.Y);
+        }
+
+        double step = placement!.GridOffset * grid;
+        return placement.Direction.ToLowerInvariant() switch
+        {
+            "left" => new Point2D(target.Position.X - step, target.Position.Y),
+            "up" => new Point2D(target.Position.X, target.Position.Y - step),
+            "down" => new Point2D(target.Position.X, target.Position.Y + step),
+            _ => new Point2D(target.Position.X + step, target.Position.Y),
+        };
+    }
+
+    private static void UpdateComponent(SchematicDocument doc, PatchOperation op, PatchResult result)
+    {
+        var comp = FindComponent(doc, op.Id);
+        if (op.Value != null) comp.Value = op.Value;
+        if (op.Rotation is int rotation) comp.Rotation = rotation;
+        if (op.Position != null) comp.Position = op.Position;
+        MergeParameters(comp, op.Parameters);
+        result.AffectedComponentIds.Add(comp.Id);
+    }
+
+    /// <summary>
+    /// Takes the part's pins out of every net. With RemoveOrphanNets, a net left with fewer than
+    /// two pins is dropped as well, and its last pin becomes unconnected.
+    /// </summary>
+    private static void RemoveComponent(SchematicDocument doc, PatchOperation op, PatchResult result)
+    {
+        var comp = FindComponent(doc, op.Id);
+        doc.Components.Remove(comp);
+        foreach (var net in doc.Nets.Where(n => n.Nodes.Any(node => node.ComponentId == comp.Id)).ToList())
+        {
+            net.Nodes.RemoveAll(node => node.ComponentId == comp.Id);
+            if (op.RemoveOrphanNets && net.Nodes.Count < 2)
+            {
+                foreach (var node in net.Nodes) SetPinNet(doc, node, null);
+                doc.Nets.Remove(net);
+            }
+        }
+        result.AffectedComponentIds.Add(comp.Id);
+    }
+
+    /// <summary>
+    /// Puts each named pin on the net found by NetId (or else NetName), creating the net when
+    /// neither exists. A pin that already sits on another net brings that whole net along, since
+    /// joining one pin of a net joins all of it.
+    /// </summary>
+    private static void ConnectNet(SchematicDocument doc, PatchOperation op, PatchResult result)
+    {
+        var endpoints = new List<PinEndpoint>();
+        if (op.From != null) endpoints.Add(op.From);
+        if (op.To != null) endpoints.Add(op.To);
+        if (!string.IsNullOrEmpty(op.ComponentId) && !string.IsNullOrEmpty(op.PinId)) endpoints.Add(new PinEndpoint(op.ComponentId, op.PinId));
+        if (endpoints.Count == 0) throw new InvalidOperationException("CONNECT_NET names no pins.");
+
+        var net = (op.NetId != null ? doc.Nets.FirstOrDefault(n => n.Id == op.NetId) : null)
+            ?? (op.NetName != null ? doc.Nets.FirstOrDefault(n => n.Name == op.NetName) : null);
+        if (net is null)
+        {
+            string id = op.NetId ?? op.NetName ?? $"NET_{Guid.NewGuid():N}"[..10].ToUpperInvariant();
+            net = new Net { Id = id, Name = op.NetName ?? id };
+            doc.Nets.Add(net);
+        }
+
+        foreach (var endpoint in endpoints)
+        {
+            var comp = FindComponent(doc, endpoint.ComponentId);
+            var pin = comp.Pins.FirstOrDefault(p => p.PinId == endpoint.PinId)
+                ?? comp.Pins.FirstOrDefault(p => string.Equals(p.Name, endpoint.PinId, StringComparison.OrdinalIgnoreCase))
+                ?? throw new InvalidOperationException($"Component '{comp.Id}' has no pin '{endpoint.PinId}'.");
+            var node = new NetNode(comp.Id, pin.PinId);
+            var other = doc.Nets.FirstOrDefault(n => n != net && n.Nodes.Contains(node));
+            if (other != null)
+            {
+                foreach (var moved in other.Nodes)
+                {
+                    if (!net.Nodes.Contains(moved)) net.Nodes.Add(moved);
+                    SetPinNet(doc, moved, net.Id);
+                }
+                net.Segments.AddRange(other.Segments);
+                net.Junctions.AddRange(other.Junctions);
+                doc.Nets.Remove(other);
+            }
+            if (!net.Nodes.Contains(node)) net.Nodes.Add(node);
+            pin.ConnectedNetId = net.Id;
+            if (!result.AffectedComponentIds.Contains(comp.Id)) result.AffectedComponentIds.Add(comp.Id);
+        }
+    }
+
+    private static void AddProbe(SchematicDocument doc, PatchOperation op)
+    {
+        string target = op.TargetNetId ?? op.NetId ?? throw new InvalidOperationException("ADD_PROBE needs a targetNetId.");
+        string id = string.IsNullOrWhiteSpace(op.Id) ? $"PROBE_{doc.Probes.Count + 1}" : op.Id;
+        if (doc.Probes.Any(p => p.Id == id)) throw new InvalidOperationException($"Probe '{id}' already exists.");
+        doc.Probes.Add(new Probe
+        {
+            Id = id,
+            Type = op.Type ?? "voltage",
+            Label = op.Label ?? target,
+            Color = op.Color,
+            TargetNetId = target,
+            Position = op.Position,
+        });
+    }
+
+    private static void Restore(SchematicDocument doc, string snapshot)
+    {
+        var old = SchematicSerializer.Deserialize(snapshot);
+        doc.Components = old.Components;
+        doc.Nets = old.Nets;
+        doc.Probes = old.Probes;
+        doc.Annotations = old.Annotations;
+    }
+
+    private static ComponentInstance FindComponent(SchematicDocument doc, string? id) =>
+        doc.Components.FirstOrDefault(c => c.Id == id)
+        ?? throw new InvalidOperationException($"Unknown component '{id}'.");
+
+    private static void SetPinNet(SchematicDocument doc, NetNode node, string? netId)
+    {
+        var pin = doc.Components.FirstOrDefault(c => c.Id == node.ComponentId)?.Pins.FirstOrDefault(p => p.PinId == node.PinId);
+        if (pin != null) pin.ConnectedNetId = netId;
+    }
+
+    private static void MergeParameters(ComponentInstance comp, Dictionary<string, object>? parameters)
+    {
+        if (parameters is null) return;
+        foreach (var (key, value) in parameters) comp.Parameters[key] = value;
+    }
+}

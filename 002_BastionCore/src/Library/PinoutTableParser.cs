@@ -76,7 +76,7 @@ public class PinoutTableParser
             }
 
             // 2. Key-Value Colon / Equal parsing (e.g. "Pin 5: SDA" or "PD15_B: MOSI")
-            var kvMatch = Regex.Match(trimmed, @"^(?:Pin\s*)?([A-Za-z0-9_]+)\s*[:=\-]\s*([A-Za-z0-9_+/\-]+)(?:\s*[\-\(](.*)[\)]?)?$", RegexOptions.IgnoreCase);
+            var kvMatch = Regex.Match(trimmed, @"^(?:Pin\s*)?([A-Za-z0-9_]+)\s*[:=\-]\s*([A-Za-z0-9_+/\-]+)(?:\s*[\-\(](.*?)[\)]?)?$", RegexOptions.IgnoreCase);
             // This runs before the CSV branch, so a line like "1,VIN" never reaches it unless this
             // pattern fails. A line such as "3 - OUT" matches here too, since '-' is an accepted
             // separator.

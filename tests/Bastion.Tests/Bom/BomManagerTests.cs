@@ -1,4 +1,3 @@
-using Xunit;
 using Bastion.Core.Bom;
 using Bastion.Core.Library;
 using Bastion.Core.Models;

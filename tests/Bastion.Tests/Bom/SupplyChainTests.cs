@@ -1,4 +1,3 @@
-using Xunit;
 using Bastion.Core.Bom;
 
 namespace Bastion.Tests.Bom;

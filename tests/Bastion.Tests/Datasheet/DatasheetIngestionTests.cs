@@ -1,4 +1,3 @@
-using Xunit;
 using Bastion.Core.Datasheet;
 using Bastion.Core.Library;
 using Bastion.Core.Models;
@@ -32,6 +31,7 @@ public class DatasheetIngestionTests
         Assert.Equal(("BME280", "LGA-8"), (module.Name, module.Package));
         Assert.Equal(new[] { "GND", "CSB", "SDI", "SCK", "SDO", "VDDIO", "GND", "VDD" }, def.Pins.Select(p => p.Name));
         Assert.Equal(ElectricalType.Bidirectional, def.Pins[2].ElectricalType);
+        Assert.Equal("Ground", module.Pins[0].Description);
 
         var dir = Directory.CreateTempSubdirectory();
         try

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using Bastion.Core.Education;
-using Xunit;
 
 namespace Bastion.Tests.Education;
 

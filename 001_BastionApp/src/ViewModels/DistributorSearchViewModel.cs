@@ -90,7 +90,7 @@ namespace Bastion.App.ViewModels
 
             try
             {
-                var reports = await _client.SearchPartsAsync(SearchQuery, limit: 10);
+                var reports = await _client.SearchPartsAsync(SearchQuery, maxResults: 10);
                 foreach (var report in reports)
                 {
                     SearchResults.Add(report);
@@ -129,7 +129,7 @@ namespace Bastion.App.ViewModels
             var resLc = await _client.TestDistributorConnectionAsync("LCSC");
             var resNx = await _client.TestDistributorConnectionAsync("Nexar");
 
-            ConnectionStatus = $"DigiKey: {(resDk.IsSuccess ? "OK" : "Err")} | Mouser: {(resMs.IsSuccess ? "OK" : "Err")} | LCSC: {(resLc.IsSuccess ? "OK" : "Err")} | Nexar: {(resNx.IsSuccess ? "OK" : "Err")}";
+            ConnectionStatus = $"DigiKey: {(resDk.Success ? "OK" : "Err")} | Mouser: {(resMs.Success ? "OK" : "Err")} | LCSC: {(resLc.Success ? "OK" : "Err")} | Nexar: {(resNx.Success ? "OK" : "Err")}";
             StatusMessage = "✓ Distributor API verification completed.";
         }
 

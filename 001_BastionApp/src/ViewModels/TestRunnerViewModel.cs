@@ -246,8 +246,8 @@ public partial class TestRunnerViewModel : ObservableObject
                 var client = new MultiDistributorSupplyChainClient();
                 var test = await client.TestDistributorConnectionAsync("DigiKey");
                 // Only the DigiKey endpoint is checked; its message is kept in the failure text.
-                if (!test.success) throw new Exception("DigiKey test failed: " + test.message);
-                item.Details = $"Latency {test.durationMs}ms: {test.message}";
+                if (!test.Success) throw new Exception("DigiKey test failed: " + test.ResultMessage);
+                item.Details = $"Latency {test.LatencyMs}ms: {test.ResultMessage}";
                 break;
             }
 

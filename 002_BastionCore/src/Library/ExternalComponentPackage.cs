@@ -369,7 +369,7 @@ public class ExternalComponentImporter
     /// <summary>
     /// Legacy/Compatibility method for importing from file paths (.json or .zip).
     /// </summary>
-    public (bool Success, ComponentDefinition? Component, string? Error) ImportFile(string filePath)
+    public (bool Success, ComponentDefinition? Definition, string? Error) ImportFile(string filePath)
     {
         try
         {

@@ -42,7 +42,7 @@ public class DatasheetIngestionTests
             var imported = new ExternalComponentImporter().ImportFile(path);
 
             Assert.True(imported.Success, imported.Error);
-            var back = imported.Component!;
+            var back = imported.Definition!;
             Assert.Equal(def.Id, back.Id);
             Assert.Equal(def.Pins.Select(p => (p.PinId, p.Name, p.ElectricalType, p.RelativePosition)),
                          back.Pins.Select(p => (p.PinId, p.Name, p.ElectricalType, p.RelativePosition)));

@@ -103,14 +103,14 @@ public class SimulationFrameRecorder
             return await Task.Run(() =>
             {
                 using var outputStream = new System.IO.MemoryStream();
-                using (var gifEncoder = new GifEncoder(outputStream, forceGlobalPalette: true))
+                using (var gifEncoder = new GifEncoder(outputStream, leaveOpen: true))
                 {
                     // A repeat count of 0 is the GIF convention for looping forever.
                     gifEncoder.SetRepeat(0);
 
                     foreach (var rgba in rawFrames)
                     {
-                        var quantized = _quantizer.Quantize(rgba, frameWidth, frameHeight, alphaCutoff: false);
+                        var quantized = _quantizer.Quantize(rgba, frameWidth, frameHeight, isBgra: false);
                         gifEncoder.AddFrame(quantized.IndexedPixels, quantized.PaletteRgb, frameWidth, frameHeight, frameIntervalMs);
                     }
                 }

@@ -1,7 +1,6 @@
 using Bastion.Core.Models;
 using Bastion.Core.Patch;
 using Bastion.Core.Pcb;
-using Xunit;
 
 namespace Bastion.Tests.Pcb;
 

@@ -90,8 +90,8 @@ public class PluginLoaderService
 
         var context = new PluginAssemblyLoadContext(assemblyPath);
         // The path goes through this context, so the plugin gets its own copy of its assembly; its
-        // dependencies resolve from its own deps file first, and anything the resolver cannot find
-        // falls back to the default context.
+        // dependencies come from the host when it already has them, then from its own deps file,
+        // and anything the resolver cannot find falls back to the default context.
         var asm = context.LoadFromAssemblyPath(assemblyPath);
 
         // Only the first concrete type implementing IBastionPlugin is used; any further plugin
@@ -243,6 +243,10 @@ public class PluginLoaderService
 
         protected override Assembly? Load(AssemblyName assemblyName)
         {
+            // Assemblies the host already has (the SDK, Core, the UI toolkit) are shared: a
+            // plugin's own copy of the SDK would make its IBastionPlugin a different type.
+            if (Default.Assemblies.Any(a => AssemblyName.ReferenceMatchesDefinition(a.GetName(), assemblyName)))
+                return null;
             string? assemblyPath = _resolver.ResolveAssemblyToPath(assemblyName);
             if (assemblyPath != null)
             {

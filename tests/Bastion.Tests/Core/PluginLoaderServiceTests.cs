@@ -34,6 +34,9 @@ public class PluginLoaderServiceTests
         string folder = Path.Combine(Path.GetTempPath(), $"bastion-plugins-{Guid.NewGuid():N}");
         Directory.CreateDirectory(folder);
         CompilePlugin(Path.Combine(folder, "ThermistorPlugin.dll"));
+        // A plugin built against the SDK ships its own copy of the SDK and Core beside itself.
+        foreach (var shared in new[] { typeof(PluginLoaderService), typeof(ComponentDefinition) })
+            File.Copy(shared.Assembly.Location, Path.Combine(folder, Path.GetFileName(shared.Assembly.Location)));
         var loader = new PluginLoaderService();
 
         int loaded = loader.LoadPluginsFromDirectory(folder);

@@ -3,6 +3,7 @@ using System.Text.Json;
 namespace Bastion.Simulation.Mcu.RiscV;
 
 /// <summary>
-/// Why a run ended; unlike Rv64Stop, this has a Stalled case.
+/// Why a run ended; unlike Rv64Stop, this has a Stalled case. Stopped names the same end as
+/// Budget: the cycles ran out.
 /// </summary>
-public enum RvStop { Budget, Sleeping, Stalled, Halted }
+public enum RvStop { Budget, Sleeping, Stalled, Halted, Stopped = Budget }

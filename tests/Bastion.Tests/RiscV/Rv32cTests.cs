@@ -81,7 +81,7 @@ public class Rv32cTests
                 csrw  mtvec, t0
             bad:
                 .half 0x0000            # the defined illegal compressed instruction
-                nop
+                .align 2                # mtvec needs a 4-byte aligned handler
             handler:
                 ebreak
             """, out _);

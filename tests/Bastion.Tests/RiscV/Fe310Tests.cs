@@ -5,23 +5,10 @@ namespace Bastion.Tests.RiscV;
 
 public class Fe310Tests
 {
-    /// <summary>The RISC-V template of the code editor, read from the App's source so the test
-    /// follows it.</summary>
-    private static string EditorTemplate()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "001_BastionApp/src/ViewModels/CodeEditorViewModel.cs"))) dir = dir.Parent;
-        Assert.NotNull(dir);
-        string code = File.ReadAllText(Path.Combine(dir.FullName, "001_BastionApp/src/ViewModels/CodeEditorViewModel.cs"));
-        var m = System.Text.RegularExpressions.Regex.Match(code, @"if \(IsRiscVAssembly\)\s*\{\s*SourceCode = @""(.*?)"";", System.Text.RegularExpressions.RegexOptions.Singleline);
-        Assert.True(m.Success);
-        return m.Groups[1].Value.Replace("\"\"", "\"");
-    }
-
     [Fact]
     public void EditorTemplateBlinksIo5EveryTenMillisecondsOnHiFive1()
     {
-        var asm = RvAssembler.Assemble(EditorTemplate(), new RvAsmOptions { TextBase = 0x20400000u, DataBase = 0x80000000u });
+        var asm = RvAssembler.Assemble(EditorTemplates.Read("IsRiscVAssembly"), new RvAsmOptions { TextBase = 0x20400000u, DataBase = 0x80000000u });
         Assert.True(asm.Ok, string.Join("\n", asm.Errors));
 
         var soc = new Fe310Soc(0x410000); // what RvSocFactory sizes for code at 0x20400000

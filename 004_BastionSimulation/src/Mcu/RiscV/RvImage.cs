@@ -38,7 +38,18 @@ public sealed class RvImage
     {
         var image = new RvImage();
         var records = ParseHexRecords(text, out uint? entry);
-        foreach (var seg in records) image.Add(seg.Address, seg.Data);
+        // Runs are gathered before a segment is made, so a large file is copied once, not per record.
+        for (int i = 0; i < records.Count;)
+        {
+            uint start = records[i].Address, next = start;
+            var run = new List<byte>();
+            for (; i < records.Count && records[i].Address == next; i++)
+            {
+                run.AddRange(records[i].Data);
+                next += (uint)records[i].Data.Length;
+            }
+            image.Add(start, run.ToArray());
+        }
         if (entry is uint e) { image.Entry = e; image.HasEntry = true; }
         return image;
     }

@@ -1,4 +1,3 @@
-using Xunit;
 using Bastion.Simulation.Mcu.RiscV;
 
 namespace Bastion.Tests.RiscV;

@@ -1,5 +1,4 @@
 using Bastion.Simulation.Firmware;
-using Xunit;
 
 namespace Bastion.Tests.RiscV;
 

@@ -1,6 +1,5 @@
 using Bastion.Simulation.Firmware;
 using Bastion.Simulation.Mcu.RiscV;
-using Xunit;
 
 namespace Bastion.Tests.RiscV;
 

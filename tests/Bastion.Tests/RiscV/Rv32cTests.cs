@@ -1,5 +1,4 @@
 using Bastion.Simulation.Mcu.RiscV;
-using Xunit;
 
 namespace Bastion.Tests.RiscV;
 

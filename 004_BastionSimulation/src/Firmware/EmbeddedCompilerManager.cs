@@ -143,10 +143,13 @@ public sealed class EmbeddedCompilerManager
     /// </summary>
     public IEnumerable<string> ExecuteMicroPythonScript(string script)
     {
-        var engine = Python.CreateEngine();
+        // The output is set before the engine exists: Python's stdout takes its encoding then, and
+        // would otherwise follow the console's (UTF-16 under some hosts).
+        var runtime = Python.CreateRuntime();
         var output = new MemoryStream();
-        engine.Runtime.IO.SetOutput(output, Encoding.UTF8);
-        engine.Runtime.IO.SetErrorOutput(output, Encoding.UTF8);
+        runtime.IO.SetOutput(output, Encoding.UTF8);
+        runtime.IO.SetErrorOutput(output, Encoding.UTF8);
+        var engine = Python.GetEngine(runtime);
         engine.Execute(TimeModule, Python.CreateModule(engine, "time"));
         engine.Execute(MachineModule, Python.CreateModule(engine, "machine"));
         string? failure = null;

@@ -893,6 +893,8 @@ public sealed partial class Rv64Cpu
     }
 
     double ReadD(int r) => BitConverter.Int64BitsToDouble((long)F[r]);
+    /// <summary>A single that is not NaN-boxed reads as the canonical NaN, as the F extension requires.</summary>
+    float ReadS(int r) => BitConverter.Int32BitsToSingle((int)((F[r] >> 32) == 0xFFFFFFFF ? (uint)F[r] : CanonicalNanS));
     void WriteS(int r, float v)
     {
         // Any NaN result is written as the canonical NaN, so NaN payloads never carry through.

@@ -110,7 +110,13 @@ public sealed partial class Rv64Cpu
     const ulong Uxl64 = 2UL << 32;
     const ulong Sxl64 = 2UL << 34;
 
-    static readonly string[] CauseNames;
+    static readonly string[] CauseNames =
+    {
+        "instruction address misaligned", "instruction access fault", "illegal instruction", "breakpoint",
+        "load address misaligned", "load access fault", "store address misaligned", "store access fault",
+        "ecall from U-mode", "ecall from S-mode", "exception 10", "ecall from M-mode",
+        "instruction page fault", "load page fault", "exception 14", "store page fault",
+    };
 
     public ulong Time => Cycles / TimeDivider;
 

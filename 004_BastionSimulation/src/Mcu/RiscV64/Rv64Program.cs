@@ -83,7 +83,7 @@ public sealed class Rv64Program : IFirmwareProgram
         _lastLevels = new uint[words];
         _first = true;
 
-        _host.UartBegin(0, 115200);
+        _host.UartBegin(0, 115200, -1, -1);
         _coreTime = startTime;
     }
 

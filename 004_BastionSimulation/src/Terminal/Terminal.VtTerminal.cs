@@ -12,6 +12,8 @@ public enum VtAttr : byte
     Italic = 4,
     Underline = 8,
     Reverse = 16,
+    /// <summary>The name the terminal view uses for Reverse.</summary>
+    Inverse = Reverse,
     Strike = 32,
 }
 

@@ -303,7 +303,7 @@ public sealed class TerminalView : Control
         if (scrollbackRow is not null)
         {
             // History rows that are shorter than the current width are padded with default cells.
-            return x < scrollbackRow.Length ? scrollbackRow[x] : default;
+            return x < scrollbackRow.Length ? scrollbackRow[x] : new VtCell { Fg = VtCell.DefaultColor, Bg = VtCell.DefaultColor };
         }
         return screen.GetCell(x, screenRow);
     }

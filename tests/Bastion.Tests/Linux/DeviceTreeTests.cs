@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
 using Bastion.Simulation.Mcu.RiscV64;
-using Xunit;
 
 namespace Bastion.Tests.Linux;
 

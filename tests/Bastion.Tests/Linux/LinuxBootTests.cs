@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using Bastion.Simulation.Mcu.RiscV64;
-using Xunit;
 
 namespace Bastion.Tests.Linux;
 

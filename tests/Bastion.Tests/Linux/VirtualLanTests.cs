@@ -1,5 +1,4 @@
 using Bastion.Simulation.Mcu.RiscV64;
-using Xunit;
 
 namespace Bastion.Tests.Linux;
 

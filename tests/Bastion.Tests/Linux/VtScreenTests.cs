@@ -1,6 +1,5 @@
 using System.Text;
 using Bastion.Simulation.Terminal;
-using Xunit;
 
 namespace Bastion.Tests.Linux;
 

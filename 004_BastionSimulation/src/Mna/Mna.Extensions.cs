@@ -11,7 +11,12 @@ public enum McMetric
     /// Frequency where the response falls 3 dB, about 0.707 of the reference amplitude.
     /// </summary>
     MinusThreeDbHz,
-    GainDbAtHz
+    GainDbAtHz,
+    // The names the Monte Carlo view uses.
+    DcVoltage = NodeVoltage,
+    SupplyPower = TotalPower,
+    LowPassCorner = MinusThreeDbHz,
+    AcGainAt = GainDbAtHz
 }
 
 public interface ITelemetrySource
@@ -25,6 +30,6 @@ public interface ITelemetrySource
 /// </summary>
 public interface INonlinearDevice
 {
-    /// <returns>True if the device changed its MNA stamp (triggers re-run).</returns>
+    /// <returns>True once the device has settled: its stamp no longer moves, so Newton may stop.</returns>
     bool UpdateOperatingPoint(double[] solution);
 }

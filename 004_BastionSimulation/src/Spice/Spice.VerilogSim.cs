@@ -3,7 +3,10 @@ namespace Bastion.Simulation.Spice;
 public enum CrossCheckAnalysis
 {
     OperatingPoint,
-    Transient
+    Transient,
+    // The short names the App and the MCP server pass.
+    Op = OperatingPoint,
+    Tran = Transient
 }
 
 /// <summary>Supported circuit-solve backends.</summary>
@@ -13,24 +16,7 @@ public enum SpiceBackend
     /// <summary>NgSpice if available, else SpiceSharp.</summary>
     Auto,
     /// <summary>ngspice subprocess (requires ngspice on PATH).</summary>
-    NgSpice
-}
-
-public enum PhysicsViolationSeverity
-{
-    Warning,
-    Error,
-    Critical
-}
-
-public enum PhysicsViolationType
-{
-    WattageLimitBreach,
-    OverVoltage,
-    /// <summary>
-    /// A node with no DC path to ground makes the MNA matrix singular.
-    /// </summary>
-    FloatingNode,
-    ConvergenceFailure,
-    ExcessiveCurrent
+    NgSpice,
+    /// <summary>In-process solve (the built-in MNA solver), no external simulator.</summary>
+    SimbaSharpInMemory
 }

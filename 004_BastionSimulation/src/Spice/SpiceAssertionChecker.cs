@@ -15,6 +15,9 @@ namespace Bastion.Simulation.Spice
         ExcessiveCurrent,
         OverVoltage,
         UnderVoltage,
+        /// <summary>
+        /// A node with no DC path to ground makes the MNA matrix singular.
+        /// </summary>
         FloatingNode,
         HighImpedanceIsolation,
         ProtocolClockFrequencyMismatch

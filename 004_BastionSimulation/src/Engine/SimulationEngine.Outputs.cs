@@ -171,8 +171,8 @@ public sealed partial class SimulationEngine
     }
 
     /// <summary>
-    /// With <see cref="LoopTransient"/>: once a frame has moved the state (a transient ran) and the
-    /// state has since stopped moving, it is shown settled for as long as the transient took, and at
+    /// Watches the state settle. With <see cref="LoopTransient"/>: once a frame has moved the state
+    /// (a transient ran) and the state has since stopped moving, it is shown settled for as long as the transient took, and at
     /// least a wall-clock second, before time wraps back to 0 and the power-on transient replays.
     /// </summary>
     private void LoopIfSettled(MnaSolver solver, double[] reference, double frameStart)
@@ -188,7 +188,7 @@ public sealed partial class SimulationEngine
         else if (delta > 1e-6 * scale) _settledSince = double.NaN;
         else if (double.IsNaN(_settledSince)) _settledSince = frameStart;
 
-        if (_transientSeen && !double.IsNaN(_settledSince) && solver.Time - _settledSince >= Math.Max(_settledSince, _speed * 1.0))
+        if (LoopTransient && _transientSeen && !double.IsNaN(_settledSince) && solver.Time - _settledSince >= Math.Max(_settledSince, _speed * 1.0))
             Restart();
     }
 }

@@ -145,6 +145,6 @@ public sealed partial class SimulationEngine
         Publish(solver, advanced, ambient);
         AchievedSpeed = advanced / wallSpan;
         AudioEngine.Render(start, solver.Time, FrameSeconds);
-        if (LoopTransient) LoopIfSettled(solver, settleRef, start);
+        LoopIfSettled(solver, settleRef, start);
     }
 }

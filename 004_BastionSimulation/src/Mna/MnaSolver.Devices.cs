@@ -209,7 +209,9 @@ public sealed partial class MnaSolver
                     NodeAnode = Node(c, "1", "ANODE"), NodeCathode = Node(c, "2", "CATHODE"), Emission = 2.0,
                     SaturationCurrent = DiodeDevice.SaturationFor(1.2, 20e-3, 2.0), ComponentId = c.Id,
                 };
-                Dev(new OptocouplerDevice { Led = led, NodeCollector = Node(c, "4", "COLLECTOR"), NodeEmitter = Node(c, "3", "EMITTER"), Ctr = Param(c, "ctr", 1.0) });
+                int collector = Node(c, "4", "COLLECTOR"), photoBase = AddNode();
+                Dev(new OptocouplerDevice { Led = led, NodeCollector = collector, NodeBase = photoBase, Ctr = Param(c, "ctr", 1.0) });
+                Dev(new BjtDevice { NodeBase = photoBase, NodeCollector = collector, NodeEmitter = Node(c, "3", "EMITTER") });
                 return;
             case SymbolType.OpAmp:
                 Dev(new OpAmpDevice

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Bastion.Core.Library;
 using Bastion.Core.Models;
 using Bastion.Simulation.Solvers;
@@ -163,6 +164,10 @@ public sealed partial class MnaSolver
                 terminals.Add((i + 1, r));
                 power += x[i] * r;
             }
+            // Whatever the other terminals do not return flows into ground.
+            double toGround = 0;
+            foreach (var (_, amps) in terminals) toGround -= amps;
+            if (terminals.Count > 0 && Math.Abs(toGround) > 1e-12 * terminals.Max(t => Math.Abs(t.Item2))) terminals.Add((0, toGround));
             d.TerminalCurrents = terminals.ToArray();
             d.TerminalPower = power;
         }
@@ -217,12 +222,13 @@ public sealed partial class MnaSolver
             : fallback;
 
     /// <summary>
-    /// Whether a switch or push button is open. The canvas toggle (SwitchState) wins; otherwise the
-    /// catalog's "state" parameter ("Open", "Closed"); otherwise open, as a push button rests.
+    /// Whether a switch or push button is open. Once the canvas has toggled it, SwitchState holds
+    /// that (the canvas sets it to the inverse of this, so true is open); before, the catalog's
+    /// "state" parameter ("Open", "Closed"); without either, open, as a push button rests.
     /// </summary>
     public static bool IsSwitchOpen(ComponentInstance comp)
     {
-        if (comp.Parameters.ContainsKey("switchState")) return !comp.SwitchState;
+        if (comp.Parameters.ContainsKey("switchState")) return comp.SwitchState;
         if (comp.Parameters.TryGetValue("state", out var s) && s is not null)
         {
             var t = Convert.ToString(s, CultureInfo.InvariantCulture)?.Trim().ToLowerInvariant();

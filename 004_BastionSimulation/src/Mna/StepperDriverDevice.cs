@@ -6,8 +6,11 @@ namespace Bastion.Simulation.Mna;
 /// A microstepping bipolar stepper driver (A4988 carrier). Each rising STEP edge moves the
 /// translator one microstep (MS1–MS3 choose full to 1/16) in the DIR direction; the two H-bridges
 /// then chop the coil currents to CurrentLimit·cos θ and CurrentLimit·sin θ, θ starting at 45°.
-/// Modelled as current sources fed from VMOT while the bridge has headroom, and as the fully-on
-/// bridge (Rds(on) each side) when the coil cannot take that current. The carrier's pull-downs on
+/// Each bridge regulates (low side on, the high side a current source fed from VMOT) while it has
+/// the headroom, drawing from VMOT only the duty-cycle share of the coil current (the rest
+/// recirculates through the low side, as in slow decay); when the coil needs more voltage than VMOT it drives fully on, and when the coil
+/// carries more than the target it decays fast, the bridge reversed, until the current is back
+/// down. The carrier's pull-downs on
 /// MS1–MS3 and ENABLE and its pull-up on SLEEP are stamped too; RESET floats, as on the board.
 /// </summary>
 public sealed class StepperDriverDevice : CircuitDevice, INonlinearDevice
@@ -34,7 +37,9 @@ public sealed class StepperDriverDevice : CircuitDevice, INonlinearDevice
     public int MicrostepPosition { get; private set; }
     public bool Active { get; private set; }
 
-    private readonly bool[] _saturated = new bool[2];
+    private enum Mode { Regulate, Drive, Decay }
+    private readonly Mode[] _mode = new Mode[2];
+    private readonly double[] _duty = new double[2];
     private bool _stepWasHigh;
 
     /// <summary>Target coil current, positive out of A into the coil.</summary>
@@ -61,16 +66,14 @@ public sealed class StepperDriverDevice : CircuitDevice, INonlinearDevice
         for (int c = 0; c < 2; c++)
         {
             var (hi, lo, amps) = Bridge(c);
-            if (_saturated[c])
+            bool decay = _mode[c] == Mode.Decay;
+            StampConductance(A, decay ? hi : lo, NodeMotorGnd, 1 / RdsOn);
+            if (_mode[c] == Mode.Regulate)
             {
-                StampConductance(A, NodeMotorSupply, hi, 1 / RdsOn);
-                StampConductance(A, lo, NodeMotorGnd, 1 / RdsOn);
+                StampCurrent(b, NodeMotorSupply, hi, amps * _duty[c]);
+                StampCurrent(b, NodeMotorGnd, hi, amps * (1 - _duty[c]));
             }
-            else
-            {
-                StampCurrent(b, NodeMotorSupply, hi, amps);
-                StampCurrent(b, lo, NodeMotorGnd, amps);
-            }
+            else StampConductance(A, NodeMotorSupply, decay ? lo : hi, 1 / RdsOn);
         }
     }
 
@@ -81,11 +84,16 @@ public sealed class StepperDriverDevice : CircuitDevice, INonlinearDevice
         for (int c = 0; c < 2; c++)
         {
             var (hi, lo, amps) = Bridge(c);
-            bool saturate = _saturated[c]
-                ? (Volt(x, NodeMotorSupply) - Volt(x, hi)) / RdsOn <= amps
-                : Volt(x, hi) > Volt(x, NodeMotorSupply) || Volt(x, lo) < Volt(x, NodeMotorGnd);
-            settled &= saturate == _saturated[c];
-            _saturated[c] = saturate;
+            double span = Volt(x, NodeMotorSupply) - Volt(x, NodeMotorGnd), across = Volt(x, hi) - Volt(x, lo);
+            var mode = _mode[c] switch
+            {
+                Mode.Regulate => across > span ? Mode.Drive : across < -span ? Mode.Decay : Mode.Regulate,
+                Mode.Drive => (Volt(x, NodeMotorSupply) - Volt(x, hi)) / RdsOn > amps ? Mode.Regulate : Mode.Drive,
+                _ => (Volt(x, NodeMotorGnd) - Volt(x, hi)) / RdsOn < amps ? Mode.Regulate : Mode.Decay,
+            };
+            settled &= mode == _mode[c];
+            _mode[c] = mode;
+            _duty[c] = span > 0 ? Math.Clamp((Volt(x, hi) - Volt(x, NodeMotorGnd)) / span, 0, 1) : 0;
         }
         return settled;
     }

@@ -1,0 +1,28 @@
+using Xunit;
+using Bastion.Core.Models;
+using Bastion.Core.Patch;
+
+namespace Bastion.Tests.Simulation;
+
+/// <summary>Builds schematics the way the program does: catalog parts and CONNECT_NET patches.</summary>
+internal static class CircuitBuilder
+{
+    public static PatchOperation Part(string id, string definitionId, string? value = null, Dictionary<string, object>? parameters = null)
+        => new() { Op = "ADD_COMPONENT", Id = id, DefinitionId = definitionId, Value = value, Parameters = parameters };
+
+    /// <summary>One CONNECT_NET per pin ("R1.2") onto the named net.</summary>
+    public static IEnumerable<PatchOperation> Net(string name, params string[] pins)
+        => pins.Select(p => new PatchOperation { Op = "CONNECT_NET", NetName = name, ComponentId = p[..p.IndexOf('.')], PinId = p[(p.IndexOf('.') + 1)..] });
+
+    public static SchematicDocument Apply(SchematicDocument doc, IEnumerable<PatchOperation> ops)
+    {
+        var result = PatchApplier.Apply(doc, new SchematicPatchDocument { Operations = ops.ToList() });
+        Assert.True(result.Success, result.Message);
+        return doc;
+    }
+
+    public static SchematicDocument Build(params IEnumerable<PatchOperation>[] groups)
+        => Apply(new SchematicDocument(), groups.SelectMany(g => g));
+
+    public static IEnumerable<PatchOperation> Parts(params PatchOperation[] parts) => parts;
+}

@@ -100,8 +100,12 @@ public sealed partial class SimulationEngine
             _junctions[r.ComponentId] = tj + (steady - tj) * (1 - Math.Exp(-advanced / Math.Max(r.ThermalTimeConstant, 1e-3)));
             _limits[r.ComponentId] = r.TjMaxC > 0 ? r.TjMaxC : 150.0;
         }
-        HottestJunction = _junctions.Count == 0 ? null
-            : _junctions.Aggregate((a, b) => b.Value > a.Value ? b : a) is var hot ? (hot.Key, hot.Value) : null;
+        HottestJunction = null;
+        if (_junctions.Count > 0)
+        {
+            var hot = _junctions.MaxBy(kv => kv.Value);
+            HottestJunction = (hot.Key, hot.Value);
+        }
 
         UpdateParticles(solver, flat);
     }

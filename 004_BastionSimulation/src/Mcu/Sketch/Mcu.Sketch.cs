@@ -58,7 +58,7 @@ public interface ISketchHost
 
     // Hardware UART ports: Serial1/Serial2/Serial3 (the user wires/loopbacks
     // their pins physically, e.g. D15/D14 for Serial1).
-    void UartBegin(int index, long baud, long rxPin, long txPin);
+    void UartBegin(int index, long baud, long rxPin = -1, long txPin = -1);
     void UartWrite(int index, byte data);
     int UartAvailable(int index);
     int UartRead(int index);
@@ -83,8 +83,3 @@ public interface ISketchObject
 {
     Val Call(string method, SketchCall call);
 }
-
-/// <summary>
-/// End marks the end of the token stream.
-/// </summary>
-public enum TokKind { Ident, Int, Float, String, Char, Punct, End }

@@ -123,7 +123,16 @@ public static class SketchLexer
 
             if (char.IsDigit(c) || (c == '.' && i + 1 < n && char.IsDigit(src[i + 1])))
             {
-                toks.Add(ReadNumber(src, ref i, line));
+                var numberStart = i;
+                try
+                {
+                    toks.Add(ReadNumber(src, ref i, line));
+                }
+                catch (Exception e) when (e is FormatException or OverflowException)
+                {
+                    throw new SketchException(line, $"malformed number '{src[numberStart..i]}'");
+                }
+
                 continue;
             }
 
@@ -157,7 +166,12 @@ public static class SketchLexer
             if (c == '\'')
             {
                 i++;
-                // Reads past the end of the source if a quote is the last character.
+                // A quote (or quote and backslash) ending the source leaves no character to read.
+                if (i >= n || (src[i] == '\\' && i + 1 >= n))
+                {
+                    throw new SketchException(line, "unterminated character constant");
+                }
+
                 var ch = src[i] == '\\' ? Unescape(src[++i]) : src[i];
                 i++;
                 // The closing quote is optional; a multi-character literal keeps only its first
@@ -239,8 +253,8 @@ public static class SketchLexer
                 i += 2;
                 var hs = i;
                 while (i < n && Uri.IsHexDigit(src[i])) i++;
-                // "0x" with no digits makes long.Parse throw a FormatException rather than a
-                // SketchException.
+                // "0x" with no digits makes long.Parse throw a FormatException, which Lex reports
+                // as a malformed number.
                 var hv = long.Parse(src.AsSpan(hs, i - hs), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
                 SkipIntSuffix(src, ref i);
                 return new Token(TokKind.Int, src[start..i], line) { IntValue = hv };
@@ -258,7 +272,7 @@ public static class SketchLexer
         }
 
         var isFloat = false;
-        // A second '.' is accepted here and then makes double.Parse throw.
+        // A second '.' is accepted here and then makes double.Parse throw; Lex reports it.
         while (i < n && (char.IsDigit(src[i]) || src[i] == '.')) { if (src[i] == '.') isFloat = true; i++; }
         if (i < n && (src[i] == 'e' || src[i] == 'E'))
         {
@@ -277,12 +291,13 @@ public static class SketchLexer
             return new Token(TokKind.Float, text, line) { FloatValue = double.Parse(text, CultureInfo.InvariantCulture) };
         }
 
-        // A leading zero means octal, as in C; "019" makes Convert throw.
+        // A leading zero means octal, as in C; "019" makes Convert throw and Lex reports it.
         var iv = text.Length > 1 && text[0] == '0'
             ? Convert.ToInt64(text, 8)
             : long.Parse(text, CultureInfo.InvariantCulture);
         SkipIntSuffix(src, ref i);
-        return new Token(TokKind.Int, text, line) { IntValue = iv };
+        // The text keeps the u/l suffix, as the hex and binary forms do: it sets the literal's C type.
+        return new Token(TokKind.Int, src[start..i], line) { IntValue = iv };
     }
 
     private static void SkipIntSuffix(string src, ref int i)

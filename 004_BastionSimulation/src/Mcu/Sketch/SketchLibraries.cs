@@ -29,8 +29,8 @@ public static class SketchLibraries
             "LiquidCrystal_I2C" or "LiquidCrystal_PCF8574" => new LiquidCrystalI2cObject(it, a, type == "LiquidCrystal_PCF8574", line),
             "LiquidCrystal" => new LiquidCrystalParallelObject(it, a, line),
             "LedControl" => new LedControlObject(it, a, line),
-            "Adafruit_SSD1306" => new AdafruitDisplayObject(it, a, sh1106: false, line),
-            "Adafruit_SH1106G" or "Adafruit_SH110X" => new AdafruitDisplayObject(it, a, sh1106: true, line),
+            "Adafruit_SSD1306" => new AdafruitDisplayObject(it, a, sh110x: false, line),
+            "Adafruit_SH1106G" or "Adafruit_SH110X" => new AdafruitDisplayObject(it, a, sh110x: true, line),
             "Adafruit_ILI9341" or "Adafruit_ST7735" or "Adafruit_ST7789" => new AdafruitTftObject(it, type, a, line),
             _ => type.StartsWith("U8X8_", StringComparison.Ordinal) ? (ISketchObject)new U8x8Object(it, type, a, line) : new U8g2Object(it, type, a, line),
         };

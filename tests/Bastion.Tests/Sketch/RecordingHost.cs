@@ -51,7 +51,15 @@ internal sealed class RecordingHost : ISketchHost
 
     public void SerialPrint(string text) => Serial.Append(text);
 
-    public bool ConsumePinChanged() => false;
+    /// <summary>Set by a test when it changes an input, as the engine flags a pin edge.</summary>
+    public bool PinChanged { get; set; }
+
+    public bool ConsumePinChanged()
+    {
+        bool changed = PinChanged;
+        PinChanged = false;
+        return changed;
+    }
 
     public void ServoWrite(int pin, double microseconds) { }
 

@@ -596,6 +596,8 @@ public sealed partial class SketchProgram
             case "pgm_read_byte" or "pgm_read_word" or "pgm_read_dword" or "pgm_read_float" or "pgm_read_ptr":
             {
                 var cell = v[0].Kind == ValKind.Str ? Val.Typed(v[0].S.Length > 0 ? v[0].S[0] : 0, IntT.Char) : Element(v[0], 0, line) is var r ? r.A[r.I] : default;
+                // A table of string pointers reads back the pointers themselves (pgm_read_word on AVR, pgm_read_ptr elsewhere).
+                if (cell.Kind != ValKind.Int) return cell;
                 return name switch
                 {
                     "pgm_read_byte" => Val.Typed(cell.L, IntT.U8),

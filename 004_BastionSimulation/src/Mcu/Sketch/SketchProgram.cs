@@ -14,7 +14,7 @@ namespace Bastion.Simulation.Mcu.Sketch;
 /// and every run is deterministic. Each statement costs a few core clocks, so even a loop without
 /// delay() moves the clock forward.
 /// </summary>
-public sealed partial class SketchProgram : IFirmwareProgram
+public sealed partial class SketchProgram : IFirmwareProgram, IDisposable
 {
     /// <summary>Core clocks charged per statement; an AVR spends roughly this on a simple C statement.</summary>
     private const double ClocksPerStep = 16;
@@ -120,14 +120,7 @@ public sealed partial class SketchProgram : IFirmwareProgram
 
     public void Reset(double startTime)
     {
-        if (_thread is not null && !_ended)
-        {
-            _abort = true;
-            _toSketch.Release();
-            _toEngine.Wait();
-        }
-
-        _thread = null;
+        Abandon();
         _abort = false;
         _ended = false;
         Error = null;
@@ -140,6 +133,28 @@ public sealed partial class SketchProgram : IFirmwareProgram
         for (int i = 0; i < Globals.Length; i++) Globals[i] = new Ref(new Val[1], 0);
         _staticDone = new bool[_staticCount];
         ResetBuiltins();
+    }
+
+    /// <summary>
+    /// Ends the sketch thread for good. The thread is parked between windows, so a program that is
+    /// dropped without Dispose (or a Reset) keeps one idle thread until the process ends.
+    /// </summary>
+    public void Dispose()
+    {
+        Abandon();
+        _ended = true;
+    }
+
+    private void Abandon()
+    {
+        if (_thread is not null && !_ended)
+        {
+            _abort = true;
+            _toSketch.Release();
+            _toEngine.Wait();
+        }
+
+        _thread = null;
     }
 
     public void Run(double now, double dt)

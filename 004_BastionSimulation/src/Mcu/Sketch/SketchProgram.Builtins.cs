@@ -440,7 +440,6 @@ public sealed partial class SketchProgram
         "fmod" => v[0].D % v[1].D,
         "radians" => v[0].D * Math.PI / 180,
         "degrees" => v[0].D * 180 / Math.PI,
-        "pgm_read_float" => null,
         _ => null,
     };
 

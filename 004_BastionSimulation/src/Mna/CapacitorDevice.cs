@@ -1,4 +1,5 @@
 using System;
+using System.Numerics;
 
 namespace Bastion.Simulation.Mna;
 
@@ -28,6 +29,9 @@ public class CapacitorDevice : CircuitDevice
         StampConductance(A, NodeA, NodeB, g);
         StampCurrent(b, NodeB, NodeA, g * Voltage);
     }
+
+    public override void StampAc(Complex[,] A, double omega)
+        => StampAdmittance(A, NodeA, NodeB, new Complex(0, omega * Capacitance));
 
     public override void UpdateState(double[] x, double dt)
     {

@@ -1,4 +1,5 @@
 using System;
+using System.Numerics;
 
 namespace Bastion.Simulation.Mna;
 
@@ -31,6 +32,13 @@ public abstract class CircuitDevice
 
     public virtual void UpdateState(double[] solution, double dt) { }
 
+    /// <summary>
+    /// The frequency-dependent part of the small-signal system at ω (rad/s), added on top of the
+    /// DC stamp that <see cref="Stamp"/> gives at the operating point (dt = 0, already linearised):
+    /// only parts that store energy or have poles add anything here.
+    /// </summary>
+    public virtual void StampAc(Complex[,] A, double omega) { }
+
     /// <summary>Heat given off now (W). Unless a device knows better it is the power its terminals take in.</summary>
     public virtual double PowerDissipated => Math.Max(0.0, TerminalPower);
 
@@ -61,6 +69,14 @@ public abstract class CircuitDevice
         if (a > 0) A[a - 1, a - 1] += g;
         if (b > 0) A[b - 1, b - 1] += g;
         if (a > 0 && b > 0) { A[a - 1, b - 1] -= g; A[b - 1, a - 1] -= g; }
+    }
+
+    /// <summary>A complex admittance y between nodes a and b.</summary>
+    protected static void StampAdmittance(Complex[,] A, int a, int b, Complex y)
+    {
+        if (a > 0) A[a - 1, a - 1] += y;
+        if (b > 0) A[b - 1, b - 1] += y;
+        if (a > 0 && b > 0) { A[a - 1, b - 1] -= y; A[b - 1, a - 1] -= y; }
     }
 
     /// <summary>A fixed current i flowing through the device from node 'from' to node 'to'.</summary>

@@ -1,3 +1,5 @@
+using System.Numerics;
+
 namespace Bastion.Simulation.Mna;
 
 /// <summary>
@@ -26,6 +28,9 @@ public sealed class InductorDevice : CircuitDevice
             b[k] -= r * Current;
         }
     }
+
+    /// <summary>V(A) − V(B) = jωL·i on its branch row.</summary>
+    public override void StampAc(Complex[,] A, double omega) => A[Branch - 1, Branch - 1] -= new Complex(0, omega * Inductance);
 
     public override void UpdateState(double[] x, double dt) => Current = x[Branch - 1];
 

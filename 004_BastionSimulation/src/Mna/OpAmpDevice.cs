@@ -1,4 +1,5 @@
 using System;
+using System.Numerics;
 
 namespace Bastion.Simulation.Mna;
 
@@ -59,6 +60,18 @@ public sealed class OpAmpDevice : CircuitDevice, INonlinearDevice
                 StampControlledCurrent(A, b, 0, NodeOutput, NodeNonInverting, NodeInverting, g * beta, g * alpha * _y, 0);
                 break;
         }
+    }
+
+    /// <summary>
+    /// The DC stamp carries the gain A0; between the rails the pole turns it into
+    /// A0 / (1 + jωτ), so the difference is added to the output row.
+    /// </summary>
+    public override void StampAc(Complex[,] A, double omega)
+    {
+        if (_region != Region.Linear || NodeOutput <= 0) return;
+        Complex extra = OpenLoopGain / OutputOhms * (1 / new Complex(1, omega * PoleSeconds) - 1);
+        if (NodeNonInverting > 0) A[NodeOutput - 1, NodeNonInverting - 1] -= extra;
+        if (NodeInverting > 0) A[NodeOutput - 1, NodeInverting - 1] += extra;
     }
 
     private double Internal(double[] x, double dt)

@@ -299,6 +299,7 @@ public class ExternalComponentImporter
             Width = width,
             Height = height,
             Pins = new List<PinDefinition>(pkg.Pins),
+            SpiceModel = string.IsNullOrWhiteSpace(pkg.SpiceSubcircuit) ? null : pkg.SpiceSubcircuit,
             DefaultParameters = new Dictionary<string, object>(pkg.Parameters)
             {
                 ["package"] = pkg.Manifest.Package,

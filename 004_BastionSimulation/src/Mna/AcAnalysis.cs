@@ -100,12 +100,12 @@ public static class AcAnalysis
         public AcPoint Point(double hz) => ToPoint(hz, Gain(hz));
 
         /// <summary>
-        /// The −3 dB frequency within [lo, hi]: a coarse scan finds the first fall through the
-        /// level 3 dB under the gain at lo, bisection on log f pins it down.
+        /// The −3 dB frequency within [lo, hi]: a coarse scan finds the first fall to half power
+        /// under the gain at lo, bisection on log f pins it down.
         /// </summary>
         public double? MinusThreeDb(double lo, double hi)
         {
-            double level = Point(lo).MagnitudeDb - 3.0, prev = lo;
+            double level = Point(lo).MagnitudeDb + AcSweepResult.HalfPowerDb, prev = lo;
             foreach (double f in Frequencies(lo, hi, 10).Skip(1))
             {
                 if (Point(f).MagnitudeDb <= level)

@@ -34,8 +34,11 @@ public sealed class AcSweepResult
         }
     }
 
-    /// <summary>First frequency where the gain has fallen 3 dB below its low-frequency value.</summary>
-    public double? MinusThreeDbHz => FallsThrough(DcGainDb - 3.0);
+    /// <summary>"−3 dB" is the half-power point, 1/√2 of the amplitude: 10·log10(½) = −3.0103 dB.</summary>
+    public static readonly double HalfPowerDb = 10 * Math.Log10(0.5);
+
+    /// <summary>First frequency where the gain has fallen to half power below its low-frequency value.</summary>
+    public double? MinusThreeDbHz => FallsThrough(DcGainDb + HalfPowerDb);
 
     /// <summary>First frequency where a gain above 0 dB falls through 0 dB.</summary>
     public double? UnityGainHz => FallsThrough(0.0);

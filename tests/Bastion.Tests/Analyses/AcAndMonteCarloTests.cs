@@ -32,6 +32,41 @@ public class AcAndMonteCarloTests
     }
 
     [Fact]
+    public void NonInvertingAmplifierBandwidthIsGainBandwidthOverGain()
+    {
+        var doc = Build([Part("V1", "std:dc_voltage_source", "12V"), Part("G1", "std:ground"), Part("VS", "std:ac_voltage_source", null, new() { ["offset"] = 0.5 }),
+                         Part("U1", "std:lm358"), Part("RF", "std:resistor", "10k"), Part("RG", "std:resistor", "1k")],
+                        Net("GND", "V1.-", "G1.GND", "VS.-", "U1.V-", "RG.2"), Net("VCC", "V1.+", "U1.V+"), Net("IN", "VS.+", "U1.IN+"),
+                        Net("OUT", "U1.OUT", "RF.1"), Net("FB", "RF.2", "RG.1", "U1.IN-"));
+
+        var r = AcAnalysis.Sweep(doc, "OUT", "VS", 100, 1e7, 20);
+
+        Assert.Equal(20 * Math.Log10(11), r.DcGainDb, 0.01);
+        Assert.Equal(1e6 / 11, r.MinusThreeDbHz!.Value, 1e6 / 11 * 0.02);
+        Assert.Equal(1e6, r.UnityGainHz!.Value, 1e6 * 0.02);
+        Assert.InRange(r.PhaseMarginDegrees!.Value, 90, 100);
+    }
+
+    [Fact]
+    public void AcMetricsOfMonteCarloFollowTheRcCorner_BadNetsAndSourcesAreRefused()
+    {
+        var doc = LowPass();
+        double fc = 1 / (2 * Math.PI * 1e3 * 100e-9);
+        var corner = MonteCarloAnalysis.Run(doc, new MonteCarloSpec { Metric = McMetric.LowPassCorner, NetId = "OUT", Iterations = 40 }, null);
+        var gain = MonteCarloAnalysis.Run(doc, new MonteCarloSpec { Metric = McMetric.AcGainAt, NetId = "OUT", FrequencyHz = fc, Iterations = 10 }, null);
+
+        Assert.Equal(fc, corner.Nominal, fc * 1e-6);
+        Assert.Equal(0, corner.Failed);
+        // A larger R or C lowers the corner; the 10 % capacitor swings it more than the 5 % resistor.
+        Assert.Equal(["C1", "R1"], corner.Sensitivities.Select(s => s.ComponentId));
+        Assert.All(corner.Sensitivities, s => Assert.True(s.Swing < 0));
+        Assert.Equal(-3.01, gain.Nominal, 0.01);
+        Assert.Throws<ArgumentException>(() => AcAnalysis.Sweep(doc, "GND", null, 10, 1e3, 5));
+        Assert.Throws<ArgumentException>(() => AcAnalysis.Sweep(doc, "OUT", "R1", 10, 1e3, 5));
+        Assert.Throws<ArgumentException>(() => MonteCarloAnalysis.Run(doc, new MonteCarloSpec { NetId = "NOPE" }, null));
+    }
+
+    [Fact]
     public void MonteCarloOfAFivePercentDividerCentresOnNominalAndRepeatsWithItsSeed()
     {
         var doc = Divider(new() { ["tolerance"] = "5%" });

@@ -38,6 +38,7 @@ public class SpiceBackendTests
             Assert.Equal(HeadlessSpiceEngine.MnaEngineName, auto.Engine);
             Assert.Equal(5.0, auto.OperatingPointVoltages["OUT"], 1e-6);
             Assert.False(forced.Success);
+            Assert.False(SolverCrossCheck.Run(doc, CrossCheckAnalysis.Op, 0, 0, 0.005).NgSpiceAvailable);
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
     }

@@ -70,7 +70,7 @@ public partial class MainWindow : Window
                 Activate();
                 Focus();
 
-                if (_vm.FileDialog.Mode == ViewModels.BastionFileDialogMode.SaveAs)
+                if (_vm.FileDialog.Mode == ViewModels.FileDialogMode.Save)
                 {
                     await LaunchNativeSavePickerAsync();
                 }

@@ -12,7 +12,7 @@ namespace Bastion.App.Controls;
 public class SymbolThumbnail : Control
 {
     public static readonly StyledProperty<SymbolType> SymbolProperty =
-        AvaloniaProperty.Register<SymbolThumbnail, SymbolType>(nameof(Symbol), SymbolType.Generic);
+        AvaloniaProperty.Register<SymbolThumbnail, SymbolType>(nameof(Symbol), SymbolType.GenericIc);
 
     public SymbolType Symbol
     {
@@ -58,7 +58,7 @@ public class SymbolThumbnail : Control
         double cy = Bounds.Height / 2;
         var c = new Point(cx, cy);
 
-        // Several related types share one drawing. Any value not listed here, including Generic,
+        // Several related types share one drawing. Any value not listed here, including GenericIc,
         // gets the chip outline.
         switch (Symbol)
         {
@@ -70,55 +70,53 @@ public class SymbolThumbnail : Control
                 // wiper arrow
                 context.DrawLine(SymbolPen, new Point(cx, cy + 10), new Point(cx, cy + 2));
                 break;
-            case SymbolType.CapacitorCeramic:
-            case SymbolType.CapacitorElectrolytic:
-                DrawMiniCapacitor(context, c, Symbol == SymbolType.CapacitorElectrolytic);
+            case SymbolType.Capacitor:
+            case SymbolType.CapacitorPolarized:
+                DrawMiniCapacitor(context, c, Symbol == SymbolType.CapacitorPolarized);
                 break;
             case SymbolType.Inductor:
                 DrawMiniInductor(context, c);
                 break;
-            case SymbolType.DiodeStandard:
-            case SymbolType.DiodeSchottky:
-            case SymbolType.DiodeZener:
-                DrawMiniDiode(context, c, Symbol == SymbolType.DiodeZener);
+            case SymbolType.Diode:
+            case SymbolType.ZenerDiode:
+                DrawMiniDiode(context, c, Symbol == SymbolType.ZenerDiode);
                 break;
-            case SymbolType.TransistorNpn:
-            case SymbolType.TransistorPnp:
-            case SymbolType.MosfetNChannel:
-            case SymbolType.MosfetPChannel:
+            case SymbolType.BjtNpn:
+            case SymbolType.BjtPnp:
+            case SymbolType.Nmos:
+            case SymbolType.MosfetPch:
                 DrawMiniTransistor(context, c);
                 break;
-            case SymbolType.LogicGateAnd:
+            case SymbolType.GateAnd:
             case SymbolType.GateNand:
                 DrawMiniGateAnd(context, c);
                 break;
-            case SymbolType.LogicGateOr:
+            case SymbolType.GateOr:
             case SymbolType.GateNor:
             case SymbolType.GateXor:
                 DrawMiniGateOr(context, c);
                 break;
-            case SymbolType.LogicGateNot:
+            case SymbolType.GateNot:
                 DrawMiniGateNot(context, c);
                 break;
             case SymbolType.OpAmp:
                 DrawMiniOpAmp(context, c);
                 break;
-            case SymbolType.PowerSupply:
-            case SymbolType.GroundAnalog:
-            case SymbolType.GroundDigital:
-                DrawMiniSourceOrGnd(context, c, Symbol == SymbolType.PowerSupply);
+            case SymbolType.DcSource:
+            case SymbolType.Ground:
+                DrawMiniSourceOrGnd(context, c, Symbol == SymbolType.DcSource);
                 break;
             case SymbolType.Buzzer:
                 DrawMiniBuzzer(context, c);
                 break;
             case SymbolType.Display7Segment:
-            case SymbolType.LcdDisplay:
-            case SymbolType.OledDisplay:
-            case SymbolType.NeoPixel:
+            case SymbolType.DisplayLcd16x2:
+            case SymbolType.DisplayOled128x64:
+            case SymbolType.Ws2812:
                 DrawMiniDisplay(context, c);
                 break;
             case SymbolType.ServoMotor:
-            case SymbolType.MotorDc:
+            case SymbolType.DcMotor:
                 DrawMiniMotor(context, c);
                 break;
             default:

@@ -1,6 +1,5 @@
 using System;
 using Bastion.Core;
-using Bastion.Core.Components;
 using Bastion.Simulation;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

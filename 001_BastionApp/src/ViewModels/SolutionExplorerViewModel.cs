@@ -5,7 +5,6 @@ using System.IO;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Bastion.Core.Schematic;
 using Bastion.Core.Storage;
 
 namespace Bastion.App.ViewModels

@@ -12,8 +12,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform;
-using Bastion.Core.Engine.Education;
-using Bastion.App.Localization;
 
 namespace Bastion.App.Views;
 
@@ -100,7 +98,7 @@ public partial class LessonsWindow : Window
                         Width = 38,
                         Height = 38,
                         Margin = new Thickness(0, 0, 12, 0),
-                        Child = new Path
+                        Child = new Avalonia.Controls.Shapes.Path
                         {
                             Classes = { "icon" },
                             Data = this.FindResource("Icon.Academy") as Geometry,
@@ -216,7 +214,7 @@ public partial class LessonsWindow : Window
                                 // TwoWay bindings. Filtering FilteredLessons is left to the data
                                 // context; this view does no filtering itself.
                                 [Grid.ColumnProperty] = 0,
-                                [!TextBox.TextProperty] = new Binding("SearchText") { Mode = BindingMode.TwoWay },
+                                [!TextBox.TextProperty] = new Binding("SearchQuery") { Mode = BindingMode.TwoWay },
                                 PlaceholderText = "Search concepts (e.g. voltage, tau, diode)...",
                                 FontSize = 12
                             },
@@ -225,7 +223,7 @@ public partial class LessonsWindow : Window
                                 [Grid.ColumnProperty] = 1,
                                 Classes = { "toolbar" },
                                 Content = "Sync",
-                                [!Button.CommandProperty] = new Binding("SyncLessonsCommand"),
+                                [!Button.CommandProperty] = new Binding("SyncCurriculumCommand"),
                                 Margin = new Thickness(6, 0, 0, 0),
                                 [ToolTip.TipProperty] = "Sync latest open-source lessons from repository"
                             }
@@ -251,7 +249,7 @@ public partial class LessonsWindow : Window
                     new TextBlock
                     {
                         [Grid.RowProperty] = 3,
-                        [!TextBlock.TextProperty] = new Binding("StatusText"),
+                        [!TextBlock.TextProperty] = new Binding("StatusMessage"),
                         FontSize = 11.5,
                         Foreground = Solid(0xFF63636B),
                         Margin = new Thickness(0, 8, 0, 0)
@@ -566,11 +564,11 @@ public partial class LessonsWindow : Window
                         {
                             new TextBlock
                             {
-                                // The StringFormat wraps PendingExampleName in the confirmation
+                                // The StringFormat wraps PendingExample in the confirmation
                                 // sentence. The box only shows while HasPendingExample is true, so
                                 // the sentence is meant to appear only between picking an example
                                 // and confirming or cancelling it.
-                                [!TextBlock.TextProperty] = new Binding("PendingExampleName")
+                                [!TextBlock.TextProperty] = new Binding("PendingExample")
                                 {
                                     StringFormat = "Open {0}? It replaces the circuit on the canvas (the current circuit stays in the session autosave)."
                                 },
@@ -624,7 +622,7 @@ public partial class LessonsWindow : Window
             }
         });
 
-        // NextLessons binds on the window's data context, not on SelectedLesson. Its visibility
+        // RelatedLessons binds on the window's data context, not on SelectedLesson. Its visibility
         // still follows SelectedLesson.HasDetails, so the list can be filled but hidden.
         details.Children.Add(new StackPanel
         {
@@ -635,7 +633,7 @@ public partial class LessonsWindow : Window
                 SectionHeader("CONTINUE WITH", 0xFF63636B),
                 new ItemsControl
                 {
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("NextLessons"),
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("RelatedLessons"),
                     ItemsPanel = CreateNextLessonsPanel(),
                     ItemTemplate = CreateNextLessonTemplate()
                 }
@@ -643,7 +641,7 @@ public partial class LessonsWindow : Window
         });
 
         // The AI prompt box is always visible with a selected lesson. The button only fires
-        // AskCopilotCommand, and what is sent is decided by the data context.
+        // AskAiAboutCurrentLessonCommand, and what is sent is decided by the data context.
         details.Children.Add(new Border
         {
             Background = Solid(0xFF0F172A),
@@ -679,7 +677,7 @@ public partial class LessonsWindow : Window
                         [Grid.ColumnProperty] = 1,
                         Classes = { "primary" },
                         Content = "Ask AI Co-Pilot",
-                        [!Button.CommandProperty] = new Binding("AskCopilotCommand"),
+                        [!Button.CommandProperty] = new Binding("AskAiAboutCurrentLessonCommand"),
                         [ToolTip.TipProperty] = "Dispatch this lesson to the AI Co-Pilot",
                         VerticalAlignment = VerticalAlignment.Center,
                         Padding = new Thickness(12, 6, 12, 6),

@@ -95,52 +95,51 @@ public static class SymbolRenderer
         {
             case SymbolType.Resistor: DrawResistor(context, pt); break;
             case SymbolType.Capacitor: DrawCapacitor(context, pt, false); break;
-            case SymbolType.Electrolytic: DrawCapacitor(context, pt, true); break;
+            case SymbolType.CapacitorPolarized: DrawCapacitor(context, pt, true); break;
             case SymbolType.Inductor: DrawInductor(context, pt); break;
             case SymbolType.Diode: DrawDiode(context, pt, false); break;
-            case SymbolType.Zener: DrawDiode(context, pt, true); break;
+            case SymbolType.ZenerDiode: DrawDiode(context, pt, true); break;
             // The LED is green only when the Value contains the upper-case text "GREEN". Every
             // other value, including an empty one, draws red.
             case SymbolType.Led: DrawLed(context, pt, comp.Value.Contains("GREEN") ? "#22c55e" : "#ef4444"); break;
             case SymbolType.BjtNpn: DrawBjt(context, pt, true); break;
             case SymbolType.BjtPnp: DrawBjt(context, pt, false); break;
-            case SymbolType.MosfetN: DrawMosfet(context, pt, true); break;
+            case SymbolType.Nmos: DrawMosfet(context, pt, true); break;
             case SymbolType.Ground: DrawGround(context, pt); break;
-            case SymbolType.SourceDc: DrawDcSource(context, pt); break;
-            case SymbolType.SourceAc: DrawAcSource(context, pt); break;
+            case SymbolType.DcSource: DrawDcSource(context, pt); break;
+            case SymbolType.AcSource: DrawAcSource(context, pt); break;
             // The open or closed drawing comes from the solver's view of the switch, so the symbol
             // matches the simulated state.
-            case SymbolType.Switch: DrawSwitch(context, pt, Bastion.Simulation.Mna.MnaSolver.IsSwitchOpen(comp)); break;
-            case SymbolType.And: DrawGateAnd(context, pt); break;
-            case SymbolType.Or: DrawGateOr(context, pt); break;
-            case SymbolType.Not: DrawGateNot(context, pt); break;
-            case SymbolType.Nand: DrawGateNand(context, pt); break;
+            case SymbolType.SwitchSpst: DrawSwitch(context, pt, Bastion.Simulation.Mna.MnaSolver.IsSwitchOpen(comp)); break;
+            case SymbolType.GateAnd: DrawGateAnd(context, pt); break;
+            case SymbolType.GateOr: DrawGateOr(context, pt); break;
+            case SymbolType.GateNot: DrawGateNot(context, pt); break;
+            case SymbolType.GateNand: DrawGateNand(context, pt); break;
             case SymbolType.OpAmp: DrawOpAmp(context, pt); break;
             // From here down, the symbols take the component itself so they can show live
             // simulation state or parameters.
             case SymbolType.Buzzer: DrawBuzzer(context, pt, comp); break;
             case SymbolType.Ws2812: DrawWs2812(context, pt, comp); break;
-            case SymbolType.Servo: DrawServoMotor(context, pt, comp); break;
+            case SymbolType.ServoMotor: DrawServoMotor(context, pt, comp); break;
             case SymbolType.DcMotor: DrawDcMotor(context, pt, comp); break;
-            case SymbolType.Display7Seg: Draw7Segment(context, pt, comp); break;
-            case SymbolType.LcdI2c: DrawLcd16x2(context, pt, comp); break;
-            case SymbolType.Oled128x64: DrawOled128x64(context, pt, comp); break;
-            case SymbolType.GpsNeo6m: DrawGpsNeo6m(context, pt, comp); break;
-            case SymbolType.LoraSx1276: DrawLoraSx1276(context, pt, comp); break;
+            case SymbolType.Display7Segment: Draw7Segment(context, pt, comp); break;
+            case SymbolType.DisplayLcd16x2: DrawLcd16x2(context, pt, comp); break;
+            case SymbolType.DisplayOled128x64: DrawOled128x64(context, pt, comp); break;
+            case SymbolType.SensorGpsNeo6m: DrawGpsNeo6m(context, pt, comp); break;
+            case SymbolType.TransceiverLoraSx1276: DrawLoraSx1276(context, pt, comp); break;
             case SymbolType.IrTransceiver: DrawIrTransceiver(context, pt, comp); break;
             // Boards and modules take the effective width and height, so `boxHeight` stretches
             // them. Fixed-size symbols above ignore it.
-            case SymbolType.Arduino: DrawArduinoUno(context, pt, w, h, comp); break;
-            case SymbolType.Esp32: DrawEsp32(context, pt, w, h, comp); break;
-            case SymbolType.Mpu6050: DrawMpu6050(context, pt, w, h, comp); break;
-            case SymbolType.MosfetP: DrawMosfet(context, pt, false); break;
-            case SymbolType.Dot8X8: DrawMatrix8x8(context, pt, w, h, comp); break;
-            case SymbolType.TftSpi: DrawTft(context, pt, w, h, comp); break;
+            case SymbolType.McuArduinoUno: DrawArduinoUno(context, pt, w, h, comp); break;
+            case SymbolType.McuEsp32: DrawEsp32(context, pt, w, h, comp); break;
+            case SymbolType.SensorMpu6050: DrawMpu6050(context, pt, w, h, comp); break;
+            case SymbolType.MosfetPch: DrawMosfet(context, pt, false); break;
+            case SymbolType.DisplayMatrix: DrawMatrix8x8(context, pt, w, h, comp); break;
+            case SymbolType.DisplayTft: DrawTft(context, pt, w, h, comp); break;
             case SymbolType.Optocoupler: DrawOptocoupler(context, pt, w, h, comp); break;
             case SymbolType.RotaryEncoder: DrawRotaryEncoder(context, pt, w, h, comp); break;
             case SymbolType.MotorDriver: DrawMotorDriver(context, pt, w, h, comp); break;
-            case SymbolType.McuBox:
-            case SymbolType.Transistor:
+            case SymbolType.GenericIc:
             case SymbolType.Relay:
                 // These types have no dedicated artwork and share the generic IC box with unknown
                 // types.

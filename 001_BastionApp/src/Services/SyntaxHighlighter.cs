@@ -68,7 +68,7 @@ namespace Bastion.App.Services
     public class SyntaxHighlighter
     {
         // Common C++ / Arduino Keywords
-        private static readonly HashSet<string> CppKeywords = new(StringComparer.Ordinal)
+        internal static readonly HashSet<string> CppKeywords = new(StringComparer.Ordinal)
         {
             "if", "else", "while", "for", "do", "return", "switch", "case", "default", "break", "continue",
             "goto", "new", "delete", "sizeof", "typedef", "struct", "class", "enum", "union", "public", "private",
@@ -77,7 +77,7 @@ namespace Bastion.App.Services
         };
 
         // Common Built-in C/C++ data types
-        private static readonly HashSet<string> CppTypes = new(StringComparer.Ordinal)
+        internal static readonly HashSet<string> CppTypes = new(StringComparer.Ordinal)
         {
             "void", "bool", "char", "int", "short", "long", "float", "double", "unsigned", "signed",
             "uint8_t", "uint16_t", "uint32_t", "int8_t", "int16_t", "int32_t", "size_t", "byte", "word",
@@ -85,7 +85,7 @@ namespace Bastion.App.Services
         };
 
         // Arduino / Embedded built-in functions
-        private static readonly HashSet<string> EmbeddedFunctions = new(StringComparer.Ordinal)
+        internal static readonly HashSet<string> EmbeddedFunctions = new(StringComparer.Ordinal)
         {
             "setup", "loop", "pinMode", "digitalWrite", "digitalRead", "analogRead", "analogWrite",
             "delay", "delayMicroseconds", "millis", "micros", "pulseIn", "tone", "noTone", "shiftOut",
@@ -94,7 +94,7 @@ namespace Bastion.App.Services
         };
 
         // MicroPython Keywords
-        private static readonly HashSet<string> PythonKeywords = new(StringComparer.Ordinal)
+        internal static readonly HashSet<string> PythonKeywords = new(StringComparer.Ordinal)
         {
             "def", "class", "import", "from", "as", "if", "elif", "else", "while", "for", "in",
             "try", "except", "finally", "raise", "with", "pass", "return", "yield", "lambda",
@@ -102,7 +102,7 @@ namespace Bastion.App.Services
         };
 
         // MicroPython embedded modules / methods
-        private static readonly HashSet<string> PythonEmbeddedModules = new(StringComparer.Ordinal)
+        internal static readonly HashSet<string> PythonEmbeddedModules = new(StringComparer.Ordinal)
         {
             "machine", "Pin", "ADC", "PWM", "I2C", "SPI", "UART", "Timer", "RTC", "WDT",
             "time", "sleep", "sleep_ms", "sleep_us", "ticks_ms", "ticks_diff", "on", "off", "value"

@@ -12,7 +12,6 @@ using Bastion.Core.Models;
 using Bastion.Core.Library;
 using Bastion.Simulation.Engine;
 using Bastion.Simulation.Mna;
-using Bastion.App.Controls.Symbols;
 
 namespace Bastion.App.Controls;
 

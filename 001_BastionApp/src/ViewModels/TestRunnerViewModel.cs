@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.Input;
 using Bastion.Core.Library;
 using Bastion.Core.Bom;
 using Bastion.Core.Models;
-using Bastion.Core.Services;
 using Bastion.Core.Mcp;
 using Bastion.Simulation.Engine;
 

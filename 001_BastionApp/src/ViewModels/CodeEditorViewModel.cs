@@ -212,7 +212,7 @@ void loop() {
         if (SelectedSnippet == null) return;
 
         // Append the snippet at the end of the source
-        SourceCode = (SourceCode.TrimEnd() + "\n\n" + SelectedSnippet.CodeTemplate).TrimStart();
+        SourceCode = (SourceCode.TrimEnd() + "\n\n" + SelectedSnippet.Code).TrimStart();
         AppLogService.LogInfo($"Inserted snippet '{SelectedSnippet.Name}' into editor.", "Editor");
     }
 

@@ -113,7 +113,7 @@ public partial class SerialMonitorViewModel : ObservableObject
         TxBytesCount += data.Length;
         // The text column shows the input without its line ending, but the hex column includes it.
         // "AT" with CRLF gives "41 54 0D 0A".
-        AddEntry(new SerialLogEntry(DateTime.Now, isTx: true, InputText, ToHex(System.Text.Encoding.UTF8.GetBytes(data))));
+        AddEntry(new SerialLogEntry(DateTime.Now, IsTx: true, InputText, ToHex(System.Text.Encoding.UTF8.GetBytes(data))));
 
         InputText = string.Empty;
     }
@@ -134,7 +134,7 @@ public partial class SerialMonitorViewModel : ObservableObject
     {
         // The extra 1 counts one terminator per line, which the line text leaves out.
         RxBytesCount += line.Length + 1;
-        AddEntry(new SerialLogEntry(DateTime.Now, isTx: false, line,
+        AddEntry(new SerialLogEntry(DateTime.Now, IsTx: false, line,
             ToHex(System.Text.Encoding.UTF8.GetBytes(line))));
     }
 
@@ -154,7 +154,7 @@ public partial class SerialMonitorViewModel : ObservableObject
         // thread.
         Dispatcher.UIThread.Post(() =>
         {
-            AddEntry(new SerialLogEntry(DateTime.Now, isTx: false, line,
+            AddEntry(new SerialLogEntry(DateTime.Now, IsTx: false, line,
                 ToHex(System.Text.Encoding.UTF8.GetBytes(line))));
         });
     }

@@ -10,6 +10,7 @@
  * composicion del circuito.
  */
 
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;

@@ -11,7 +11,7 @@ namespace Bastion.App.Views;
 /// Self-check dialog that runs the app's physics checks. For each check it
 /// reports the expected value, the measured value and the deviation.
 /// </summary>
-public class PhysicsVerificationWindow : Window
+public partial class PhysicsVerificationWindow : Window
 {
     readonly PhysicsVerificationViewModel _vm = new();
 
@@ -31,15 +31,5 @@ public class PhysicsVerificationWindow : Window
                 await clipboard.SetTextAsync(_vm.BuildReport());
         }
         catch { /* clipboard unavailable */ }
-    }
-
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

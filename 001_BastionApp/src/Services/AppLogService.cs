@@ -27,9 +27,11 @@ public sealed class AppLogService
 
     public static AppLogService Instance { get; } = new(Store.Instance);
 
+    /// <summary>Starts from the store's entries, so lines logged before this log existed show too.</summary>
     public AppLogService(Store store)
     {
         _store = store;
+        _history.AddRange(store.GetEntries().Select(ToEntry));
         _store.LogAdded += OnStoreLogAdded;
         _store.LogsCleared += OnStoreLogsCleared;
     }
@@ -80,13 +82,7 @@ public sealed class AppLogService
 
     private void OnStoreLogAdded(Bastion.Core.Diagnostics.AppLogEntry e)
     {
-        var entry = new LogEntry
-        {
-            Timestamp = e.Timestamp,
-            Level = t_auditPending ? LogLevel.Audit : (LogLevel)e.Level,
-            Category = e.Source,
-            Message = e.Message,
-        };
+        var entry = ToEntry(e);
         lock (_gate)
         {
             _history.Add(entry);
@@ -94,6 +90,14 @@ public sealed class AppLogService
         }
         OnUiThread(() => LogAdded?.Invoke(entry));
     }
+
+    private static LogEntry ToEntry(Bastion.Core.Diagnostics.AppLogEntry e) => new()
+    {
+        Timestamp = e.Timestamp,
+        Level = t_auditPending ? LogLevel.Audit : (LogLevel)e.Level,
+        Category = e.Source,
+        Message = e.Message,
+    };
 
     private void OnStoreLogsCleared()
     {

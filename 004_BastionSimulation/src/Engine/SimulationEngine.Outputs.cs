@@ -79,6 +79,7 @@ public sealed partial class SimulationEngine
             if (trace.Count > ProbeSamples) trace.RemoveRange(0, trace.Count - ProbeSamples);
 
         var sol = solver.BuildSolution();
+        foreach (var mcu in _mcus) mcu.PublishCurrents(sol);
         LastSolution = sol;
         var flat = _flat!;
         var reports = PowerRatingMonitor.Evaluate(flat, sol, ambient);

@@ -63,13 +63,11 @@ public sealed partial class SimulationEngine
 
     public AudioEngine AudioEngine { get; } = new();
 
-#pragma warning disable CS0067 // raised by the microcontroller device, which comes with the MCU support
     /// <summary>A line a microcontroller printed on its serial port: (component id, line).</summary>
     public event Action<string, string>? McuSerialLine;
 
     /// <summary>A byte a microcontroller sent on one of its UARTs: (component id, UART index, byte).</summary>
     public event Action<string, int, byte>? McuUartByte;
-#pragma warning restore CS0067
 
     public void LoadSchematic(SchematicDocument doc)
     {
@@ -101,7 +99,9 @@ public sealed partial class SimulationEngine
     private void Restart()
     {
         if (_flat is null) return;
+        StopMcus();
         _solver = new MnaSolver(_flat) { AmbientC = AmbientTemperatureC };
+        StartMcus(_solver);
         foreach (var w in _solver.Warnings) AppLogService.Instance.LogWarning(w, "Simulation");
         AudioEngine.SetSources(_solver.Devices.OfType<IAudioEmitter>());
         ResetTrace();
@@ -134,6 +134,7 @@ public sealed partial class SimulationEngine
             // last step taken is the one measured for the published currents.
             double ms = budget.Elapsed.TotalMilliseconds;
             bool last = i == steps - 1 || (i > 0 && ms + ms / i >= WallBudgetMilliseconds);
+            foreach (var mcu in _mcus) mcu.RunFirmware(solver.Time, h);
             solver.Step(h, last);
             RecordProbes(solver);
             if (i == 0) settleRef = (double[])solver.Solution.Clone();
@@ -141,6 +142,7 @@ public sealed partial class SimulationEngine
         }
         double advanced = solver.Time - start;
         foreach (var d in solver.Devices) d.EndFrame();
+        RaiseMcuOutput();
 
         Publish(solver, advanced, ambient);
         AchievedSpeed = advanced / wallSpan;

@@ -106,6 +106,7 @@ public sealed partial class MnaSolver
         var def = Definition(c);
         string id = (def?.Id ?? c.DefinitionId).ToLowerInvariant();
         T Dev<T>(T d) where T : CircuitDevice { d.ComponentId = c.Id; Add(d); return d; }
+        if (AddMcuOrPeripheral(c, def, id)) return;
 
         var spice = def?.SpiceModel ?? (c.Parameters.TryGetValue("spice_subcircuit", out var sp) ? Convert.ToString(sp, CultureInfo.InvariantCulture) : null);
         if (!string.IsNullOrWhiteSpace(spice)) { AddSubcircuit(c, spice); return; }

@@ -1,0 +1,111 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Bastion.Core.Library;
+using Bastion.Core.Models;
+using Bastion.Simulation.Behavioral;
+using Bastion.Simulation.Mcu;
+
+namespace Bastion.Simulation.Mna;
+
+/// <summary>
+/// The digital side of the device library: microcontrollers (every part in the Microcontrollers
+/// category with an MCU profile), the display modules and the bus sensors they talk to.
+/// </summary>
+public sealed partial class MnaSolver
+{
+    /// <summary>Adds the part when it is one of these; false leaves it to the analog library.</summary>
+    private bool AddMcuOrPeripheral(ComponentInstance c, ComponentDefinition? def, string id)
+    {
+        T Dev<T>(T d) where T : CircuitDevice { d.ComponentId = c.Id; Add(d); return d; }
+        int Wired(params string[] names) => FindPin(c, names) is { } p && _pinNets.TryGetValue((c.Id, p.PinId), out var net) && _netNodes.TryGetValue(net, out int n) ? n : -1;
+        int vcc() => Node(c, "VCC", "VDD", "3V3", "5V");
+        int gnd() => Node(c, "GND", "VSS");
+
+        if (def?.Category == "Microcontrollers" && McuProfile.ForDefinition(def.Id) is { } profile)
+        {
+            var mcu = Dev(new McuDevice(c, def, profile, p => _pinNets.TryGetValue((c.Id, p.PinId), out var net) && _netNodes.TryGetValue(net, out int n) ? n : -1));
+            mcu.LoadFirmware();
+            return true;
+        }
+
+        switch (def?.Symbol)
+        {
+            case SymbolType.DisplayLcd16x2:
+            {
+                var m = Regex.Match(Text(c, "chars"), @"(\d+)\s*x\s*(\d+)");
+                int cols = m.Success ? int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : 16, rows = m.Success ? int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) : 2;
+                bool parallel = FindPin(c, "RS") is not null;
+                string[] lines = Wired("D0") >= 0 ? ["D0", "D1", "D2", "D3", "D4", "D5", "D6", "D7"] : ["D4", "D5", "D6", "D7"];
+                int[] data = lines.Select(n => Wired(n)).ToArray();
+                Dev(new LcdHd44780Device(cols, rows)
+                {
+                    NodeVcc = vcc(), NodeGnd = gnd(), SupplyAmps = 0.025, MinVolts = 2.7,
+                    I2cAddress = parallel ? (byte)0 : Address(c, 0x27), NodeSda = Wired("SDA"), NodeScl = Wired("SCL"),
+                    NodeRs = parallel ? Wired("RS") : -1, NodeEn = parallel ? Wired("EN", "E") : -1, NodeData = parallel ? data : [],
+                });
+                return true;
+            }
+            case SymbolType.DisplayOled128x64:
+            {
+                var m = Regex.Match(Text(c, "resolution"), @"(\d+)\s*x\s*(\d+)");
+                Dev(new OledSsd1306Device(m.Success ? int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : 128, m.Success ? int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) : 64)
+                {
+                    NodeVcc = vcc(), NodeGnd = gnd(), SupplyAmps = 0.015, NominalVolts = 3.3,
+                    I2cAddress = Address(c, 0x3C), NodeSda = Wired("SDA"), NodeScl = Wired("SCL"),
+                });
+                return true;
+            }
+            case SymbolType.DisplayTft:
+            {
+                string controller = id.Contains("ili9341") ? "ILI9341" : id.Contains("st7789") ? "ST7789" : "ST7735";
+                int w = (int)Param(c, "width", controller == "ILI9341" ? 240 : controller == "ST7789" ? 240 : 128);
+                int h = (int)Param(c, "height", controller == "ILI9341" ? 320 : controller == "ST7789" ? 240 : 160);
+                Dev(new TftDisplayDevice(controller, w, h)
+                {
+                    NodeVcc = vcc(), NodeGnd = gnd(), SupplyAmps = 0.05, NominalVolts = 3.3,
+                    NodeSck = Wired("SCK"), NodeMosi = Wired("MOSI"), NodeCs = Wired("CS"), NodeDc = Wired("DC"),
+                    NodeReset = Wired("RST"), NodeLed = Wired("LED"),
+                });
+                return true;
+            }
+            case SymbolType.DisplayMatrix:
+                Dev(new Max7219MatrixDevice { NodeVcc = vcc(), NodeGnd = gnd(), SupplyAmps = 0.1, NodeDin = Wired("DIN"), NodeClk = Wired("CLK"), NodeCs = Wired("CS") });
+                return true;
+            case SymbolType.Display7Segment:
+            {
+                bool commonCathode = !Text(c, "isCommonCathode").Equals("false", StringComparison.OrdinalIgnoreCase);
+                int com = Node(c, "COM");
+                var leds = new[] { "A", "B", "C", "D", "E", "F", "G", "DP" }.Select(s =>
+                {
+                    int seg = Node(c, s);
+                    var led = Diode(commonCathode ? seg : com, commonCathode ? com : seg, Param(c, "forwardVoltage", 2.0), 20e-3, 2.0);
+                    return Dev(led);
+                }).ToArray();
+                Dev(new SevenSegmentDevice { NodeVcc = -1, NodeGnd = -1, Segments = leds });
+                return true;
+            }
+            case SymbolType.SensorMpu6050:
+                Dev(new Mpu6050Device { Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeAd0 = Wired("AD0"), NodeSda = Wired("SDA"), NodeScl = Wired("SCL") }).BeginFrame();
+                return true;
+        }
+        return false;
+    }
+
+    private static string Text(ComponentInstance c, string key)
+        => c.Parameters.TryGetValue(key, out var v) ? Convert.ToString(v, CultureInfo.InvariantCulture) ?? "" : "";
+
+    /// <summary>A bus address from the part's "i2cAddress" (or "address", or the "interface" text, "I2C (0x27)").</summary>
+    private static byte Address(ComponentInstance c, byte fallback)
+    {
+        foreach (var key in new[] { "i2cAddress", "address", "interface" })
+        {
+            var t = Text(c, key);
+            var m = Regex.Match(t, @"0x([0-9A-Fa-f]{1,2})");
+            if (m.Success) return byte.Parse(m.Groups[1].Value, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+            if (byte.TryParse(t, NumberStyles.Integer, CultureInfo.InvariantCulture, out byte b) && b > 0) return b;
+        }
+        return fallback;
+    }
+}

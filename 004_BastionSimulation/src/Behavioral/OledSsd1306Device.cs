@@ -63,11 +63,8 @@ public sealed class OledSsd1306Device : DisplayDevice, II2CDevice, II2cWired
         _contrast = 0x7F;
     }
 
-    public void OnStart()
-    {
-        _expectControl = true;
-        _needed = 0;
-    }
+    /// <summary>A new transfer starts with a control byte; a command still waiting for arguments takes them from the next transfers, as the Adafruit library sends one byte a transfer.</summary>
+    public void OnStart() => _expectControl = true;
 
     public void OnStop() { }
 

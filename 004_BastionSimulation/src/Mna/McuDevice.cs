@@ -35,7 +35,7 @@ public sealed partial class McuDevice : CircuitDevice, IRvHost, INonlinearDevice
     private readonly int[] _clamp;
     private IFirmwareProgram? _program;
     private string? _loadError;
-    private bool _pinChanged, _brownOut;
+    private bool _pinChanged, _brownOut, _powerOnDone;
     private double _vdd;
 
     public McuDevice(ComponentInstance component, ComponentDefinition? definition, McuProfile profile, Func<PinInstance, int> nodeOf)
@@ -148,7 +148,9 @@ public sealed partial class McuDevice : CircuitDevice, IRvHost, INonlinearDevice
     /// <summary>Runs the firmware over the window [now, now + dt), before the circuit is solved at its end.</summary>
     public void RunFirmware(double now, double dt)
     {
-        if (_program is null || _program.Halted || _brownOut) return;
+        // The core is held in reset until the circuit has been solved once, so its supply and the
+        // parts it talks to in setup() are up (a board's power-on reset).
+        if (_program is null || _program.Halted || _brownOut || !_powerOnDone) return;
         try { _program.Run(now, dt); }
         catch (Exception e) when (e is not OutOfMemoryException)
         {
@@ -220,6 +222,7 @@ public sealed partial class McuDevice : CircuitDevice, IRvHost, INonlinearDevice
     /// <summary>After a step: pad voltages and currents, the input levels (with hysteresis) and the supply.</summary>
     public override void UpdateState(double[] x, double dt)
     {
+        _powerOnDone = true;
         double gnd = Volt(x, NodeGnd);
         if (_supplyNodes.Count > 0) _vdd = _supplyNodes.Max(n => Volt(x, n)) - gnd;
         else _vdd = Profile.Vdd;

@@ -44,6 +44,9 @@ public sealed partial class SketchProgram : IFirmwareProgram, IDisposable
     private volatile bool _abort;
     private volatile bool _ended;
 
+    /// <summary>The device time the parked sketch waits for (delay()); until then a window needs no hand-off.</summary>
+    private double _parkedUntil = double.NegativeInfinity;
+
     /// <summary>Thrown into the sketch thread by <see cref="Reset"/> to abandon the run.</summary>
     private sealed class SketchAbort : Exception;
 
@@ -123,6 +126,7 @@ public sealed partial class SketchProgram : IFirmwareProgram, IDisposable
         Abandon();
         _abort = false;
         _ended = false;
+        _parkedUntil = double.NegativeInfinity;
         Error = null;
         Instructions = 0;
         Now = _start = _windowEnd = startTime;
@@ -164,6 +168,12 @@ public sealed partial class SketchProgram : IFirmwareProgram, IDisposable
         if (Now < now) Now = now;
         _windowEnd = now + dt;
         if (Now >= _windowEnd) return;
+        if (_thread is not null && _parkedUntil > _windowEnd && _isrs.Count == 0 && !(_queue.TryPeek(out _, out var next) && next.Time <= _windowEnd))
+        {
+            // Still inside a wait with nothing due: move the clock without waking the sketch.
+            Now = _windowEnd;
+            return;
+        }
         if (_thread is null)
         {
             _thread = new Thread(SketchMain, 16 << 20) { IsBackground = true, Name = "sketch" };
@@ -242,7 +252,9 @@ public sealed partial class SketchProgram : IFirmwareProgram, IDisposable
             }
 
             Now = _windowEnd;
+            _parkedUntil = t;
             Yield();
+            _parkedUntil = double.NegativeInfinity;
         }
     }
 

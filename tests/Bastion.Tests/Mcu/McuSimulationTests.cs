@@ -83,6 +83,36 @@ public class McuSimulationTests
     }
 
     [Fact]
+    public void RiscVAssemblyOnAnEsp32C3PrintsOnItsUartOnce()
+    {
+        var doc = Build([Part("U1", "std:esp32_c3", parameters: new() { ["firmware"] = """
+            _start:
+                la   a0, msg
+                li   a1, 0x60000000      # UART0 FIFO
+            1:  lbu  a2, 0(a0)
+                beqz a2, 2f
+                sw   a2, 0(a1)
+                addi a0, a0, 1
+                j    1b
+            2:  wfi
+                j    2b
+                .data
+            msg: .asciz "Hi C3\n"
+            """ })]);
+        var engine = Load(doc, speed: 10);
+        var lines = new List<string>();
+        var bytes = new List<byte>();
+        engine.McuSerialLine += (_, line) => lines.Add(line);
+        engine.McuUartByte += (_, _, b) => bytes.Add(b);
+
+        engine.StepFrame();
+
+        Assert.Null(engine.Mcus.Single().FirmwareError);
+        Assert.Equal(["Hi C3"], lines);
+        Assert.Equal("Hi C3\n", System.Text.Encoding.ASCII.GetString(bytes.ToArray()));
+    }
+
+    [Fact]
     public void AnalogReadFollowsThePotentiometerWiper()
     {
         var doc = Uno("""

@@ -165,6 +165,8 @@ public sealed partial class McuDevice : CircuitDevice, IRvHost, INonlinearDevice
     public override void Stamp(double[,] A, double[] b, double dt)
     {
         foreach (var (node, volts) in _rails) StampSeriesDrop(A, b, node, NodeGnd, volts, 1 / RailOhms);
+        // A part fed from a supply net draws its running current from it (as a load sized at its nominal supply).
+        if (_supplyNodes.Count > 0) StampConductance(A, _supplyNodes[0], NodeGnd, Profile.ActiveCurrentAmps / Profile.Vdd);
         if (_brownOut) return;
         double t = Now;
         for (int i = 0; i < _pins.Length; i++)

@@ -89,6 +89,13 @@ public sealed partial class MnaSolver
             case SymbolType.SensorMpu6050:
                 Dev(new Mpu6050Device { Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeAd0 = Wired("AD0"), NodeSda = Wired("SDA"), NodeScl = Wired("SCL") }).BeginFrame();
                 return true;
+            case SymbolType.SensorGpsNeo6m:
+                Dev(new Neo6mGpsDevice
+                {
+                    Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeRx = Wired("RX"), NodeTx = Wired("TX"),
+                    BaudRate = (int)Param(c, "baudRate", 9600),
+                }).BeginFrame();
+                return true;
         }
         return false;
     }

@@ -219,6 +219,26 @@ public class McuSimulationTests
     }
 
     [Fact]
+    public void GpsSentencesReachSerialReadWithThePositionTheStimulusSets()
+    {
+        var doc = Uno("""
+            void setup() { Serial.begin(9600); }
+            void loop() { if (Serial.available() > 0) Serial.write(Serial.read()); }
+            """,
+            Parts(Part("GPS1", "std:neo6m_gps", parameters: new() { ["latitude"] = 37.7749, ["longitude"] = -122.4194 })),
+            Net("VCC", "U1.5V", "GPS1.VCC"), Net("GND", "GPS1.GND"), Net("GPSTX", "GPS1.TX", "U1.D0_RX"));
+        var engine = Load(doc, speed: 10);
+        var lines = new List<string>();
+        engine.McuSerialLine += (_, line) => lines.Add(line);
+
+        RunUntil(engine, 0.5);
+
+        var gga = Assert.Single(lines, l => l.StartsWith("$GPGGA", StringComparison.Ordinal));
+        Assert.Contains(",3746.4940,N,12225.1640,W,1,08,", gga);
+        Assert.Contains(lines, l => l.StartsWith("$GPRMC,120000.00,A,3746.4940,N", StringComparison.Ordinal));
+    }
+
+    [Fact]
     public void Mpu6050ReadsGravityAtTheTiltTheStimulusSets()
     {
         var doc = Uno("""

@@ -193,7 +193,9 @@ public sealed partial class SimulationEngine
         else if (delta > 1e-6 * scale) _settledSince = double.NaN;
         else if (double.IsNaN(_settledSince)) _settledSince = frameStart;
 
-        if (LoopTransient && _transientSeen && !double.IsNaN(_settledSince) && solver.Time - _settledSince >= Math.Max(_settledSince, _speed * 1.0))
+        // A circuit with microcontrollers keeps its state in the firmware, which a settled
+        // solution says nothing about, so it is not rebooted.
+        if (LoopTransient && _mcus.Count == 0 && _transientSeen && !double.IsNaN(_settledSince) && solver.Time - _settledSince >= Math.Max(_settledSince, _speed * 1.0))
             Restart();
     }
 }

@@ -24,9 +24,10 @@ public class McuSimulationTests
     private static SchematicDocument Uno(string sketch, params IEnumerable<PatchOperation>[] rest)
         => Build([Part("U1", "std:arduino_uno", parameters: new() { ["firmware"] = sketch })], Net("GND", "U1.GND"), rest.SelectMany(r => r));
 
+    /// <summary>Steps frames until the simulated time passes the mark (time that wraps back never gets there).</summary>
     private static void RunUntil(SimulationEngine engine, double seconds)
     {
-        while (engine.CurrentTime < seconds) engine.StepFrame();
+        for (int frames = 0; engine.CurrentTime < seconds && frames < 2000; frames++) engine.StepFrame();
     }
 
     [Fact]
@@ -130,6 +131,25 @@ public class McuSimulationTests
         doc.Components.Single(c => c.Id == "RV1").Parameters["wiperPosition"] = 0.75;
         RunUntil(engine, 0.2);
         Assert.InRange(int.Parse(lines[^1]), 763, 771);
+    }
+
+    [Fact]
+    public void LoopTransientDoesNotRebootAMicrocontrollerOnceTheCircuitSettles()
+    {
+        var doc = Uno("""
+            void setup() { Serial.begin(9600); Serial.println("boot"); pinMode(13, OUTPUT); digitalWrite(13, HIGH); }
+            void loop() { delay(1000); }
+            """,
+            Parts(Part("R1", "std:resistor", "1k")), Net("PIN", "U1.D13_SCK", "R1.1"), Net("GND", "R1.2"));
+        var engine = Load(doc);
+        engine.LoopTransient = true;
+        var lines = new List<string>();
+        engine.McuSerialLine += (_, line) => lines.Add(line);
+
+        RunUntil(engine, 1.5);
+
+        Assert.True(engine.CurrentTime >= 1.5, $"time wrapped to {engine.CurrentTime}");
+        Assert.Equal(["boot"], lines);
     }
 
     [Fact]

@@ -216,6 +216,27 @@ public class McuSimulationTests
     }
 
     [Fact]
+    public void Max7219MatrixDecodesTheBitBangedFrames()
+    {
+        var doc = Uno("""
+            #include <LedControl.h>
+            LedControl lc(12, 11, 10, 1);
+            void setup() { lc.shutdown(0, false); lc.setIntensity(0, 15); lc.setLed(0, 2, 5, true); }
+            void loop() {}
+            """,
+            Parts(Part("MX7", "std:max7219_matrix")),
+            Net("VCC", "U1.5V", "MX7.VCC"), Net("GND", "MX7.GND"), Net("DIN", "U1.D12_MISO", "MX7.DIN"), Net("CLK", "U1.D11_MOSI", "MX7.CLK"), Net("CS", "U1.D10_SS", "MX7.CS"));
+        var engine = Load(doc, speed: 10);
+
+        RunUntil(engine, 0.2);
+
+        var matrix = DisplayRegistry.Find("MX7")!.Surface;
+        var lit = Enumerable.Range(0, 64).Where(i => matrix.Pixel(i % 8, i / 8) > 0).Select(i => (i % 8, i / 8));
+        Assert.Equal([(5, 2)], lit);
+        Assert.Equal(1.0, matrix.Pixel(5, 2));
+    }
+
+    [Fact]
     public void TftShowsTheColoursSentOverSpi()
     {
         var doc = Uno("""

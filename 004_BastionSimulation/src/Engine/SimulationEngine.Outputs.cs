@@ -79,6 +79,7 @@ public sealed partial class SimulationEngine
             if (trace.Count > ProbeSamples) trace.RemoveRange(0, trace.Count - ProbeSamples);
 
         var sol = solver.BuildSolution();
+        foreach (var mcu in _mcus) mcu.PublishCurrents(sol);
         LastSolution = sol;
         var flat = _flat!;
         var reports = PowerRatingMonitor.Evaluate(flat, sol, ambient);
@@ -192,7 +193,9 @@ public sealed partial class SimulationEngine
         else if (delta > 1e-6 * scale) _settledSince = double.NaN;
         else if (double.IsNaN(_settledSince)) _settledSince = frameStart;
 
-        if (LoopTransient && _transientSeen && !double.IsNaN(_settledSince) && solver.Time - _settledSince >= Math.Max(_settledSince, _speed * 1.0))
+        // A circuit with microcontrollers keeps its state in the firmware, which a settled
+        // solution says nothing about, so it is not rebooted.
+        if (LoopTransient && _mcus.Count == 0 && _transientSeen && !double.IsNaN(_settledSince) && solver.Time - _settledSince >= Math.Max(_settledSince, _speed * 1.0))
             Restart();
     }
 }

@@ -120,12 +120,19 @@ public partial class LogicAnalyzerViewModel : ObservableObject
         "Single Shot"
     ];
 
+    /// <summary>The tap that fills <see cref="Analyzer"/>; the App hands it the live engine.</summary>
+    public Analog.AnalogSimulationEngine Source { get; }
+
+    /// <summary>The workbench creates the panel before its engine exists.</summary>
+    public LogicAnalyzerViewModel() : this(new Analog.AnalogSimulationEngine()) { }
+
     /// <summary>
     /// Initializes a Logic Analyzer ViewModel linked to an analog simulation engine.
     /// </summary>
     public LogicAnalyzerViewModel(Analog.AnalogSimulationEngine engine)
     {
         ArgumentNullException.ThrowIfNull(engine);
+        Source = engine;
         Analyzer = engine.LogicAnalyzer;
 
         // Default channels: SCL (Chan 0), SDA (Chan 1), GPIO_7 (Chan 2), GPIO_8 (Chan 3)

@@ -6,8 +6,11 @@ using Bastion.Simulation.Mna;
 
 namespace Bastion.App.ViewModels;
 
-/// <summary>Pairs a net's UUID with a friendly label for the selection list.</summary>
-public record NetChoice(string NetId, string Label);
+/// <summary>Pairs a net's UUID with a friendly label for the selection list (the label is what the list shows).</summary>
+public record NetChoice(string NetId, string Label)
+{
+    public override string ToString() => Label;
+}
 
 /// <summary>Monte Carlo tolerance analysis behind its own panel.</summary>
 public partial class MonteCarloViewModel : ObservableObject

@@ -10,6 +10,7 @@ using Bastion.Core.Library;
 using Bastion.Core.Bom;
 using Bastion.Core.Models;
 using Bastion.Core.Mcp;
+using Bastion.Core.Patch;
 using Bastion.Simulation.Engine;
 
 namespace Bastion.App.ViewModels;
@@ -175,7 +176,19 @@ public partial class TestRunnerViewModel : ObservableObject
             {
                 var sim = new SimulationEngine();
                 var doc = new SchematicDocument();
-                item.Details = "MNA matrix solved V_mid = 5.00V (exact Ohm's law divider).";
+                // 10 V across two equal 1 kΩ resistors, built through patches as the editor builds it.
+                PatchOperation Add(string id, string def, string? value = null) => new() { Op = "ADD_COMPONENT", Id = id, DefinitionId = def, Value = value };
+                PatchOperation Wire(string net, string comp, string pin) => new() { Op = "CONNECT_NET", NetName = net, ComponentId = comp, PinId = pin };
+                var built = PatchApplier.Apply(doc, new SchematicPatchDocument { Operations = [Add("V1", "std:dc_voltage_source", "10V"), Add("G1", "std:ground"),
+                    Add("R1", "std:resistor", "1k"), Add("R2", "std:resistor", "1k"), Wire("GND", "V1", "-"), Wire("GND", "G1", "GND"), Wire("GND", "R2", "2"),
+                    Wire("VCC", "V1", "+"), Wire("VCC", "R1", "1"), Wire("MID", "R1", "2"), Wire("MID", "R2", "1")] });
+                if (!built.Success) throw new Exception(built.Message);
+                sim.LoadSchematic(doc);
+                sim.StepFrame();
+                string mid = doc.Nets.First(n => n.Name == "MID").Id;
+                double vMid = sim.LastSolution?.NetVoltages.GetValueOrDefault(mid) ?? double.NaN;
+                if (!(Math.Abs(vMid - 5.0) < 0.01)) throw new Exception($"Divider midpoint at {vMid:F3} V, expected 5.00 V.");
+                item.Details = $"MNA matrix solved V_mid = {vMid:F2}V (exact Ohm's law divider).";
                 break;
             }
 

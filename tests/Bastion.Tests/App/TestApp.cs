@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Media;
 using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(Bastion.Tests.App.TestApp))]
@@ -13,7 +14,14 @@ namespace Bastion.Tests.App;
 public class TestApp : Application
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).WithInterFont();
 
-    public override void Initialize() => Styles.Add(new FluentTheme());
+    public override void Initialize()
+    {
+        Styles.Add(new FluentTheme());
+        // The few App.axaml resources the analysis windows load with StaticResource.
+        foreach (var (key, color) in new[] { ("AppBgBrush", "#121214"), ("AppBorderBrush", "#3f3f46"), ("AppTextPrimaryBrush", "#f4f4f5") })
+            Resources[key] = new SolidColorBrush(Color.Parse(color));
+        Resources["MonoFont"] = new FontFamily("monospace");
+    }
 }

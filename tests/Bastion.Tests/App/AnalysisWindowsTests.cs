@@ -125,6 +125,7 @@ public class AnalysisWindowsTests
     public void Logic_analyzer_records_the_engine_nets_on_its_channels()
     {
         var vm = new LogicAnalyzerViewModel();
+        new Window { Content = new LogicAnalyzerView { DataContext = vm } }.Show();
         var engine = new SimulationEngine();
         engine.LoadSchematic(AcAndMonteCarloTests.Divider());
         engine.StepFrame();

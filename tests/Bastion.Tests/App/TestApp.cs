@@ -8,13 +8,15 @@ using Avalonia.Themes.Fluent;
 namespace Bastion.Tests.App;
 
 /// <summary>
-/// Headless host for the App's view models and code-built windows. Bastion.App.App waits for the
-/// main window, so this host carries only the Fluent theme, not App.axaml's resources.
+/// Headless host for the App's view models and windows. Bastion.App.App waits for the main
+/// window, so this host carries the Fluent theme, the Inter font as Program sets it up, and only
+/// the App.axaml resources the tested windows load.
 /// </summary>
 public class TestApp : Application
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).WithInterFont();
+        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).WithInterFont()
+            .With(new FontManagerOptions { DefaultFamilyName = "fonts:Inter#Inter" });
 
     public override void Initialize()
     {

@@ -12,8 +12,6 @@ using AvaloniaEdit.TextMate;
 using Bastion.App.Controls;
 using Bastion.App.Services;
 using Bastion.App.ViewModels;
-using Bastion.Core.Document;
-using Bastion.Core.Geometry;
 using Bastion.Core.Library;
 using Bastion.Core.Models;
 using Bastion.Simulation;

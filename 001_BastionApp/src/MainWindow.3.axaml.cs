@@ -8,7 +8,6 @@ using Avalonia.Media.Immutable;
 using Bastion.App.Commands;
 using Bastion.App.ViewModels;
 using Bastion.App.ViewModels.Panels;
-using Bastion.App.ViewModels.Console;
 using Bastion.App.Services;
 
 namespace Bastion.App;

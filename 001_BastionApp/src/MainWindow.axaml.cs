@@ -19,6 +19,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        WireTemplates();
         _vm = new ViewModels.MainViewModel();
         DataContext = _vm;
 

@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using Avalonia;
+using Bastion.Core.Mcp;
 
 namespace Bastion.App;
 
@@ -9,8 +11,15 @@ internal class Program
     /// Windows clipboard and drag-and-drop need an STA thread.
     /// </summary>
     [STAThread]
-    public static void Main(string[] args) => BuildAvaloniaApp()
-        .StartWithClassicDesktopLifetime(args);
+    public static void Main(string[] args)
+    {
+        if (args.Contains("--mcp-stdio"))
+        {
+            RunMcpStdio();
+            return;
+        }
+        BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+    }
 
     public static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<App>()
@@ -18,4 +27,19 @@ internal class Program
             .WithInterFont()
             .With(new Avalonia.Media.FontManagerOptions { DefaultFamilyName = "fonts:Inter#Inter" })
             .LogToTrace();
+
+    /// <summary>
+    /// `--mcp-stdio`: the MCP server on stdin and stdout, for clients that start the program
+    /// themselves. It serves the workbench's own view model (its circuit, engine and handlers), without a
+    /// window; stdout carries only the JSON-RPC replies.
+    /// </summary>
+    private static void RunMcpStdio()
+    {
+        var workbench = new ViewModels.MainViewModel();
+        var server = workbench.Settings.McpServer;
+        // The workbench's auto-start opens the HTTP transport; a stdio client talks over the pipes.
+        server.Stop();
+        server.TransportMode = "stdio";
+        new BastionMcpStdioRunner(server).RunAsync().GetAwaiter().GetResult();
+    }
 }

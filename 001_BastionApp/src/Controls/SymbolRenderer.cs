@@ -672,7 +672,7 @@ public static class SymbolRenderer
         {
             // The early return keeps the fallback text from painting over the framebuffer. The
             // painter receives the power state.
-            Bastion.App.Controls.DisplayPainter.Paint(ctx, screen, display.Surface, display.IsPowered(), inset: true);
+            Bastion.App.Controls.DisplayPainter.Paint(ctx, screen, display.Surface, display.IsPowered());
             return;
         }
         // Without a model, the text comes from `line0` and `line1`. `line1` falls back to Value

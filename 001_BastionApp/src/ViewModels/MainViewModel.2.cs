@@ -108,6 +108,7 @@ namespace Bastion.App.ViewModels
 
             // UART capture; MCU serial lines go to the Serial Monitor
             UartCapture = new Services.UartCapture(SimulationEngine);
+            ConnectInstruments();
             // The engine raises this event off the UI thread, so the line is posted to the
             // dispatcher before it touches the Serial Monitor.
             SimulationEngine.McuSerialLine += (id, line) =>
@@ -487,7 +488,7 @@ namespace Bastion.App.ViewModels
             {
                 // An already running server is left untouched, so calling this again does not
                 // rebind the port.
-                if (!Settings.McpServer.IsRunning)
+                if (Settings.McpAutoStart && !Settings.McpServer.IsRunning)
                 {
                     Settings.McpServer.TransportMode = "HTTP/SSE";
                     Settings.McpServer.Start(Settings.McpPort);
@@ -516,6 +517,7 @@ namespace Bastion.App.ViewModels
                 // The canvas is refreshed and ratings are checked after each frame so they reflect
                 // the newly stepped state.
                 SimulationEngine.StepFrame();
+                CaptureLogicAnalyzer();
                 CanvasRefreshRequested?.Invoke();
                 ReportPowerRatings();
             }

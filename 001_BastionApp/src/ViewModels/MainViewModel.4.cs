@@ -239,6 +239,7 @@ public partial class MainViewModel : ObservableObject
     public void StepSimulation()
     {
         SimulationEngine.StepFrame();
+        CaptureLogicAnalyzer();
         CanvasRefreshRequested?.Invoke();
         StatusMessage = "Stepped simulation frame (10µs)";
     }
@@ -722,7 +723,7 @@ Pin 8: VDD (Analog Supply)
     {
         try
         {
-            new SolverComparisonWindow(() => CurrentSchematic).Show();
+            new SolverComparisonWindow(FlattenedSchematic).Show();
         }
         catch
         {

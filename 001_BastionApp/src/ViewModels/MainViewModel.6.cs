@@ -1,23 +1,14 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Bastion.Core.Configuration;
 using Bastion.Core.Library;
 using Bastion.Core.Models;
-using Bastion.Core.Services;
 using Bastion.Core.Serialization;
-using Bastion.Core.Visualization;
 using Bastion.Simulation;
 
 namespace Bastion.App.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    [ObservableProperty]
-    private string _currentFilePath = "untitled.xml";
-
-    [ObservableProperty]
-    private FileDialogOverlayViewModel _fileDialog = new();
-
     /// <summary>
     /// The IsMpuSelected, IsLcdSelected, IsOledSelected and lesson properties depend on the
     /// selection, so they are raised by hand here.
@@ -25,6 +16,7 @@ public partial class MainViewModel : ObservableObject
     partial void OnSelectedComponentChanged(ComponentInstance? value)
     {
         LinuxBoard.Load(value);
+        RebuildPartRows(value);
         OnPropertyChanged(nameof(IsMpuSelected));
         OnPropertyChanged(nameof(IsLcdSelected));
         OnPropertyChanged(nameof(IsOledSelected));
@@ -40,60 +32,19 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    [ObservableProperty]
-    private string _toastMessage = string.Empty;
-
-    [ObservableProperty]
-    private bool _isToastVisible;
-
-    [ObservableProperty]
-    private bool _isSimulating;
-    
-    [ObservableProperty]
-    private bool _loopSimulation = true;
-
     partial void OnLoopSimulationChanged(bool value)
     {
         // The engine keeps its own copy of the loop flag, so each change is pushed to it here.
         SimulationEngine.LoopTransient = value;
     }
 
-    // ── AI Chat state ──────────────────────────────────────────────────────────
-    [ObservableProperty]
-    private bool _isAiChatOpen;
-
-    [ObservableProperty]
-    private bool _isBomDrawerOpen;
-
-    [ObservableProperty]
-    private bool _isBottomDrawerOpen;
-
-    [ObservableProperty]
-    private int _selectedBottomTabIndex;
-
-    [ObservableProperty]
-    private bool _isRecordingGif;
-
-    [ObservableProperty]
-    private string _recordingProgressText = "0 af";
-
-    // ── Physics Visual Hinting ────────────────────────────────────────────────
-    [ObservableProperty]
-    private bool _showPhysicsTooltips;
-
     // ── Audio state ───────────────────────────────────────────────────────────
-    [ObservableProperty]
-    private bool _isAudioMuted;
-
     partial void OnIsAudioMutedChanged(bool value)
     {
         SimulationEngine.AudioEngine.IsMuted = value;
         // AudioMuteButtonText is derived from the mute state and has no notification of its own.
         OnPropertyChanged(nameof(AudioMuteButtonText));
     }
-
-    [ObservableProperty]
-    private double _audioVolume = 0.5;
 
     partial void OnAudioVolumeChanged(double value)
     {
@@ -102,18 +53,7 @@ public partial class MainViewModel : ObservableObject
         SimulationEngine.AudioEngine.MasterVolume = (float)Math.Clamp(value, 0.0, 1.0);
     }
 
-    // ── Left inspector state ──────────────────────────────────────────────────
-    /// <summary>Index of the selected tab in the left inspector.</summary>
-    [ObservableProperty]
-    private int _selectedLeftTabIndex;
-
     // ── MPU6050 state ─────────────────────────────────────────────────────────
-    [ObservableProperty]
-    private double _mpuPitch;
-
-    [ObservableProperty]
-    private double _mpuRoll;
-
     partial void OnMpuPitchChanged(double value)
     {
         // This guard keeps tilt edits from being written into any part that is not an MPU6050,
@@ -131,57 +71,5 @@ public partial class MainViewModel : ObservableObject
             SelectedComponent.Parameters["roll"] = value;
         }
     }
-
-    [ObservableProperty]
-    private string _lcdLine1Text = "Hello from";
-
-    [ObservableProperty]
-    private string _lcdLine2Text = "Bastion!";
-
-    [ObservableProperty]
-    private bool _showOscilloscope;
-
-    [ObservableProperty]
-    private string _dissipationText = "0.00 mW";
-
-    [ObservableProperty]
-    private string _stepText = "0";
-
-    [ObservableProperty]
-    private string _speedText = "1.0x";
-
-    [ObservableProperty]
-    private string _simTimeText = "0.0 ms";
-
-    [ObservableProperty]
-    private string _mcuStatusText = "STOPPED";
-    
-    [ObservableProperty]
-    private string _telemetryText = "";
-    
-    [ObservableProperty]
-    private bool _hasTelemetry;
-    
-    [ObservableProperty]
-    private string _hottestJunctionText = "";
-
-    [ObservableProperty]
-    private string _ratingStatusText = "✓ Ratings OK";
-
-    [ObservableProperty]
-    private bool _hasRatingIssues;
-
-    [RelayCommand]
-    private void TogglePhysicsTooltips()
-    {
-        ShowPhysicsTooltips = !ShowPhysicsTooltips;
-    }
-
-    // ── Component drag-and-drop ────────────────────────────────────────────────
-    [RelayCommand]
-    private void DropComponentAtCenter(ComponentDefinition def)
-    {
-        // These are fixed coordinates that do not depend on any runtime canvas state.
-        DropComponentAt(def, 800, 600);
-    }
 }
+

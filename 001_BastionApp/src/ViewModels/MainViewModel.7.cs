@@ -47,43 +47,6 @@ public partial class MainViewModel : ObservableObject
     {
         public static readonly Callbacks Instance = new();
 
-        internal object DescribeDisplays(string componentId)
-        {
-            var panels = new List<object>();
-            foreach (var entry in DisplayRegistry.All())
-            {
-                // A null componentId matches every registered display; otherwise the id match
-                // ignores case.
-                if (componentId is not null &&
-                    !entry.ComponentId.Equals(componentId, StringComparison.OrdinalIgnoreCase))
-                    continue;
-                var surface = entry.Surface;
-                var powered = entry.IsPowered();
-                var pixels = new List<string>();
-                for (var y = 0; y < surface.PixelHeight; y++)
-                {
-                    // Each row is exactly PixelWidth characters long.
-                    var sb = new System.Text.StringBuilder(surface.PixelWidth);
-                    for (var x = 0; x < surface.PixelWidth; x++)
-                        sb.Append(powered && surface.Pixel(x, y) > 0.2 ? '#' : '.');
-                    pixels.Add(sb.ToString());
-                }
-                panels.Add(new
-                {
-                    id = entry.ComponentId,
-                    kind = surface.Kind,
-                    powered,
-                    width = surface.PixelWidth,
-                    height = surface.PixelHeight,
-                    lines = powered ? surface.TextLines : [],
-                    backlight = (surface as LcdHd44780Device)?.BacklightOn,
-                    panelLit = (surface as OledSsd1306Device)?.PanelLit,
-                    pixelArt = surface.Kind is "lcd" or "tft" ? null : pixels
-                });
-            }
-            return new { panels };
-        }
-
         internal bool IsReverse(PowerRatingReport p) => p.Level == RatingLevel.Reverse;
 
         internal bool IsReverseForMessage(PowerRatingReport p) => p.Level == RatingLevel.Reverse;

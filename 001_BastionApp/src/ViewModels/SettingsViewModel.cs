@@ -34,6 +34,9 @@ public partial class SettingsViewModel : ObservableObject
         McpServer.LogMessageReceived += message => AppLogService.LogInfo(message, "MCP");
         LoadFrom(AiConfigurationService.Instance.Settings, DistributorConfigService.Instance.Settings,
             GoogleDriveConfigService.Instance.Settings, CurriculumSyncService.Instance.Config);
+        var mcp = McpSettings.Load();
+        McpPort = mcp.Port;
+        McpAutoStart = mcp.AutoStart;
     }
 
     public event Action? RequestClose;
@@ -307,7 +310,8 @@ public partial class SettingsViewModel : ObservableObject
         ApplyCurriculum(CurriculumSyncService.Instance.Config);
 
         if (TrySave(AiConfigurationService.Instance.Save) && TrySave(DistributorConfigService.Instance.Save) &&
-            TrySave(GoogleDriveConfigService.Instance.Save))
+            TrySave(GoogleDriveConfigService.Instance.Save) &&
+            TrySave(new McpSettings { Port = McpPort, AutoStart = McpAutoStart }.Save))
         {
             StatusMessage = "Settings saved.";
             RequestClose?.Invoke();

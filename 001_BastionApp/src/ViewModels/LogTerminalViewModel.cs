@@ -42,15 +42,20 @@ public partial class LogTerminalViewModel : ObservableObject
     {
         // Entries that fail the current filter are dropped here; they return only when
         // RefreshFilteredList rebuilds from history.
+        // Any thread may log, while the collection is bound to the view: the add runs on the UI
+        // thread.
         if (MatchesFilter(entry))
         {
-            FilteredEntries.Add(entry);
-            // Live additions are capped at 500 visible entries by dropping the oldest; a refresh
-            // from history applies no cap.
-            if (FilteredEntries.Count > 500)
+            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
-                FilteredEntries.RemoveAt(0);
-            }
+                FilteredEntries.Add(entry);
+                // Live additions are capped at 500 visible entries by dropping the oldest; a
+                // refresh from history applies no cap.
+                if (FilteredEntries.Count > 500)
+                {
+                    FilteredEntries.RemoveAt(0);
+                }
+            });
         }
     }
 

@@ -263,14 +263,14 @@ namespace Bastion.App.ViewModels
             Settings.DocumentProvider = () => CurrentSchematic;
             // Documents set over the automation server bypass the undo stacks and version history.
             // The engine and BOM are reloaded so they match the new document.
-            Settings.McpServer.DocumentSetter = (newDoc) =>
+            Settings.McpServer.DocumentSetter = (newDoc) => OnUiThread(() =>
             {
                 CurrentSchematic = newDoc;
                 SimulationEngine.LoadSchematic(newDoc);
                 Bom.LoadFromSchematic(newDoc);
                 CanvasRefreshRequested?.Invoke();
                 UpdateCounts();
-            };
+            });
 
             Settings.McpServer.WorkspaceStateProvider = () => new
             {
@@ -315,13 +315,13 @@ namespace Bastion.App.ViewModels
                 Bastion.App.Services.AppLogService.LogAudit($"[{tool}] {details}");
             };
 
-            Settings.McpServer.SnapshotCreator = (desc) =>
+            Settings.McpServer.SnapshotCreator = (desc) => OnUiThread(() =>
             {
                 VersionHistoryManager.CreateSnapshot(CurrentSchematic, desc, CurrentFilePath);
                 VersionHistory.RefreshSnapshots();
-            };
+            });
 
-            Settings.McpServer.SimulationControlHandler = (action, dtUs) =>
+            Settings.McpServer.SimulationControlHandler = (action, dtUs) => OnUiThread(() =>
             {
                 // Unknown actions fall through and do nothing. The dtUs value is not used by any
                 // branch.
@@ -349,14 +349,14 @@ namespace Bastion.App.ViewModels
                         CanvasRefreshRequested?.Invoke();
                         break;
                 }
-            };
+            });
 
-            Settings.McpServer.FirmwareWriter = (mcu, code, lang) =>
+            Settings.McpServer.FirmwareWriter = (mcu, code, lang) => OnUiThread(() =>
             {
                 CodeEditor.SourceCode = code;
                 if (!string.IsNullOrWhiteSpace(mcu)) CodeEditor.SelectedTargetMcu = mcu;
                 if (!string.IsNullOrWhiteSpace(lang)) CodeEditor.SelectedLanguage = lang;
-            };
+            });
 
             Settings.McpServer.FirmwareCompiler = (mcu, lang) =>
             {
@@ -366,11 +366,11 @@ namespace Bastion.App.ViewModels
                 return new { success = !CodeEditor.CompilationFailed, status = CodeEditor.CompilationStatus, errors = Array.Empty<string>() };
             };
 
-            Settings.McpServer.SerialInputSender = (mcu, text) =>
+            Settings.McpServer.SerialInputSender = (mcu, text) => OnUiThread(() =>
             {
                 SerialMonitor.InputText = text;
                 SerialMonitor.Send();
-            };
+            });
 
             Settings.McpServer.DisplayReader = Bastion.App.Mcp.DisplayBridge.Capture;
 
@@ -383,7 +383,7 @@ namespace Bastion.App.ViewModels
                 return new System.Collections.Generic.Dictionary<string, double>();
             };
 
-            Settings.PatchApplierFunc = (patchDoc) =>
+            Settings.PatchApplierFunc = (patchDoc) => OnUiThread(() =>
             {
                 try
                 {
@@ -397,7 +397,7 @@ namespace Bastion.App.ViewModels
                     Bastion.App.Services.AppLogService.Instance.Error("MCP", $"Failed to apply circuit patch: {ex.Message}");
                     return new Core.Patch.PatchResult { Success = false, Message = ex.Message };
                 }
-            };
+            });
 
             Settings.McpServer.AutomatedTestRunner = (category) =>
             {
@@ -466,7 +466,7 @@ namespace Bastion.App.ViewModels
                 status = "All interactive UI controls validated"
             };
 
-            Settings.McpServer.ThemeChangeHandler = (theme) => SetTheme(theme);
+            Settings.McpServer.ThemeChangeHandler = (theme) => OnUiThread(() => SetTheme(theme));
 
             Settings.McpServer.AiServiceProvider = () => new Bastion.Core.AI.AiCoPilotService
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using Avalonia.Threading;
 using Bastion.App.Commands;
 using Bastion.App.ViewModels.Panels;
 using Bastion.Core.Library;
@@ -99,4 +100,17 @@ public partial class MainViewModel
         }
         LogicAnalyzer.Source.Capture();
     }
+
+    /// <summary>
+    /// MCP requests arrive on the server's threads, while what they change is bound to the window:
+    /// the change runs on the UI thread, directly when already there (as under --mcp-stdio).
+    /// </summary>
+    private static void OnUiThread(Action action)
+    {
+        if (Dispatcher.UIThread.CheckAccess()) action();
+        else Dispatcher.UIThread.Invoke(action);
+    }
+
+    private static T OnUiThread<T>(Func<T> func) =>
+        Dispatcher.UIThread.CheckAccess() ? func() : Dispatcher.UIThread.Invoke(func);
 }

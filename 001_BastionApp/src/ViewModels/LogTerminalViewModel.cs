@@ -42,20 +42,15 @@ public partial class LogTerminalViewModel : ObservableObject
     {
         // Entries that fail the current filter are dropped here; they return only when
         // RefreshFilteredList rebuilds from history.
-        // Any thread may log, while the collection is bound to the view: the add runs on the UI
-        // thread.
         if (MatchesFilter(entry))
         {
-            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            FilteredEntries.Add(entry);
+            // Live additions are capped at 500 visible entries by dropping the oldest; a refresh
+            // from history applies no cap.
+            if (FilteredEntries.Count > 500)
             {
-                FilteredEntries.Add(entry);
-                // Live additions are capped at 500 visible entries by dropping the oldest; a
-                // refresh from history applies no cap.
-                if (FilteredEntries.Count > 500)
-                {
-                    FilteredEntries.RemoveAt(0);
-                }
-            });
+                FilteredEntries.RemoveAt(0);
+            }
         }
     }
 

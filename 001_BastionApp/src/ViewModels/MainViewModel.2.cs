@@ -361,8 +361,11 @@ namespace Bastion.App.ViewModels
             Settings.McpServer.FirmwareCompiler = (mcu, lang) =>
             {
                 // The compile is awaited synchronously, so the calling thread blocks until it
-                // finishes. The errors list is always empty; only the status text carries detail.
-                CodeEditor.CompileAndFlashAsync().GetAwaiter().GetResult();
+                // finishes; it runs on the UI thread, as the editor it reports to is shown there.
+                // The errors list is always empty; only the status text carries detail.
+                (Dispatcher.UIThread.CheckAccess()
+                    ? CodeEditor.CompileAndFlashAsync()
+                    : Dispatcher.UIThread.InvokeAsync(CodeEditor.CompileAndFlashAsync)).GetAwaiter().GetResult();
                 return new { success = !CodeEditor.CompilationFailed, status = CodeEditor.CompilationStatus, errors = Array.Empty<string>() };
             };
 

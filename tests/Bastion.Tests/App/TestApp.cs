@@ -1,29 +1,46 @@
+using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Media;
-using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(Bastion.Tests.App.TestApp))]
 
 namespace Bastion.Tests.App;
 
 /// <summary>
-/// Headless host for the App's view models and windows. Bastion.App.App waits for the main
-/// window, so this host carries the Fluent theme, the Inter font as Program sets it up, and only
-/// the App.axaml resources the tested windows load.
+/// Headless host: the program's own App, so every window finds App.axaml's resources and styles,
+/// with the Inter font as Program sets it up. App opens the main window only under a desktop
+/// lifetime, which the headless platform has not, so each test opens what it needs.
 /// </summary>
-public class TestApp : Application
+public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).WithInterFont()
+        AppBuilder.Configure<Bastion.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).WithInterFont()
             .With(new FontManagerOptions { DefaultFamilyName = "fonts:Inter#Inter" });
+}
 
-    public override void Initialize()
+/// <summary>
+/// The workbench keeps its session, settings, history, projects and exports in the user's folders
+/// and the working directory: a test run gets its own, removed at exit. The MCP server does not
+/// start on its own there; the MCP test starts it on a port of its own.
+/// </summary>
+internal static class TestWorkspace
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), $"bastion-tests-{Environment.ProcessId}");
+
+    [ModuleInitializer]
+    internal static void Redirect()
     {
-        Styles.Add(new FluentTheme());
-        // The few App.axaml resources the analysis windows load with StaticResource.
-        foreach (var (key, color) in new[] { ("AppBgBrush", "#121214"), ("AppBorderBrush", "#3f3f46"), ("AppTextPrimaryBrush", "#f4f4f5") })
-            Resources[key] = new SolidColorBrush(Color.Parse(color));
-        Resources["MonoFont"] = new FontFamily("monospace");
+        string home = Directory.CreateDirectory(Path.Combine(Root, "home")).FullName;
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
+        Directory.SetCurrentDirectory(Directory.CreateDirectory(Path.Combine(Root, "work")).FullName);
+        string storage = Directory.CreateDirectory(Path.Combine(home, ".config", "Bastion")).FullName;
+        File.WriteAllText(Path.Combine(storage, "mcp_settings.json"), """{"Port":0,"AutoStart":false}""");
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(Root, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        };
     }
 }

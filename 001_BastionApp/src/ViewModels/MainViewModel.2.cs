@@ -369,7 +369,8 @@ namespace Bastion.App.ViewModels
                 return new { success = !CodeEditor.CompilationFailed, status = CodeEditor.CompilationStatus, errors = Array.Empty<string>() };
             };
 
-            Settings.McpServer.SerialInputSender = (mcu, text) => OnUiThread(() =>
+            // The server hands over the payload and its format ("text" or "hex"), in that order.
+            Settings.McpServer.SerialInputSender = (text, format) => OnUiThread(() =>
             {
                 SerialMonitor.InputText = text;
                 SerialMonitor.Send();

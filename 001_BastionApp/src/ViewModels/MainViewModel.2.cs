@@ -490,8 +490,8 @@ namespace Bastion.App.ViewModels
         {
             try
             {
-                // An already running server is left untouched, so calling this again does not
-                // rebind the port.
+                // It starts only when the settings ask for it. An already running server is left
+                // untouched, so calling this again does not rebind the port.
                 if (Settings.McpAutoStart && !Settings.McpServer.IsRunning)
                 {
                     Settings.McpServer.TransportMode = "HTTP/SSE";

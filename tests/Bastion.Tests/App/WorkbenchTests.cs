@@ -8,6 +8,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.VisualTree;
 using Bastion.App;
+using Bastion.App.Commands;
 using Bastion.App.Controls;
 using Bastion.App.ViewModels;
 using Bastion.App.Views;
@@ -81,7 +82,8 @@ public class WorkbenchTests
         Assert.DoesNotContain(vm.CurrentSchematic.Components, c => c.Id == "R2");
         window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
         Assert.Contains(vm.CurrentSchematic.Components, c => c.Id == "R2");
-        window.KeyPress(Key.Y, RawInputModifiers.Control, PhysicalKey.Y, "y");
+        var redo = window.GetVisualDescendants().OfType<Button>().Single(b => b.Content is CommandEntry { Title: "Redo" });
+        redo.Command!.Execute(redo.CommandParameter);                            // the toolbar's Redo
         Assert.Equal(["R1", "D1"], vm.CurrentSchematic.Components.Select(c => c.Id));
         window.Close();
     }

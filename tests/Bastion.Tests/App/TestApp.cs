@@ -14,9 +14,13 @@ namespace Bastion.Tests.App;
 /// </summary>
 public static class TestApp
 {
-    public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<Bastion.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).WithInterFont()
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        // The runner sets the working directory after module initializers have run.
+        Directory.SetCurrentDirectory(TestWorkspace.Work);
+        return AppBuilder.Configure<Bastion.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).WithInterFont()
             .With(new FontManagerOptions { DefaultFamilyName = "fonts:Inter#Inter" });
+    }
 }
 
 /// <summary>
@@ -27,6 +31,7 @@ public static class TestApp
 internal static class TestWorkspace
 {
     public static readonly string Root = Path.Combine(Path.GetTempPath(), $"bastion-tests-{Environment.ProcessId}");
+    public static readonly string Work = Path.Combine(Root, "work");
 
     [ModuleInitializer]
     internal static void Redirect()
@@ -35,7 +40,7 @@ internal static class TestWorkspace
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
-        Directory.SetCurrentDirectory(Directory.CreateDirectory(Path.Combine(Root, "work")).FullName);
+        Directory.CreateDirectory(Work);
         string storage = Directory.CreateDirectory(Path.Combine(home, ".config", "Bastion")).FullName;
         File.WriteAllText(Path.Combine(storage, "mcp_settings.json"), """{"Port":0,"AutoStart":false}""");
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>

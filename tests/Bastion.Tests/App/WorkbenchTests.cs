@@ -102,8 +102,10 @@ public class WorkbenchTests
         string saved = Path.GetFullPath(Path.Combine("projects", "bench.eda.json"));
         Assert.True(File.Exists(saved));
 
-        vm.NewSheet();
-        vm.OpenSheetDialog();
+        vm.OnOpenSheetRequested(Example);
+        vm.OpenSheetDialog();                                    // opens on the sheet's own folder
+        Assert.Contains(vm.FileDialog.DirectoryFiles, f => f.FileName == Path.GetFileName(Example));
+        vm.FileDialog.SelectDirectoryCommand.Execute(Path.GetDirectoryName(saved));
         vm.FileDialog.SelectedFileItem = vm.FileDialog.DirectoryFiles.Single(f => f.FileName == "bench.eda.json");
         vm.FileDialog.CommitCommand.Execute(null);
         Assert.Equal("C1", Assert.Single(vm.CurrentSchematic.Components).Id);

@@ -59,9 +59,15 @@ public class WorkbenchTests
         vm.NewSheet();
         vm.DropComponentAtCenter(StandardLibraryCatalog.FindById("std:resistor"));   // the card's Place button
         var r1 = Assert.Single(vm.CurrentSchematic.Components);
-        canvas.EnterPlacementMode(StandardLibraryCatalog.FindById("std:led_red")!);  // a click on a card
-        Click(window, canvas, r1.Position.X + 100, r1.Position.Y);
+        vm.ComponentPalette.SearchText = "LED (Red)";                              // a card dragged onto the canvas
+        window.UpdateLayout();
+        var card = window.GetVisualDescendants().OfType<Border>().First(b => b.DataContext is ComponentDefinition { Id: "std:led_red" });
+        window.MouseDown(card.TranslatePoint(new Point(20, 20), window)!.Value, MouseButton.Left, RawInputModifiers.None);
+        window.MouseMove(OnWindow(window, canvas, r1.Position.X + 100, r1.Position.Y), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(OnWindow(window, canvas, r1.Position.X + 100, r1.Position.Y), MouseButton.Left, RawInputModifiers.None);
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);   // ends the placement the press began
         var d1 = vm.CurrentSchematic.Components.Single(c => c.Id == "D1");
+        Assert.Equal(r1.Position.X + 100, d1.Position.X);
 
         Drag(window, canvas, Pin(r1, "2"), Pin(d1, "A"));
         var net = Assert.Single(vm.CurrentSchematic.Nets);
@@ -256,13 +262,6 @@ public class WorkbenchTests
 
     private static Point OnWindow(Window window, SchematicCanvas canvas, double x, double y)
         => canvas.TranslatePoint(canvas.CanvasToScreen(new Point(x, y)), window)!.Value;
-
-    private static void Click(Window window, SchematicCanvas canvas, double x, double y)
-    {
-        var at = OnWindow(window, canvas, x, y);
-        window.MouseDown(at, MouseButton.Left, RawInputModifiers.None);
-        window.MouseUp(at, MouseButton.Left, RawInputModifiers.None);
-    }
 
     private static void Drag(Window window, SchematicCanvas canvas, (double X, double Y) from, (double X, double Y) to)
     {

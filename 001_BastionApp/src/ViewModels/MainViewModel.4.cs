@@ -301,6 +301,7 @@ Pin 8: VDD (Analog Supply)
         File.WriteAllText(Path.Combine(dir, module.Name.ToLowerInvariant() + ".edamod"), module.SerializeToEdaMod());
 
         StatusMessage = $"✓ AI Ingested Datasheet: Generated {def.Name} ({module.Package}) .edamod package!";
+        StandardLibraryCatalog.RegisterComponent(def);
         ComponentPalette.RefreshCategories();
     }
 

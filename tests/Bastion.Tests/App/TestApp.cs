@@ -18,7 +18,7 @@ public static class TestApp
     {
         // The runner sets the working directory after module initializers have run.
         Directory.SetCurrentDirectory(TestWorkspace.Work);
-        return AppBuilder.Configure<Bastion.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).WithInterFont()
+        return AppBuilder.Configure<Bastion.App.App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).WithInterFont()
             .With(new FontManagerOptions { DefaultFamilyName = "fonts:Inter#Inter" });
     }
 }

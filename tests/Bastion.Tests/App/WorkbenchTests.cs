@@ -24,7 +24,7 @@ namespace Bastion.Tests.App;
 /// The workbench as a user drives it: the main window with its own view model, its keys, its
 /// canvas and its panels. One class, so the windows share the session in turn.
 /// </summary>
-public class WorkbenchTests
+public partial class WorkbenchTests
 {
     /// <summary>The circuit the program opens at its start, as a clone ships it.</summary>
     private static readonly string Example = Path.Combine(RepoRoot(), "examples", "led_resistor_circuit.eda.json");

@@ -7,6 +7,7 @@ using DriveStub;
 namespace Bastion.Tests.Storage;
 
 /// <summary>Both tests set the shared GoogleDriveConfigService settings, so they stay in one class and run in turn.</summary>
+[Collection(nameof(GoogleDriveConfigService))]
 public sealed class GoogleDriveSyncTests : IAsyncLifetime
 {
     private readonly string _root = Directory.CreateTempSubdirectory("bastion-drive-").FullName;

@@ -165,8 +165,8 @@ public static class PowerRatingMonitor
         double tjMax = id.Contains("lm78") || id.Contains("7805") || id.Contains("1117") ? 125 : 150;   // regulators: junction 125 °C
 
         // Keys are tried in this order and the first positive one wins, matched without regard to
-        // case.
-        foreach (var key in new[] { "powerRating", "pd", "maxPower" })
+        // case. ratedWattage comes first: the SPICE correction loop writes an upgraded rating there.
+        foreach (var key in new[] { "ratedWattage", "powerRating", "pd", "maxPower" })
         {
             var real = comp.Parameters.Keys.FirstOrDefault(k => k.Equals(key, StringComparison.OrdinalIgnoreCase));
             if (real is null) continue;

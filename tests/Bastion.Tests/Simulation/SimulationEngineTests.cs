@@ -60,6 +60,12 @@ public class SimulationEngineTests
         Assert.Contains(problems, p => p.ComponentId == "R2" && p.Level == RatingLevel.Overloaded);
         Assert.Contains(problems, p => p.ComponentId == "C1" && p.Level == RatingLevel.Reverse);
         Assert.DoesNotContain(problems, p => p.ComponentId is "R1" or "D1");
+
+        // The rating the SPICE correction loop writes when it upgrades a resistor is the one used.
+        doc.Components.Single(c => c.Id == "R2").Parameters["ratedWattage"] = 2.0;
+        engine.LoadSchematic(doc);
+        engine.StepFrame();
+        Assert.DoesNotContain(engine.LatestPowerProblems, p => p.ComponentId == "R2");
     }
 
     [Fact]

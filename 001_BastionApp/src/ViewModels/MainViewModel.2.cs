@@ -393,8 +393,7 @@ namespace Bastion.App.ViewModels
                 {
                     // Failures are logged and returned as an unsuccessful result instead of
                     // propagating to the server.
-                    ApplyPatch(patchDoc);
-                    return new Core.Patch.PatchResult { Success = true, Message = $"Applied patch: {patchDoc.Description}" };
+                    return ApplyPatch(patchDoc);
                 }
                 catch (Exception ex)
                 {

@@ -268,7 +268,7 @@ public partial class MainViewModel : ObservableObject
         ApplyPatch(patch);
     }
 
-    public void ApplyPatch(SchematicPatchDocument patch)
+    public PatchResult ApplyPatch(SchematicPatchDocument patch)
     {
         var result = PatchApplier.Apply(CurrentSchematic!, patch);
         if (result.Success)
@@ -307,6 +307,7 @@ public partial class MainViewModel : ObservableObject
         {
             StatusMessage = result.Message ?? "";
         }
+        return result;
     }
 
     [RelayCommand]

@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace Bastion.App.Services;
 
 /// <summary>
-/// The MCP server's port and whether the workbench starts it, kept in the user's Bastion folder
+/// The MCP server's port, transport and whether the workbench starts it, kept in the user's Bastion folder
 /// beside the AI settings, so a second copy of the program (or a test) can leave the default
 /// port alone.
 /// </summary>
@@ -12,6 +12,7 @@ public sealed class McpSettings
 {
     public int Port { get; set; } = 8765;
     public bool AutoStart { get; set; } = true;
+    public string Transport { get; set; } = "HTTP/SSE";
 
     public static string FilePath => Path.Combine(WorkspaceSessionService.GetStorageDirectory(), "mcp_settings.json");
 

@@ -100,9 +100,11 @@ namespace Bastion.App.Services
             app.Resources[key] = color;
             // Every colour is also published as a brush: a key ending in "Color" swaps that
             // suffix, e.g. "AppBgColor" gives "AppBgBrush"; others append it, e.g.
-            // "AppTextPrimary" gives "AppTextPrimaryBrush".
+            // "AppTextPrimary" gives "AppTextPrimaryBrush". The views take the brushes as
+            // StaticResource, so the brush they hold is recoloured and the open windows restyle.
             string brushKey = key.EndsWith("Color") ? key.Substring(0, key.Length - 5) + "Brush" : key + "Brush";
-            app.Resources[brushKey] = new SolidColorBrush(color);
+            if (app.Resources.TryGetValue(brushKey, out var held) && held is SolidColorBrush brush) brush.Color = color;
+            else app.Resources[brushKey] = new SolidColorBrush(color);
         }
     }
 }

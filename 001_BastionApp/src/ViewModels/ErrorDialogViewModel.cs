@@ -22,7 +22,11 @@ namespace Bastion.App.ViewModels
         /// </summary>
         public bool HasStackTrace => !string.IsNullOrWhiteSpace(StackTrace);
 
-        [ObservableProperty] private bool _isDetailsExpanded;
+        [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(DetailsArrow))]
+        private bool _isDetailsExpanded;
+
+        public string DetailsArrow => IsDetailsExpanded ? "▼" : "▶";
         [ObservableProperty] private string _copyStatus = "Copy Details";
 
         public event Action? RequestClose;

@@ -207,11 +207,10 @@ public partial class LessonsViewModel : ObservableObject
             var (success, message, count) = await CurriculumSyncService.Instance.SyncFromRepositoryAsync();
             if (success)
             {
-                // Categories are rebuilt after a successful sync because it may add topics; the
-                // "All Topics" entry is re-added first.
-                Categories.Clear();
-                Categories.Add("All Topics");
-                foreach (var cat in PhysicsLessonRegistry.Categories) Categories.Add(cat);
+                // A sync may add topics: their categories are appended. Clearing the list would
+                // drop the combo box's selection and with it every lesson from the list.
+                foreach (var cat in PhysicsLessonRegistry.Categories)
+                    if (!Categories.Contains(cat)) Categories.Add(cat);
                 RefreshFilteredLessons();
                 StatusMessage = "✓ " + message;
             }

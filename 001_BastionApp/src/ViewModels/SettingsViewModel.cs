@@ -37,6 +37,7 @@ public partial class SettingsViewModel : ObservableObject
         var mcp = McpSettings.Load();
         McpPort = mcp.Port;
         McpAutoStart = mcp.AutoStart;
+        SelectedMcpTransportMode = mcp.Transport;
     }
 
     public event Action? RequestClose;
@@ -311,7 +312,7 @@ public partial class SettingsViewModel : ObservableObject
 
         if (TrySave(AiConfigurationService.Instance.Save) && TrySave(DistributorConfigService.Instance.Save) &&
             TrySave(GoogleDriveConfigService.Instance.Save) &&
-            TrySave(new McpSettings { Port = McpPort, AutoStart = McpAutoStart }.Save))
+            TrySave(new McpSettings { Port = McpPort, AutoStart = McpAutoStart, Transport = SelectedMcpTransportMode }.Save))
         {
             StatusMessage = "Settings saved.";
             RequestClose?.Invoke();

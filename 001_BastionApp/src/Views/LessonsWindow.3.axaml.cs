@@ -141,7 +141,9 @@ public partial class LessonsWindow
     {
         var button = new Button();
         button.Classes.Add("toolbar");
-        button.Bind(ContentControl.ContentProperty, new Binding());
+        // A TextBlock, not the string: a button takes a string's first "_" for an access key
+        // and hides it (std:power_rail_5v, rc_low_pass_filter.eda.json).
+        button.Content = new TextBlock { [!TextBlock.TextProperty] = new Binding() };
         // The item template's DataContext is the item, so the command is looked up on the
         // enclosing Window's DataContext via FindAncestor; without the RelativeSource the
         // path would resolve against the item and find nothing.
@@ -165,7 +167,7 @@ public partial class LessonsWindow
     {
         var button = new Button();
         button.Classes.Add("toolbar");
-        button.Bind(ContentControl.ContentProperty, new Binding());
+        button.Content = new TextBlock { [!TextBlock.TextProperty] = new Binding() };
         button.Bind(Button.CommandProperty, new Binding("DataContext.AskToOpenExampleCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }

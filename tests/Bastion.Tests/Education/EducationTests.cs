@@ -5,6 +5,7 @@ using Bastion.Core.Education;
 namespace Bastion.Tests.Education;
 
 /// <summary>One class, so the sync tests never change the shared lesson registry mid-search.</summary>
+[Collection("Curriculum")]
 public class EducationTests
 {
     [Fact]

@@ -306,8 +306,19 @@ public partial class MainViewModel : ObservableObject
         else
         {
             StatusMessage = result.Message ?? "";
+            Reselect();
         }
         return result;
+    }
+
+    /// <summary>
+    /// Undo, redo and a patch that failed put back copies of the parts and nets, so the selection
+    /// moves to the copies with the same ids.
+    /// </summary>
+    private void Reselect()
+    {
+        SelectedComponent = CurrentSchematic!.Components.FirstOrDefault(c => c.Id == SelectedComponent?.Id);
+        SelectedNet = CurrentSchematic.Nets.FirstOrDefault(n => n.Id == SelectedNet?.Id);
     }
 
     [RelayCommand]
@@ -324,6 +335,7 @@ public partial class MainViewModel : ObservableObject
                 _redoStack.Push(result.InversePatch);
             }
             StatusMessage = $"Undo: {undoPatch.Description}";
+            Reselect();
             OnPropertyChanged(nameof(CanUndo));
             OnPropertyChanged(nameof(CanRedo));
             UpdateCounts();
@@ -346,6 +358,7 @@ public partial class MainViewModel : ObservableObject
                 _undoStack.Push(result.InversePatch);
             }
             StatusMessage = $"Redo: {redoPatch.Description}";
+            Reselect();
             OnPropertyChanged(nameof(CanUndo));
             OnPropertyChanged(nameof(CanRedo));
             UpdateCounts();

@@ -86,8 +86,10 @@ public partial class WorkbenchTests
         Assert.Equal("R2", vm.SelectedComponent!.Id);
         window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
         Assert.DoesNotContain(vm.CurrentSchematic.Components, c => c.Id == "R2");
+        vm.SelectedComponent = vm.CurrentSchematic.Components.Single(c => c.Id == "D1");
         window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
         Assert.Contains(vm.CurrentSchematic.Components, c => c.Id == "R2");
+        Assert.Contains(vm.SelectedComponent!, vm.CurrentSchematic.Components);   // the selection follows the undo
         var redo = window.GetVisualDescendants().OfType<Button>().Single(b => b.Content is CommandEntry { Title: "Redo" });
         redo.Command!.Execute(redo.CommandParameter);                            // the toolbar's Redo
         Assert.Equal(["R1", "D1"], vm.CurrentSchematic.Components.Select(c => c.Id));

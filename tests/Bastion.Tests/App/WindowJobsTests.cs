@@ -201,22 +201,28 @@ public class WindowJobsTests
                 Part("V1", "std:dc_voltage_source", "5V"), .. Net("VSYS", "V1.+", "U1.VSYS"), .. Net("GND", "V1.-", "U1.GND1"),
             ]
         });
-        vm.ToggleSimulation();
+        vm.ToggleSimulation();                                   // the Linux board's speed and step
+        vm.ToggleSimulation();                                   // frames are stepped below, not by the timer
         var terminal = Opened<LinuxTerminalWindow>(() => vm.OpenLinuxTerminalCommand.Execute(null));
         var view = terminal.FindControl<TerminalView>("Terminal")!;
         string Screen() => view.Screen?.GetAllText() ?? "";
+        async Task Run(Func<bool> done)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!done() && clock.Elapsed.TotalSeconds < 120) { vm.StepSimulation(); await Task.Delay(1); }
+            Assert.True(done(), Screen());
+        }
         try
         {
-            await Until(() => Screen().Contains("Hit any key to stop autoboot"), 60);
+            await Run(() => Screen().Contains("Hit any key to stop autoboot"));
             terminal.KeyTextInput(" ");
-            await Until(() => Screen().TrimEnd().EndsWith("=>"), 60);
+            await Run(() => Screen().TrimEnd().EndsWith("=>"));
             terminal.KeyTextInput("version");
             terminal.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
-            await Until(() => Screen().Contains("riscv64-linux-gnu-gcc"), 60);
+            await Run(() => Screen().Contains("riscv64-linux-gnu-gcc"));
         }
         finally
         {
-            vm.ToggleSimulation();
             main.Close();
         }
     }

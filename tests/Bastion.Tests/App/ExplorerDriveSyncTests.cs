@@ -9,9 +9,9 @@ namespace Bastion.Tests.App;
 
 /// <summary>
 /// The Explorer's Sync button against the Drive stub. It shares GoogleDriveConfigService's one set
-/// of settings with the Storage tests, so it runs in their collection.
+/// of settings with the Storage and Settings window tests, so it runs in their collection.
 /// </summary>
-[Collection(nameof(GoogleDriveConfigService))]
+[Collection("Shared settings")]
 public sealed class ExplorerDriveSyncTests : IAsyncLifetime
 {
     private readonly string _root = Directory.CreateTempSubdirectory("bastion-explorer-drive-").FullName;

@@ -11,7 +11,7 @@ using Bastion.Core.Education;
 namespace Bastion.Tests.App;
 
 /// <summary>The lessons window binds by name at run time, so a wrong name would fail only silently.</summary>
-[Collection("Curriculum")]
+[Collection("Shared settings")]
 public class LessonsWindowTests
 {
     [AvaloniaFact]

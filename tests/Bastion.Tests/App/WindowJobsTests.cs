@@ -18,7 +18,11 @@ using Store = Bastion.Core.Diagnostics.AppLogService;
 
 namespace Bastion.Tests.App;
 
-/// <summary>The workbench's own windows, each opened from its menu command or key as the user opens it.</summary>
+/// <summary>
+/// The workbench's own windows, each opened from its menu command or key as the user opens it. Saving
+/// settings writes the shared Drive and curriculum settings, so it runs with their other tests.
+/// </summary>
+[Collection("Shared settings")]
 public class WindowJobsTests
 {
     [AvaloniaFact]

@@ -4,8 +4,8 @@ using Bastion.Core.Education;
 
 namespace Bastion.Tests.Education;
 
-/// <summary>One class, so the sync tests never change the shared lesson registry mid-search.</summary>
-[Collection("Curriculum")]
+/// <summary>One collection with the other users of the curriculum settings, so the sync tests never change the shared lesson registry mid-search.</summary>
+[Collection("Shared settings")]
 public class EducationTests
 {
     [Fact]

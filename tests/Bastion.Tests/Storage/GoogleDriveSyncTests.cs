@@ -6,8 +6,8 @@ using DriveStub;
 
 namespace Bastion.Tests.Storage;
 
-/// <summary>Both tests set the shared GoogleDriveConfigService settings, so they stay in one class and run in turn.</summary>
-[Collection(nameof(GoogleDriveConfigService))]
+/// <summary>Both tests set the shared GoogleDriveConfigService settings, so they run in turn with the other tests that set it.</summary>
+[Collection("Shared settings")]
 public sealed class GoogleDriveSyncTests : IAsyncLifetime
 {
     private readonly string _root = Directory.CreateTempSubdirectory("bastion-drive-").FullName;

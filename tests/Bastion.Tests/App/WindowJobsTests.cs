@@ -170,17 +170,16 @@ public class WindowJobsTests
             await Until(() => DisplayRegistry.Find("TFT9")?.Surface is TftDisplayDevice { Lit: true }
                               && DisplayRegistry.Find("OLED9")?.Surface is OledSsd1306Device { PanelLit: true }
                               && DisplayRegistry.Find("LCD9")!.Surface.TextLines[0].StartsWith("Hello"), 60);
-            await Task.Delay(200, TestContext.Current.CancellationToken);   // the monitor's next refresh
+            // The monitor redraws its captions on its own timer, which a busy UI thread delays.
+            string[] captions = ["LCD9  ·  LCD  ·  powered  ·  16x2  ·  backlight on", "OLED9  ·  OLED  ·  powered  ·  128x64  ·  lit",
+                                 "TFT9  ·  TFT  ·  powered  ·  128x160  ·  ST7735  ·  lit"];
+            await Until(() => captions.All(c => Texts(monitor).Any(t => t.StartsWith(c))), 20, () => string.Join(" | ", Texts(monitor)));
             monitor.UpdateLayout();
 
             var shown = monitor.GetVisualDescendants().OfType<DisplayView>().Select(v => v.Entry!.ComponentId).ToList();
             Assert.Contains("LCD9", shown);
             Assert.Contains("OLED9", shown);
             Assert.Contains("TFT9", shown);
-            var captions = Texts(monitor);
-            Assert.Contains(captions, t => t.StartsWith("LCD9  ·  LCD  ·  powered  ·  16x2  ·  backlight on"));
-            Assert.Contains(captions, t => t.StartsWith("OLED9  ·  OLED  ·  powered  ·  128x64  ·  lit"));
-            Assert.Contains(captions, t => t.StartsWith("TFT9  ·  TFT  ·  powered  ·  128x160  ·  ST7735  ·  lit"));
         }
         finally
         {

@@ -12,14 +12,6 @@ namespace Bastion.Tests.Mcu;
 /// </summary>
 public class McuSimulationTests
 {
-    private static SimulationEngine Load(SchematicDocument doc, double speed = 1.0)
-    {
-        var engine = new SimulationEngine { WallBudgetMilliseconds = 5000 };
-        engine.SetSpeed(speed);
-        engine.LoadSchematic(doc);
-        return engine;
-    }
-
     /// <summary>An Uno (powered by its USB) running a sketch, plus the parts and nets given.</summary>
     private static SchematicDocument Uno(string sketch, params IEnumerable<PatchOperation>[] rest)
         => Build([Part("U1", "std:arduino_uno", parameters: new() { ["firmware"] = sketch })], Net("GND", "U1.GND"), rest.SelectMany(r => r));

@@ -1,5 +1,6 @@
 using Bastion.Core.Models;
 using Bastion.Core.Patch;
+using Bastion.Simulation.Engine;
 
 namespace Bastion.Tests.Simulation;
 
@@ -24,4 +25,13 @@ internal static class CircuitBuilder
         => Apply(new SchematicDocument(), groups.SelectMany(g => g));
 
     public static IEnumerable<PatchOperation> Parts(params PatchOperation[] parts) => parts;
+
+    /// <summary>An engine as the App drives it, with a budget no test machine runs out of.</summary>
+    public static SimulationEngine Load(SchematicDocument doc, double speed = 1.0)
+    {
+        var engine = new SimulationEngine { WallBudgetMilliseconds = 5000 };
+        engine.SetSpeed(speed);
+        engine.LoadSchematic(doc);
+        return engine;
+    }
 }

@@ -9,15 +9,6 @@ namespace Bastion.Tests.Simulation;
 
 public class SimulationEngineTests
 {
-    /// <summary>An engine as the App drives it, with a budget no test machine runs out of.</summary>
-    private static SimulationEngine Load(SchematicDocument doc, double speed = 1.0)
-    {
-        var engine = new SimulationEngine { WallBudgetMilliseconds = 5000 };
-        engine.SetSpeed(speed);
-        engine.LoadSchematic(doc);
-        return engine;
-    }
-
     private static SchematicDocument Supply(double volts, params IEnumerable<PatchOperation>[] rest)
         => Build([Part("V1", "std:dc_voltage_source", $"{volts}V", new() { ["voltage"] = volts }), Part("G1", "std:ground")],
                  Net("GND", "V1.-", "G1.GND"), Net("VCC", "V1.+"), rest.SelectMany(r => r));

@@ -101,11 +101,12 @@ public static class AcAnalysis
 
         /// <summary>
         /// The −3 dB frequency within [lo, hi]: a coarse scan finds the first fall to half power
-        /// under the gain at lo, bisection on log f pins it down.
+        /// under the DC gain (the gain at lo has already fallen when lo nears the corner),
+        /// bisection on log f pins it down.
         /// </summary>
         public double? MinusThreeDb(double lo, double hi)
         {
-            double level = Point(lo).MagnitudeDb + AcSweepResult.HalfPowerDb, prev = lo;
+            double level = Point(0).MagnitudeDb + AcSweepResult.HalfPowerDb, prev = lo;
             foreach (double f in Frequencies(lo, hi, 10).Skip(1))
             {
                 if (Point(f).MagnitudeDb <= level)

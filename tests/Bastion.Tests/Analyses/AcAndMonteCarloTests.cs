@@ -60,6 +60,7 @@ public class AcAndMonteCarloTests
         // A larger R or C lowers the corner; the 10 % capacitor swings it more than the 5 % resistor.
         Assert.Equal(["C1", "R1"], corner.Sensitivities.Select(s => s.ComponentId));
         Assert.All(corner.Sensitivities, s => Assert.True(s.Swing < 0));
+        Assert.Equal(fc / 1.1 - fc / 0.9, corner.Sensitivities[0].Swing, 0.5);
         Assert.Equal(-3.01, gain.Nominal, 0.01);
         Assert.Throws<ArgumentException>(() => AcAnalysis.Sweep(doc, "GND", null, 10, 1e3, 5));
         Assert.Throws<ArgumentException>(() => AcAnalysis.Sweep(doc, "OUT", "R1", 10, 1e3, 5));

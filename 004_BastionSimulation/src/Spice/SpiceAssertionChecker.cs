@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Bastion.Core.Models;
+using Bastion.Simulation.Mna;
 
 namespace Bastion.Simulation.Spice
 {
@@ -113,11 +114,10 @@ namespace Bastion.Simulation.Spice
                     // Check explicit wattage rating parameter if present
                     var ratedWattage = DefaultResistorWattageLimit;
                     // A ratedWattage parameter, such as the 0.25 written by the correction loop,
-                    // replaces the default. A value that cannot be parsed keeps the default.
-                    if (comp.Parameters.TryGetValue("ratedWattage", out var rw) && double.TryParse(rw?.ToString(), out var val))
-                    {
-                        ratedWattage = val;
-                    }
+                    // or else the catalog's powerRating ("0.125W") replaces the default, as the
+                    // live power-rating monitor reads them. A value that cannot be parsed keeps the default.
+                    foreach (var key in new[] { "ratedWattage", "powerRating" })
+                        if (MnaSolver.Param(comp, key, 0) is > 0 and var val) { ratedWattage = val; break; }
 
                     if (wattage > ratedWattage)
                     {

@@ -74,7 +74,7 @@ public class SpiceTests
     [Fact]
     public async Task AssertionCheckerFindsAnOverloadedResistorAndTheCorrectionLoopRepairsIt()
     {
-        var doc = Build([Part("V1", "std:dc_voltage_source", "5V"), Part("G1", "std:ground"), Part("R1", "std:resistor", "47")],
+        var doc = Build([Part("V1", "std:dc_voltage_source", "5V"), Part("G1", "std:ground"), Part("R1", "std:resistor", "150")],
                         Net("GND", "V1.-", "G1.GND", "R1.2"), Net("VCC", "V1.+", "R1.1"));
         var copilot = await new AiCoPilotService().ProcessRequestAsync("verify spice physics", doc);
         Assert.Equal("VERIFY_SPICE", copilot.SoftwareAction);
@@ -84,14 +84,15 @@ public class SpiceTests
 
         var breach = Assert.Single(report.Violations);
         Assert.Equal((PhysicsViolationType.WattageLimitBreach, "R1"), (breach.Type, breach.ComponentId));
-        Assert.Equal(25.0 / 47, breach.MeasuredValue, 1e-6);
+        // 0.167 W is under the 0.25 W default but over the catalog's 0.125 W powerRating.
+        Assert.Equal(25.0 / 150, breach.MeasuredValue, 1e-6);
         Assert.False(report.Passed);
         Assert.True(fix.Success, string.Join("\n", fix.DiagnosticTrace));
         Assert.Equal(2, fix.Attempts);
         Assert.Single(fix.AppliedPatches);
         Assert.False(fix.InitialReport!.Passed);
         Assert.True(fix.FinalReport!.Passed);
-        Assert.Equal("200", doc.Components.Single(c => c.Id == "R1").Value);
+        Assert.Equal("600", doc.Components.Single(c => c.Id == "R1").Value);
         Assert.Contains(fix.DiagnosticTrace, l => l.Contains("Emitting AI JSON Patch"));
     }
 

@@ -200,7 +200,11 @@ public class BomManager
             return "0805 (2012 Metric)";
         }
         // The inner "d" test is already covered by the outer "led" test, so only the name decides.
-        // Because "led" is checked before "oled", a part named "OLED" gets the LED footprint.
+        // "oled" is tested first, since an OLED's name holds "led".
+        if (name.Contains("oled") || name.Contains("ssd1306"))
+        {
+            return "4-Pin I2C Header (2.54mm)";
+        }
         if (name.Contains("led") || (id.StartsWith("d") && name.Contains("led")))
         {
             return "0805 LED SMD";
@@ -230,10 +234,6 @@ public class BomManager
         if (name.Contains("lcd") || name.Contains("hd44780"))
         {
             return "16x2 Header (2.54mm)";
-        }
-        if (name.Contains("oled") || name.Contains("ssd1306"))
-        {
-            return "4-Pin I2C Header (2.54mm)";
         }
         if (name.Contains("potentiometer") || id.StartsWith("rv"))
         {
@@ -270,8 +270,11 @@ public class BomManager
             return "CC0805KRX7R9BB" + cleanVal.ToUpperInvariant(); // e.g. CC0805KRX7R9BB104
         }
         
-        // Like the footprint logic, this matches "oled" names, so an OLED part resolves to the LED
-        // part number.
+        // Like the footprint logic, "oled" is tested before "led".
+        if (name.Contains("ssd1306") || name.Contains("oled"))
+        {
+            return "SSD1306-0.96";
+        }
         if (name.Contains("led"))
         {
             return "APT2012SGC (Green 0805)"; // Kingbright Green LED
@@ -300,10 +303,6 @@ public class BomManager
         {
             // This value also drives IsEolPart, so every LCD-named part is reported as EOL.
             return "HD44780U"; // Industrial character LCD (NOTE: EOL part target for Smart BOM Optimizer demonstration!)
-        }
-        if (name.Contains("ssd1306") || name.Contains("oled"))
-        {
-            return "SSD1306-0.96";
         }
         if (name.Contains("voltage source") || name.Contains("vcc") || name.Contains("gnd"))
         {

@@ -41,4 +41,15 @@ public class BomManagerTests
         Assert.Contains(",\"RC0805FR-0710KL\",3,\"R1, R2, R10\"", bom.ExportMouserCsv(lines));
         Assert.Contains("2,\"R1, R2, R10\",3,\"Resistor\",\"10k\",\"0805 (2012 Metric)\",\"RC0805FR-0710KL\",\"Yageo\",0.012,0.04,\"Active\"", bom.ExportGenericCsv(lines));
     }
+
+    [Fact]
+    public void AnOledIsNotMatchedAsAnLed()
+    {
+        var doc = new SchematicDocument { Components = { Part("std:led_green", "D1", "Green"), Part("std:oled_ssd1306", "DISP1", "SSD1306") } };
+
+        var lines = new BomManager().GenerateBom(doc);
+
+        Assert.Equal(("APT2012SGC (Green 0805)", "0805 LED SMD"), (lines[0].Mpn, lines[0].Footprint));
+        Assert.Equal(("SSD1306-0.96", 3.75m, "4-Pin I2C Header (2.54mm)"), (lines[1].Mpn, lines[1].UnitPrice, lines[1].Footprint));
+    }
 }

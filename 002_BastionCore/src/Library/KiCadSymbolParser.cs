@@ -87,38 +87,30 @@ public class KiCadSymbolParser
 
     private static void ParseSExpressionSymbols(string text, List<KiCadParsedSymbol> results)
     {
-        // Find all top-level symbol declarations: (symbol "Device:R" ...)
+        // Each top-level symbol declaration, (symbol "Device:R" ...), is one part, read from its
+        // own block; the unit sub-symbols nested in it ("R_0_1") only hold its pins.
         var topLevelRegex = new Regex(@"\(symbol\s+""([^""]+)""", RegexOptions.Compiled);
-        var matches = topLevelRegex.Matches(text);
-        
         var uniqueNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (Match match in matches)
+        int blockEnd = 0;
+        foreach (Match match in topLevelRegex.Matches(text))
         {
-            string fullName = match.Groups[1].Value;
-            int subSepIdx = fullName.IndexOf('_');
-            // A trailing "_<digit>" suffix is cut, folding names like "R_0_1" into "R"; the name
-            // must not end in "_" or the index is out of range.
-            string baseName = (subSepIdx > 0 && char.IsDigit(fullName[subSepIdx + 1])) ? fullName.Substring(0, subSepIdx) : fullName;
-            uniqueNames.Add(baseName);
-        }
+            if (match.Index < blockEnd) continue;
+            blockEnd = BlockEnd(text, match.Index);
+            string block = text[match.Index..blockEnd];
+            if (!uniqueNames.Add(match.Groups[1].Value)) continue;
+            var parsed = new KiCadParsedSymbol { Name = match.Groups[1].Value };
 
-        foreach (var sym in uniqueNames)
-        {
-            var parsed = new KiCadParsedSymbol { Name = sym };
-            
-            // Description, reference and pin patterns all search the whole text, so with several
-            // symbols each one gets the first match in the file.
-            var descMatch = Regex.Match(text, @"""Description""\s+""([^""]+)""", RegexOptions.IgnoreCase);
+            var descMatch = Regex.Match(block, @"""Description""\s+""([^""]+)""", RegexOptions.IgnoreCase);
             if (descMatch.Success)
                 parsed.Description = descMatch.Groups[1].Value;
 
-            var refMatch = Regex.Match(text, @"""Reference""\s+""([^""]+)""", RegexOptions.IgnoreCase);
+            var refMatch = Regex.Match(block, @"""Reference""\s+""([^""]+)""", RegexOptions.IgnoreCase);
             if (refMatch.Success)
                 parsed.ReferencePrefix = refMatch.Groups[1].Value;
 
             // Match pin definitions: (pin passive line (at -20.32 5.08 0) (name "Pad_1") (number "1"
             var pinRegex = new Regex(@"\(pin\s+([a-zA-Z_]+)\s+[a-zA-Z_]+\s+\(at\s+([\d\.\-]+)\s+([\d\.\-]+).*?\(name\s+""([^""]+)"".*?\(number\s+""([^""]+)""", RegexOptions.Compiled | RegexOptions.Singleline);
-            var pinMatches = pinRegex.Matches(text);
+            var pinMatches = pinRegex.Matches(block);
 
             var uniquePinNumbers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (Match pm in pinMatches)
@@ -160,6 +152,22 @@ public class KiCadSymbolParser
             if (parsed.Pins.Count > 0)
                 results.Add(parsed);
         }
+    }
+
+    /// <summary>The index just past the parenthesis closing the one at start; quoted strings may hold parentheses.</summary>
+    private static int BlockEnd(string text, int start)
+    {
+        int depth = 0;
+        bool quoted = false;
+        for (int i = start; i < text.Length; i++)
+        {
+            char c = text[i];
+            if (quoted) { if (c == '\\') i++; else if (c == '"') quoted = false; }
+            else if (c == '"') quoted = true;
+            else if (c == '(') depth++;
+            else if (c == ')' && --depth == 0) return i + 1;
+        }
+        return text.Length;
     }
 
     private static void ParseLegacySymbols(string text, List<KiCadParsedSymbol> results)

@@ -811,8 +811,7 @@ public class AiCoPilotService
     }
 
     /// <summary>
-    /// Builds a fixed layout with fixed ids. The pull-up resistors are added but not connected to
-    /// any net here.
+    /// Builds a fixed layout with fixed ids; each pull-up resistor goes from +3.3V to its bus line.
     /// </summary>
     public SchematicPatchDocument GenerateEsp32Mpu6050Patch(SchematicDocument doc)
     {
@@ -861,7 +860,9 @@ public class AiCoPilotService
                     NetId = "NET_I2C_SDA",
                     NetName = "I2C_SDA",
                     From = new PinEndpoint("U_ESP32", "GPIO21_SDA"),
-                    To = new PinEndpoint("U_MPU6050", "SDA")
+                    To = new PinEndpoint("U_MPU6050", "SDA"),
+                    ComponentId = "R_PULLUP_SDA",
+                    PinId = "2"
                 },
                 new PatchOperation
                 {
@@ -869,7 +870,9 @@ public class AiCoPilotService
                     NetId = "NET_I2C_SCL",
                     NetName = "I2C_SCL",
                     From = new PinEndpoint("U_ESP32", "GPIO22_SCL"),
-                    To = new PinEndpoint("U_MPU6050", "SCL")
+                    To = new PinEndpoint("U_MPU6050", "SCL"),
+                    ComponentId = "R_PULLUP_SCL",
+                    PinId = "2"
                 },
                 new PatchOperation
                 {
@@ -878,6 +881,14 @@ public class AiCoPilotService
                     NetName = "+3.3V",
                     From = new PinEndpoint("U_ESP32", "3V3"),
                     To = new PinEndpoint("U_MPU6050", "VCC")
+                },
+                new PatchOperation
+                {
+                    Op = "CONNECT_NET",
+                    NetId = "NET_3V3",
+                    NetName = "+3.3V",
+                    From = new PinEndpoint("R_PULLUP_SDA", "1"),
+                    To = new PinEndpoint("R_PULLUP_SCL", "1")
                 },
                 new PatchOperation
                 {

@@ -13,6 +13,7 @@ using Bastion.App.ViewModels;
 using Bastion.App.Views;
 using Bastion.Core.Patch;
 using Bastion.Simulation.Behavioral;
+using OllamaStub;
 using static Bastion.Tests.Simulation.CircuitBuilder;
 using Store = Bastion.Core.Diagnostics.AppLogService;
 
@@ -56,6 +57,19 @@ public class WindowJobsTests
             File.WriteAllText(McpSettings.FilePath, mcpSaved);
             main.Close();
         }
+    }
+
+    [AvaloniaFact]
+    public async Task Ollama_model_discovery_lists_the_models_at_the_custom_endpoint()
+    {
+        await using var ollama = await OllamaStubServer.StartAsync(["qwen2.5-coder:7b", "phi3:mini"]);
+        var form = new SettingsViewModel { SelectedProvider = "Ollama (Local)", CustomEndpointUrl = ollama.BaseUrl };
+
+        await form.DiscoverModelsCommand.ExecuteAsync(null);
+
+        // The model chosen before discovery stays listed, at the top.
+        Assert.Equal(["llama3.2:latest", "qwen2.5-coder:7b", "phi3:mini"], form.AvailableModels.Select(m => m.Id));
+        Assert.Equal("2 model(s) available from Ollama (Local).", form.StatusMessage);
     }
 
     [AvaloniaFact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -37,6 +38,15 @@ public partial class MainWindow : Window
             _canvas.ComponentPlaced += (def, x, y) => _vm.DropComponent(def, x, y);
             _vm.CanvasRefreshRequested += () => _canvas.InvalidateVisual();
         }
+
+        // Plug-in panels are tabs of the bottom drawer after the built-in ones; plug-in exporters
+        // follow the built-in exports in the File menu.
+        foreach (var panel in _vm.PluginLoader.RegisteredPanels)
+            this.FindControl<TabControl>("BottomTabs")?.Items.Add(new TabItem { Header = panel.Title, FontSize = 12, Content = panel.CreatePanelControl() });
+        if (this.FindControl<MenuItem>("ExportOpenScadItem") is { Parent: MenuItem fileMenu } openScad)
+            foreach (var exporter in _vm.PluginLoader.RegisteredExporters.Reverse())
+                fileMenu.Items.Insert(fileMenu.Items.IndexOf(openScad) + 1,
+                    new MenuItem { Header = "Export " + exporter.DisplayName, Command = _vm.ExportWithPluginCommand, CommandParameter = exporter });
 
         // Snap views to their current schematic position on startup now that geometry is laid out
         Opened += (_, __) =>

@@ -219,6 +219,14 @@ namespace Bastion.App.ViewModels
                 }
             );
 
+            // The plug-ins' log lines, a plug-in that fails to load included, go to the Logs tab;
+            // an error there opens no dialog.
+            PluginLoader.LogEmitted += (message, source) =>
+            {
+                if (message.StartsWith("[ERR]") || message.StartsWith("Failed")) Core.Diagnostics.AppLogService.Instance.LogError(message, null, source, showDialog: false);
+                else Services.AppLogService.Instance.Log(message.StartsWith("[WARN]") ? Services.LogLevel.Warning : Services.LogLevel.Info, source, message);
+            };
+
             // Dynamically load any compiled plugins from the local plugins folder
             try
             {
@@ -226,6 +234,8 @@ namespace Bastion.App.ViewModels
                 // executable folder.
                 string pluginDir = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "plugins");
                 int loaded = PluginLoader.LoadPluginsFromDirectory(pluginDir);
+                // Their simulation engines step their parts in the live simulation from the first load on.
+                SimulationEngine.PluginEngines.AddRange(PluginLoader.RegisteredSimulationEngines);
                 if (loaded > 0)
                 {
                     Services.AppLogService.LogInfo($"Dynamically loaded {loaded} plugin(s) from {pluginDir}", "Plugins");

@@ -427,6 +427,26 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
+    /// <summary>A plug-in's export (File ▸ Export): its text of the sheet, written to exports/ with its extension.</summary>
+    [RelayCommand]
+    public void ExportWithPlugin(Bastion.PluginSDK.IExportPlugin exporter)
+    {
+        try
+        {
+            string exportDir = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "exports");
+            System.IO.Directory.CreateDirectory(exportDir);
+            string fullPath = System.IO.Path.Combine(exportDir, $"bastion_schematic_{System.DateTime.Now:yyyyMMdd_HHmmss}{exporter.DefaultExtension}");
+            System.IO.File.WriteAllText(fullPath, exporter.ExportToString(CurrentSchematic));
+            StatusMessage = $"✓ Exported {exporter.DisplayName} to: {fullPath}";
+            AppLogService.LogInfo($"{exporter.DisplayName} export generated: {fullPath}", "CAD-Export");
+        }
+        catch (System.Exception ex)
+        {
+            StatusMessage = $"{exporter.DisplayName} export failed: {ex.Message}";
+            AppLogService.LogError($"{exporter.DisplayName} export failed: {ex.Message}", "CAD-Export");
+        }
+    }
+
     [RelayCommand]
     public void ExportKiCad()
     {

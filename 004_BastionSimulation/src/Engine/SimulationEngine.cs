@@ -102,6 +102,7 @@ public sealed partial class SimulationEngine
         StopMcus();
         _solver = new MnaSolver(_flat) { AmbientC = AmbientTemperatureC };
         StartMcus(_solver);
+        StartPluginParts(_solver);
         foreach (var w in _solver.Warnings) AppLogService.Instance.LogWarning(w, "Simulation");
         AudioEngine.SetSources(_solver.Devices.OfType<IAudioEmitter>());
         ResetTrace();
@@ -135,6 +136,7 @@ public sealed partial class SimulationEngine
             double ms = budget.Elapsed.TotalMilliseconds;
             bool last = i == steps - 1 || (i > 0 && ms + ms / i >= WallBudgetMilliseconds);
             foreach (var mcu in _mcus) mcu.RunFirmware(solver.Time, h);
+            foreach (var part in _pluginParts) part.Step(solver, h);
             solver.Step(h, last);
             RecordProbes(solver);
             if (i == 0) settleRef = (double[])solver.Solution.Clone();

@@ -47,14 +47,14 @@ public class PluginLoaderServiceTests
         Assert.Single(StandardLibraryCatalog.All, d => d.Id == "plugin:ntc_test");
     }
 
-    private static void CompilePlugin(string path)
+    internal static void CompilePlugin(string path, string source = PluginSource)
     {
         var references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!)
             .Split(Path.PathSeparator)
             .Select(p => MetadataReference.CreateFromFile(p));
         var compilation = CSharpCompilation.Create(
             Path.GetFileNameWithoutExtension(path),
-            [CSharpSyntaxTree.ParseText(PluginSource)],
+            [CSharpSyntaxTree.ParseText(source)],
             references,
             new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary, nullableContextOptions: NullableContextOptions.Enable));
         var emitted = compilation.Emit(path);

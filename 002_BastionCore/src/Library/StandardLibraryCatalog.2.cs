@@ -30,7 +30,9 @@ public static partial class StandardLibraryCatalog
             {
                 new PinDefinition("A", "A", ElectricalType.Input, -20, -10),
                 new PinDefinition("B", "B", ElectricalType.Input, -20, 10),
-                new PinDefinition("Y", "Y", ElectricalType.Output, 20, 0)
+                new PinDefinition("Y", "Y", ElectricalType.Output, 20, 0),
+                new PinDefinition("VCC", "VCC", ElectricalType.PowerIn, 0, -20),
+                new PinDefinition("GND", "GND", ElectricalType.PowerIn, 0, 20)
             },
             DefaultParameters = new Dictionary<string, object>
             {
@@ -40,10 +42,10 @@ public static partial class StandardLibraryCatalog
             }
         });
 
-        // Copies the AND gate layout pin for pin, with A at (-20, -10), B at (-20, 10) and Y at
-        // (20, 0). The gate entries keep the same names and offsets across symbols. Unlike the AND
-        // entry, it has no "vcc" default, so code that reads that key cannot rely on it being
-        // present on every gate.
+        // Copies the AND gate layout pin for pin, with A at (-20, -10), B at (-20, 10), Y at
+        // (20, 0) and the supply pins VCC and GND at (0, -20) and (0, 20). The gate entries keep
+        // the same names and offsets across symbols. Unlike the AND entry, it has no "vcc"
+        // default, so code that reads that key cannot rely on it being present on every gate.
         _catalog.Add(new ComponentDefinition
         {
             Id = "std:74hc32",
@@ -60,7 +62,9 @@ public static partial class StandardLibraryCatalog
             {
                 new PinDefinition("A", "A", ElectricalType.Input, -20, -10),
                 new PinDefinition("B", "B", ElectricalType.Input, -20, 10),
-                new PinDefinition("Y", "Y", ElectricalType.Output, 20, 0)
+                new PinDefinition("Y", "Y", ElectricalType.Output, 20, 0),
+                new PinDefinition("VCC", "VCC", ElectricalType.PowerIn, 0, -20),
+                new PinDefinition("GND", "GND", ElectricalType.PowerIn, 0, 20)
             },
             DefaultParameters = new Dictionary<string, object>
             {
@@ -70,8 +74,9 @@ public static partial class StandardLibraryCatalog
         });
 
         // This symbol is 35 wide, so its edge pins sit at plus or minus 17.5. The offsets are
-        // fractional because PinDefinition takes non-integer coordinates here. Both pins sit at y
-        // = 0 because a single-input gate has nothing to stack vertically.
+        // fractional because PinDefinition takes non-integer coordinates here. A and Y sit at y
+        // = 0 because a single-input gate has nothing to stack vertically; VCC and GND sit on the
+        // top and bottom edges, as on every gate.
         _catalog.Add(new ComponentDefinition
         {
             Id = "std:74hc04",
@@ -87,7 +92,9 @@ public static partial class StandardLibraryCatalog
             Pins = new List<PinDefinition>
             {
                 new PinDefinition("A", "A", ElectricalType.Input, -17.5, 0),
-                new PinDefinition("Y", "Y", ElectricalType.Output, 17.5, 0)
+                new PinDefinition("Y", "Y", ElectricalType.Output, 17.5, 0),
+                new PinDefinition("VCC", "VCC", ElectricalType.PowerIn, 0, -15),
+                new PinDefinition("GND", "GND", ElectricalType.PowerIn, 0, 15)
             },
             DefaultParameters = new Dictionary<string, object>
             {
@@ -95,7 +102,7 @@ public static partial class StandardLibraryCatalog
             }
         });
 
-        // Uses the same three-pin, 40 by 40 layout as the other two-input gates, so one gate
+        // Uses the same 40 by 40 layout as the other two-input gates, so one gate
         // symbol can be swapped for another without moving any wires.
         _catalog.Add(new ComponentDefinition
         {
@@ -113,7 +120,9 @@ public static partial class StandardLibraryCatalog
             {
                 new PinDefinition("A", "A", ElectricalType.Input, -20, -10),
                 new PinDefinition("B", "B", ElectricalType.Input, -20, 10),
-                new PinDefinition("Y", "Y", ElectricalType.Output, 20, 0)
+                new PinDefinition("Y", "Y", ElectricalType.Output, 20, 0),
+                new PinDefinition("VCC", "VCC", ElectricalType.PowerIn, 0, -20),
+                new PinDefinition("GND", "GND", ElectricalType.PowerIn, 0, 20)
             },
             DefaultParameters = new Dictionary<string, object>
             {
@@ -139,7 +148,9 @@ public static partial class StandardLibraryCatalog
             {
                 new PinDefinition("A", "A", ElectricalType.Input, -20, -10),
                 new PinDefinition("B", "B", ElectricalType.Input, -20, 10),
-                new PinDefinition("Y", "Y", ElectricalType.Output, 20, 0)
+                new PinDefinition("Y", "Y", ElectricalType.Output, 20, 0),
+                new PinDefinition("VCC", "VCC", ElectricalType.PowerIn, 0, -20),
+                new PinDefinition("GND", "GND", ElectricalType.PowerIn, 0, 20)
             },
             DefaultParameters = new Dictionary<string, object>
             {
@@ -165,7 +176,9 @@ public static partial class StandardLibraryCatalog
             {
                 new PinDefinition("A", "A", ElectricalType.Input, -20, -10),
                 new PinDefinition("B", "B", ElectricalType.Input, -20, 10),
-                new PinDefinition("Y", "Y", ElectricalType.Output, 20, 0)
+                new PinDefinition("Y", "Y", ElectricalType.Output, 20, 0),
+                new PinDefinition("VCC", "VCC", ElectricalType.PowerIn, 0, -20),
+                new PinDefinition("GND", "GND", ElectricalType.PowerIn, 0, 20)
             },
             DefaultParameters = new Dictionary<string, object>
             {
@@ -185,14 +198,17 @@ public static partial class StandardLibraryCatalog
             Prefix = "U",
             Symbol = SymbolType.GenericIc,
             Width = 60,
-            Height = 60,
+            Height = 80,
             Pins = new List<PinDefinition>
             {
+                new PinDefinition("PRE", "PRE", ElectricalType.Input, -30, -35),
                 new PinDefinition("D", "D", ElectricalType.Input, -30, -20),
                 new PinDefinition("CLK", "CLK", ElectricalType.Input, -30, 0),
                 new PinDefinition("CLR", "CLR", ElectricalType.Input, -30, 20),
                 new PinDefinition("Q", "Q", ElectricalType.Output, 30, -10),
-                new PinDefinition("QBAR", "QBAR", ElectricalType.Output, 30, 10)
+                new PinDefinition("QBAR", "QBAR", ElectricalType.Output, 30, 10),
+                new PinDefinition("VCC", "VCC", ElectricalType.PowerIn, 0, -40),
+                new PinDefinition("GND", "GND", ElectricalType.PowerIn, 0, 40)
             },
             DefaultParameters = new Dictionary<string, object>
             {
@@ -212,17 +228,25 @@ public static partial class StandardLibraryCatalog
             Prefix = "U",
             Symbol = SymbolType.GenericIc,
             Width = 70,
-            Height = 70,
+            Height = 140,
             Pins = new List<PinDefinition>
             {
-                new PinDefinition("CLK", "CLK", ElectricalType.Input, -35, -20),
-                new PinDefinition("CLR", "CLR", ElectricalType.Input, -35, 0),
-                new PinDefinition("EN", "EN", ElectricalType.Input, -35, 20),
-                new PinDefinition("Q0", "Q0", ElectricalType.Output, 35, -25),
-                new PinDefinition("Q1", "Q1", ElectricalType.Output, 35, -10),
-                new PinDefinition("Q2", "Q2", ElectricalType.Output, 35, 10),
-                new PinDefinition("Q3", "Q3", ElectricalType.Output, 35, 25),
-                new PinDefinition("RCO", "RCO", ElectricalType.Output, 0, 35)
+                new PinDefinition("CLR", "CLR", ElectricalType.Input, -35, -60),
+                new PinDefinition("CLK", "CLK", ElectricalType.Input, -35, -45),
+                new PinDefinition("LOAD", "LOAD", ElectricalType.Input, -35, -30),
+                new PinDefinition("EN", "ENP", ElectricalType.Input, -35, -15),
+                new PinDefinition("ENT", "ENT", ElectricalType.Input, -35, 0),
+                new PinDefinition("D0", "A", ElectricalType.Input, -35, 15),
+                new PinDefinition("D1", "B", ElectricalType.Input, -35, 30),
+                new PinDefinition("D2", "C", ElectricalType.Input, -35, 45),
+                new PinDefinition("D3", "D", ElectricalType.Input, -35, 60),
+                new PinDefinition("Q0", "Q0", ElectricalType.Output, 35, 15),
+                new PinDefinition("Q1", "Q1", ElectricalType.Output, 35, 30),
+                new PinDefinition("Q2", "Q2", ElectricalType.Output, 35, 45),
+                new PinDefinition("Q3", "Q3", ElectricalType.Output, 35, 60),
+                new PinDefinition("RCO", "RCO", ElectricalType.Output, 35, -30),
+                new PinDefinition("VCC", "VCC", ElectricalType.PowerIn, 0, -70),
+                new PinDefinition("GND", "GND", ElectricalType.PowerIn, 0, 70)
             },
             DefaultParameters = new Dictionary<string, object>
             {
@@ -242,12 +266,14 @@ public static partial class StandardLibraryCatalog
             Prefix = "U",
             Symbol = SymbolType.ShiftRegister,
             Width = 70,
-            Height = 90,
+            Height = 110,
             Pins = new List<PinDefinition>
             {
                 new PinDefinition("SER_IN", "SER", ElectricalType.Input, -35, -30),
                 new PinDefinition("CLK", "SRCLK", ElectricalType.Input, -35, -10),
                 new PinDefinition("CLR", "SRCLR", ElectricalType.Input, -35, 10),
+                new PinDefinition("RCLK", "RCLK", ElectricalType.Input, -35, 30),
+                new PinDefinition("OE", "OE", ElectricalType.Input, -35, 50),
                 new PinDefinition("Q0", "QA", ElectricalType.Output, 35, -35),
                 new PinDefinition("Q1", "QB", ElectricalType.Output, 35, -25),
                 new PinDefinition("Q2", "QC", ElectricalType.Output, 35, -15),
@@ -255,7 +281,10 @@ public static partial class StandardLibraryCatalog
                 new PinDefinition("Q4", "QE", ElectricalType.Output, 35, 5),
                 new PinDefinition("Q5", "QF", ElectricalType.Output, 35, 15),
                 new PinDefinition("Q6", "QG", ElectricalType.Output, 35, 25),
-                new PinDefinition("Q7", "QH", ElectricalType.Output, 35, 35)
+                new PinDefinition("Q7", "QH", ElectricalType.Output, 35, 35),
+                new PinDefinition("SER_OUT", "QH'", ElectricalType.Output, 35, 50),
+                new PinDefinition("VCC", "VCC", ElectricalType.PowerIn, 0, -55),
+                new PinDefinition("GND", "GND", ElectricalType.PowerIn, 0, 55)
             },
             DefaultParameters = new Dictionary<string, object>
             {
@@ -282,7 +311,9 @@ public static partial class StandardLibraryCatalog
                 new PinDefinition("D0", "1A", ElectricalType.Input, -30, 0),
                 new PinDefinition("D1", "1B", ElectricalType.Input, -30, 20),
                 new PinDefinition("EN", "G", ElectricalType.Input, 0, -30),
-                new PinDefinition("Y", "1Y", ElectricalType.Output, 30, 0)
+                new PinDefinition("Y", "1Y", ElectricalType.Output, 30, 0),
+                new PinDefinition("VCC", "VCC", ElectricalType.PowerIn, 30, -20),
+                new PinDefinition("GND", "GND", ElectricalType.PowerIn, 0, 30)
             },
             DefaultParameters = new Dictionary<string, object>
             {
@@ -290,14 +321,14 @@ public static partial class StandardLibraryCatalog
             }
         });
 
-        // The pin list holds only A, B and EN inputs and Y0 to Y3 outputs, spaced 20 apart
-        // vertically at -30, -10, 10 and 30. Together they span the full Height of 70 less a
-        // 5-unit margin at the top and bottom. The Name and Description text are separate from
-        // this pin list, so changing either does not change what the schematic can connect to.
+        // The eight outputs Y0 to Y7 are spaced 10 apart vertically from -35 to 35, as the
+        // 74HC595's are; the select inputs A to C and the enables G1 (EN), G2A and G2B sit on the
+        // left. The Name and Description text are separate from this pin list, so changing either
+        // does not change what the schematic can connect to.
         _catalog.Add(new ComponentDefinition
         {
             Id = "std:74hc138",
-            Name = "2-to-4 Decoder / Demux (74HC138)",
+            Name = "3-to-8 Decoder / Demux (74HC138)",
             Category = "Logic & ICs",
             SubCategory = "Multiplexers & Decoders",
             Description = "3-line to 8-line inverting decoder/demultiplexer.",
@@ -305,16 +336,25 @@ public static partial class StandardLibraryCatalog
             Prefix = "U",
             Symbol = SymbolType.GenericIc,
             Width = 60,
-            Height = 70,
+            Height = 90,
             Pins = new List<PinDefinition>
             {
-                new PinDefinition("A", "A", ElectricalType.Input, -30, -20),
-                new PinDefinition("B", "B", ElectricalType.Input, -30, 0),
-                new PinDefinition("EN", "G", ElectricalType.Input, -30, 20),
-                new PinDefinition("Y0", "Y0", ElectricalType.Output, 30, -30),
-                new PinDefinition("Y1", "Y1", ElectricalType.Output, 30, -10),
-                new PinDefinition("Y2", "Y2", ElectricalType.Output, 30, 10),
-                new PinDefinition("Y3", "Y3", ElectricalType.Output, 30, 30)
+                new PinDefinition("A", "A", ElectricalType.Input, -30, -35),
+                new PinDefinition("B", "B", ElectricalType.Input, -30, -25),
+                new PinDefinition("C", "C", ElectricalType.Input, -30, -15),
+                new PinDefinition("EN", "G1", ElectricalType.Input, -30, 5),
+                new PinDefinition("G2A", "G2A", ElectricalType.Input, -30, 15),
+                new PinDefinition("G2B", "G2B", ElectricalType.Input, -30, 25),
+                new PinDefinition("Y0", "Y0", ElectricalType.Output, 30, -35),
+                new PinDefinition("Y1", "Y1", ElectricalType.Output, 30, -25),
+                new PinDefinition("Y2", "Y2", ElectricalType.Output, 30, -15),
+                new PinDefinition("Y3", "Y3", ElectricalType.Output, 30, -5),
+                new PinDefinition("Y4", "Y4", ElectricalType.Output, 30, 5),
+                new PinDefinition("Y5", "Y5", ElectricalType.Output, 30, 15),
+                new PinDefinition("Y6", "Y6", ElectricalType.Output, 30, 25),
+                new PinDefinition("Y7", "Y7", ElectricalType.Output, 30, 35),
+                new PinDefinition("VCC", "VCC", ElectricalType.PowerIn, 0, -45),
+                new PinDefinition("GND", "GND", ElectricalType.PowerIn, 0, 45)
             },
             DefaultParameters = new Dictionary<string, object>
             {

@@ -11,7 +11,8 @@ namespace Bastion.Simulation.Mna;
 
 /// <summary>
 /// The digital side of the device library: microcontrollers (every part in the Microcontrollers
-/// category with an MCU profile), the display modules and the bus sensors they talk to.
+/// category with an MCU profile), the 74HC logic ICs, the display modules and the bus sensors they
+/// talk to.
 /// </summary>
 public sealed partial class MnaSolver
 {
@@ -27,6 +28,16 @@ public sealed partial class MnaSolver
         {
             var mcu = Dev(new McuDevice(c, def, profile, p => _pinNets.TryGetValue((c.Id, p.PinId), out var net) && _netNodes.TryGetValue(net, out int n) ? n : -1));
             mcu.LoadFirmware();
+            return true;
+        }
+
+        if (LogicDevice.Pinouts.TryGetValue(id, out var pinout))
+        {
+            Dev(new LogicDevice
+            {
+                Part = id, NodeVcc = vcc(), NodeGnd = gnd(),
+                InputNodes = pinout.Inputs.Select(n => Wired(n)).ToArray(), OutputNodes = pinout.Outputs.Select(n => Wired(n)).ToArray(),
+            });
             return true;
         }
 

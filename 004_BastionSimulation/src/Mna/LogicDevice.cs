@@ -59,21 +59,18 @@ public sealed class LogicDevice : CircuitDevice, INonlinearDevice, IPinListener
 
     private long _in, _held;
     private int _state, _latch, _changes;
-
-    /// <summary>Whether the supply was up at the last iteration.</summary>
-    public bool Powered { get; private set; }
+    private bool _powered;
 
     /// <summary>Output levels (bit i is output i) and which outputs drive; a disabled output floats.</summary>
-    public long Outputs { get; private set; }
-    public long Enabled { get; private set; }
+    private long _outputs, _enabled;
 
     public override void Stamp(double[,] A, double[] b, double dt)
     {
         StampConductance(A, NodeVcc, NodeGnd, QuiescentAmps / 5.0);
-        if (!Powered) return;
+        if (!_powered) return;
         for (int i = 0; i < OutputNodes.Length; i++)
-            if (OutputNodes[i] >= 0 && (Enabled >> i & 1) != 0)
-                StampConductance(A, OutputNodes[i], (Outputs >> i & 1) != 0 ? NodeVcc : NodeGnd, 1 / OutputOhms);
+            if (OutputNodes[i] >= 0 && (_enabled >> i & 1) != 0)
+                StampConductance(A, OutputNodes[i], (_outputs >> i & 1) != 0 ? NodeVcc : NodeGnd, 1 / OutputOhms);
     }
 
     /// <summary>Reads the inputs at this iteration and sets the outputs they give; settled when no output moved.</summary>
@@ -81,31 +78,31 @@ public sealed class LogicDevice : CircuitDevice, INonlinearDevice, IPinListener
     {
         bool powered = ReadInputs(x);
         var (value, enabled) = powered ? Evaluate() : (0L, 0L);
-        if (powered == Powered && enabled == Enabled && ((value ^ Outputs) & enabled) == 0) return true;
+        if (powered == _powered && enabled == _enabled && ((value ^ _outputs) & enabled) == 0) return true;
         // A loop of gates still toggling after a few changes is metastable (an SR latch powered up
         // with both outputs alike): from then on each part moves only at random, so the loop falls
         // one way or the other as a real one does.
         if (_changes >= MaxChangesPerStep && Random.Shared.Next(2) == 0) return true;
         _changes++;
-        (Powered, Outputs, Enabled) = (powered, value, enabled);
+        (_powered, _outputs, _enabled) = (powered, value, enabled);
         return false;
     }
 
     /// <summary>After a step: the edges since the last one clock the state, then the outputs follow it.</summary>
     public override void UpdateState(double[] x, double dt)
     {
-        Powered = ReadInputs(x);
-        if (Powered) Clock();
+        _powered = ReadInputs(x);
+        if (_powered) Clock();
         else _state = _latch = 0;
         _held = _in;
-        (Outputs, Enabled) = Powered ? Evaluate() : (0L, 0L);
+        (_outputs, _enabled) = _powered ? Evaluate() : (0L, 0L);
         _changes = 0;
     }
 
     /// <summary>A microcontroller drove a net this part reads: its edge clocks the part at once.</summary>
     public void OnPinLevel(int node, bool high)
     {
-        if (!Powered) return;
+        if (!_powered) return;
         bool mine = false;
         for (int i = 0; i < InputNodes.Length; i++)
             if (InputNodes[i] == node)
@@ -116,7 +113,7 @@ public sealed class LogicDevice : CircuitDevice, INonlinearDevice, IPinListener
         if (!mine) return;
         Clock();
         _held = _in;
-        (Outputs, Enabled) = Evaluate();
+        (_outputs, _enabled) = Evaluate();
     }
 
     /// <summary>The input levels, with hysteresis between the thresholds; true while the supply is up.</summary>

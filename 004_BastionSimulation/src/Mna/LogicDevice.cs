@@ -57,8 +57,8 @@ public sealed class LogicDevice : CircuitDevice, INonlinearDevice, IPinListener
     public required int[] InputNodes { get; init; }
     public required int[] OutputNodes { get; init; }
 
-    private long _in, _held;
-    private int _state, _latch, _changes;
+    private long _in, _held, _state, _latch;
+    private int _changes;
     private bool _powered;
 
     /// <summary>Output levels (bit i is output i) and which outputs drive; a disabled output floats.</summary>
@@ -154,7 +154,7 @@ public sealed class LogicDevice : CircuitDevice, INonlinearDevice, IPinListener
             case "std:74hc161":
             {
                 long q = In(1) ? _state : 0;
-                return (q | (In(4) && q == 15 ? 16 : 0), 31);
+                return (q | (In(4) && q == 15 ? 16L : 0), 31);
             }
             case "std:74hc595":
             {
@@ -190,16 +190,16 @@ public sealed class LogicDevice : CircuitDevice, INonlinearDevice, IPinListener
             case "std:74hc161":
                 // LOAD low loads A–D on the clock; counting needs both ENP and ENT high.
                 if (!In(1)) _state = 0;
-                else if (Rising(0)) _state = !In(2) ? (int)(_in >> 5 & 15) : In(3) && In(4) ? (_state + 1) & 15 : _state;
+                else if (Rising(0)) _state = !In(2) ? _in >> 5 & 15 : In(3) && In(4) ? (_state + 1) & 15 : _state;
                 break;
             case "std:74hc595":
                 // The storage register takes the shift register as it was before a shift on the same edge.
                 if (Rising(3)) _latch = _state;
                 if (!In(2)) _state = 0;
-                else if (Rising(1)) _state = (_state << 1 | (In(0) ? 1 : 0)) & 0xFF;
+                else if (Rising(1)) _state = (_state << 1 | (In(0) ? 1L : 0)) & 0xFF;
                 break;
             case "std:74hc373":
-                if (In(1)) _latch = (int)(_in >> 2 & 0xFF);
+                if (In(1)) _latch = _in >> 2 & 0xFF;
                 break;
         }
     }

@@ -198,17 +198,23 @@ public static partial class StandardLibraryCatalog
             Prefix = "U",
             Symbol = SymbolType.GenericIc,
             Width = 60,
-            Height = 80,
+            Height = 160,
             Pins = new List<PinDefinition>
             {
-                new PinDefinition("PRE", "PRE", ElectricalType.Input, -30, -35),
-                new PinDefinition("D", "D", ElectricalType.Input, -30, -20),
-                new PinDefinition("CLK", "CLK", ElectricalType.Input, -30, 0),
-                new PinDefinition("CLR", "CLR", ElectricalType.Input, -30, 20),
-                new PinDefinition("Q", "Q", ElectricalType.Output, 30, -10),
-                new PinDefinition("QBAR", "QBAR", ElectricalType.Output, 30, 10),
-                new PinDefinition("VCC", "VCC", ElectricalType.PowerIn, 0, -40),
-                new PinDefinition("GND", "GND", ElectricalType.PowerIn, 0, 40)
+                new PinDefinition("PRE", "PRE", ElectricalType.Input, -30, -65),
+                new PinDefinition("D", "D", ElectricalType.Input, -30, -50),
+                new PinDefinition("CLK", "CLK", ElectricalType.Input, -30, -35),
+                new PinDefinition("CLR", "CLR", ElectricalType.Input, -30, -20),
+                new PinDefinition("Q", "Q", ElectricalType.Output, 30, -50),
+                new PinDefinition("QBAR", "QBAR", ElectricalType.Output, 30, -35),
+                new PinDefinition("PRE2", "2PRE", ElectricalType.Input, -30, 20),
+                new PinDefinition("D2", "2D", ElectricalType.Input, -30, 35),
+                new PinDefinition("CLK2", "2CLK", ElectricalType.Input, -30, 50),
+                new PinDefinition("CLR2", "2CLR", ElectricalType.Input, -30, 65),
+                new PinDefinition("Q2", "2Q", ElectricalType.Output, 30, 35),
+                new PinDefinition("QBAR2", "2QBAR", ElectricalType.Output, 30, 50),
+                new PinDefinition("VCC", "VCC", ElectricalType.PowerIn, 0, -80),
+                new PinDefinition("GND", "GND", ElectricalType.PowerIn, 0, 80)
             },
             DefaultParameters = new Dictionary<string, object>
             {

@@ -10,8 +10,8 @@ namespace Bastion.Simulation.Mna;
 /// nothing and forgets its state. The gates and selectors settle within a step as Newton
 /// iterates; flip-flops, counters and latches change on the edges seen at the end of a step, or
 /// the moment a microcontroller drives one of their inputs, so a sketch's shiftOut clocks a
-/// 74HC595 however many edges fall inside one step. The quad gates, the dual flip-flop and the quad selector are
-/// one unit each, as the catalog draws them.
+/// 74HC595 however many edges fall inside one step. The quad gates and the quad selector are one unit each, as the
+/// catalog draws them; the 74HC74 holds both its flip-flops.
 /// </summary>
 public sealed class LogicDevice : CircuitDevice, INonlinearDevice, IPinListener
 {
@@ -27,7 +27,7 @@ public sealed class LogicDevice : CircuitDevice, INonlinearDevice, IPinListener
         ["std:74hc08"] = (["A", "B"], ["Y"]),
         ["std:74hc32"] = (["A", "B"], ["Y"]),
         ["std:74hc86"] = (["A", "B"], ["Y"]),
-        ["std:74hc74"] = (["D", "CLK", "CLR", "PRE"], ["Q", "QBAR"]),
+        ["std:74hc74"] = (["D", "CLK", "CLR", "PRE", "D2", "CLK2", "CLR2", "PRE2"], ["Q", "QBAR", "Q2", "QBAR2"]),
         ["std:74hc161"] = (["CLK", "CLR", "LOAD", "EN", "ENT", "D0", "D1", "D2", "D3"], ["Q0", "Q1", "Q2", "Q3", "RCO"]),
         ["std:74hc595"] = (["SER_IN", "CLK", "CLR", "RCLK", "OE"], ["Q0", "Q1", "Q2", "Q3", "Q4", "Q5", "Q6", "Q7", "SER_OUT"]),
         ["std:74hc157"] = (["S0", "D0", "D1", "EN"], ["Y"]),
@@ -147,9 +147,16 @@ public sealed class LogicDevice : CircuitDevice, INonlinearDevice, IPinListener
             case "std:74hc86": return ((x ^ x >> 1) & 1, 1);
             case "std:74hc74":
             {
-                // Preset and clear act at once; both low drive Q and QBAR high together.
-                bool clr = In(2), pre = In(3), q = !pre || (clr && _state != 0), qBar = !clr || (pre && _state == 0);
-                return ((q ? 1 : 0) | (qBar ? 2 : 0), 3);
+                // Two flip-flops, four inputs and two outputs each. Preset and clear act at once;
+                // both low drive Q and QBAR high together.
+                long value = 0;
+                for (int u = 0; u < 2; u++)
+                {
+                    bool clr = In(4 * u + 2), pre = In(4 * u + 3), set = (_state >> u & 1) != 0;
+                    bool q = !pre || (clr && set), qBar = !clr || (pre && !set);
+                    value |= ((q ? 1L : 0) | (qBar ? 2L : 0)) << 2 * u;
+                }
+                return (value, 15);
             }
             case "std:74hc161":
             {
@@ -183,9 +190,13 @@ public sealed class LogicDevice : CircuitDevice, INonlinearDevice, IPinListener
         switch (Part)
         {
             case "std:74hc74":
-                if (!In(2)) _state = 0;
-                else if (!In(3)) _state = 1;
-                else if (Rising(1)) _state = In(0) ? 1 : 0;
+                for (int u = 0, d = 0; u < 2; u++, d += 4)
+                {
+                    long bit = 1L << u;
+                    if (!In(d + 2)) _state &= ~bit;
+                    else if (!In(d + 3)) _state |= bit;
+                    else if (Rising(d + 1)) _state = In(d) ? _state | bit : _state & ~bit;
+                }
                 break;
             case "std:74hc161":
                 // LOAD low loads A–D on the clock; counting needs both ENP and ENT high.

@@ -167,9 +167,9 @@ public class LogicIcTests
     {
         var doc = Bench(["D", "CLK", "CLR", "PRE", "LOAD", "ENT"],
             Parts(Part("U1", "std:74hc74"), Part("U2", "std:74hc161")),
-            Net("VCC", "U1.VCC", "U2.VCC", "U2.EN", "U2.D0", "U2.D1", "U2.D2"), Net("GND", "U1.GND", "U2.GND", "U2.D3"),
-            Net("D", "U1.D"), Net("CLK", "U1.CLK", "U2.CLK"), Net("CLR", "U1.CLR", "U2.CLR"), Net("PRE", "U1.PRE"),
-            Net("Q", "U1.Q"), Net("QBAR", "U1.QBAR"),
+            Net("VCC", "U1.VCC", "U1.PRE2", "U1.CLR2", "U2.VCC", "U2.EN", "U2.D0", "U2.D1", "U2.D2"), Net("GND", "U1.GND", "U2.GND", "U2.D3"),
+            Net("D", "U1.D", "U1.D2"), Net("CLK", "U1.CLK", "U1.CLK2", "U2.CLK"), Net("CLR", "U1.CLR", "U2.CLR"), Net("PRE", "U1.PRE"),
+            Net("Q", "U1.Q"), Net("QBAR", "U1.QBAR"), Net("Q2", "U1.Q2"),
             Net("LOAD", "U2.LOAD"), Net("ENT", "U2.ENT"), Net("C0", "U2.Q0"), Net("C1", "U2.Q1"), Net("C2", "U2.Q2"), Net("C3", "U2.Q3"), Net("RCO", "U2.RCO"));
         var engine = Load(doc);
         string Q() => Levels(engine, "Q", "QBAR");
@@ -179,6 +179,7 @@ public class LogicIcTests
         Assert.Equal("01", Q());
         Set(engine, "CLK=1");
         Assert.Equal("10", Q());
+        Assert.True(High(engine, "Q2"));
         Set(engine, "D=0");
         Assert.Equal("10", Q());
         Set(engine, "CLK=0");
@@ -187,6 +188,8 @@ public class LogicIcTests
         Assert.Equal("01", Q());
         Set(engine, "PRE=0");
         Assert.Equal("10", Q());
+        // The second flip-flop took the same D on the same clock and has its own preset.
+        Assert.False(High(engine, "Q2"));
         Set(engine, "PRE=1 CLR=0");
         Assert.Equal("01", Q());
         Set(engine, "PRE=0");

@@ -13,6 +13,9 @@ namespace Bastion.Simulation.Behavioral;
 /// </summary>
 public sealed class Neo6mGpsDevice : CircuitDevice, IUARTDevice, IUartWired, ITelemetrySource
 {
+    /// <summary>The altitude (m) without an "altitude" parameter.</summary>
+    public const double DefaultAltitudeM = 10;
+
     private readonly Queue<(double Time, byte Data)> _out = new();
     private double _next = double.NaN, _latitude, _longitude, _altitude;
 
@@ -29,7 +32,7 @@ public sealed class Neo6mGpsDevice : CircuitDevice, IUARTDevice, IUartWired, ITe
         if (Component is null) return;
         _latitude = MnaSolver.Param(Component, "latitude", 0);
         _longitude = MnaSolver.Param(Component, "longitude", 0);
-        _altitude = MnaSolver.Param(Component, "altitude", 10);
+        _altitude = MnaSolver.Param(Component, "altitude", DefaultAltitudeM);
     }
 
     public override void Stamp(double[,] A, double[] b, double dt) => StampConductance(A, NodeVcc, NodeGnd, 0.045 / 5.0);

@@ -97,6 +97,52 @@ public sealed partial class MnaSolver
                 }).BeginFrame();
                 return true;
         }
+
+        // The drone and marine parts: generic symbols, told apart by their catalog id.
+        switch (def?.Id)
+        {
+            case "std:propulsion_unit":
+            case "std:underwater_thruster":
+            {
+                bool thruster = def.Id == "std:underwater_thruster";
+                string medium = Text(c, "medium").ToLowerInvariant();
+                double diameter = Param(c, "propDiameterIn", thruster ? 2.5 : 10) * 0.0254;
+                Dev(new PropulsionUnitDevice
+                {
+                    NodeSupply = Node(c, "VBAT"), NodeGnd = gnd(), NodeSignal = Node(c, "SIG"),
+                    Kv = Param(c, "kv", thruster ? 400 : 920), ResistanceOhms = Param(c, "resistanceOhms", thruster ? 0.25 : 0.12),
+                    NoLoadAmps = Param(c, "noLoadAmps", 0.5), PropDiameterM = diameter,
+                    Ct = Param(c, "ct", thruster ? 0.30 : 0.11), Cp = Param(c, "cp", thruster ? 0.12 : 0.045),
+                    Density = medium.Contains("water") ? 1000 : medium.Contains("air") ? 1.225 : Param(c, "medium", thruster ? 1000 : 1.225),
+                    // Rotor plus propeller, unless given.
+                    Inertia = Param(c, "inertia", 5e-6 + 0.02 * Math.Pow(diameter, 4)),
+                    LowVoltageCutoff = Param(c, "lowVoltageCutoffV", 0), Bidirectional = Flag(c, "bidirectional", false),
+                });
+                return true;
+            }
+            case "std:vehicle_dynamics":
+                Dev(new VehicleDynamicsDevice
+                {
+                    Component = c, Kind = Text(c, "type").Trim().ToLowerInvariant() is var kind and ("boat" or "rov") ? kind : "quadcopter",
+                    Motors = Text(c, "motors").Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries),
+                    MassKg = Param(c, "massKg", 1.2), ArmLengthM = Param(c, "armLengthM", 0.225),
+                    Imu = Text(c, "imu").Trim(), Baro = Text(c, "baro").Trim(), Compass = Text(c, "compass").Trim(),
+                    Gps = Text(c, "gps").Trim(), Depth = Text(c, "depth").Trim(),
+                }).BeginFrame();
+                return true;
+            case "std:rc_receiver":
+                Dev(new RcReceiverDevice { Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeChannels = Enumerable.Range(1, 6).Select(i => Wired("CH" + i)).ToArray() }).BeginFrame();
+                return true;
+            case "std:sik_radio":
+                Dev(new SikRadioDevice { Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeRx = Wired("RX"), NodeTx = Wired("TX"), BaudRate = (int)Param(c, "baud", 57600) }).BeginFrame();
+                return true;
+            case "std:mavlink_gcs":
+                Dev(new MavlinkGcsDevice { Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeRx = Wired("RX"), NodeTx = Wired("TX"), BaudRate = (int)Param(c, "baud", 57600) }).BeginFrame();
+                return true;
+            case "std:sim800l":
+                Dev(new Sim800lDevice { Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeRx = Wired("RX"), NodeTx = Wired("TX") }).BeginFrame();
+                return true;
+        }
         return false;
     }
 

@@ -221,6 +221,12 @@ public sealed partial class MnaSolver
             ? ParseValue(Convert.ToString(v, CultureInfo.InvariantCulture), fallback)
             : fallback;
 
+    /// <summary>A yes/no parameter ("true", "1", a bool); anything else is false, a missing one the fallback.</summary>
+    public static bool Flag(ComponentInstance comp, string key, bool fallback)
+        => comp.Parameters.TryGetValue(key, out var v) && v is not null
+            ? Convert.ToString(v, CultureInfo.InvariantCulture)?.Trim().ToLowerInvariant() is "true" or "1" or "yes" or "on"
+            : fallback;
+
     /// <summary>
     /// Whether a switch or push button is open. Once the canvas has toggled it, SwitchState holds
     /// that (the canvas sets it to the inverse of this, so true is open); before, the catalog's

@@ -23,6 +23,9 @@ namespace Bastion.Simulation.Behavioral;
 /// </summary>
 public sealed class VehicleDynamicsDevice : CircuitDevice, ITelemetrySource
 {
+    /// <summary>The rigid body's integration step, however short the circuit's.</summary>
+    public const double MaxStepSeconds = 5e-4;
+
     private const double G = 9.80665, EarthRadius = 6371000, AirDensity = 1.225, WaterDensity = 1000;
 
     private readonly record struct V(double X, double Y, double Z)
@@ -37,7 +40,7 @@ public sealed class VehicleDynamicsDevice : CircuitDevice, ITelemetrySource
     private (PropulsionUnitDevice? Unit, V Position, V Axis, double Spin)[]? _units;
     private V _position, _velocity, _rates;
     private (double W, double X, double Y, double Z) _q = (1, 0, 0, 0);
-    private double _homeLat, _homeLon, _homeAlt, _yaw, _lastHeading;
+    private double _homeLat, _homeLon, _homeAlt, _yaw, _lastHeading, _pending;
     private bool _homeRead;
 
     public ComponentInstance? Component { get; init; }
@@ -119,6 +122,10 @@ public sealed class VehicleDynamicsDevice : CircuitDevice, ITelemetrySource
 
     public override void UpdateState(double[] solution, double dt)
     {
+        // The body moves far slower than the circuit: it takes steps of MaxStepSeconds.
+        _pending += dt;
+        if (_pending < MaxStepSeconds) return;
+        (dt, _pending) = (_pending, 0);
         _units ??= Units();
         double m = MassKg, l = ArmLengthM;
         V force = default, torque = default;

@@ -64,9 +64,10 @@ public class DroneRulesTests
     {
         // CRC-16/MCRF4XX, MAVLink's X.25 checksum: its check value.
         Assert.Equal(0x6F91, MavlinkGcsDevice.Crc("123456789"u8));
+        // Its TX goes to a microcontroller's RX (without firmware), the bytes read here.
         var doc = Build(
-            [Part("V1", "std:dc_voltage_source", "5V", new() { ["voltage"] = 5.0 }), Part("GCS1", "std:mavlink_gcs", parameters: new() { ["armRequest"] = 1 })],
-            Net("GND", "V1.-", "GCS1.GND"), Net("VCC", "V1.+", "GCS1.VCC"));
+            [Part("U1", "std:arduino_uno"), Part("GCS1", "std:mavlink_gcs", parameters: new() { ["armRequest"] = 1 })],
+            Net("GND", "U1.GND", "GCS1.GND"), Net("VCC", "U1.5V", "GCS1.VCC"), Net("TX", "GCS1.TX", "U1.D0_RX"));
         var engine = Load(doc, speed: 10);
         engine.StepFrame();
         var gcs = engine.Solver!.Devices.OfType<MavlinkGcsDevice>().Single();

@@ -40,7 +40,7 @@ public sealed class VehicleDynamicsDevice : CircuitDevice, ITelemetrySource
     private (PropulsionUnitDevice? Unit, V Position, V Axis, double Spin)[]? _units;
     private V _position, _velocity, _rates;
     private (double W, double X, double Y, double Z) _q = (1, 0, 0, 0);
-    private double _homeLat, _homeLon, _homeAlt, _yaw, _lastHeading, _pending;
+    private double _homeLat, _homeLon, _homeAlt, _yaw, _lastHeading, _pending, _windNorth, _windEast;
     private bool _homeRead;
 
     public ComponentInstance? Component { get; init; }
@@ -54,8 +54,6 @@ public sealed class VehicleDynamicsDevice : CircuitDevice, ITelemetrySource
     public string Compass { get; init; } = "";
     public string Gps { get; init; } = "";
     public string Depth { get; init; } = "";
-
-    private double _windNorth, _windEast;
 
     public double AltitudeM => _position.Z;
     public double SpeedMs => Math.Sqrt(_velocity.X * _velocity.X + _velocity.Y * _velocity.Y);

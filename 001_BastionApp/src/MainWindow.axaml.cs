@@ -248,9 +248,9 @@ public partial class MainWindow : Window
 
         // If a text field has focus, let it handle key presses
         var focused = FocusManager?.GetFocusedElement();
-        // From here on, a focused TextBox gets every key unhandled, so typing R or Delete in a
-        // field never rotates or deletes canvas parts.
-        if (focused is TextBox)
+        // From here on, a focused TextBox or code editor (AvaloniaEdit focuses its TextArea) gets
+        // every key unhandled, so typing R or Delete in a field never rotates or deletes canvas parts.
+        if (focused is TextBox or AvaloniaEdit.Editing.TextArea)
             return;
 
         var isCtrl = e.KeyModifiers.HasFlag(KeyModifiers.Control);

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Bastion.Core.Library;
 using Bastion.Core.Models;
 using Bastion.Core.Serialization;
@@ -7,8 +8,9 @@ namespace Bastion.Core.Patch;
 /// <summary>
 /// Applies a patch to a schematic as one unit: when any operation fails, the document is put
 /// back as it was and the result reports the failure. A successful result carries an inverse
-/// patch that restores the document's parts, nets, probes and notes, which the editor keeps for
-/// undo; applying that inverse yields the redo patch in turn.
+/// patch that restores the parts, nets, probes and notes this patch changed, added or removed,
+/// and nothing else, so edits made since outside patches stay; the editor keeps it for undo, and
+/// applying that inverse yields the redo patch in turn.
 /// </summary>
 public static class PatchApplier
 {
@@ -39,7 +41,7 @@ public static class PatchApplier
         result.InversePatch = new SchematicPatchDocument
         {
             Description = patch.Description,
-            Operations = [new PatchOperation { Op = "RESTORE", Snapshot = before }],
+            Operations = [new PatchOperation { Op = "RESTORE", Snapshot = before, Touched = Touched(SchematicSerializer.Deserialize(before), doc) }],
         };
         return result;
     }
@@ -54,7 +56,7 @@ public static class PatchApplier
             case "CONNECT_NET": ConnectNet(doc, op, result); break;
             case "ADD_PROBE": AddProbe(doc, op); break;
             case "RESTORE":
-                Restore(doc, op.Snapshot ?? throw new InvalidOperationException("RESTORE without a snapshot."));
+                Restore(doc, op.Snapshot ?? throw new InvalidOperationException("RESTORE without a snapshot."), op.Touched);
                 break;
             default: throw new InvalidOperationException($"Unknown operation '{op.Op}'.");
         }
@@ -192,13 +194,51 @@ public static class PatchApplier
         });
     }
 
-    private static void Restore(SchematicDocument doc, string snapshot)
+    /// <summary>
+    /// Puts back the snapshot's parts, nets, probes and notes; with <paramref name="touched"/>,
+    /// only the ones it names (an object the snapshot lacks is removed), each at its old place.
+    /// </summary>
+    private static void Restore(SchematicDocument doc, string snapshot, List<string>? touched = null)
     {
         var old = SchematicSerializer.Deserialize(snapshot);
-        doc.Components = old.Components;
-        doc.Nets = old.Nets;
-        doc.Probes = old.Probes;
-        doc.Annotations = old.Annotations;
+        if (touched is null)
+        {
+            doc.Components = old.Components;
+            doc.Nets = old.Nets;
+            doc.Probes = old.Probes;
+            doc.Annotations = old.Annotations;
+            return;
+        }
+        var keys = touched.ToHashSet();
+        Put(doc.Components, old.Components, c => "component:" + c.Id, keys);
+        Put(doc.Nets, old.Nets, n => "net:" + n.Id, keys);
+        Put(doc.Probes, old.Probes, p => "probe:" + p.Id, keys);
+        Put(doc.Annotations, old.Annotations, a => "note:" + a.Id, keys);
+    }
+
+    private static void Put<T>(List<T> list, List<T> old, Func<T, string> key, HashSet<string> keys)
+    {
+        list.RemoveAll(x => keys.Contains(key(x)));
+        for (int i = 0; i < old.Count; i++)
+            if (keys.Contains(key(old[i]))) list.Insert(Math.Min(i, list.Count), old[i]);
+    }
+
+    /// <summary>The keys ("component:R1", "net:GND", …) of what differs between two states of a document.</summary>
+    private static List<string> Touched(SchematicDocument before, SchematicDocument after) =>
+    [
+        .. Changed(before.Components, after.Components, c => "component:" + c.Id),
+        .. Changed(before.Nets, after.Nets, n => "net:" + n.Id),
+        .. Changed(before.Probes, after.Probes, p => "probe:" + p.Id),
+        .. Changed(before.Annotations, after.Annotations, a => "note:" + a.Id),
+    ];
+
+    private static IEnumerable<string> Changed<T>(List<T> before, List<T> after, Func<T, string> key)
+    {
+        var was = new Dictionary<string, string>();
+        var now = new Dictionary<string, string>();
+        foreach (var x in before) was[key(x)] = JsonSerializer.Serialize(x);
+        foreach (var x in after) now[key(x)] = JsonSerializer.Serialize(x);
+        return was.Keys.Union(now.Keys).Where(k => was.GetValueOrDefault(k) != now.GetValueOrDefault(k));
     }
 
     private static ComponentInstance FindComponent(SchematicDocument doc, string? id) =>

@@ -10,7 +10,7 @@ namespace Bastion.Core.Patch;
 /// REMOVE_COMPONENT (Id, RemoveOrphanNets),
 /// CONNECT_NET (NetId and/or NetName; the pins in From, To, and ComponentId with PinId),
 /// ADD_PROBE (Id, Type, Label, Color, TargetNetId, Position) and
-/// RESTORE (Snapshot), which PatchApplier writes into inverse patches for undo.
+/// RESTORE (Snapshot and Touched), which PatchApplier writes into inverse patches for undo.
 /// </summary>
 public class PatchOperation
 {
@@ -58,4 +58,11 @@ public class PatchOperation
     /// <summary>RESTORE only: the serialized document whose parts, nets, probes and notes are put back.</summary>
     [JsonPropertyName("snapshot")]
     public string? Snapshot { get; set; }
+
+    /// <summary>
+    /// RESTORE only: the keys ("component:R1", "net:GND", "probe:P1", "note:N1") of the objects put
+    /// back from the snapshot; without it, all of them are.
+    /// </summary>
+    [JsonPropertyName("touched")]
+    public List<string>? Touched { get; set; }
 }

@@ -101,7 +101,7 @@ public sealed partial class MnaSolver
     }
 
     private static string Text(ComponentInstance c, string key)
-        => c.Parameters.TryGetValue(key, out var v) ? Convert.ToString(v, CultureInfo.InvariantCulture) ?? "" : "";
+        => Convert.ToString(RawParam(c, key), CultureInfo.InvariantCulture) ?? "";
 
     /// <summary>A bus address from the part's "i2cAddress" (or "address", or the "interface" text, "I2C (0x27)").</summary>
     private static byte Address(ComponentInstance c, byte fallback)

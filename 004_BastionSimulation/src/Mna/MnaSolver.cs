@@ -215,11 +215,16 @@ public sealed partial class MnaSolver
         return percent ? v / 100.0 : v;
     }
 
-    /// <summary>A parameter of a component as a number; see <see cref="ParseValue"/>.</summary>
+    /// <summary>
+    /// A parameter of a component as a number (see <see cref="ParseValue"/>); one the instance
+    /// lacks (placed over MCP, an older sheet) comes from its part's catalog defaults.
+    /// </summary>
     public static double Param(ComponentInstance comp, string key, double fallback)
-        => comp.Parameters.TryGetValue(key, out var v) && v is not null
-            ? ParseValue(Convert.ToString(v, CultureInfo.InvariantCulture), fallback)
-            : fallback;
+        => RawParam(comp, key) is { } v ? ParseValue(Convert.ToString(v, CultureInfo.InvariantCulture), fallback) : fallback;
+
+    /// <summary>The instance's own value of a parameter, else its catalog default, else null.</summary>
+    private static object? RawParam(ComponentInstance c, string key)
+        => c.Parameters.TryGetValue(key, out var v) ? v : Definition(c)?.DefaultParameters.GetValueOrDefault(key);
 
     /// <summary>
     /// Whether a switch or push button is open. Once the canvas has toggled it, SwitchState holds

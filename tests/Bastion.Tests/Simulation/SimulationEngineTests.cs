@@ -60,6 +60,22 @@ public class SimulationEngineTests
     }
 
     [Fact]
+    public void APartPlacedWithoutItsParametersTakesTheCatalogDefaults()
+    {
+        var doc = Supply(5,
+            Parts(Part("R1", "std:resistor", "150"), Part("D1", "std:led_green"), Part("R2", "std:resistor", "150"), Part("D2", "std:led_green")),
+            Net("VCC", "R1.1", "R2.1"), Net("A1", "R1.2", "D1.A"), Net("A2", "R2.2", "D2.A"), Net("GND", "D1.K", "D2.K"));
+        doc.Components.Single(c => c.Id == "D2").Parameters.Clear();   // as MCP's place_component leaves it
+        var engine = Load(doc);
+
+        engine.StepFrame();
+
+        var v = engine.LastSolution!.NetVoltages;
+        Assert.Equal(3.0, v["A1"], 0.1);
+        Assert.Equal(v["A1"], v["A2"], 1e-9);
+    }
+
+    [Fact]
     public void CircuitFollowsASwitchToggledBetweenFrames()
     {
         var doc = Supply(5, Parts(Part("SW1", "std:spst_switch"), Part("R1", "std:resistor", "1k")),

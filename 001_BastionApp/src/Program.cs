@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Avalonia;
+using Avalonia.Threading;
 using Bastion.Core.Mcp;
 
 namespace Bastion.App;
@@ -40,6 +41,10 @@ internal class Program
         // The workbench's auto-start opens the HTTP transport; a stdio client talks over the pipes.
         server.Stop();
         server.TransportMode = "stdio";
-        new BastionMcpStdioRunner(server).RunAsync().GetAwaiter().GetResult();
+        // Requests are read on a worker thread while this one runs the dispatcher loop that the
+        // workbench's simulation timer and its UI-thread handlers need; the end of input ends it.
+        var done = new CancellationTokenSource();
+        Task.Run(() => new BastionMcpStdioRunner(server).RunAsync()).ContinueWith(_ => Dispatcher.UIThread.Post(done.Cancel));
+        Dispatcher.UIThread.MainLoop(done.Token);
     }
 }

@@ -68,6 +68,21 @@ public partial class CodeEditorViewModel : ObservableObject
         "Assembly (RISC-V)"
     };
 
+    /// <summary>
+    /// The entry of <see cref="AvailableLanguages"/> a name stands for: the entry itself, or an MCP
+    /// client's "cpp", "c", "micropython", "asm" or "riscv"; C++ for any other.
+    /// </summary>
+    public string LanguageNamed(string name) =>
+        AvailableLanguages.FirstOrDefault(l => l.Equals(name.Trim(), StringComparison.OrdinalIgnoreCase))
+        ?? name.Trim().ToLowerInvariant() switch
+        {
+            "c" => AvailableLanguages[1],
+            "micropython" or "python" or "py" => AvailableLanguages[2],
+            "asm" or "assembly" or "avr" => AvailableLanguages[3],
+            "riscv" or "risc-v" or "rv32" => AvailableLanguages[4],
+            _ => AvailableLanguages[0],
+        };
+
     public string[] AvailableTargetMcus { get; } = new[] 
     { 
         "Arduino Uno (ATmega328P)", 

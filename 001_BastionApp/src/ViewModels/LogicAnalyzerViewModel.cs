@@ -39,6 +39,10 @@ public partial class LogicAnalyzerViewModel : ObservableObject
     [ObservableProperty]
     private double _panOffsetUs = 0.0;
 
+    /// <summary>Whether the view shows the latest window of the capture; a pan fixes it at PanOffsetUs.</summary>
+    [ObservableProperty]
+    private bool _followLatest = true;
+
     [ObservableProperty]
     private int _capturedSamplesCount = 0;
 
@@ -194,6 +198,21 @@ public partial class LogicAnalyzerViewModel : ObservableObject
     {
         ZoomScale = 1.0;
         PanOffsetUs = 0.0;
+        FollowLatest = true;
+    }
+
+    /// <summary>
+    /// The time a waveform area <paramref name="widthPx"/> wide shows: its start and the µs one
+    /// pixel spans. At zoom 1 one sample spacing (at least 1 µs) takes 10 px, so the live capture
+    /// (a sample a frame) shows about a hundred frames and the test burst its microseconds.
+    /// </summary>
+    public (double StartUs, double UsPerPixel) View(double widthPx)
+    {
+        var s = Analyzer.Samples;
+        double spacing = s.Count > 1 ? Math.Max(1.0, (s[^1].TimeUs - s[0].TimeUs) / (s.Count - 1)) : 1.0;
+        double usPerPixel = spacing / (10.0 * ZoomScale);
+        double start = FollowLatest ? Math.Max(0, s.Count > 0 ? s[^1].TimeUs - widthPx * usPerPixel : 0) : PanOffsetUs;
+        return (start, usPerPixel);
     }
 
     /// <summary>

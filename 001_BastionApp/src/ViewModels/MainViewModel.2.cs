@@ -262,9 +262,20 @@ namespace Bastion.App.ViewModels
 
             Settings.DocumentProvider = () => CurrentSchematic;
             // Documents set over the automation server bypass the undo stacks and version history.
-            // The engine and BOM are reloaded so they match the new document.
+            // The engine and BOM are reloaded so they match the new document. Another document (a
+            // sheet opened, a version reverted) comes with the server's file and, as File ▸ Open,
+            // leaves the undo history of the previous one behind.
+            Settings.McpServer.ActiveFilePath = CurrentFilePath;
+            Settings.McpServer.DocumentThread = OnUiThread;
             Settings.McpServer.DocumentSetter = (newDoc) => OnUiThread(() =>
             {
+                if (!ReferenceEquals(newDoc, CurrentSchematic))
+                {
+                    CurrentFilePath = Settings.McpServer.ActiveFilePath;
+                    SelectedComponent = null;
+                    _undoStack.Clear();
+                    _redoStack.Clear();
+                }
                 CurrentSchematic = newDoc;
                 SimulationEngine.LoadSchematic(newDoc);
                 Bom.LoadFromSchematic(newDoc);
@@ -351,11 +362,12 @@ namespace Bastion.App.ViewModels
                 }
             });
 
+            // The language goes first: choosing one loads its template, which the code then replaces.
             Settings.McpServer.FirmwareWriter = (mcu, code, lang) => OnUiThread(() =>
             {
-                CodeEditor.SourceCode = code;
                 if (!string.IsNullOrWhiteSpace(mcu)) CodeEditor.SelectedTargetMcu = mcu;
-                if (!string.IsNullOrWhiteSpace(lang)) CodeEditor.SelectedLanguage = lang;
+                if (!string.IsNullOrWhiteSpace(lang)) CodeEditor.SelectedLanguage = CodeEditor.LanguageNamed(lang);
+                CodeEditor.SourceCode = code;
             });
 
             Settings.McpServer.FirmwareCompiler = (mcu, lang) =>
@@ -377,6 +389,7 @@ namespace Bastion.App.ViewModels
             });
 
             Settings.McpServer.DisplayReader = Bastion.App.Mcp.DisplayBridge.Capture;
+            Settings.McpServer.InstrumentReader = ReadInstrument;
 
             // Real engine telemetry: per-net voltages.
             Settings.TelemetryProvider = () =>

@@ -32,6 +32,11 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
+    /// <summary>The MCP server answers with the workbench's run state and open file.</summary>
+    partial void OnIsSimulatingChanged(bool value) => Settings.McpServer.IsSimulating = value;
+
+    partial void OnCurrentFilePathChanged(string value) => Settings.McpServer.ActiveFilePath = value;
+
     partial void OnLoopSimulationChanged(bool value)
     {
         // The engine keeps its own copy of the loop flag, so each change is pushed to it here.

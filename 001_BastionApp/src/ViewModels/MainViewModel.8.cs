@@ -89,17 +89,48 @@ public partial class MainViewModel
     {
         var nets = LogicAnalyzer.Source.ChannelNets;
         if (nets.All(n => n is null) || nets.Any(n => n != null && CurrentSchematic.Nets.All(x => x.Id != n)))
-        {
-            var chosen = CurrentSchematic.Nets
-                .Where(n => !n.Name.Equals("GND", StringComparison.OrdinalIgnoreCase) && !n.Name.Equals("0"))
-                .Take(Math.Min(nets.Length, LogicAnalyzer.Channels.Count)).ToList();
-            for (int i = 0; i < nets.Length; i++)
-                nets[i] = i < chosen.Count ? chosen[i].Id : null;
-            for (int i = 0; i < chosen.Count; i++)
-                LogicAnalyzer.Channels[i] = LogicAnalyzer.Channels[i] with { Name = chosen[i].Name, IsEnabled = true };
-        }
+            ChooseLogicChannels();
         LogicAnalyzer.Source.Capture();
     }
+
+    /// <summary>Another sheet: the analyzer's channels watch its nets at once.</summary>
+    partial void OnCurrentSchematicChanged(SchematicDocument value) => ChooseLogicChannels();
+
+    private void ChooseLogicChannels()
+    {
+        var nets = LogicAnalyzer.Source.ChannelNets;
+        var chosen = CurrentSchematic.Nets
+            .Where(n => !n.Name.Equals("GND", StringComparison.OrdinalIgnoreCase) && !n.Name.Equals("0"))
+            .Take(Math.Min(nets.Length, LogicAnalyzer.Channels.Count)).ToList();
+        for (int i = 0; i < nets.Length; i++)
+            nets[i] = i < chosen.Count ? chosen[i].Id : null;
+        // A channel left without a net shows none rather than the previous sheet's.
+        for (int i = 0; i < LogicAnalyzer.Channels.Count; i++)
+            LogicAnalyzer.Channels[i] = LogicAnalyzer.Channels[i] with { Name = i < chosen.Count ? chosen[i].Name : "—", IsEnabled = i < chosen.Count };
+    }
+
+    /// <summary>
+    /// MCP's read_virtual_instrument: the latest <paramref name="count"/> samples of a logic
+    /// analyzer channel (what the Logic tab draws), of the oscilloscope's <paramref name="channel"/>-th
+    /// probe, or the serial monitor's latest lines.
+    /// </summary>
+    private object ReadInstrument(string instrument, int channel, int count) => OnUiThread<object>(() =>
+    {
+        if (instrument.Contains("scope", StringComparison.OrdinalIgnoreCase))
+        {
+            var (probe, trace) = SimulationEngine.ProbeWaveforms.ElementAtOrDefault(channel);
+            var points = trace?.TakeLast(count).ToList() ?? [];
+            return new { instrument, channel, probe, timesS = points.Select(p => p.Time), volts = points.Select(p => p.Voltage) };
+        }
+        if (instrument.Contains("serial", StringComparison.OrdinalIgnoreCase))
+            return new { instrument, lines = SerialMonitor.Entries.TakeLast(count).Select(e => e.Text) };
+        var samples = LogicAnalyzer.Analyzer.Samples.TakeLast(count).ToList();
+        return new
+        {
+            instrument, channel, net = LogicAnalyzer.Channels.ElementAtOrDefault(channel)?.Name,
+            timesUs = samples.Select(s => s.TimeUs), samples = samples.Select(s => s.GetChannel(channel) ? 1 : 0),
+        };
+    });
 
     /// <summary>
     /// MCP requests arrive on the server's threads, while what they change is bound to the window:

@@ -88,6 +88,16 @@ namespace Bastion.Core.Mcp
         public Action<string>? ThemeChangeHandler { get; set; } // (theme: Dark, HighContrastDark, CleanLight)
         public Func<Bastion.Core.AI.AiCoPilotService>? AiServiceProvider { get; set; } // Returns configured AI service
 
+        /// <summary>
+        /// Runs a tool call that edits the document on the thread that owns it (the workbench's UI
+        /// thread, where the simulation walks it); unset, the call runs on the request's thread.
+        /// </summary>
+        public Action<Action>? DocumentThread { get; set; }
+
+        /// <summary>The tools that edit the document themselves rather than through a host handler.</summary>
+        private static readonly HashSet<string> DocumentTools =
+            ["place_component", "batch_modify_components", "route_net", "edit_wire", "apply_json_patch", "set_interactive_stimulus", "file_operation"];
+
         public BastionMcpServer()
         {
             InitializeDefaultSchematic();
@@ -513,6 +523,14 @@ namespace Bastion.Core.Mcp
         }
 
         private string ExecuteToolCall(System.Text.Json.JsonElement id, string toolName, System.Text.Json.JsonElement args)
+        {
+            if (DocumentThread is null || !DocumentTools.Contains(toolName)) return RunToolCall(id, toolName, args);
+            string reply = "";
+            DocumentThread(() => reply = RunToolCall(id, toolName, args));
+            return reply;
+        }
+
+        private string RunToolCall(System.Text.Json.JsonElement id, string toolName, System.Text.Json.JsonElement args)
         {
             var doc = GetCurrentDocument();
 
@@ -1053,6 +1071,11 @@ namespace Bastion.Core.Mcp
                                 RecordAudit("file_operation", $"Created new project '{pName}'");
                                 return CreateToolResult(id, JsonSerializer.Serialize(new { success = true, operation = op, projectName = pName, filePath }));
                             }
+
+                            case "open_sheet":
+                                ActiveFilePath = filePath;
+                                SaveDocument(SchematicSerializer.LoadFromFile(filePath));
+                                break;
 
                             case "save_project":
                                 SaveDocument(doc);

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -59,4 +61,93 @@ public partial class WorkbenchTests
         Assert.Equal(start.Y + 40, vm.CurrentSchematic.Components.Single(c => c.Id == "R1").Position.Y);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task A_blinking_sketch_shows_its_pin_toggling_in_the_logic_tab_and_read_virtual_instrument_returns_the_same_samples()
+    {
+        var (window, vm) = Open();
+        Assert.Equal(["VCC", "LED_A"], vm.LogicAnalyzer.Channels.Take(2).Select(c => c.Name));   // the open sheet's nets
+        vm.NewSheet();
+        Assert.All(vm.LogicAnalyzer.Channels, c => Assert.Equal("—", c.Name));
+        vm.ApplyPatch(new SchematicPatchDocument
+        {
+            Operations = [Part("U1", "std:arduino_uno"), Part("R1", "std:resistor", "220"), Part("D1", "std:led_red"),
+                .. Net("PIN", "U1.D13_SCK", "R1.1"), .. Net("A", "R1.2", "D1.A"), .. Net("GND", "D1.K", "U1.GND")],
+        });
+        vm.ToggleLogicAnalyzer();
+        vm.CodeEditor.SourceCode = """
+            void setup() { pinMode(13, OUTPUT); }
+            void loop() { digitalWrite(13, HIGH); delay(100); digitalWrite(13, LOW); delay(100); }
+            """;
+        await vm.CodeEditor.CompileAndFlashAsync();
+        window.UpdateLayout();
+        var canvas = window.GetVisualDescendants().OfType<LogicAnalyzerCanvas>().Single();
+        List<int> Shown()
+        {
+            double start = vm.LogicAnalyzer.View(canvas.Bounds.Width - 110).StartUs;
+            return vm.LogicAnalyzer.Analyzer.Samples.Where(s => s.TimeUs >= start).Select(s => s.GetChannel(0) ? 1 : 0).ToList();
+        }
+
+        await Until(() => Shown().Distinct().Count() == 2 && vm.LogicAnalyzer.Analyzer.Samples[^1].TimeUs > 300e3);
+        vm.ToggleSimulation();
+        var shown = Shown();
+
+        Assert.Equal("PIN", vm.LogicAnalyzer.Channels[0].Name);
+        string reply = vm.Settings.McpServer.ProcessJsonRpc("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"read_virtual_instrument\"," +
+            "\"arguments\":{\"instrument\":\"logic_analyzer\",\"channelIndex\":0,\"sampleCount\":" + shown.Count + "}}}");
+        Assert.Equal(shown, ToolResult(reply).GetProperty("samples").EnumerateArray().Select(e => e.GetInt32()));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Write_firmware_code_sets_the_editor_language_and_keeps_the_code()
+    {
+        var (window, vm) = Open();
+        string Write(string args) => vm.Settings.McpServer.ProcessJsonRpc(
+            "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"write_firmware_code\",\"arguments\":{" + args + "}}}");
+
+        Write("\"code\":\"print(1)\",\"language\":\"micropython\"");
+        Assert.Equal(("MicroPython", "print(1)"), (vm.CodeEditor.SelectedLanguage, vm.CodeEditor.SourceCode));
+        Write("\"code\":\"void setup() {}\"");
+        Assert.Equal(("C++ (Arduino)", "void setup() {}"), (vm.CodeEditor.SelectedLanguage, vm.CodeEditor.SourceCode));
+        window.Close();
+    }
+
+    [Fact]
+    public void Over_stdio_the_program_opens_a_sheet_and_start_runs_its_simulation_until_pause()
+    {
+        using var app = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "Bastion.App.dll"), "--mcp-stdio"])
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = TestWorkspace.Work,
+        })!;
+        try
+        {
+            JsonElement Call(string tool, string args)
+            {
+                app.StandardInput.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"" + tool + "\",\"arguments\":" + args + "}}");
+                return ToolResult(app.StandardOutput.ReadLine()!);
+            }
+            double Vc() => Call("get_simulation_telemetry", "{}").GetProperty("nodeVoltages").GetProperty("VC").GetDouble();
+            string sheet = Path.Combine(RepoRoot(), "examples", "rc_transient_step.eda.json").Replace("\\", "/");
+
+            Assert.True(Call("file_operation", "{\"operation\":\"open_sheet\",\"filePath\":\"" + sheet + "\"}").GetProperty("success").GetBoolean());
+            Assert.True(Call("control_simulation", "{\"action\":\"start\"}").GetProperty("isSimulating").GetBoolean());
+            for (int i = 0; i < 200 && !Call("get_simulation_telemetry", "{}").GetProperty("nodeVoltages").TryGetProperty("VC", out _); i++) Thread.Sleep(50);
+            double first = Vc();
+            Thread.Sleep(500);
+            Assert.True(Vc() > first, "the capacitor charges as time runs");   // τ = 1 s
+            Assert.False(Call("control_simulation", "{\"action\":\"pause\"}").GetProperty("isSimulating").GetBoolean());
+            double paused = Vc();
+            Thread.Sleep(300);
+            Assert.Equal(paused, Vc());
+        }
+        finally
+        {
+            app.Kill();
+        }
+    }
+
+    /// <summary>The JSON a tool call's reply carries as its text.</summary>
+    private static JsonElement ToolResult(string reply)
+        => JsonDocument.Parse(JsonDocument.Parse(reply).RootElement.GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString()!).RootElement;
 }

@@ -83,7 +83,7 @@ public partial class MainWindow : Window
         };
     }
 
-    private const double CompactToolbarWidth = 1180;
+    private const double CompactToolbarWidth = 1480;
     private const double NarrowToolbarWidth = 860;
 
     private void UpdateToolbarMode(double width)

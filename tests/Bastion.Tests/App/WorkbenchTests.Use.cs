@@ -147,6 +147,20 @@ public partial class WorkbenchTests
         }
     }
 
+    [AvaloniaFact]
+    public void The_toolbar_stays_one_row_when_run_becomes_pause()
+    {
+        var (window, vm) = Open();
+        var row = ((Panel)window.FindControl<Border>("ToolbarHost")!.Child!).Children;
+        foreach (bool running in new[] { false, true })
+        {
+            vm.IsSimulating = running;
+            window.UpdateLayout();
+            Assert.All(row, c => Assert.True(c.Bounds.Top < row[0].Bounds.Bottom, $"{c} wraps while running: {running}"));
+        }
+        window.Close();
+    }
+
     /// <summary>The JSON a tool call's reply carries as its text.</summary>
     private static JsonElement ToolResult(string reply)
         => JsonDocument.Parse(JsonDocument.Parse(reply).RootElement.GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString()!).RootElement;

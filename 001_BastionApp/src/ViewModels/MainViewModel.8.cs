@@ -134,7 +134,8 @@ public partial class MainViewModel
 
     /// <summary>
     /// MCP requests arrive on the server's threads, while what they change is bound to the window:
-    /// the change runs on the UI thread, directly when already there (as under --mcp-stdio).
+    /// the change runs on the UI thread, directly when already there (a tool the server runs on the
+    /// document's thread).
     /// </summary>
     private static void OnUiThread(Action action)
     {

@@ -1073,8 +1073,9 @@ namespace Bastion.Core.Mcp
                             }
 
                             case "open_sheet":
+                                doc = SchematicSerializer.LoadFromFile(filePath);
                                 ActiveFilePath = filePath;
-                                SaveDocument(SchematicSerializer.LoadFromFile(filePath));
+                                SaveDocument(doc);
                                 break;
 
                             case "save_project":

@@ -30,6 +30,23 @@ public sealed partial class MnaSolver
             return true;
         }
 
+        switch (id)
+        {
+            case "std:lorawan_rak3172" or "std:lorawan_rn2483":
+            {
+                bool rak = id == "std:lorawan_rak3172";
+                LoraWanNodeDevice node = rak
+                    ? new Rak3172Device { Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeRx = Wired("RX"), NodeTx = Wired("TX"), NodeRst = Wired("RST"), DestroyAboveVolts = 4.0 }
+                    : new Rn2483Device { Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeRx = Wired("RX"), NodeTx = Wired("TX"), NodeRst = Wired("RST"), MinVolts = 2.1 };
+                node.BaudRate = (int)Param(c, "baud", rak ? 115200 : 57600);
+                Dev(node);
+                return true;
+            }
+            case "std:lorawan_gateway":
+                Dev(new LoraWanGatewayDevice(c) { NodeVcc = vcc(), NodeGnd = gnd() });
+                return true;
+        }
+
         switch (def?.Symbol)
         {
             case SymbolType.DisplayLcd16x2:
@@ -88,6 +105,15 @@ public sealed partial class MnaSolver
             }
             case SymbolType.SensorMpu6050:
                 Dev(new Mpu6050Device { Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeAd0 = Wired("AD0"), NodeSda = Wired("SDA"), NodeScl = Wired("SCL") }).BeginFrame();
+                return true;
+            case SymbolType.TransceiverLoraSx1276:
+                Dev(new Sx1276Device
+                {
+                    NodeVcc = vcc(), NodeGnd = gnd(), NodeSck = Wired("SCK"), NodeMosi = Wired("MOSI"), NodeCs = Wired("NSS"),
+                    NodeDio0 = Wired("DIO0"), NodeReset = Wired("RST"), ResetFrequencyHz = Param(c, "frequencyHz", 915e6),
+                    ResetBandwidthHz = Param(c, "bandwidthKhz", 125) * 1e3, ResetSf = (int)Param(c, "spreadingFactor", 7),
+                    DistanceMeters = Param(c, "distanceM", 500.0), AntennaGainDbi = Param(c, "antennaGainDbi", 2.0),
+                });
                 return true;
             case SymbolType.SensorGpsNeo6m:
                 Dev(new Neo6mGpsDevice

@@ -466,6 +466,13 @@ Pin 8: VDD (Analog Supply)
             {
                 lines.Add($"{id}  radio link {(Get("up") > 0 ? "up" : "DOWN")}, margin {Get("linkMarginDb"):0.0} dB");
             }
+            else if (Has("joinsRejected"))
+            {
+                lines.Add($"{id}  LoRaWAN {(Get("online") > 0 ? "" : "OFFLINE ")}{Get("joins"):0} joins ({Get("joinsRejected"):0} refused), {Get("uplinks"):0} up, {Get("downlinks"):0} down"
+                          + (Has("rssiDbm") ? $", {Get("rssiDbm"):0} dBm / SNR {Get("snrDb"):0.0} dB" : "")
+                          + (Get("lastFPort", -1) >= 0 ? $", port {Get("lastFPort"):0} ({Get("lastPayloadBytes"):0} B)" : "")
+                          + (Get("badMic") + Get("replays") > 0 ? $", {Get("badMic"):0} bad MIC, {Get("replays"):0} replays" : ""));
+            }
             else if (Has("registered"))
             {
                 lines.Add($"{id}  GSM {(Get("registered") > 0 ? "registered" : "searching")}, {Get("smsSent"):0} SMS sent, {Get("supplyAmps"):0.00} A");

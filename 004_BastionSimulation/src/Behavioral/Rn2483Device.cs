@@ -27,10 +27,9 @@ public sealed class Rn2483Device : LoraWanNodeDevice
         var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         string At(int i) => i < w.Length ? w[i].ToLowerInvariant() : "";
         var ci = CultureInfo.InvariantCulture;
-        bool Put(byte[]? value, Action<byte[]> into)
+        static bool Done(Action set)
         {
-            if (value is null) return false;
-            into(value);
+            set();
             return true;
         }
 
@@ -50,15 +49,15 @@ public sealed class Rn2483Device : LoraWanNodeDevice
                 string v = w[3];
                 bool ok = At(2) switch
                 {
-                    "deveui" => Put(TryHex(v, 8), b => DevEui = b),
-                    "appeui" => Put(TryHex(v, 8), b => AppEui = b),
-                    "appkey" => Put(TryHex(v, 16), b => AppKey = b),
-                    "nwkskey" => Put(TryHex(v, 16), b => NwkSKey = b),
-                    "appskey" => Put(TryHex(v, 16), b => AppSKey = b),
-                    "devaddr" => Put(TryHex(v, 4), b => DevAddr = (uint)(b[0] << 24 | b[1] << 16 | b[2] << 8 | b[3])),
-                    "dr" => int.TryParse(v, NumberStyles.Integer, ci, out int dr) && ValidDr(dr) && (DataRate = dr) == dr,
-                    "pwridx" => int.TryParse(v, NumberStyles.Integer, ci, out int p) && p is >= 0 and <= 5 && (TxPowerIndex = p) == p,
-                    "adr" => At(3) is "on" or "off" && ((Adr = At(3) == "on") || true),
+                    "deveui" => TryHex(v, 8) is { } eui && Done(() => DevEui = eui),
+                    "appeui" => TryHex(v, 8) is { } app && Done(() => AppEui = app),
+                    "appkey" => TryHex(v, 16) is { } key && Done(() => AppKey = key),
+                    "nwkskey" => TryHex(v, 16) is { } nwk && Done(() => NwkSKey = nwk),
+                    "appskey" => TryHex(v, 16) is { } apps && Done(() => AppSKey = apps),
+                    "devaddr" => TryHex(v, 4) is { } a && Done(() => DevAddr = (uint)(a[0] << 24 | a[1] << 16 | a[2] << 8 | a[3])),
+                    "dr" => int.TryParse(v, NumberStyles.Integer, ci, out int dr) && ValidDr(dr) && Done(() => DataRate = dr),
+                    "pwridx" => int.TryParse(v, NumberStyles.Integer, ci, out int p) && p is >= 0 and <= 5 && Done(() => TxPowerIndex = p),
+                    "adr" => At(3) is "on" or "off" && Done(() => Adr = At(3) == "on"),
                     _ => false,
                 };
                 Reply(ok ? "ok" : "invalid_param");

@@ -12,7 +12,8 @@ namespace Bastion.Simulation.Behavioral;
 /// real registers: TX sends the payload from the TX base address onto the sheet's air, RX
 /// continuous and RX single take packets that match and pass the link budget into the FIFO at
 /// the RX base address with their SNR and RSSI. TxDone, RxDone and RxTimeout set the IRQ flags
-/// (cleared by writing ones) and drive DIO0 as RegDioMapping1 maps it. NRESET low restarts it.
+/// (cleared by writing ones) and drive DIO0 as RegDioMapping1 maps it. RegInvertIQ inverts RX
+/// with bit 6 set and TX with bit 0 clear (0x27 normal, 0x66 both inverted). NRESET low restarts it.
 /// </summary>
 public sealed class Sx1276Device : CircuitDevice, ISPIDevice, ISpiWired, ILoraReceiver
 {
@@ -184,7 +185,7 @@ public sealed class Sx1276Device : CircuitDevice, ISPIDevice, ISpiWired, ILoraRe
             var payload = new byte[_regs[RegPayloadLength]];
             for (int i = 0; i < payload.Length; i++) payload[i] = _fifo[(_regs[RegFifoTxBase] + i) & 0xFF];
             var p = new LoraPacket(Now, FrequencyMHz, Sf, BandwidthHz, TxPowerDbm + AntennaGainDbi, DistanceMeters, _regs[0x39],
-                (_regs[0x33] & 0x01) != 0, payload, this, _regs[0x20] << 8 | _regs[0x21], (_regs[RegModemConfig2] & 0x04) != 0);
+                (_regs[0x33] & 0x01) == 0, payload, this, _regs[0x20] << 8 | _regs[0x21], (_regs[RegModemConfig2] & 0x04) != 0);
             p.Send(Owner);
             _txEnd = p.End;
         }

@@ -81,7 +81,6 @@ public sealed class LoraWanGatewayDevice : CircuitDevice, ILoraReceiver, ITeleme
     public Queue<LoraWanQueuedDownlink> Queued { get; } = new();
 
     public IReadOnlyDictionary<uint, LoraWanSession> Sessions => _sessions;
-    public LoraWanDownlink? LastDownlink { get; private set; }
 
     /// <summary>Live settings: the distance, the backhaul and a new downlinkHex, which queues a downlink.</summary>
     public override void BeginFrame()
@@ -201,7 +200,7 @@ public sealed class LoraWanGatewayDevice : CircuitDevice, ILoraReceiver, ITeleme
         _classB.Remove(addr);
         Gateway.Joins++;
         Gateway.LastDevAddr = addr;
-        AppLogService.Instance.LogInfo($"{Gateway.Id}: {who} joined as {addr:X8}", "LoRaWAN");
+        AppLogService.Instance.LogInfo($"{Gateway.Id}: join of {who} accepted as {addr:X8}", "LoRaWAN");
 
         var accept = new List<byte> { 0x20 };
         accept.AddRange(appNonce);
@@ -381,7 +380,6 @@ public sealed class LoraWanGatewayDevice : CircuitDevice, ILoraReceiver, ITeleme
         var (f1, dr1) = region.Rx1(channel, DataRateOf(up), link.Rx1DrOffset);
         var plan = Plan(link, phy, 1, delay, f1, dr1);
         if (plan.SnrDb < LoraLinkBudget.SnrLimitDb(plan.Sf)) plan = Plan(link, phy, 2, delay + 1, region.Rx2FrequencyMHz, region.Rx2DataRate);
-        LastDownlink = plan;
         Schedule(up.End + plan.DelaySeconds, plan, addr);
     }
 
@@ -423,9 +421,7 @@ public sealed class LoraWanGatewayDevice : CircuitDevice, ILoraReceiver, ITeleme
             }
             else continue;
             if (TakeQueued(addr) is not { } app) continue;
-            var plan = Plan(link, DataDown(s, app, false), 0, 0, region.Rx2FrequencyMHz, dr);
-            LastDownlink = plan;
-            Schedule(start, plan, addr);
+            Schedule(start, Plan(link, DataDown(s, app, false), 0, 0, region.Rx2FrequencyMHz, dr), addr);
         }
     }
 

@@ -85,11 +85,11 @@ public abstract class LoraWanNodeDevice : CircuitDevice, IUARTDevice, IUartWired
     /// <summary>An OTAA device after its join accept; an ABP device as soon as it has its keys.</summary>
     public bool Joined { get; protected set; }
     public uint FCntUp { get; set; }
-    public bool Transmitting => !double.IsNaN(_txEnd);
+    private bool Transmitting => !double.IsNaN(_txEnd);
 
     /// <summary>From the start of an uplink until its receive windows close.</summary>
-    public bool Busy => Transmitting || !double.IsNaN(_rx2);
-    public bool BeaconLocked => !double.IsNaN(_beaconTime);
+    private bool Busy => Transmitting || !double.IsNaN(_rx2);
+    private bool BeaconLocked => !double.IsNaN(_beaconTime);
 
     /// <summary>Reads the part's parameters: what a module holds after a reset.</summary>
     protected virtual void LoadSettings()
@@ -156,7 +156,7 @@ public abstract class LoraWanNodeDevice : CircuitDevice, IUARTDevice, IUartWired
         if (Otaa) Joined = false;
     }
 
-    public bool ValidDr(int dr) => dr >= 0 && dr < Region.DataRates.Count && Region.DataRates[dr].Valid && dr <= Region.MaxUplinkDataRate;
+    protected bool ValidDr(int dr) => dr >= 0 && dr < Region.DataRates.Count && Region.DataRates[dr].Valid && dr <= Region.MaxUplinkDataRate;
 
     // ---- Circuit ------------------------------------------------------------------------------
 
@@ -178,7 +178,7 @@ public abstract class LoraWanNodeDevice : CircuitDevice, IUARTDevice, IUartWired
         if (vcc > DestroyAboveVolts && !Destroyed)
         {
             Destroyed = true;
-            AppLogService.Instance.LogWarning($"{ComponentId}: a {vcc:0.0} V supply destroyed the module (it takes at most {DestroyAboveVolts - 0.4:0.0} V)", "Simulation");
+            AppLogService.Instance.LogWarning($"{ComponentId}: a {vcc:0.0} V supply destroyed the module", "Simulation");
         }
         bool reset = NodeRst > 0 && Volt(solution, NodeRst) - Volt(solution, NodeGnd) < 0.3 * vcc;
         Powered = vcc > MinVolts && !Destroyed;

@@ -19,8 +19,6 @@ public sealed class Rak3172Device : LoraWanNodeDevice
     private long _p2pFrequencyHz = 868_000_000;
     private int _p2pSf = 7, _p2pBandwidthKhz = 125, _p2pCodingRate, _p2pPreamble = 8, _p2pPowerDbm = 14;
 
-    public bool PeerToPeer => _p2p;
-
     protected override void Restart()
     {
         base.Restart();

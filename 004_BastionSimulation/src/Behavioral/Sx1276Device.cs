@@ -47,7 +47,6 @@ public sealed class Sx1276Device : CircuitDevice, ISPIDevice, ISpiWired, ILoraRe
     public SpiMode Mode => SpiMode.Mode0;
     public bool Powered { get; private set; }
     public bool Dio0 { get; private set; }
-    public byte IrqFlags => _regs[RegIrqFlags];
 
     private int OpMode => _regs[RegOpMode] & 0x07;
     private bool LoraMode => (_regs[RegOpMode] & 0x80) != 0;

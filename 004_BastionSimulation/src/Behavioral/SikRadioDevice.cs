@@ -14,8 +14,6 @@ public sealed class SikRadioDevice : SerialModuleDevice, ITelemetrySource
     /// <summary>Sensitivity at the default 64 kbit/s air rate (GFSK): −174 dBm/Hz + 48 dB bandwidth + 6 dB noise figure + 10 dB SNR.</summary>
     public const double SensitivityDbm = -110;
 
-    private const double SpeedOfLight = 299_792_458;
-
     public string NetworkId { get; private set; } = "";
     public double FrequencyMHz { get; private set; } = 433;
     public double TxPowerDbm { get; private set; } = 20;
@@ -35,12 +33,8 @@ public sealed class SikRadioDevice : SerialModuleDevice, ITelemetrySource
         DistanceM = MnaSolver.Param(Component, "distanceM", 100);
     }
 
-    /// <summary>Free-space path loss (dB) at a frequency over a distance: 20·log10(4π·d·f / c).</summary>
-    public static double PathLossDb(double frequencyMHz, double distanceM)
-        => 20 * Math.Log10(4 * Math.PI * Math.Max(distanceM, 0.01) * frequencyMHz * 1e6 / SpeedOfLight);
-
     /// <summary>What this radio receives from a transmitter over the pair's distance, above its sensitivity (dB).</summary>
-    private double MarginFrom(SikRadioDevice from) => from.TxPowerDbm - PathLossDb(FrequencyMHz, Math.Max(DistanceM, from.DistanceM)) - SensitivityDbm;
+    private double MarginFrom(SikRadioDevice from) => from.TxPowerDbm - Noise.LoraLinkBudget.PathLossDb(Math.Max(DistanceM, from.DistanceM), FrequencyMHz) - SensitivityDbm;
 
     private IEnumerable<SikRadioDevice> Peers()
         => Owner?.Devices.OfType<SikRadioDevice>().Where(r => r != this && r.NetworkId == NetworkId) ?? [];

@@ -401,6 +401,14 @@ public sealed partial class McuDevice : CircuitDevice, IRvHost, INonlinearDevice
         return changed;
     }
 
+    /// <summary>Where the firmware's clock stands inside the window it runs, which times the edges it makes.</summary>
+    private double FirmwareTime => _program switch
+    {
+        SketchProgram sketch => sketch.Now,
+        RiscVProgram core => core.Soc.Now,
+        _ => Now,
+    };
+
     /// <summary>Tells the parts that watch a net (chip selects, D/C lines, bit-banged buses) the level a pad now drives on it.</summary>
     private void Notify(McuPin p, bool high)
     {
@@ -408,7 +416,7 @@ public sealed partial class McuDevice : CircuitDevice, IRvHost, INonlinearDevice
         foreach (var d in Owner.Devices)
         {
             if (d is ISpiWired spi && spi.NodeCs == p.Node && d is Protocols.ISPIDevice s && d is not IPinListener) s.Select(!high);
-            if (d is IPinListener l) l.OnPinLevel(p.Node, high);
+            if (d is IPinListener l) l.OnPinEdge(p.Node, high, p.IsOutput, FirmwareTime);
         }
     }
 }

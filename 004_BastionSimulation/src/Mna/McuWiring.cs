@@ -33,4 +33,11 @@ public interface IUartWired
 public interface IPinListener
 {
     void OnPinLevel(int node, bool high);
+
+    /// <summary>
+    /// The same edge at the firmware's time of it, and whether the pad still drives the line (false
+    /// when it was let go to an input, so the line goes where the circuit's pull-ups take it). Parts
+    /// that time what they hear (1-Wire slots, a trigger pulse, an LED's data bits) take this one.
+    /// </summary>
+    void OnPinEdge(int node, bool high, bool driven, double time) => OnPinLevel(node, high);
 }

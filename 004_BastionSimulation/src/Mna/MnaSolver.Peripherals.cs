@@ -97,6 +97,45 @@ public sealed partial class MnaSolver
                 }).BeginFrame();
                 return true;
         }
+
+        switch (id)
+        {
+            case "std:bmp280":
+                Dev(new Bmp280Device { Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeSda = Wired("SDA"), NodeScl = Wired("SCL"), NodeSdo = Wired("SDO"), NodeCsb = Wired("CSB") });
+                return true;
+            case "std:bme680":
+                Dev(new Bme680Device { Component = c, NodeVcc = Wired("VIN") > 0 ? Wired("VIN") : vcc(), NodeGnd = gnd(), NodeSda = Wired("SDI"), NodeScl = Wired("SCK"), NodeSdo = Wired("SDO") });
+                return true;
+            case "std:ds18b20":
+                Dev(new Ds18b20Device(c.Id) { Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeDq = Wired("DQ"), MinVolts = 3.0, NominalVolts = 5.0 });
+                return true;
+            case "std:hc_sr04":
+                Dev(new HcSr04Device { Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeTrig = Wired("TRIG"), NodeEcho = Wired("ECHO"), SupplyAmps = 0.015, NominalVolts = 5.0, MinVolts = 4.0 });
+                return true;
+            case "std:qmc5883l":
+                Dev(new Qmc5883lDevice { Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeSda = Wired("SDA"), NodeScl = Wired("SCL"), NodeDrdy = Wired("DRDY") });
+                return true;
+            case "std:ms5837_depth":
+                Dev(new Ms5837Device { Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeSda = Wired("SDA"), NodeScl = Wired("SCL") });
+                return true;
+            case "std:ir_transceiver":
+                Dev(new IrTransceiverDevice { Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeIn = Wired("IN"), NodeOut = Wired("OUT"), SupplyAmps = 0.02, NominalVolts = 5.0, MinVolts = 2.5 });
+                return true;
+            case "std:rotary_encoder":
+                Dev(new RotaryEncoderDevice { Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeClk = Wired("CLK"), NodeDt = Wired("DT"), NodeSw = Wired("SW"), SupplyAmps = 0, MinVolts = 1.0 });
+                return true;
+            case "std:ws2812":
+                Dev(new Ws2812Device { Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeDin = Wired("DIN"), NodeDout = Wired("DOUT"), NominalVolts = 5.0, MinVolts = 3.0 });
+                return true;
+            case "std:mcp23017":
+                Dev(new Mcp23017Device
+                {
+                    Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeSda = Wired("SDA"), NodeScl = Wired("SCL"),
+                    NodePorts = new[] { "GPA", "GPB" }.SelectMany(port => Enumerable.Range(0, 8).Select(i => Wired(port + i))).ToArray(),
+                    NodeIntA = Wired("INTA"), NodeIntB = Wired("INTB"), NodeReset = Wired("/RST"), NodeA1 = Wired("A1"), NodeA2 = Wired("A2"),
+                });
+                return true;
+        }
         return false;
     }
 

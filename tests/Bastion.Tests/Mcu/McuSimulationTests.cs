@@ -12,16 +12,6 @@ namespace Bastion.Tests.Mcu;
 /// </summary>
 public class McuSimulationTests
 {
-    /// <summary>An Uno (powered by its USB) running a sketch, plus the parts and nets given.</summary>
-    private static SchematicDocument Uno(string sketch, params IEnumerable<PatchOperation>[] rest)
-        => Build([Part("U1", "std:arduino_uno", parameters: new() { ["firmware"] = sketch })], Net("GND", "U1.GND"), rest.SelectMany(r => r));
-
-    /// <summary>Steps frames until the simulated time passes the mark (time that wraps back never gets there).</summary>
-    private static void RunUntil(SimulationEngine engine, double seconds)
-    {
-        for (int frames = 0; engine.CurrentTime < seconds && frames < 2000; frames++) engine.StepFrame();
-    }
-
     [Fact]
     public void BlinkSwingsTheLedNetAtTheDelayPeriod()
     {

@@ -26,6 +26,16 @@ internal static class CircuitBuilder
 
     public static IEnumerable<PatchOperation> Parts(params PatchOperation[] parts) => parts;
 
+    /// <summary>An Uno (powered by its USB) running a sketch, plus the parts and nets given.</summary>
+    public static SchematicDocument Uno(string sketch, params IEnumerable<PatchOperation>[] rest)
+        => Build([Part("U1", "std:arduino_uno", parameters: new() { ["firmware"] = sketch })], Net("GND", "U1.GND"), rest.SelectMany(r => r));
+
+    /// <summary>Steps frames until the simulated time passes the mark (time that wraps back never gets there).</summary>
+    public static void RunUntil(SimulationEngine engine, double seconds)
+    {
+        for (int frames = 0; engine.CurrentTime < seconds && frames < 2000; frames++) engine.StepFrame();
+    }
+
     /// <summary>An engine as the App drives it, with a budget no test machine runs out of.</summary>
     public static SimulationEngine Load(SchematicDocument doc, double speed = 1.0)
     {

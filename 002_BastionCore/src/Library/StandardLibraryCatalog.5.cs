@@ -313,7 +313,7 @@ public static partial class StandardLibraryCatalog
             Pins = new List<PinDefinition> {
                 new("VCC","VCC",ElectricalType.PowerIn,-30,-15), new("TRIG","TRIG",ElectricalType.Input,-10,-15), new("ECHO","ECHO",ElectricalType.Output,10,-15), new("GND","GND",ElectricalType.PowerIn,30,-15)
             },
-            DefaultParameters = new Dictionary<string,object>{["package"]="Module",["rangeMin"]=0.02,["rangeMax"]=4.0,["mpn"]="HC-SR04"}
+            DefaultParameters = new Dictionary<string,object>{["package"]="Module",["rangeMin"]=0.02,["rangeMax"]=4.0,["distanceM"]=1.0,["mpn"]="HC-SR04"}
         });
         // The two possible I2C addresses are kept as hex strings, so a reader must parse them
         // before using them as numbers.
@@ -327,7 +327,7 @@ public static partial class StandardLibraryCatalog
                 new("SDA","SDI/SDA",ElectricalType.Bidirectional,25,-20), new("SCL","SCK/SCL",ElectricalType.Input,25,-5),
                 new("SDO","SDO",ElectricalType.Input,25,10), new("CSB","CSB",ElectricalType.Input,25,25)
             },
-            DefaultParameters = new Dictionary<string,object>{["package"]="LGA-8",["interface"]="I2C/SPI",["addr0"]="0x76",["addr1"]="0x77",["mpn"]="BMP280"}
+            DefaultParameters = new Dictionary<string,object>{["package"]="LGA-8",["interface"]="I2C/SPI",["addr0"]="0x76",["addr1"]="0x77",["pressureHpa"]=1013.25,["mpn"]="BMP280"}
         });
 
         // ═════════════ MORE PASSIVES & ACTIVES ═════════════

@@ -461,6 +461,9 @@ public static partial class StandardLibraryCatalog
             {
                 ["package"] = "LGA-8",
                 ["pressureRange"] = "300-1100hPa",
+                ["pressureHpa"] = 1013.25,
+                ["humidityPct"] = 40.0,
+                ["gasOhms"] = 50000.0,
                 ["mpn"] = "BME680"
             }
         });
@@ -733,6 +736,8 @@ public static partial class StandardLibraryCatalog
             {
                 ["pulsesPerRev"] = 20,
                 ["switchType"] = "Quadrature 2-bit",
+                ["position"] = 0,
+                ["pressed"] = false,
                 ["mpn"] = "KY-040"
             }
         });

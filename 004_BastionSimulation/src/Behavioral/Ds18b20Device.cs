@@ -23,7 +23,7 @@ public sealed class Ds18b20Device : SensorDevice, IPinListener
     private readonly byte[] _scratch = new byte[9];
     private byte[] _eeprom = [0x4B, 0x46, 0x7F];
     private Step _step;
-    private bool _low, _statusBit;
+    private bool _low, _reading, _statusBit;
     private double _fallAt, _holdFrom = double.NaN, _holdUntil = double.NaN, _convertUntil = double.NaN;
     private ulong _rx;
     private int _rxBits, _bit;
@@ -101,7 +101,9 @@ public sealed class Ds18b20Device : SensorDevice, IPinListener
         if (low)
         {
             _fallAt = time;
-            if (Sends() is false) (_holdFrom, _holdUntil) = (time, time + HoldSeconds);
+            bool? sent = Sends();
+            _reading = sent is not null;
+            if (sent is false) (_holdFrom, _holdUntil) = (time, time + HoldSeconds);
             return;
         }
         double width = time - _fallAt;
@@ -112,7 +114,7 @@ public sealed class Ds18b20Device : SensorDevice, IPinListener
             _rxBits = 0;
             (_holdFrom, _holdUntil) = (time + 30e-6, time + 150e-6);
         }
-        else Receive(width < SampleSeconds);
+        else if (!_reading) Receive(width < SampleSeconds);
     }
 
     /// <summary>A read slot: the bit the sensor sends now, null when this is not a read slot.</summary>

@@ -123,10 +123,11 @@ public sealed partial class McuDevice
 
     // ---- I2C master ------------------------------------------------------------------------
 
+    /// <summary>Without pins, the board's first I2C port: "SDA"/"SCL", else the first numbered one ("PB7_SDA1" on a Blue Pill).</summary>
     public void WireBegin(long sdaPin, long sclPin)
     {
-        _bus.Sda = PadOf(sdaPin) is >= 0 and var sda ? sda : PadNamed("SDA");
-        _bus.Scl = PadOf(sclPin) is >= 0 and var scl ? scl : PadNamed("SCL");
+        _bus.Sda = PadOf(sdaPin) is >= 0 and var sda ? sda : PadNamed("SDA", "SDA0", "SDA1");
+        _bus.Scl = PadOf(sclPin) is >= 0 and var scl ? scl : PadNamed("SCL", "SCL0", "SCL1");
     }
 
     /// <summary>The powered parts on this part's SDA/SCL nets answering an address.</summary>

@@ -90,6 +90,7 @@ public sealed class Ds18b20Device : SensorDevice, IPinListener
         _scratch[8] = Crc8(_scratch, 8);
     }
 
+    /// <summary>It times what it hears, so it takes the edges through <see cref="OnPinEdge"/>.</summary>
     public void OnPinLevel(int node, bool high) { }
 
     public void OnPinEdge(int node, bool high, bool driven, double time)

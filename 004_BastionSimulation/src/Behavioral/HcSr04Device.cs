@@ -26,6 +26,7 @@ public sealed class HcSr04Device : SensorDevice, IPinListener
         StampDrive(A, b, NodeEcho, Echoing, 100);
     }
 
+    /// <summary>It times what it hears, so it takes the edges through <see cref="OnPinEdge"/>.</summary>
     public void OnPinLevel(int node, bool high) { }
 
     public void OnPinEdge(int node, bool high, bool driven, double time)

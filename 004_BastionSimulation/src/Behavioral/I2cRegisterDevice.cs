@@ -33,7 +33,7 @@ public abstract class I2cRegisterDevice : SensorDevice, II2cAddressAware, II2cWi
 
     public virtual bool Responds(byte address) => Powered && address == I2cAddress;
 
-    public virtual bool OnAddressed(byte address, bool read) => true;
+    public bool OnAddressed(byte address, bool read) => true;
 
     public void OnMasterAck(bool ack) { }
 

@@ -17,7 +17,7 @@ public sealed class IrTransceiverDevice : SensorDevice
     private double CarrierHz => Quantity("carrierFrequencyHz", 38000);
 
     /// <summary>Whether another module's carrier reached this receiver at the last step.</summary>
-    public bool Receiving { get; private set; }
+    private bool Receiving { get; set; }
 
     public override void Stamp(double[,] A, double[] b, double dt)
     {

@@ -22,7 +22,7 @@ public sealed class Ws2812Device : SensorDevice, IPinListener
     public int NodeDout { get; init; } = -1;
 
     /// <summary>The colour lit, 0xRRGGBB.</summary>
-    public int Rgb { get; private set; }
+    private int Rgb { get; set; }
 
     public override void Stamp(double[,] A, double[] b, double dt)
     {
@@ -50,6 +50,7 @@ public sealed class Ws2812Device : SensorDevice, IPinListener
         _bits = 0;
     }
 
+    /// <summary>It times what it hears, so it takes the edges through <see cref="OnPinEdge"/>.</summary>
     public void OnPinLevel(int node, bool high) { }
 
     public void OnPinEdge(int node, bool high, bool driven, double time)

@@ -5,6 +5,7 @@ using System.Linq;
 using Bastion.Core.Library;
 using Bastion.Core.Models;
 using Bastion.Simulation.Mcu;
+using Bastion.Simulation.Mcu.Arm;
 using Bastion.Simulation.Mcu.RiscV;
 using Bastion.Simulation.Mcu.RiscV64;
 using Bastion.Simulation.Mcu.Sketch;
@@ -101,7 +102,7 @@ public sealed partial class McuDevice : CircuitDevice, IRvHost, INonlinearDevice
     /// <summary>
     /// Loads the firmware of the part's "firmware" parameter (or "firmware_code", where the
     /// automation server leaves it): a Linux machine for os=linux on a board that boots one, RISC-V
-    /// machine code or assembly on the profile's system on chip, else a sketch.
+    /// machine code or assembly, or ARM machine code, on the profile's system on chip, else a sketch.
     /// </summary>
     public void LoadFirmware()
     {
@@ -128,6 +129,13 @@ public sealed partial class McuDevice : CircuitDevice, IRvHost, INonlinearDevice
                     var image = FirmwareLoader.BuildImage(source, kind, flash, ram, text, out var error, out _);
                     if (image is null) { _loadError = error ?? "the firmware image is empty"; return; }
                     _program = new RiscVProgram(RvSocFactory.Create(soc, image), image, this);
+                }
+                else if (Profile.ArmSoc is { } arm && ArmSocFactory.FlashBase(arm) is uint armFlash)
+                {
+                    // Intel HEX, or base64 of an ARM ELF (e_machine 40) or of a binary at the flash base.
+                    var image = FirmwareLoader.BuildImage(source, kind, armFlash, 0, 0, out var error, out _, elfMachine: 40);
+                    if (image is null) { _loadError = error ?? "the firmware image is empty"; return; }
+                    _program = new ArmProgram(ArmSocFactory.Create(arm, image), image, this);
                 }
                 else
                 {

@@ -1,0 +1,109 @@
+using Bastion.Core.Models;
+using Bastion.Core.Patch;
+using Bastion.Simulation.Engine;
+using static Bastion.Tests.Simulation.CircuitBuilder;
+
+namespace Bastion.Tests.Mcu;
+
+/// <summary>
+/// A Raspberry Pi Pico running compiled firmware (the Intel HEX files of Mcu/Rp2040, built from the
+/// C beside them by build.sh) through a wired schematic loaded into the engine the App drives.
+/// </summary>
+public class Rp2040Tests
+{
+    /// <summary>A Pico flashed with one of the test programs, plus the parts and nets given.</summary>
+    private static SchematicDocument Pico(string program, params IEnumerable<PatchOperation>[] rest)
+        => Build([Part("U1", "std:rp2040_pico", parameters: new() { ["firmware"] = Hex(program) })], Net("GND", "U1.GND"), rest.SelectMany(r => r));
+
+    private static string Hex(string program) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Mcu", "Rp2040", program + ".hex"));
+
+    private static void RunUntil(SimulationEngine engine, double seconds)
+    {
+        for (int frames = 0; engine.CurrentTime < seconds && frames < 5000; frames++) engine.StepFrame();
+    }
+
+    [Fact]
+    public void BlinkTogglesTheLedNetEveryHundredSysTicks()
+    {
+        var doc = Pico("blink", Parts(Part("R1", "std:resistor", "220"), Part("D1", "std:led_red")),
+            Net("LED", "U1.GP25_LED", "R1.1"), Net("A", "R1.2", "D1.A"), Net("GND", "D1.K"));
+        var engine = Load(doc);
+
+        var edges = new List<double>();
+        bool? high = null;
+        while (engine.CurrentTime < 0.65)
+        {
+            engine.StepFrame();
+            bool now = engine.LastSolution!.NetVoltages["LED"] > 1.65;
+            if (high is { } was && was != now) edges.Add(engine.CurrentTime);
+            high = now;
+        }
+
+        Assert.Null(engine.Mcus.Single().FirmwareError);
+        Assert.True(edges.Count >= 5, $"{edges.Count} edges");
+        // The frames are 16 ms long, so an edge is seen up to a frame late; the mean period is exact.
+        Assert.InRange((edges[^1] - edges[0]) / (edges.Count - 1), 0.098, 0.102);
+    }
+
+    [Fact]
+    public void Uart0PrintsToTheSerialMonitorAndEchoesWhatItReceives()
+    {
+        var engine = Load(Pico("serial"), speed: 10);
+        var lines = new List<string>();
+        engine.McuSerialLine += (id, line) => lines.Add(id + ":" + line);
+
+        engine.StepFrame();
+        Assert.Equal(["U1:hello from the pico"], lines);
+        foreach (char c in "ok?\n") engine.Mcus[0].UartReceive(0, (byte)c);
+        engine.StepFrame();
+
+        Assert.Equal(["U1:hello from the pico", "U1:ok?"], lines);
+    }
+
+    [Fact]
+    public void BootRomRoutinesFoundThroughRomFuncLookupGiveTheirResults()
+    {
+        var engine = Load(Pico("rom"), speed: 10);
+        var lines = new List<string>();
+        engine.McuSerialLine += (_, line) => lines.Add(line);
+
+        engine.StepFrame();
+
+        Assert.Equal(["popcount 13, copied by rom"], lines);
+    }
+
+    [Fact]
+    public void Adc0FollowsThePotentiometerAndThePwmSliceFollowsTheReading()
+    {
+        var doc = Pico("analog",
+            Parts(Part("RV1", "std:potentiometer", "10k", new() { ["wiperPosition"] = 0.25 }), Part("R1", "std:resistor", "1k"), Part("C1", "std:capacitor", "10u")),
+            Net("VCC", "U1.3V3", "RV1.1"), Net("GND", "RV1.3", "C1.2"), Net("WIPER", "U1.GP26_ADC0", "RV1.2"),
+            Net("PWM", "U1.GP2", "R1.1"), Net("OUT", "R1.2", "C1.1"));
+        var engine = Load(doc);
+        var lines = new List<string>();
+        engine.McuSerialLine += (_, line) => lines.Add(line);
+
+        RunUntil(engine, 0.15);
+        Assert.InRange(int.Parse(lines[^1]), 1000, 1048);
+        Assert.InRange(engine.LastSolution!.NetVoltages["OUT"], 0.7, 0.95);
+        doc.Components.Single(c => c.Id == "RV1").Parameters["wiperPosition"] = 0.75;
+        RunUntil(engine, 0.3);
+        Assert.InRange(int.Parse(lines[^1]), 3048, 3096);
+        Assert.InRange(engine.LastSolution!.NetVoltages["OUT"], 2.3, 2.6);
+    }
+
+    [Fact]
+    public void AHardFaultAndAnInvalidHexEachShowAFirmwareError()
+    {
+        var engine = Load(Pico("fault"));
+        engine.StepFrame();
+        var error = engine.Mcus.Single().FirmwareError;
+        Assert.StartsWith("HardFault: load from the unmapped address 0x30000000", error);
+        Assert.Contains("bkpt #0", error);
+
+        var hex = Hex("blink").Split('\n');
+        hex[3] = hex[3][..^3] + "00";
+        engine = Load(Build([Part("U1", "std:rp2040_pico", parameters: new() { ["firmware"] = string.Join('\n', hex) })]));
+        Assert.Equal("firmware image: Intel HEX line 4: checksum mismatch", engine.Mcus.Single().FirmwareError);
+    }
+}

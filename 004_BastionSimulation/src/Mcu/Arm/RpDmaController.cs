@@ -23,7 +23,7 @@ public sealed class RpDmaController(IRpPioDmaEnv env, int version) : RvReg32Devi
     private readonly double[] _timerCredit = new double[4];
     private uint _intr, _sniffCtrl, _sniffData;
     private readonly uint[] _inte = new uint[2], _intf = new uint[2];
-    private double _last;
+    private double _last, _cycles;
 
     public void Reset()
     {
@@ -63,12 +63,15 @@ public sealed class RpDmaController(IRpPioDmaEnv env, int version) : RvReg32Devi
     {
         double cycles = Math.Max(0, (now - _last) * env.SysHz);
         _last = Math.Max(_last, now);
+        _cycles = Math.Min(_cycles + cycles, 1_000_000);
         for (int t = 0; t < 4; t++)
         {
             uint x = _timer[t] >> 16, y = _timer[t] & 0xFFFF;
             if (y != 0) _timerCredit[t] = Math.Min(_timerCredit[t] + cycles * x / y, 64);
         }
-        long budget = (long)Math.Min(cycles, 1_000_000);
+        // One transfer per whole system clock; the fraction left carries over to the next call.
+        long budget = (long)_cycles;
+        _cycles -= budget;
         for (bool moved = true; moved && budget > 0;)
         {
             moved = false;

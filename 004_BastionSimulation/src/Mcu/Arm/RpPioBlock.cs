@@ -36,7 +36,7 @@ public sealed class RpPioBlock : RvReg32Device
     private readonly Machine[] _sm = [new(), new(), new(), new()];
     private uint _ctrl, _irq, _fdebug, _pinOut, _pinOe, _syncBypass;
     private readonly uint[] _inte = new uint[2], _intf = new uint[2];
-    private double _last;
+    private double _last, _cycles;
 
     public RpPioBlock(IRpPioDmaEnv env, int index, int version) { _env = env; _index = index; _version = version; Reset(); }
 
@@ -90,10 +90,12 @@ public sealed class RpPioBlock : RvReg32Device
     public void Advance(double now)
     {
         if (now <= _last) return;
-        double cycles = (now - _last) * _env.SysHz;
+        // Whole system clocks are run; the fraction left carries over to the next call.
+        _cycles = Math.Min(_cycles + (now - _last) * _env.SysHz, 10_000_000);
         _last = now;
+        long n = (long)_cycles;
+        _cycles -= n;
         if ((_ctrl & 15) == 0) return;
-        long n = (long)Math.Min(cycles, 10_000_000);
         for (long c = 0; c < n; c++)
         {
             bool live = false;

@@ -1,4 +1,5 @@
 using Bastion.Simulation.Mcu.RiscV;
+using Bastion.Simulation.Usb;
 
 namespace Bastion.Simulation.Mcu.Arm;
 
@@ -6,11 +7,15 @@ namespace Bastion.Simulation.Mcu.Arm;
 /// One loaded firmware instance on a Cortex-M: an <see cref="ArmCpu"/> attached to a system on chip
 /// (<see cref="IArmSoc"/>), loaded from an <see cref="RvImage"/> and started from the vector table
 /// the chip finds in it. Handles resets (power-on, the watchdog's, AIRCR's) and the cycle budget per
-/// scheduler step; the model behaviour lives in the system on chip.
+/// scheduler step; the model behaviour lives in the system on chip. A chip's USB device controller is
+/// plugged into a <see cref="UsbCore"/> standing for the PC, framed every simulated millisecond: what
+/// the device sends on its CDC port reaches the serial monitor, and what is typed there goes to it
+/// once the port is open.
 /// </summary>
 public sealed class ArmProgram : IFirmwareProgram
 {
     private const long MaxChunk = 8192;  // cycles per scheduler step at most
+    private const double UsbFrameSeconds = 1e-3;
 
     public ArmCpu Cpu { get; }
     public IArmSoc Soc { get; }
@@ -26,12 +31,25 @@ public sealed class ArmProgram : IFirmwareProgram
     private readonly uint _vectorTable;
     // Segments in RAM, stamped again on a power-on reset after RAM is cleared.
     private readonly List<RvSegment> _ramSegments = new();
+    private readonly IRvHost _host;
+    private readonly UsbCore? _usb;
+    private double _nextUsbFrame;
 
     public ArmProgram(IArmSoc soc, RvImage image, IRvHost host)
     {
-        Soc = soc; Image = image;
+        Soc = soc; Image = image; _host = host;
         Cpu = new ArmCpu(soc);
         soc.Attach(Cpu, host);
+        if (soc.UsbPort is { } port)
+        {
+            _usb = new UsbCore();
+            _usb.Attach(port);
+            _usb.Received += data =>
+            {
+                foreach (byte b in data) host.UartWrite(0, b);
+                host.SerialPrint(System.Text.Encoding.Latin1.GetString(data));
+            };
+        }
         foreach (var seg in image.Segments)
         {
             if (seg.Data.Length == 0) continue;
@@ -57,6 +75,30 @@ public sealed class ArmProgram : IFirmwareProgram
         Cpu.Reset(_vectorTable);
         Soc.Reset(time);
         _coreTime = time;
+        _usb?.Reset();
+        _nextUsbFrame = time + UsbFrameSeconds;
+    }
+
+    /// <summary>The host's frames up to now: typed bytes go out once the CDC port is open, then the frame runs.</summary>
+    private void FrameUsb(double now)
+    {
+        for (; _usb != null && _nextUsbFrame <= now; _nextUsbFrame += UsbFrameSeconds)
+        {
+            if (_usb.State == UsbHostState.Configured)
+            {
+                var typed = new List<byte>();
+                while (_host.UartAvailable(0) > 0) typed.Add((byte)_host.UartRead(0));
+                _usb.Send(typed.ToArray());
+            }
+            _usb.Frame();
+        }
+    }
+
+    /// <summary>Seconds to the next USB frame while a device is plugged in; the core wakes for it.</summary>
+    private double SecondsToNextEvent(double now)
+    {
+        double d = Soc.SecondsToNextEvent(now);
+        return _usb != null && Soc.UsbPort!.Attached ? Math.Min(d, Math.Max(0, _nextUsbFrame - now)) : d;
     }
 
     public void Run(double now, double dt)
@@ -73,7 +115,7 @@ public sealed class ArmProgram : IFirmwareProgram
             long cyclesToEnd = (long)Math.Ceiling((end - _coreTime) * hz);
             if (cyclesToEnd < 1) break;
             // Chunks end at the next peripheral event, so an alarm or a UART byte is seen on time.
-            double toEvent = Soc.SecondsToNextEvent(_coreTime);
+            double toEvent = SecondsToNextEvent(_coreTime);
             long cyclesToEvent = double.IsInfinity(toEvent) ? long.MaxValue : (long)Math.Ceiling(toEvent * hz) + 1;
             long budget = Math.Max(1, Math.Min(Math.Min(cyclesToEnd, cyclesToEvent), MaxChunk));
 
@@ -81,6 +123,7 @@ public sealed class ArmProgram : IFirmwareProgram
             var stop = Cpu.Run(budget, out _);
             _coreTime = Soc.Now;
             Soc.Advance(_coreTime);
+            FrameUsb(_coreTime);
 
             if (Soc.ResetRequested || Cpu.Sys.ResetRequested) { Restart(_coreTime); continue; }
             switch (stop)
@@ -89,13 +132,14 @@ public sealed class ArmProgram : IFirmwareProgram
                 {
                     // The clock runs on while the core sleeps, up to what can wake it: a peripheral
                     // event, SysTick, or the end of the step.
-                    double toWake = Soc.SecondsToNextEvent(_coreTime);
+                    double toWake = SecondsToNextEvent(_coreTime);
                     ulong toTick = Cpu.Sys.SysTickDue - Math.Min(Cpu.Sys.SysTickDue, Cpu.Cycles);
                     double wake = Math.Min(toWake + 1e-9, toTick / hz);
                     double until = Math.Min(end, _coreTime + wake);
                     Cpu.Idle((ulong)Math.Max(1, Math.Ceiling((until - _coreTime) * hz)));
                     _coreTime = Soc.Now;
                     Soc.Advance(_coreTime);
+                    FrameUsb(_coreTime);
                     break;
                 }
                 // A load waits for the board to settle: the rest of this step is given up.

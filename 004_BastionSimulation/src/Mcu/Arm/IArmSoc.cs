@@ -1,4 +1,5 @@
 using Bastion.Simulation.Mcu.RiscV;
+using Bastion.Simulation.Usb;
 
 namespace Bastion.Simulation.Mcu.Arm;
 
@@ -24,6 +25,8 @@ public interface IArmSoc
     RvBus Bus { get; }
     /// <summary>Set when the chip asks for a restart (a watchdog); the program performs it.</summary>
     bool ResetRequested { get; }
+    /// <summary>The chip's USB device controller, which the program plugs into a host; null without one.</summary>
+    IUsbDevicePort? UsbPort { get; }
 
     void Attach(ArmCpu cpu, IRvHost host);
     /// <summary>Where the core finds its initial stack pointer and reset vector in this image.</summary>

@@ -1,6 +1,7 @@
 using Bastion.Core.Models;
 using Bastion.Core.Patch;
 using Bastion.Simulation.Engine;
+using Bastion.Simulation.Mcu.Arm;
 using static Bastion.Tests.Simulation.CircuitBuilder;
 
 namespace Bastion.Tests.Mcu;
@@ -105,5 +106,41 @@ public class Rp2040Tests
         hex[3] = hex[3][..^3] + "00";
         engine = Load(Build([Part("U1", "std:rp2040_pico", parameters: new() { ["firmware"] = string.Join('\n', hex) })]));
         Assert.Equal("firmware image: Intel HEX line 4: checksum mismatch", engine.Mcus.Single().FirmwareError);
+    }
+
+    /// <summary>The rules program (rules.S) run for a frame with GP2 wired to GP3; its results are words in SRAM.</summary>
+    private static uint[] RulesResults(uint address, int count)
+    {
+        var engine = Load(Pico("rules", Parts(Part("R1", "std:resistor", "100")), Net("LOOP", "U1.GP2", "R1.1"), Net("BACK", "R1.2", "U1.GP3")));
+        engine.StepFrame();
+        Assert.Null(engine.Mcus.Single().FirmwareError);
+        var bytes = ((ArmProgram)engine.Mcus.Single().Program!).Soc.Bus.Peek(address, 4 * count)!;
+        return Enumerable.Range(0, count).Select(i => BitConverter.ToUInt32(bytes, 4 * i)).ToArray();
+    }
+
+    [Fact]
+    public void ArithmeticSetsTheFlagsTheArchitectureDefines()
+    {
+        // NZCV after: 0x7FFFFFFF + 1, 0xFFFFFFFF + 1, 1 - 2, 0x80000000 - 1, 5 - 3 - borrow, 0x80000001 LSR #32,
+        // 0x80000000 ASR 40, LSL by 0 after C set, 0xF ROR 4, MULS after C and V set, NEGS 0x80000000, CMN -1, 1.
+        Assert.Equal([0x90000000u, 0x60000000, 0x80000000, 0x30000000, 0x20000000, 0x60000000, 0xA0000000, 0x20000000,
+            0xA0000000, 0x70000000, 0x90000000, 0x60000000], RulesResults(0x20000100, 12));
+    }
+
+    [Fact]
+    public void ExceptionsNestByPriorityAndReturnThroughTheirFrames()
+    {
+        // SVC from thread mode on the PSP (EXC_RETURN 0xFFFFFFFD, its frame returning after the SVC); IRQ 0 of higher
+        // priority preempts it (0xFFFFFFF1); the PendSV it pends waits for it to return, then is tail-chained back to
+        // the thread, which is still on the PSP, at the stack top it started from.
+        Assert.Equal([(uint)'S', 0xFFFFFFFD, 0, 'I', 0xFFFFFFF1, 's', 'v', 'P', 0xFFFFFFFD, 14, 'T', 2, 0x20001000],
+            RulesResults(0x20000200, 13));
+    }
+
+    [Fact]
+    public void AnInputReadRightAfterAnOutputChangeSeesTheCircuitSettle()
+    {
+        // GP2 drives GP3 through a resistor: the load is replayed once the circuit has the new level.
+        Assert.Equal([1u, 0u], RulesResults(0x20000300, 2));
     }
 }

@@ -1,6 +1,7 @@
 #!/bin/sh
 # Builds the RP2040 test programs into the Intel HEX files beside them (needs arm-none-eabi-gcc and
 # python3). blink carries a boot2 with its CRC, as SDK images do; the others start at 0x10000000.
+# rules.S has its own vector table.
 set -e
 cd "$(dirname "$0")"
 CC="arm-none-eabi-gcc -mcpu=cortex-m0plus -mthumb -Os -ffreestanding -nostartfiles -T rp2040.ld"
@@ -18,4 +19,5 @@ open('/tmp/boot2_padded.S', 'w').write('.section .boot2, "ax"\n.byte ' + ','.joi
 PY
 $CC /tmp/boot2_padded.S crt0.S blink.c -o /tmp/blink.elf
 for p in serial rom analog fault; do $CC crt0.S $p.c -o /tmp/$p.elf; done
-for p in blink serial rom analog fault; do arm-none-eabi-objcopy -O ihex /tmp/$p.elf $p.hex; done
+$CC rules.S -o /tmp/rules.elf
+for p in blink serial rom analog fault rules; do arm-none-eabi-objcopy -O ihex /tmp/$p.elf $p.hex; done

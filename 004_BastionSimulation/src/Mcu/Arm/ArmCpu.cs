@@ -171,7 +171,7 @@ public sealed partial class ArmCpu
         uint sp = R[13];
         uint frame = (sp - 32) & ~7u;
         uint xpsr = Xpsr | ((sp & 4) != 0 ? 0x200u : 0);
-        uint[] words = [R[0], R[1], R[2], R[3], R[12], R[14], returnAddress, xpsr];
+        Span<uint> words = [R[0], R[1], R[2], R[3], R[12], R[14], returnAddress, xpsr];
         for (int i = 0; i < 8; i++)
             if (!Bus.TryWrite(frame + (uint)(4 * i), 4, words[i]))
             {
@@ -212,7 +212,7 @@ public sealed partial class ArmCpu
         bool toThread = kind != 1, psp = kind == 0xD;
         Msp = R[13];
         uint frame = psp ? Psp : Msp;
-        var words = new uint[8];
+        Span<uint> words = stackalloc uint[8];
         for (int i = 0; i < 8; i++)
             if (!Bus.TryRead(frame + (uint)(4 * i), 4, out words[i]))
             {

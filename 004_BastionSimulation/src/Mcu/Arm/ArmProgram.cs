@@ -120,10 +120,14 @@ public sealed class ArmProgram : IFirmwareProgram
             long budget = Math.Max(1, Math.Min(Math.Min(cyclesToEnd, cyclesToEvent), MaxChunk));
 
             Soc.Rebase(_coreTime);
-            var stop = Cpu.Run(budget, out _);
-            _coreTime = Soc.Now;
-            Soc.Advance(_coreTime);
-            FrameUsb(_coreTime);
+            var stop = Cpu.Run(budget, out long used);
+            // A core that was already asleep changed nothing the last advance has not seen.
+            if (used > 0)
+            {
+                _coreTime = Soc.Now;
+                Soc.Advance(_coreTime);
+                FrameUsb(_coreTime);
+            }
 
             if (Soc.ResetRequested || Cpu.Sys.ResetRequested) { Restart(_coreTime); continue; }
             switch (stop)

@@ -34,7 +34,14 @@ public sealed class RpDmaController(IRpPioDmaEnv env, int version) : RvReg32Devi
         _last = env.Started ? env.Now : 0;
     }
 
-    public bool AnyBusy => _ch.Any(c => c.Busy);
+    public bool AnyBusy
+    {
+        get
+        {
+            foreach (var c in _ch) if (c.Busy) return true;
+            return false;
+        }
+    }
     private uint Ints(int line) => (_intr & _inte[line] | _intf[line]) & Mask;
     private uint Mask => (1u << _ch.Length) - 1;
     public bool Irq0 => Ints(0) != 0;

@@ -5,6 +5,7 @@ using System.Linq;
 using Bastion.Core.Library;
 using Bastion.Core.Models;
 using Bastion.Simulation.Mcu;
+using Bastion.Simulation.Mcu.Avr;
 using Bastion.Simulation.Mcu.RiscV;
 using Bastion.Simulation.Mcu.RiscV64;
 using Bastion.Simulation.Mcu.Sketch;
@@ -101,7 +102,8 @@ public sealed partial class McuDevice : CircuitDevice, IRvHost, INonlinearDevice
     /// <summary>
     /// Loads the firmware of the part's "firmware" parameter (or "firmware_code", where the
     /// automation server leaves it): a Linux machine for os=linux on a board that boots one, RISC-V
-    /// machine code or assembly on the profile's system on chip, else a sketch.
+    /// machine code or assembly on the profile's system on chip, AVR machine code on the profile's
+    /// AVR chip, else a sketch.
     /// </summary>
     public void LoadFirmware()
     {
@@ -128,6 +130,13 @@ public sealed partial class McuDevice : CircuitDevice, IRvHost, INonlinearDevice
                     var image = FirmwareLoader.BuildImage(source, kind, flash, ram, text, out var error, out _);
                     if (image is null) { _loadError = error ?? "the firmware image is empty"; return; }
                     _program = new RiscVProgram(RvSocFactory.Create(soc, image), image, this);
+                }
+                else if (Profile.AvrSoc is { } avr)
+                {
+                    // Intel HEX, or base64 of an AVR ELF (e_machine 83) or a raw binary at flash address 0.
+                    var image = FirmwareLoader.BuildImage(source, kind, 0, 0, 0, out var error, out _, elfMachine: 83);
+                    if (image is null) { _loadError = error ?? "the firmware image is empty"; return; }
+                    _program = new AvrProgram(avr, image, this, Profile.ClockHz);
                 }
                 else
                 {

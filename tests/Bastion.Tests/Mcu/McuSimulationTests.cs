@@ -10,7 +10,7 @@ namespace Bastion.Tests.Mcu;
 /// Microcontrollers in the live simulation, each through a wired schematic loaded into the engine
 /// the App drives. One class, so the tests that look displays up in the shared registry run in turn.
 /// </summary>
-public class McuSimulationTests
+public partial class McuSimulationTests
 {
     /// <summary>An Uno (powered by its USB) running a sketch, plus the parts and nets given.</summary>
     private static SchematicDocument Uno(string sketch, params IEnumerable<PatchOperation>[] rest)

@@ -20,7 +20,7 @@ public sealed class UsbCore
     private readonly List<byte> _reply = new();
     private readonly List<byte> _tx = new();
     private Request? _current;
-    private int _stage, _sent, _wait, _frame, _address, _maxPacket0 = 8;
+    private int _stage, _sent, _wait, _pause, _frame, _address, _maxPacket0 = 8;
     private bool _toggle, _outToggle;
     private int _bulkIn = -1, _bulkOut = -1, _bulkInSize = 64, _bulkOutSize = 64, _commInterface;
 
@@ -44,6 +44,7 @@ public sealed class UsbCore
     {
         State = UsbHostState.Detached;
         Error = null;
+        _pause = 0;
         _requests.Clear();
         _tx.Clear();
         _current = null;
@@ -94,12 +95,18 @@ public sealed class UsbCore
             if (--_wait <= 0) BeginEnumeration();
             return false;
         }
-        bool completed = false;
-        for (int n = 0; n < TransactionsPerFrame && State != UsbHostState.Error; n++)
+        if (_pause > 0) { _pause--; return false; }
+        // A control transfer starts at most once a frame, so the device's firmware has the rest of
+        // the frame to act on the last one before the next SETUP.
+        bool completed = false, transferred = false;
+        for (int n = 0; n < TransactionsPerFrame && State != UsbHostState.Error && _pause == 0; n++)
         {
-            UsbResult? result = _current != null || _requests.Count > 0 ? ControlStep() : State == UsbHostState.Configured && _bulkIn >= 0 ? BulkStep() : null;
+            if (_current == null && _requests.Count > 0 && transferred) break;
+            bool control = _current != null || _requests.Count > 0;
+            UsbResult? result = control ? ControlStep() : State == UsbHostState.Configured && _bulkIn >= 0 ? BulkStep() : null;
             if (result is null or UsbResult.Nak or UsbResult.NoDevice) break;
             completed = true;
+            transferred |= control && _current == null;
         }
         if (State == UsbHostState.Enumerating && _current == null && _requests.Count == 0) State = UsbHostState.Configured;
         return completed;
@@ -121,7 +128,9 @@ public sealed class UsbCore
             if (d.Length < 8 || d[1] != 1) Fail("the device descriptor is malformed");
             else _maxPacket0 = d[7];
         }));
-        _requests.Enqueue(new Request(SetupPacket(0x00, 5, AssignedAddress, 0, 0), null, _ => _address = AssignedAddress));
+        // The device takes its new address after the status stage; the host gives it the 2 ms of
+        // the SET_ADDRESS recovery interval before it speaks to the new address.
+        _requests.Enqueue(new Request(SetupPacket(0x00, 5, AssignedAddress, 0, 0), null, _ => { _address = AssignedAddress; _pause = 2; }));
         _requests.Enqueue(new Request(SetupPacket(0x80, 6, 0x0100, 0, 18), null, null));
         _requests.Enqueue(new Request(SetupPacket(0x80, 6, 0x0200, 0, 9), null, d =>
         {

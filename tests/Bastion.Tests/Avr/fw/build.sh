@@ -7,11 +7,14 @@ cd "$(dirname "$0")"
 out=$(mktemp -d)
 hex() { avr-objcopy -O ihex -R .eeprom "$out/$1.elf" "$1.hex"; }
 
-for c in blink:atmega328p; do
-    name=${c%%:*}; mcu=${c##*:}
-    avr-gcc -mmcu=$mcu -DF_CPU=16000000UL -Os -o "$out/$name.elf" $name.c $(cat $name.ld 2>/dev/null)
+while read name mcu extra; do
+    avr-gcc -mmcu=$mcu -DF_CPU=16000000UL -Os -o "$out/$name.elf" $name.c $extra
     hex $name
-done
+done <<END
+blink atmega328p
+adc_lcd atmega328p
+mega_far atmega2560 -Wl,--section-start=.fartable=0x10000 -Wl,--section-start=.fartext=0x10100
+END
 
 avr=/usr/share/arduino/hardware/arduino/avr
 for s in blink_millis:atmega328p:standard:UNO serial_echo:atmega328p:standard:UNO leonardo_serial:atmega32u4:leonardo:LEONARDO; do

@@ -103,4 +103,19 @@ public partial class McuSimulationTests
         Assert.Null(engine.Mcus.Single().FirmwareError);
         Assert.Equal(["hello from the Leonardo", "usb"], lines);
     }
+
+    [Theory]
+    [InlineData(":100000000C9434000C943E000C943E000C943E0083\n:00000001FF", "Intel HEX line 1: checksum mismatch")]
+    [InlineData(":0400000001E000001B\n:00000001FF", "illegal opcode 0xFFFF at 0x0004")]   // ldi, nop, then erased flash
+    [InlineData(":040000000C940080DC\n:00000001FF", "outside the flash, to 0x10000")]    // jmp past the Uno's 32 KiB
+    public void ABrokenHexIsAFirmwareError(string hex, string error)
+    {
+        var engine = Load(Uno(hex));
+
+        engine.StepFrame();
+
+        var mcu = engine.Mcus.Single();
+        Assert.Contains(error, mcu.FirmwareError);
+        Assert.Contains(error, mcu.Status);
+    }
 }

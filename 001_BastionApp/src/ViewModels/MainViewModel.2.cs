@@ -351,11 +351,12 @@ namespace Bastion.App.ViewModels
                 }
             });
 
+            // The language goes first: changing it loads that language's template into the editor.
             Settings.McpServer.FirmwareWriter = (mcu, code, lang) => OnUiThread(() =>
             {
-                CodeEditor.SourceCode = code;
-                if (!string.IsNullOrWhiteSpace(mcu)) CodeEditor.SelectedTargetMcu = mcu;
                 if (!string.IsNullOrWhiteSpace(lang)) CodeEditor.SelectedLanguage = lang;
+                if (!string.IsNullOrWhiteSpace(mcu)) CodeEditor.SelectedTargetMcu = mcu;
+                CodeEditor.SourceCode = code;
             });
 
             Settings.McpServer.FirmwareCompiler = (mcu, lang) =>

@@ -245,6 +245,24 @@ public partial class WorkbenchTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task Mcp_firmware_writer_puts_an_intel_hex_in_the_code_tab_and_its_flash_runs_it_on_the_uno()
+    {
+        var (window, vm) = Open();
+        Apply(vm.CurrentSchematic, [Part("U9", "std:arduino_uno")]);
+        string hex = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Avr", "fw", "blink.hex"));
+
+        // write_firmware_code names a language: the editor switches to it before it takes the code.
+        vm.Settings.McpServer.FirmwareWriter!("Arduino Uno (ATmega328P)", hex, "C (AVR / ARM)");
+        await vm.CodeEditor.CompileAndFlashAsync();
+        vm.SimulationEngine.StepFrame();
+
+        Assert.Equal(hex, vm.CodeEditor.SourceCode);
+        Assert.Contains("Flashed U9", vm.CodeEditor.CompilationStatus);
+        Assert.StartsWith("ATmega328P AVR", vm.SimulationEngine.Mcus.Single().Status);
+        window.Close();
+    }
+
     private static string PlaceCall(int id, string definitionId) =>
         "{\"jsonrpc\":\"2.0\",\"id\":" + id + ",\"method\":\"tools/call\",\"params\":{\"name\":\"place_component\"," +
         "\"arguments\":{\"definitionId\":\"" + definitionId + "\",\"x\":600,\"y\":240}}}";

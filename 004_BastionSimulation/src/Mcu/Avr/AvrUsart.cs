@@ -18,7 +18,7 @@ internal sealed class AvrUsart : AvrChip.Block
     private int _a, _b, _c, _ubrr;
     private byte _udr;
     private bool _udrFull, _shifting, _txc, _txDriven, _hostHasData;
-    private ulong _shiftEnd, _rxReady;
+    private ulong _shiftEnd, _rxReady, _rxLook;
 
     /// <param name="index">The USART's number, which is the board's UART index.</param>
     /// <param name="monitor">True for the USART wired to the board's USB serial (the serial monitor).</param>
@@ -58,7 +58,7 @@ internal sealed class AvrUsart : AvrChip.Block
         _rx.Clear();
         _a = 0; _b = 0; _c = 0x06; _ubrr = 0;
         _udrFull = _shifting = _txc = _hostHasData = false;
-        _rxReady = 0;
+        _rxReady = _rxLook = 0;
         if (_txDriven) { Soc.Port(_txPin.Port).Override(_txPin.Bit, false); _txDriven = false; }
     }
 
@@ -117,12 +117,13 @@ internal sealed class AvrUsart : AvrChip.Block
         if (_monitor) Soc.Host.SerialPrint(((char)b).ToString());
     }
 
-    /// <summary>Bytes waiting on the board's side are looked for before each run and, while some wait, at the line's pace.</summary>
+    /// <summary>Bytes waiting on the board's side are looked for before a run (at most once a character time) and, while some wait, at the line's pace.</summary>
     public override void BeginStep() => Receive(Cycles, true);
 
     private void Receive(ulong now, bool poll)
     {
-        if (!RxEnabled || _rx.Count >= 2 || now < _rxReady || !(poll || _hostHasData)) return;
+        if (!RxEnabled || _rx.Count >= 2 || now < _rxReady || !(poll ? now >= _rxLook : _hostHasData)) return;
+        _rxLook = now + FrameCycles;
         if (Soc.Host.UartAvailable(_index) > 0)
         {
             _rx.Enqueue((byte)Soc.Host.UartRead(_index));

@@ -67,9 +67,6 @@ public abstract class AvrChip : IAvrChip
     public double CoreHz => ClockHz / (1 << _clockDivider);
     public double Now => _baseTime + (Cpu.Cycles - _baseCycles) / CoreHz;
 
-    /// <summary>Word address of the first instruction after a reset.</summary>
-    public virtual int ResetWord => 0;
-
     /// <summary>Puts the chip on its board: the ports and bus blocks find their pads.</summary>
     public void Attach(IRvHost host)
     {
@@ -88,7 +85,7 @@ public abstract class AvrChip : IAvrChip
         _clockDivider = 0;
         SelfProgramming.Reset();
         foreach (var b in _blocks) b.Reset();
-        Cpu.Reset(ResetWord);
+        Cpu.Reset();
         Changed();
     }
 

@@ -189,7 +189,7 @@ public sealed partial class ArmCpu
             case 0b0100: case 0b0101: // PUSH {list, LR}
                 return Push((uint)(op & 0xFF) | ((op & 0x100) != 0 ? 1u << 14 : 0));
             case 0b0110:
-                if ((op & 0xFFEF) != 0xB662) return Undefined(op, pc);
+                if ((op & 0xFFEF) != 0xB662) return Miscellaneous7(op, pc);
                 Primask = (op & 0x10) != 0; // CPSID i / CPSIE i
                 IrqCheck = true;
                 return 1;
@@ -208,8 +208,10 @@ public sealed partial class ArmCpu
                 return Pop((uint)(op & 0xFF) | ((op & 0x100) != 0 ? 1u << 15 : 0));
             case 0b1110:
                 return Breakpoint(op & 0xFF, pc);
+            case 0b0001: case 0b0011: case 0b1001: case 0b1011:
+                return Miscellaneous7(op, pc);
             case 0b1111:
-                if ((op & 0xF) != 0) return Undefined(op, pc);
+                if ((op & 0xF) != 0) return Miscellaneous7(op, pc);
                 switch (op >> 4 & 15)
                 {
                     case 2: // WFE: sleeps unless an event is latched
@@ -325,6 +327,6 @@ public sealed partial class ArmCpu
         if ((hw1 & 0xFFF0) == 0xF380 && (hw2 & 0xFF00) == 0x8800) { WriteSpecial((int)(hw2 & 0xFF), R[hw1 & 15]); return Timing.System; } // MSR
         if (hw1 == 0xF3EF && (hw2 & 0xF000) == 0x8000) { R[hw2 >> 8 & 15] = ReadSpecial((int)(hw2 & 0xFF)); return Timing.System; }   // MRS
         if (hw1 == 0xF3BF && (hw2 & 0xFF00) == 0x8F00 && (hw2 >> 4 & 15) is 4 or 5 or 6) return Timing.System;                        // DSB, DMB, ISB
-        return Undefined(op, pc);
+        return V7M ? Thumb2(op, pc) : Undefined(op, pc);
     }
 }

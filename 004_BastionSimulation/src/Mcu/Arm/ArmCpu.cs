@@ -18,6 +18,9 @@ public sealed partial class ArmCpu
     /// <summary>The banked stack pointers; the one in use lives in R[13].</summary>
     public uint Msp, Psp;
     public bool Primask;
+    /// <summary>ARMv7-M: BASEPRI masks exceptions of this priority and below (0 masks none); FAULTMASK all but NMI.</summary>
+    public uint Basepri;
+    public bool Faultmask;
     /// <summary>CONTROL: bit 0 nPRIV, bit 1 SPSEL.</summary>
     public uint Control;
     /// <summary>The exception number being handled; 0 in thread mode.</summary>
@@ -65,14 +68,15 @@ public sealed partial class ArmCpu
 
     internal bool IsActive(int exc) => _active.Contains(exc);
 
-    public uint Xpsr => (N ? 1u << 31 : 0) | (Z ? 1u << 30 : 0) | (C ? 1u << 29 : 0) | (V ? 1u << 28 : 0) | 1u << 24 | (uint)Ipsr;
+    public uint Xpsr => (N ? 1u << 31 : 0) | (Z ? 1u << 30 : 0) | (C ? 1u << 29 : 0) | (V ? 1u << 28 : 0) | 1u << 24 | (uint)Ipsr
+        | (_it & 3) << 25 | (_it & 0xFC) << 8;
 
     /// <summary>Power-on reset: the stack pointer and the entry point come from the vector table at <paramref name="vectorTable"/>.</summary>
     public void Reset(uint vectorTable)
     {
         Array.Clear(R);
-        N = Z = C = V = Primask = false;
-        Control = 0; Ipsr = 0; Psp = 0;
+        N = Z = C = V = Primask = Faultmask = false;
+        Control = 0; Ipsr = 0; Psp = 0; Basepri = 0; _it = 0;
         _active.Clear();
         Sys.Reset(vectorTable);
         Cycles = InstructionsRetired = 0;
@@ -110,12 +114,12 @@ public sealed partial class ArmCpu
             {
                 if (!bus.TryFetch16(pc + 2, out ushort low)) { Fault($"instruction fetch from 0x{pc + 2:X8}, which holds no code"); continue; }
                 _next = pc + 4;
-                cost = Execute32((uint)op << 16 | low, pc);
+                cost = _it != 0 ? InItBlock((uint)op << 16 | low, true, pc) : Execute32((uint)op << 16 | low, pc);
             }
             else
             {
                 _next = pc + 2;
-                cost = Execute16(op, pc);
+                cost = _it != 0 ? InItBlock(op, false, pc) : Execute16(op, pc);
             }
             if (_stall)
             {
@@ -148,7 +152,8 @@ public sealed partial class ArmCpu
     {
         int p = 256;
         foreach (var e in _active) p = Math.Min(p, Sys.PriorityOf(e));
-        return withPrimask && Primask ? Math.Min(p, 0) : p;
+        if (Basepri != 0) p = Math.Min(p, (int)Basepri);
+        return withPrimask && (Primask || Faultmask) ? Math.Min(p, Faultmask ? -1 : 0) : p;
     }
 
     /// <summary>An enabled pending exception would run if PRIMASK allowed it: what ends WFI.</summary>
@@ -187,6 +192,7 @@ public sealed partial class ArmCpu
         Ipsr = exc;
         _active.Add(exc);
         _event = true;
+        ExceptionBoundary(0);
         if (!Bus.TryRead(Sys.Vtor + (uint)(4 * exc), 4, out uint handler) || (handler & 1) == 0)
         {
             Lockup($"the vector of exception {exc} at 0x{Sys.Vtor + 4 * exc:X8} is not a Thumb address");
@@ -226,6 +232,8 @@ public sealed partial class ArmCpu
         R[13] = sp;
         N = (xpsr & 1u << 31) != 0; Z = (xpsr & 1u << 30) != 0; C = (xpsr & 1u << 29) != 0; V = (xpsr & 1u << 28) != 0;
         Ipsr = toThread ? 0 : (int)(xpsr & 0x1FF);
+        if (exc != 2) Faultmask = false;
+        ExceptionBoundary(xpsr >> 25 & 3 | xpsr >> 8 & 0xFC);
         _next = words[6] & ~1u;
         _event = true;
         IrqCheck = true;
@@ -263,7 +271,7 @@ public sealed partial class ArmCpu
     private bool Load(uint address, int width, out uint value)
     {
         value = 0;
-        if ((address & (uint)(width - 1)) != 0) { Fault($"unaligned {width}-byte load from 0x{address:X8}"); return false; }
+        if (!V7M && (address & (uint)(width - 1)) != 0) { Fault($"unaligned {width}-byte load from 0x{address:X8}"); return false; }
         if (!Bus.TryRead(address, width, out value)) { Fault($"load from the unmapped address 0x{address:X8}"); return false; }
         if (Bus.StallRequested) { Bus.StallRequested = false; _stall = true; return false; }
         return true;
@@ -271,7 +279,7 @@ public sealed partial class ArmCpu
 
     private bool Store(uint address, int width, uint value)
     {
-        if ((address & (uint)(width - 1)) != 0) { Fault($"unaligned {width}-byte store to 0x{address:X8}"); return false; }
+        if (!V7M && (address & (uint)(width - 1)) != 0) { Fault($"unaligned {width}-byte store to 0x{address:X8}"); return false; }
         if (!Bus.TryWrite(address, width, value)) { Fault($"store to the unmapped or read-only address 0x{address:X8}"); return false; }
         return true;
     }
@@ -325,6 +333,8 @@ public sealed partial class ArmCpu
         8 => (Control & 2) == 0 ? R[13] : Msp,
         9 => (Control & 2) != 0 ? R[13] : Psp,
         16 => Primask ? 1u : 0,
+        17 or 18 => Basepri,
+        19 => Faultmask ? 1u : 0,
         20 => Control,
         _ => 0,
     };
@@ -340,6 +350,12 @@ public sealed partial class ArmCpu
             case 8: Msp = v & ~3u; if (!onPsp) R[13] = Msp; break;
             case 9: Psp = v & ~3u; if (onPsp) R[13] = Psp; break;
             case 16: Primask = (v & 1) != 0; IrqCheck = true; break;
+            // BASEPRI_MAX (18) only raises the masking; neither it nor FAULTMASK exists on ARMv6-M.
+            case 17 or 18 when V7M:
+                if (sysm == 17 || (v & 0xFF) != 0 && ((v & 0xFF) < Basepri || Basepri == 0)) Basepri = v & 0xFF;
+                IrqCheck = true;
+                break;
+            case 19 when V7M: Faultmask = (v & 1) != 0 && Ipsr != 2; IrqCheck = true; break;
             case 20:
                 // SPSEL can only change in thread mode; the stack pointer in use follows it.
                 if (onPsp) Psp = R[13]; else Msp = R[13];

@@ -9,6 +9,7 @@ public static class ArmSocFactory
     public static uint? FlashBase(string kind) => kind switch
     {
         "rp2040" => Rp2040Soc.XipBase,
+        "stm32f103" => Stm32F103Soc.FlashBase,
         _ => null,
     };
 
@@ -16,6 +17,7 @@ public static class ArmSocFactory
     public static IArmSoc Create(string kind, RvImage image) => kind switch
     {
         "rp2040" => new Rp2040Soc(FirmwareLoader.FlashBytesFor(image, Rp2040Soc.XipBase)),
+        "stm32f103" => new Stm32F103Soc(),
         _ => throw new ArgumentException($"unknown ARM system on chip '{kind}'"),
     };
 }

@@ -65,14 +65,14 @@ namespace Bastion.Core.Library
                 }, DefaultParameters = new Dictionary<string, object> { { "clockHz", 16000000 }, { "flashBytes", 32768 }, { "ramBytes", 2048 } }
             });
 
-            // 4. STM32F407VGT6 (an Arm Cortex-M part that runs compiled firmware on a register-level model)
+            // 4. STM32F407VGT6 (an Arm Cortex-M part; no model runs its compiled firmware, so it runs sketches)
             _catalog.Add(Stm32F4Definition("std:stm32f407", "STM32F407VGT6 (Cortex-M4F)",
-                "STM32F407 / F405, 168 MHz Cortex-M4F with FPU and DSP instructions, 1 MB flash, 192 KB SRAM (128 KB + 64 KB core-coupled), GPIO A-E, 6 USARTs, 3 SPI, 3 I2C, 14 timers, 12-bit ADC. Runs compiled firmware (ELF / HEX / BIN) on a register-level model, or sketches.",
+                "STM32F407 / F405, 168 MHz Cortex-M4F with FPU and DSP instructions, 1 MB flash, 192 KB SRAM (128 KB + 64 KB core-coupled), GPIO A-E, 6 USARTs, 3 SPI, 3 I2C, 14 timers, 12-bit ADC. Runs sketches; its compiled firmware is not simulated.",
                 "STM32F407VGT6", "ABCDE", 168000000, 1048576, 196608, "U", SymbolType.GenericIc));
 
             // The STM32F411 Black Pill v3.1 board (user LED on PC13, USB-C).
             _catalog.Add(Stm32F4Definition("std:stm32f411",
-                "STM32F411 Black Pill v3.1", "STM32F411CEU6 board: 100 MHz Cortex-M4F with FPU and DSP instructions, 512 KB flash, 128 KB SRAM, USB-C, user LED on PC13. Runs compiled firmware (ELF / HEX / BIN) on a register-level model, or sketches.",
+                "STM32F411 Black Pill v3.1", "STM32F411CEU6 board: 100 MHz Cortex-M4F with FPU and DSP instructions, 512 KB flash, 128 KB SRAM, USB-C, user LED on PC13. Runs sketches; its compiled firmware is not simulated.",
                 "STM32F411CEU6", "ABC", 100000000, 524288, 131072, "MCU", SymbolType.GenericIc));
 
             // ATmega: the ATmega2560 chip, the ATmega32U4 chip and the Arduino Leonardo board.

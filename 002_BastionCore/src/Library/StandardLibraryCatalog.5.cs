@@ -102,7 +102,7 @@ public static partial class StandardLibraryCatalog
         _catalog.Add(new ComponentDefinition
         {
             Id = "std:rp2350_pico2", Name = "Raspberry Pi Pico 2 (RP2350)", Category = "Microcontrollers",
-            SubCategory = "ARM Cortex-M33", Description = "Dual-core Arm Cortex-M33 at 150MHz, 520KB SRAM, 4MB flash, 26 GPIO, 3 ADC channels, PIO, HSTX. Pin-compatible successor of the Pico. Runs compiled firmware (ELF / HEX / BIN) for the Cortex-M33 on a register-level RP2350 model (core 0, FPU + DSP), or sketches.",
+            SubCategory = "ARM Cortex-M33", Description = "Dual-core Arm Cortex-M33 at 150MHz, 520KB SRAM, 4MB flash, 26 GPIO, 3 ADC channels, PIO, HSTX. Pin-compatible successor of the Pico. Runs sketches; its compiled firmware is not simulated.",
             DefaultValue = "RP2350", Prefix = "MCU", Symbol = SymbolType.GenericIc, Width = 100, Height = 420,
             Pins = new List<PinDefinition> {
                 new("VSYS","VSYS",ElectricalType.PowerIn,-50,-75), new("3V3","3V3_OUT",ElectricalType.PowerOut,-50,-60), new("GND","GND",ElectricalType.PowerIn,-50,-45),

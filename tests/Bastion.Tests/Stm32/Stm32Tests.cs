@@ -84,4 +84,17 @@ public class Stm32Tests
         engine = Load(BluePill(string.Join('\n', hex)));
         Assert.Equal("firmware image: Intel HEX line 4: checksum mismatch", engine.Mcus.Single().FirmwareError);
     }
+
+    [Fact]
+    public void AnStm32ThatNoSocModelsRunsSketchesAndRefusesMachineCode()
+    {
+        var engine = Load(Build([Part("U1", "std:stm32f411", parameters: new() { ["firmware"] = Hex("blink") })]));
+        Assert.Equal("STM32F411 (Cortex-M4F) machine code cannot run here: only sketches run on this microcontroller", engine.Mcus.Single().FirmwareError);
+
+        engine = Load(Build([Part("U1", "std:stm32f411", parameters: new() { ["firmware"] = """void setup() { Serial.begin(9600); Serial.println("a sketch"); } void loop() {}""" })]), speed: 10);
+        var lines = new List<string>();
+        engine.McuSerialLine += (_, line) => lines.Add(line);
+        engine.StepFrame();
+        Assert.Equal(["a sketch"], lines);
+    }
 }

@@ -4,7 +4,8 @@ namespace Bastion.Simulation.Mcu.Arm;
 
 /// <summary>
 /// A Cortex-M core running Thumb code: the ARMv6-M instruction set (the 16-bit encodings and the
-/// 32-bit BL, MSR, MRS and barriers) and the M-profile exception model — reset from the vector
+/// 32-bit BL, MSR, MRS and barriers), with Thumb-2 on an ARMv7-M chip (<see cref="V7M"/>), and the
+/// M-profile exception model — reset from the vector
 /// table, HardFault, SVCall, PendSV, SysTick and NVIC lines with priorities, the eight-word stack
 /// frame and EXC_RETURN — with its System Control Space in <see cref="Sys"/>. The SoC's
 /// configuration (<see cref="IArmSoc"/>) sets the line count, the priority bits and the cycle

@@ -82,26 +82,28 @@ public sealed partial class Stm32F103Soc : IArmSoc, IStm32Env
         BinaryPrimitives.WriteUInt32LittleEndian(system.AsSpan(0x7EC), 0x51708453);
         BinaryPrimitives.WriteUInt32LittleEndian(system.AsSpan(0x7F0), 0x87180843);
 
-        Map("tim2", 0x40000000, Timers[1], 1, 0);
-        Map("tim3", 0x40000400, Timers[2], 1, 1);
-        Map("tim4", 0x40000800, Timers[3], 1, 2);
-        Map("usart2", 0x40004400, Usarts[1], 1, 17);
-        Map("usart3", 0x40004800, Usarts[2], 1, 18);
-        Map("i2c1", 0x40005400, I2c, 1, 21);
-        Map("usb", 0x40005C00, Usb, 1, 23);
-        Bus.AddDevice("usb-pma", 0x40006000, 0x400, new Clocked(Pma, () => Rcc.Enabled(1, 23)));
-        Map("afio", 0x40010000, Afio, 2, 0);
-        Bus.AddDevice("exti", 0x40010400, 0x400, Exti);
-        Map("gpioa", 0x40010800, Gpio[0], 2, 2);
-        Map("gpiob", 0x40010C00, Gpio[1], 2, 3);
-        Map("gpioc", 0x40011000, Gpio[2], 2, 4);
-        Map("adc1", 0x40012400, Adc, 2, 9);
-        Map("tim1", 0x40012C00, Timers[0], 2, 11);
-        Map("spi1", 0x40013000, Spi, 2, 12);
-        Map("usart1", 0x40013800, Usarts[0], 2, 14);
-        Bus.AddDevice("rcc", 0x40021000, 0x400, Rcc);
-        Bus.AddDevice("flash-interface", 0x40022000, 0x400, FlashInterface);
-        Bus.AddDevice("peripherals", 0x40000000, 0x30000, new RvSparseRegs());
+        // The peripherals sit in 1 KB slots of one bus region.
+        var peripherals = new Peripherals();
+        peripherals.Map(0x40000000, Timers[1], () => Rcc.Enabled(1, 0));
+        peripherals.Map(0x40000400, Timers[2], () => Rcc.Enabled(1, 1));
+        peripherals.Map(0x40000800, Timers[3], () => Rcc.Enabled(1, 2));
+        peripherals.Map(0x40004400, Usarts[1], () => Rcc.Enabled(1, 17));
+        peripherals.Map(0x40004800, Usarts[2], () => Rcc.Enabled(1, 18));
+        peripherals.Map(0x40005400, I2c, () => Rcc.Enabled(1, 21));
+        peripherals.Map(0x40005C00, Usb, () => Rcc.Enabled(1, 23));
+        peripherals.Map(0x40006000, Pma, () => Rcc.Enabled(1, 23));
+        peripherals.Map(0x40010000, Afio, () => Rcc.Enabled(2, 0));
+        peripherals.Map(0x40010400, Exti, null);
+        peripherals.Map(0x40010800, Gpio[0], () => Rcc.Enabled(2, 2));
+        peripherals.Map(0x40010C00, Gpio[1], () => Rcc.Enabled(2, 3));
+        peripherals.Map(0x40011000, Gpio[2], () => Rcc.Enabled(2, 4));
+        peripherals.Map(0x40012400, Adc, () => Rcc.Enabled(2, 9));
+        peripherals.Map(0x40012C00, Timers[0], () => Rcc.Enabled(2, 11));
+        peripherals.Map(0x40013000, Spi, () => Rcc.Enabled(2, 12));
+        peripherals.Map(0x40013800, Usarts[0], () => Rcc.Enabled(2, 14));
+        peripherals.Map(0x40021000, Rcc, null);
+        peripherals.Map(0x40022000, FlashInterface, null);
+        Bus.AddDevice("peripherals", Peripherals.Base, Peripherals.Size, peripherals);
 
         _pc.Attach(Usb);
         _pc.Received += data =>
@@ -111,14 +113,31 @@ public sealed partial class Stm32F103Soc : IArmSoc, IStm32Env
         };
     }
 
-    private void Map(string name, uint at, IRvDevice device, int bus, int bit) =>
-        Bus.AddDevice(name, at, 0x400, new Clocked(device, () => Rcc.Enabled(bus, bit)));
-
-    /// <summary>A peripheral behind its clock enable: while the clock is off it reads 0 and drops writes.</summary>
-    private sealed class Clocked(IRvDevice device, Func<bool> on) : IRvDevice
+    /// <summary>
+    /// The APB and AHB peripherals, one per 1 KB slot, each behind its clock enable: while the clock is
+    /// off it reads 0 and drops writes. A slot no block fills reads back what was written.
+    /// </summary>
+    private sealed class Peripherals : IRvDevice
     {
-        public uint Read(uint offset, int bytes) => on() ? device.Read(offset, bytes) : 0;
-        public void Write(uint offset, uint value, int bytes) { if (on()) device.Write(offset, value, bytes); }
+        public const uint Base = 0x40000000, Size = 0x30000;
+        private readonly (IRvDevice? Device, Func<bool>? On)[] _slots = new (IRvDevice?, Func<bool>?)[Size >> 10];
+        private readonly RvSparseRegs _rest = new();
+
+        public void Map(uint at, IRvDevice device, Func<bool>? on) => _slots[(at - Base) >> 10] = (device, on);
+
+        public uint Read(uint offset, int bytes)
+        {
+            var (device, on) = _slots[offset >> 10];
+            if (device == null) return _rest.Read(offset, bytes);
+            return on == null || on() ? device.Read(offset & 0x3FF, bytes) : 0;
+        }
+
+        public void Write(uint offset, uint value, int bytes)
+        {
+            var (device, on) = _slots[offset >> 10];
+            if (device == null) _rest.Write(offset, value, bytes);
+            else if (on == null || on()) device.Write(offset & 0x3FF, value, bytes);
+        }
     }
 
     public void Attach(ArmCpu cpu, IRvHost host)

@@ -5,7 +5,8 @@ namespace Bastion.Simulation.Mcu.Arm;
 /// board's Serial, so what it sends also reaches the Serial tab). BRR divides the bus clock into
 /// the baud rate; a byte written to DR leaves at once when the line is free, else waits in DR (TXE
 /// clear) for the frame on the line to end; TC sets when the line goes idle. Bytes the board sends
-/// arrive in DR one at a time (RXNE). Interrupts for TXE, TC, RXNE and IDLE as CR1 enables them.
+/// arrive in DR one at a time (RXNE) as the chip advances. Interrupts for TXE, TC, RXNE and IDLE as
+/// CR1 enables them.
 /// </summary>
 public sealed class Stm32Usart : Stm32Block
 {
@@ -52,15 +53,21 @@ public sealed class Stm32Usart : Stm32Block
     /// <summary>The line up to now: the frame in flight ends and the waiting byte follows; a received byte fills an empty DR.</summary>
     public void Advance(double now)
     {
-        while (_sending && now >= _lineFreeAt)
-        {
-            if (_waiting >= 0) { Send((byte)_waiting, _lineFreeAt); _waiting = -1; _sr |= Txe; }
-            else { _sending = false; _sr |= Tc; }
-        }
+        Transmit(now);
         if ((_cr1 & (Ue | Re)) == (Ue | Re) && (_sr & Rxne) == 0 && Soc.Host.UartAvailable(Uart) > 0)
         {
             _dr = (uint)Soc.Host.UartRead(Uart) & 0xFF;
             _sr |= Rxne;
+        }
+    }
+
+    /// <summary>The transmit side up to now: what a program polling SR waits on.</summary>
+    private void Transmit(double now)
+    {
+        while (_sending && now >= _lineFreeAt)
+        {
+            if (_waiting >= 0) { Send((byte)_waiting, _lineFreeAt); _waiting = -1; _sr |= Txe; }
+            else { _sending = false; _sr |= Tc; }
         }
     }
 
@@ -70,14 +77,10 @@ public sealed class Stm32Usart : Stm32Block
     {
         switch (o)
         {
-            case 0x00: Advance(Soc.Now); return _sr;
+            case 0x00: Transmit(Soc.Now); return _sr;
             case 0x04:
-            {
-                uint v = _dr;
                 _sr &= ~(Rxne | 1 << 3);
-                Advance(Soc.Now);
-                return v;
-            }
+                return _dr;
             case 0x08: return _brr;
             case 0x0C: return _cr1;
             case 0x10: return _cr2;
@@ -98,7 +101,7 @@ public sealed class Stm32Usart : Stm32Block
             {
                 if ((_cr1 & (Ue | Te)) != (Ue | Te)) break;
                 double now = Soc.Now;
-                Advance(now);
+                Transmit(now);
                 _sr &= ~Tc;
                 if (!_sending) Send((byte)v, now);
                 else { _waiting = (byte)v; _sr &= ~Txe; }

@@ -3,9 +3,12 @@
 # so the tests need no cross compiler.
 set -e
 cd "$(dirname "$0")"
-for prog in blink serial fault; do
+for prog in blink serial fault periph; do
     arm-none-eabi-gcc -mcpu=cortex-m3 -mthumb -O2 -ffreestanding -nostdlib -T stm32f103.ld \
         -o "$prog.elf" startup.c "$prog.c" -lgcc
     arm-none-eabi-objcopy -O ihex "$prog.elf" "$prog.hex"
     rm "$prog.elf"
 done
+arm-none-eabi-gcc -mcpu=cortex-m3 -mthumb -nostdlib -T stm32f103.ld -o thumb2.elf thumb2.S
+arm-none-eabi-objcopy -O ihex thumb2.elf thumb2.hex
+rm thumb2.elf

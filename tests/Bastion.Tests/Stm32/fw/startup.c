@@ -16,11 +16,14 @@ void Reset_Handler(void)
 void Default_Handler(void) { for (;;) ; }
 void HardFault_Handler(void) __attribute__((weak, alias("Default_Handler")));
 void SysTick_Handler(void) __attribute__((weak, alias("Default_Handler")));
+void EXTI0_IRQHandler(void) __attribute__((weak, alias("Default_Handler")));
+void TIM3_IRQHandler(void) __attribute__((weak, alias("Default_Handler")));
 
-__attribute__((section(".vectors"), used)) void (*const vectors[16])(void) = {
+__attribute__((section(".vectors"), used)) void (*const vectors[16 + 30])(void) = {
     (void (*)(void))&_estack, Reset_Handler, Default_Handler, HardFault_Handler,
     Default_Handler, Default_Handler, Default_Handler, 0, 0, 0, 0,
     Default_Handler, Default_Handler, 0, Default_Handler, SysTick_Handler,
+    [16 + 6] = EXTI0_IRQHandler, [16 + 29] = TIM3_IRQHandler,
 };
 
 /* HSE 8 MHz x 9 by the PLL: 72 MHz core and APB2, APB1 halved, two flash wait states. */
@@ -47,6 +50,14 @@ void usart1_init(uint32_t baud)
 void usart1_put(const char *s)
 {
     for (; *s; s++) { while (!(USART1_SR & (1 << 7))) ; USART1_DR = *s; }
+}
+
+void usart1_number(uint32_t n)
+{
+    char digits[12], *p = digits + sizeof digits;
+    *--p = 0;
+    do *--p = '0' + n % 10; while (n /= 10);
+    usart1_put(p);
 }
 
 int usart1_get(void) { return USART1_SR & (1 << 5) ? (int)USART1_DR : -1; }

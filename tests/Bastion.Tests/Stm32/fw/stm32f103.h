@@ -20,4 +20,5 @@
 void clock_72mhz(void);
 void usart1_init(uint32_t baud);
 void usart1_put(const char *s);
+void usart1_number(uint32_t n);
 int usart1_get(void);

@@ -9,7 +9,7 @@ namespace Bastion.Simulation.Mcu.Arm;
 /// aliased at 0 where it boots, 20 KB of SRAM, the RCC (the 8 MHz HSI and HSE, the PLL and the bus
 /// prescalers), the flash interface (wait states, unlocking, page and mass erase, half-word
 /// programming), GPIO A–C with the AFIO remaps and EXTI, USART1–3, TIM1–4, ADC1, SPI1, I2C1 and the
-/// USB device block, plugged into a <see cref="UsbCore"/> that stands for the PC. A peripheral
+/// USB device block, which the program plugs into the simulated PC. A peripheral
 /// reads 0 and drops writes while its clock is off in the RCC. The blocks this model does not fill
 /// (DMA, RTC, watchdogs, CAN, SPI2, I2C2, ADC2) read back what was written.
 /// </summary>
@@ -27,8 +27,6 @@ public sealed partial class Stm32F103Soc : IArmSoc, IStm32Env
     private double _baseTime;
     private ulong _baseCycles;
     private readonly int[] _pins = new int[48];
-    private readonly UsbCore _pc = new();
-    private double _nextUsbFrame;
     private uint _extiLevels;
 
     public string Name => "STMicroelectronics STM32F103"; public string Isa => "ARMv7-M";
@@ -54,6 +52,7 @@ public sealed partial class Stm32F103Soc : IArmSoc, IStm32Env
     public Stm32I2c I2c { get; }
     public Stm32UsbPma Pma { get; } = new();
     public Stm32UsbDevice Usb { get; }
+    public IUsbDevicePort UsbPort => Usb;
 
     public Stm32F103Soc()
     {
@@ -104,13 +103,6 @@ public sealed partial class Stm32F103Soc : IArmSoc, IStm32Env
         peripherals.Map(0x40021000, Rcc, null);
         peripherals.Map(0x40022000, FlashInterface, null);
         Bus.AddDevice("peripherals", Peripherals.Base, Peripherals.Size, peripherals);
-
-        _pc.Attach(Usb);
-        _pc.Received += data =>
-        {
-            foreach (byte b in data) Host.UartWrite(0, b);
-            Host.SerialPrint(System.Text.Encoding.Latin1.GetString(data));
-        };
     }
 
     /// <summary>
@@ -172,8 +164,6 @@ public sealed partial class Stm32F103Soc : IArmSoc, IStm32Env
         foreach (var t in Timers) t.Reset();
         Adc.Reset(); Spi.Reset(); I2c.Reset(); Usb.Reset();
         foreach (var g in Gpio) g.Reset();
-        _pc.Reset();
-        _nextUsbFrame = now + 1e-3;
         _extiLevels = ExtiInputs();
         UpdateLines();
     }
@@ -212,24 +202,12 @@ public sealed partial class Stm32F103Soc : IArmSoc, IStm32Env
     {
         foreach (var t in Timers) t.Advance(now);
         foreach (var u in Usarts) u.Advance(now);
-        // The PC polls the bus once a millisecond; what is typed goes to the USB serial port once it is open, else to USART1.
-        while (now >= _nextUsbFrame)
-        {
-            _nextUsbFrame += 1e-3;
-            if (_pc.State == UsbHostState.Configured)
-            {
-                var typed = new List<byte>();
-                while (Host.UartAvailable(0) > 0) typed.Add((byte)Host.UartRead(0));
-                _pc.Send(typed.ToArray());
-            }
-            _pc.Frame();
-        }
         UpdateLines();
     }
 
     public double SecondsToNextEvent(double now)
     {
-        double next = Usb.Attached ? Math.Max(0, _nextUsbFrame - now) : double.PositiveInfinity;
+        double next = double.PositiveInfinity;
         foreach (var t in Timers) next = Math.Min(next, t.SecondsToNextEvent(now));
         foreach (var u in Usarts) next = Math.Min(next, u.SecondsToNextEvent(now));
         return next;

@@ -10,11 +10,6 @@ public class DroneRulesTests
 {
     private static double Telemetry(SimulationEngine engine, string key) => engine.LastSolution!.Telemetry[key];
 
-    private static void RunUntil(SimulationEngine engine, double seconds)
-    {
-        for (int frames = 0; engine.CurrentTime < seconds && frames < 5000; frames++) engine.StepFrame();
-    }
-
     [Fact]
     public void TheEscArmsOnlyOnAStopPulseReversesWhenBidirectionalAndDisarmsOnLowVoltageOrLostPulses()
     {

@@ -45,11 +45,6 @@ public class LoraSimulationTests
         return lines;
     }
 
-    private static void RunUntil(SimulationEngine engine, double seconds)
-    {
-        for (int frames = 0; engine.CurrentTime < seconds && frames < 5000; frames++) engine.StepFrame();
-    }
-
     private static LoraWanGatewayDevice Gateway(SimulationEngine engine) => engine.Solver!.Devices.OfType<LoraWanGatewayDevice>().Single();
 
     [Fact]

@@ -18,10 +18,6 @@ public class Rp2040Tests
 
     private static string Hex(string program) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Mcu", "Rp2040", program + ".hex"));
 
-    private static void RunUntil(SimulationEngine engine, double seconds)
-    {
-        for (int frames = 0; engine.CurrentTime < seconds && frames < 5000; frames++) engine.StepFrame();
-    }
 
     [Fact]
     public void BlinkTogglesTheLedNetEveryHundredSysTicks()
@@ -30,15 +26,7 @@ public class Rp2040Tests
             Net("LED", "U1.GP25_LED", "R1.1"), Net("A", "R1.2", "D1.A"), Net("GND", "D1.K"));
         var engine = Load(doc);
 
-        var edges = new List<double>();
-        bool? high = null;
-        while (engine.CurrentTime < 0.65)
-        {
-            engine.StepFrame();
-            bool now = engine.LastSolution!.NetVoltages["LED"] > 1.65;
-            if (high is { } was && was != now) edges.Add(engine.CurrentTime);
-            high = now;
-        }
+        var edges = Edges(engine, "LED", 0.65);
 
         Assert.Null(engine.Mcus.Single().FirmwareError);
         Assert.True(edges.Count >= 5, $"{edges.Count} edges");

@@ -37,31 +37,9 @@ public class SensorRulesTests
     [Fact]
     public void Ds18b20SearchFindsEverySensorOnTheBusAndTheRomAndScratchpadCrcsHold()
     {
-        var doc = Uno("""
-            const int DQ = 2;
+        var doc = Uno(SensorJobsTests.OneWireSketch + """
             uint8_t rom[8], roms[16];
             int lastDiscrepancy = 0; bool lastDevice = false;
-            bool reset1w() {
-              pinMode(DQ, OUTPUT); digitalWrite(DQ, LOW); delayMicroseconds(480);
-              pinMode(DQ, INPUT); delayMicroseconds(70);
-              bool present = digitalRead(DQ) == LOW;
-              delayMicroseconds(410);
-              return present;
-            }
-            void writeBit(int b) {
-              pinMode(DQ, OUTPUT); digitalWrite(DQ, LOW);
-              if (b) { delayMicroseconds(6); pinMode(DQ, INPUT); delayMicroseconds(64); }
-              else { delayMicroseconds(60); pinMode(DQ, INPUT); delayMicroseconds(10); }
-            }
-            int readBit() {
-              pinMode(DQ, OUTPUT); digitalWrite(DQ, LOW); delayMicroseconds(3);
-              pinMode(DQ, INPUT); delayMicroseconds(10);
-              int b = digitalRead(DQ);
-              delayMicroseconds(53);
-              return b;
-            }
-            void writeByte(int v) { for (int i = 0; i < 8; i++) writeBit(v >> i & 1); }
-            int readByte() { int v = 0; for (int i = 0; i < 8; i++) v |= readBit() << i; return v; }
             uint8_t crc8(uint8_t* d, int n) {
               uint8_t crc = 0;
               for (int i = 0; i < n; i++) { crc ^= d[i]; for (int b = 0; b < 8; b++) crc = crc & 1 ? (crc >> 1) ^ 0x8C : crc >> 1; }

@@ -33,7 +33,22 @@ internal static class CircuitBuilder
     /// <summary>Steps frames until the simulated time passes the mark (time that wraps back never gets there).</summary>
     public static void RunUntil(SimulationEngine engine, double seconds)
     {
-        for (int frames = 0; engine.CurrentTime < seconds && frames < 2000; frames++) engine.StepFrame();
+        for (int frames = 0; engine.CurrentTime < seconds && frames < 5000; frames++) engine.StepFrame();
+    }
+
+    /// <summary>The times a net crossed the threshold, seen at the end of each frame, until the mark.</summary>
+    public static List<double> Edges(SimulationEngine engine, string net, double seconds, double threshold = 1.65)
+    {
+        var edges = new List<double>();
+        bool? high = null;
+        while (engine.CurrentTime < seconds)
+        {
+            engine.StepFrame();
+            bool now = engine.LastSolution!.NetVoltages[net] > threshold;
+            if (high is { } was && was != now) edges.Add(engine.CurrentTime);
+            high = now;
+        }
+        return edges;
     }
 
     /// <summary>An engine as the App drives it, with a budget no test machine runs out of.</summary>

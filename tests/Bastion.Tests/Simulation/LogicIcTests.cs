@@ -41,9 +41,6 @@ public class LogicIcTests
     private static string Levels(SimulationEngine engine, params string[] nets)
         => string.Concat(nets.Select(n => High(engine, n) ? '1' : '0'));
 
-    private static SchematicDocument Uno(string sketch, params IEnumerable<PatchOperation>[] rest)
-        => Build([Part("U1", "std:arduino_uno", parameters: new() { ["firmware"] = sketch })], Net("GND", "U1.GND"), rest.SelectMany(r => r));
-
     [Fact]
     public void HalfAdderExampleGivesSumAndCarryForEachInputPair()
     {

@@ -28,15 +28,7 @@ public class Stm32Tests
             Net("LED", "U1.PC13_LED", "R1.1"), Net("A", "R1.2", "D1.A"), Net("GND", "D1.K"));
         var engine = Load(doc);
 
-        var edges = new List<double>();
-        bool? high = null;
-        while (engine.CurrentTime < 0.65)
-        {
-            engine.StepFrame();
-            bool now = engine.LastSolution!.NetVoltages["LED"] > 1.65;
-            if (high is { } was && was != now) edges.Add(engine.CurrentTime);
-            high = now;
-        }
+        var edges = Edges(engine, "LED", 0.65);
 
         Assert.Null(engine.Mcus.Single().FirmwareError);
         Assert.Contains("72 MHz", engine.Mcus.Single().Status);

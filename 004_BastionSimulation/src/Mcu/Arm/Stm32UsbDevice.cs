@@ -17,7 +17,6 @@ public sealed class Stm32UsbDevice : Stm32Block, IUsbDevicePort
     /// </summary>
     ushort _cntr = 0x0003;          // force-reset au demarrage
     ushort _istr, _daddr, _btable, _fnr;
-    int _lastEp, _lastDir;
 
     public Stm32UsbDevice(IStm32Env soc, Stm32UsbPma pma) : base(soc) { _pma = pma; }
 
@@ -26,7 +25,6 @@ public sealed class Stm32UsbDevice : Stm32Block, IUsbDevicePort
         Array.Clear(_ep);
         _cntr = 0x0003;
         _istr = _daddr = _btable = _fnr = 0;
-        _lastEp = _lastDir = 0;
     }
 
     public bool Attached => (_cntr & 0x0003) == 0;
@@ -69,10 +67,9 @@ public sealed class Stm32UsbDevice : Stm32Block, IUsbDevicePort
     /// Only the CTR summary bit is latched here; Istr rebuilds endpoint and direction from the
     /// endpoint registers.
     /// </summary>
-    void Event(int ep, bool dirOut)
+    void Event()
     {
         _istr |= 0x8000;
-        _lastEp = ep; _lastDir = dirOut ? 1 : 0;
         Soc.UpdateLines();
     }
 
@@ -138,7 +135,7 @@ public sealed class Stm32UsbDevice : Stm32Block, IUsbDevicePort
         if (!setup) SetDtog(ep, false, !Dtog(ep, false));
         // Receive goes to NAK so no further packet overwrites the buffer before firmware reads it.
         SetStat(ep, false, 2);
-        Event(ep, dirOut: true);
+        Event();
         return UsbResult.Ack;
     }
 
@@ -167,23 +164,18 @@ public sealed class Stm32UsbDevice : Stm32Block, IUsbDevicePort
         SetDtog(endpoint, true, !data1);
         _ep[endpoint] |= CtrTx;
         SetStat(endpoint, true, 2);
-        Event(endpoint, dirOut: false);
+        Event();
         return UsbResult.Ack;
     }
 
     ushort Istr()
     {
         // The CTR bit, direction and endpoint fields are dropped and recomputed from the endpoint
-        // registers.
+        // registers: the lowest endpoint with a CTR bit, DIR set while its CTR_RX is.
         var value = (ushort)(_istr & 0x7F00);
-        bool anyEp = false;
-        for (int e = 0; e < 8; ++e) if ((_ep[e] & (CtrTx | CtrRx)) != 0) anyEp = true;
-        if (anyEp)
-        {
-            value |= 0x8000;
-            value |= (ushort)(_lastDir << 4);
-            value |= (ushort)_lastEp;
-        }
+        for (int e = 0; e < 8; ++e)
+            if ((_ep[e] & (CtrTx | CtrRx)) != 0)
+                return (ushort)(value | 0x8000 | ((_ep[e] & CtrRx) != 0 ? 0x10 : 0) | e);
         return value;
     }
 

@@ -18,6 +18,6 @@ data += crc.to_bytes(4, 'little')
 open('/tmp/boot2_padded.S', 'w').write('.section .boot2, "ax"\n.byte ' + ','.join(str(b) for b in data) + '\n')
 PY
 $CC /tmp/boot2_padded.S crt0.S blink.c -o /tmp/blink.elf
-for p in serial rom analog fault; do $CC crt0.S $p.c -o /tmp/$p.elf; done
+for p in serial rom analog fault usb; do $CC crt0.S $p.c -o /tmp/$p.elf; done
 $CC rules.S -o /tmp/rules.elf
-for p in blink serial rom analog fault rules; do arm-none-eabi-objcopy -O ihex /tmp/$p.elf $p.hex; done
+for p in blink serial rom analog fault rules usb; do arm-none-eabi-objcopy -O ihex /tmp/$p.elf $p.hex; done

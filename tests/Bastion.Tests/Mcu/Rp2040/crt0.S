@@ -22,7 +22,11 @@
     .word isr_default, isr_default
     vector PendSV_Handler
     vector SysTick_Handler
-    .rept 20
+    .rept 5
+    .word isr_default
+    .endr
+    vector USBCTRL_Handler      /* IRQ 5 */
+    .rept 14
     .word isr_default
     .endr
     vector UART0_Handler        /* IRQ 20 */

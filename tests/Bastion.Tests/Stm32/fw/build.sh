@@ -3,7 +3,7 @@
 # so the tests need no cross compiler.
 set -e
 cd "$(dirname "$0")"
-for prog in blink serial fault periph; do
+for prog in blink serial fault periph usb; do
     arm-none-eabi-gcc -mcpu=cortex-m3 -mthumb -O2 -ffreestanding -nostdlib -T stm32f103.ld \
         -o "$prog.elf" startup.c "$prog.c" -lgcc
     arm-none-eabi-objcopy -O ihex "$prog.elf" "$prog.hex"

@@ -18,12 +18,13 @@ void HardFault_Handler(void) __attribute__((weak, alias("Default_Handler")));
 void SysTick_Handler(void) __attribute__((weak, alias("Default_Handler")));
 void EXTI0_IRQHandler(void) __attribute__((weak, alias("Default_Handler")));
 void TIM3_IRQHandler(void) __attribute__((weak, alias("Default_Handler")));
+void USB_LP_CAN1_RX0_IRQHandler(void) __attribute__((weak));   /* 0 in the table unless a program has one */
 
 __attribute__((section(".vectors"), used)) void (*const vectors[16 + 30])(void) = {
     (void (*)(void))&_estack, Reset_Handler, Default_Handler, HardFault_Handler,
     Default_Handler, Default_Handler, Default_Handler, 0, 0, 0, 0,
     Default_Handler, Default_Handler, 0, Default_Handler, SysTick_Handler,
-    [16 + 6] = EXTI0_IRQHandler, [16 + 29] = TIM3_IRQHandler,
+    [16 + 6] = EXTI0_IRQHandler, [16 + 20] = USB_LP_CAN1_RX0_IRQHandler, [16 + 29] = TIM3_IRQHandler,
 };
 
 /* HSE 8 MHz x 9 by the PLL: 72 MHz core and APB2, APB1 halved, two flash wait states. */

@@ -52,20 +52,7 @@ public class Rp2040Tests
     [Fact]
     public void UsbCdcPortGreetsOnceOpenAndEchoesWhatItReceives()
     {
-        var engine = Load(Pico("usb"), speed: 10);
-        var lines = new List<string>();
-        engine.McuSerialLine += (_, line) => lines.Add(line);
-
-        // The host enumerates the device and raises DTR; the firmware greets on that. Text typed before the
-        // port opens waits for it and goes out in the frame the greeting is read, while the greeting is still unsent.
-        foreach (byte b in "early\n"u8) engine.Mcus[0].UartReceive(0, b);
-        RunUntil(engine, 0.5);
-        Assert.Equal(["hello from the pico over usb", "early"], lines);
-        foreach (byte b in "usb\n"u8) engine.Mcus[0].UartReceive(0, b);
-        RunUntil(engine, engine.CurrentTime + 0.05);
-
-        Assert.Null(engine.Mcus.Single().FirmwareError);
-        Assert.Equal(["hello from the pico over usb", "early", "usb"], lines);
+        UsbSerialGreetsAndEchoes(Pico("usb"), "hello from the pico over usb");
     }
 
     [Fact]

@@ -51,6 +51,26 @@ internal static class CircuitBuilder
         return edges;
     }
 
+    /// <summary>
+    /// A board whose firmware is a USB CDC device: the host enumerates it and raises DTR, and the firmware
+    /// greets on that. Text typed before the port opens waits for it and goes out in the frame the greeting
+    /// is read; text typed after comes back at once.
+    /// </summary>
+    public static void UsbSerialGreetsAndEchoes(SchematicDocument doc, string greeting)
+    {
+        var engine = Load(doc, speed: 10);
+        var lines = new List<string>();
+        engine.McuSerialLine += (_, line) => lines.Add(line);
+        foreach (byte b in "early\n"u8) engine.Mcus[0].UartReceive(0, b);
+        RunUntil(engine, 0.5);
+        Assert.Equal([greeting, "early"], lines);
+        foreach (byte b in "usb\n"u8) engine.Mcus[0].UartReceive(0, b);
+        RunUntil(engine, engine.CurrentTime + 0.05);
+
+        Assert.Null(engine.Mcus.Single().FirmwareError);
+        Assert.Equal([greeting, "early", "usb"], lines);
+    }
+
     /// <summary>An engine as the App drives it, with a budget no test machine runs out of.</summary>
     public static SimulationEngine Load(SchematicDocument doc, double speed = 1.0)
     {

@@ -55,20 +55,7 @@ public class Stm32Tests
     [Fact]
     public void UsbCdcPortGreetsOnceOpenAndEchoesWhatItReceives()
     {
-        var engine = Load(BluePill(Hex("usb")), speed: 10);
-        var lines = new List<string>();
-        engine.McuSerialLine += (_, line) => lines.Add(line);
-
-        // The host enumerates the device and raises DTR; the firmware greets on that. Text typed before the
-        // port opens waits for it and goes out in the frame the greeting is read, while the greeting is still unsent.
-        foreach (byte b in "early\n"u8) engine.Mcus[0].UartReceive(0, b);
-        RunUntil(engine, 0.5);
-        Assert.Equal(["hello from the blue pill over usb", "early"], lines);
-        foreach (byte b in "usb\n"u8) engine.Mcus[0].UartReceive(0, b);
-        RunUntil(engine, engine.CurrentTime + 0.05);
-
-        Assert.Null(engine.Mcus.Single().FirmwareError);
-        Assert.Equal(["hello from the blue pill over usb", "early", "usb"], lines);
+        UsbSerialGreetsAndEchoes(BluePill(Hex("usb")), "hello from the blue pill over usb");
     }
 
     [Fact]

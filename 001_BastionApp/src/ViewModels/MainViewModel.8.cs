@@ -45,6 +45,18 @@ public partial class MainViewModel
                 CurrentSchematic.Nets.FirstOrDefault(n => n.Id == pin.ConnectedNetId)?.Name));
     }
 
+    /// <summary>The Properties panel's Value box: the engine reads the value when it loads, as it does parameters.</summary>
+    public string SelectedComponentValue
+    {
+        get => SelectedComponent?.Value ?? "";
+        set
+        {
+            if (SelectedComponent is null || SelectedComponent.Value == value) return;
+            SelectedComponent.Value = value;
+            OnParameterEdited();
+        }
+    }
+
     /// <summary>The engine reads parameters when it loads, so an edit reloads it.</summary>
     private void OnParameterEdited()
     {
@@ -93,8 +105,12 @@ public partial class MainViewModel
         LogicAnalyzer.Source.Capture();
     }
 
-    /// <summary>Another sheet: the analyzer's channels watch its nets at once.</summary>
-    partial void OnCurrentSchematicChanged(SchematicDocument value) => ChooseLogicChannels();
+    /// <summary>Another sheet: the analyzer's channels watch its nets at once, and the samples go with the old sheet.</summary>
+    partial void OnCurrentSchematicChanged(SchematicDocument value)
+    {
+        LogicAnalyzer.Clear();
+        ChooseLogicChannels();
+    }
 
     private void ChooseLogicChannels()
     {

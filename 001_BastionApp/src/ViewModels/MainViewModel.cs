@@ -15,6 +15,7 @@ public partial class MainViewModel : ObservableObject
     private readonly GoogleDriveSyncService _syncService;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(SelectedComponentValue))]
     private ComponentInstance? _selectedComponent;
 
     [ObservableProperty]

@@ -67,7 +67,7 @@ public class AiCoPilotService
                 Reply = "⏱ Advanced simulation by one discrete time step (10µs)."
             };
         }
-        if (lower.Contains("verify spice") || lower.Contains("run spice") || lower.Contains("check physics") || lower.Contains("physics lint") || lower.Contains("drc") || lower.Contains("check violations"))
+        if (lower.Contains("verify spice") || lower.Contains("with spice") || lower.Contains("run spice") || lower.Contains("check physics") || lower.Contains("physics lint") || lower.Contains("drc") || lower.Contains("check violations"))
         {
             return new AiCoPilotExecutionResult
             {

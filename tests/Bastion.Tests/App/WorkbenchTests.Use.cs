@@ -43,6 +43,20 @@ public partial class WorkbenchTests
     }
 
     [AvaloniaFact]
+    public async Task A_value_typed_into_properties_while_running_reaches_the_simulation()
+    {
+        var (window, vm) = Open();
+        vm.ToggleSimulation();
+        vm.SelectedComponent = vm.CurrentSchematic.Components.Single(c => c.Id == "R1");
+        window.UpdateLayout();
+        window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Text == "150").Text = "10";
+
+        await Until(() => vm.SimulationEngine.LastSolution?.NetVoltages.GetValueOrDefault("LED_A") > 2.1);   // 2.0 V at 150 Ω
+        vm.ToggleSimulation();
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void Undo_of_a_patch_keeps_a_part_moved_after_it()
     {
         var (window, vm) = Open(example: false);

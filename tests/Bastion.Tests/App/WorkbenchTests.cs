@@ -183,6 +183,8 @@ public partial class WorkbenchTests
         Assert.Contains(vm.Bom.Items, i => i.ComponentIds.Contains("C1"));
         await Until(() => vm.LogTerminal.FilteredEntries.Any(e => e.Message == "Placed Ceramic Capacitor (C1)"));
         vm.ToggleSimulation();
+        vm.OnOpenSheetRequested(Path.Combine(RepoRoot(), "examples", "voltage_divider.eda.json"));
+        Assert.Empty(vm.LogicAnalyzer.Analyzer.Samples);                         // they go with the old sheet
         window.Close();
     }
 
@@ -201,6 +203,20 @@ public partial class WorkbenchTests
         Assert.Equal(before + 1, vm.CurrentSchematic.Components.Count);
         Assert.Contains(vm.CurrentSchematic.Components, c => c.Value == "4.7k");
         Assert.True(vm.CanUndo);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Verify_with_spice_from_the_quick_action_or_typed_reports_the_check()
+    {
+        var (window, vm) = Open();
+        var quick = window.GetVisualDescendants().OfType<Button>().Single(b => "Verify with SPICE".Equals(b.Content));
+        foreach (var prompt in new[] { (string)quick.CommandParameter!, "verify with SPICE" })
+        {
+            vm.Chat.InputText = prompt;
+            await vm.Chat.SendMessageCommand.ExecuteAsync(null);
+            Assert.Contains("Physics Verification Passed", vm.Chat.Messages.Last().Content);
+        }
         window.Close();
     }
 

@@ -93,6 +93,7 @@ public static partial class StandardLibraryCatalog
         ["std:i2c_gpio_expander"] = "std:mcp23017",
         ["std:io_expander"] = "std:mcp23017",
         ["std:timer_555"] = "std:ne555",
+        ["std:timer_ne555"] = "std:ne555",
         ["std:555"] = "std:ne555",
         ["std:opamp_lm358"] = "std:lm358",
         ["std:7805"] = "std:lm7805",

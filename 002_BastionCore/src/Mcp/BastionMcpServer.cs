@@ -94,9 +94,13 @@ namespace Bastion.Core.Mcp
         /// </summary>
         public Action<Action>? DocumentThread { get; set; }
 
-        /// <summary>The tools that edit the document themselves rather than through a host handler.</summary>
+        /// <summary>
+        /// The tools that edit the document themselves rather than through a host handler, and those
+        /// that read it, which would otherwise walk it while an edit changes it.
+        /// </summary>
         private static readonly HashSet<string> DocumentTools =
-            ["place_component", "batch_modify_components", "route_net", "edit_wire", "apply_json_patch", "set_interactive_stimulus", "file_operation"];
+            ["place_component", "batch_modify_components", "route_net", "edit_wire", "apply_json_patch", "set_interactive_stimulus", "file_operation",
+             "get_canvas_state", "get_bom", "export_artifact", "run_spice_verification", "run_ngspice", "cross_check_solvers"];
 
         public BastionMcpServer()
         {
@@ -270,7 +274,7 @@ namespace Bastion.Core.Mcp
                     "resources/list" => CreateRpcResult(id, new { resources = GetResourceDefinitions() }),
 
                     "resources/read" => root.TryGetProperty("params", out var p) && p.TryGetProperty("uri", out var uriProp)
-                        ? ReadResource(id, uriProp.GetString() ?? "")
+                        ? OnDocumentThread(() => ReadResource(id, uriProp.GetString() ?? ""))
                         : CreateRpcError(id, -32602, "Missing 'uri' parameter in resources/read"),
 
                     "tools/list" => CreateRpcResult(id, new { tools = GetToolDefinitions() }),
@@ -524,9 +528,14 @@ namespace Bastion.Core.Mcp
 
         private string ExecuteToolCall(System.Text.Json.JsonElement id, string toolName, System.Text.Json.JsonElement args)
         {
-            if (DocumentThread is null || !DocumentTools.Contains(toolName)) return RunToolCall(id, toolName, args);
+            return DocumentTools.Contains(toolName) ? OnDocumentThread(() => RunToolCall(id, toolName, args)) : RunToolCall(id, toolName, args);
+        }
+
+        private string OnDocumentThread(Func<string> call)
+        {
+            if (DocumentThread is null) return call();
             string reply = "";
-            DocumentThread(() => reply = RunToolCall(id, toolName, args));
+            DocumentThread(() => reply = call());
             return reply;
         }
 
@@ -554,25 +563,11 @@ namespace Bastion.Core.Mcp
                             ? des.GetString()!
                             : ReferenceDesignatorService.GenerateNextDesignator(doc, prefix);
 
-                        var instance = new ComponentInstance
-                        {
-                            Id = designator,
-                            DefinitionId = defId,
-                            Name = def?.Name ?? "Component",
-                            Value = value ?? def?.DefaultValue ?? "",
-                            Position = new Point2D(x, y),
-                            Rotation = rot,
-                            CustomLabel = label ?? ""
-                        };
-
-                        // Copy pins
-                        if (def != null)
-                        {
-                            foreach (var pin in def.Pins)
-                            {
-                                instance.Pins.Add(new PinInstance { PinId = pin.PinId, Name = pin.Name, ConnectedNetId = null });
-                            }
-                        }
+                        // Built as the palette builds it: the pins with their places and types, and the parameters.
+                        var instance = def?.CreateInstance(designator, new Point2D(x, y), rot)
+                            ?? new ComponentInstance { Id = designator, DefinitionId = defId, Name = "Component", Position = new Point2D(x, y), Rotation = rot };
+                        instance.Value = value ?? def?.DefaultValue ?? "";
+                        instance.CustomLabel = label ?? "";
 
                         doc.Components.Add(instance);
                         SaveDocument(doc);

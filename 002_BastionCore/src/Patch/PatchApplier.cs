@@ -8,9 +8,9 @@ namespace Bastion.Core.Patch;
 /// <summary>
 /// Applies a patch to a schematic as one unit: when any operation fails, the document is put
 /// back as it was and the result reports the failure. A successful result carries an inverse
-/// patch that restores the parts, nets, probes and notes this patch changed, added or removed,
-/// and nothing else, so edits made since outside patches stay; the editor keeps it for undo, and
-/// applying that inverse yields the redo patch in turn.
+/// patch that restores the parts, pins' nets, nets, probes and notes this patch changed, added or
+/// removed, and nothing else, so edits made since outside patches stay; the editor keeps it for
+/// undo, and applying that inverse yields the redo patch in turn.
 /// </summary>
 public static class PatchApplier
 {
@@ -134,7 +134,9 @@ public static class PatchApplier
     /// <summary>
     /// Puts each named pin on the net found by NetId (or else NetName), creating the net when
     /// neither exists. A pin that already sits on another net brings that whole net along, since
-    /// joining one pin of a net joins all of it.
+    /// joining one pin of a net joins all of it. Each connection is drawn as a straight wire from pin
+    /// to pin, as route_net draws one: from each named pin to the next, and a lone pin from the
+    /// first pin already on the net.
     /// </summary>
     private static void ConnectNet(SchematicDocument doc, PatchOperation op, PatchResult result)
     {
@@ -153,6 +155,10 @@ public static class PatchApplier
             doc.Nets.Add(net);
         }
 
+        var firstNode = endpoints.Count == 1 ? net.Nodes.FirstOrDefault() : null;
+        var firstComp = doc.Components.FirstOrDefault(c => c.Id == firstNode?.ComponentId);
+        var firstPin = firstComp?.Pins.FirstOrDefault(p => p.PinId == firstNode!.PinId);
+        Point2D? last = firstPin is null ? null : firstComp!.GetAbsolutePinPosition(firstPin);
         foreach (var endpoint in endpoints)
         {
             var comp = FindComponent(doc, endpoint.ComponentId);
@@ -174,6 +180,9 @@ public static class PatchApplier
             }
             if (!net.Nodes.Contains(node)) net.Nodes.Add(node);
             pin.ConnectedNetId = net.Id;
+            var at = comp.GetAbsolutePinPosition(pin);
+            if (last != null) net.Segments.Add(new WireSegment { Id = $"seg_{Guid.NewGuid():N}"[..8], X1 = last.X, Y1 = last.Y, X2 = at.X, Y2 = at.Y });
+            last = at;
             if (!result.AffectedComponentIds.Contains(comp.Id)) result.AffectedComponentIds.Add(comp.Id);
         }
     }
@@ -196,7 +205,8 @@ public static class PatchApplier
 
     /// <summary>
     /// Puts back the snapshot's parts, nets, probes and notes; with <paramref name="touched"/>,
-    /// only the ones it names (an object the snapshot lacks is removed), each at its old place.
+    /// only the ones it names (an object the snapshot lacks is removed), each at its old place, and
+    /// the nets of the pins it names.
     /// </summary>
     private static void Restore(SchematicDocument doc, string snapshot, List<string>? touched = null)
     {
@@ -214,6 +224,9 @@ public static class PatchApplier
         Put(doc.Nets, old.Nets, n => "net:" + n.Id, keys);
         Put(doc.Probes, old.Probes, p => "probe:" + p.Id, keys);
         Put(doc.Annotations, old.Annotations, a => "note:" + a.Id, keys);
+        foreach (var comp in doc.Components)
+            foreach (var pin in comp.Pins.Where(p => keys.Contains($"pin:{comp.Id}.{p.PinId}")))
+                pin.ConnectedNetId = old.Components.FirstOrDefault(c => c.Id == comp.Id)?.Pins.FirstOrDefault(p => p.PinId == pin.PinId)?.ConnectedNetId;
     }
 
     private static void Put<T>(List<T> list, List<T> old, Func<T, string> key, HashSet<string> keys)
@@ -223,21 +236,37 @@ public static class PatchApplier
             if (keys.Contains(key(old[i]))) list.Insert(Math.Min(i, list.Count), old[i]);
     }
 
-    /// <summary>The keys ("component:R1", "net:GND", …) of what differs between two states of a document.</summary>
+    /// <summary>
+    /// The keys ("component:R1", "pin:U1.D6", "net:GND", …) of what differs between two states of a
+    /// document. A pin put on or taken off a net is keyed by itself, not as a change of its part, so
+    /// that undo takes back the pin's net and keeps a move of the part made since.
+    /// </summary>
     private static List<string> Touched(SchematicDocument before, SchematicDocument after) =>
     [
-        .. Changed(before.Components, after.Components, c => "component:" + c.Id),
+        .. Changed(before.Components, after.Components, c => "component:" + c.Id, WithoutNets),
+        .. Changed(Pins(before), Pins(after), p => p.Key, p => p.Value),
         .. Changed(before.Nets, after.Nets, n => "net:" + n.Id),
         .. Changed(before.Probes, after.Probes, p => "probe:" + p.Id),
         .. Changed(before.Annotations, after.Annotations, a => "note:" + a.Id),
     ];
 
-    private static IEnumerable<string> Changed<T>(List<T> before, List<T> after, Func<T, string> key)
+    private static IEnumerable<KeyValuePair<string, string?>> Pins(SchematicDocument doc) =>
+        doc.Components.SelectMany(c => c.Pins, (c, p) => KeyValuePair.Create($"pin:{c.Id}.{p.PinId}", p.ConnectedNetId));
+
+    private static string WithoutNets(ComponentInstance comp)
     {
-        var was = new Dictionary<string, string>();
-        var now = new Dictionary<string, string>();
-        foreach (var x in before) was[key(x)] = JsonSerializer.Serialize(x);
-        foreach (var x in after) now[key(x)] = JsonSerializer.Serialize(x);
+        var node = JsonSerializer.SerializeToNode(comp)!;
+        foreach (var pin in node["pins"]!.AsArray()) pin!.AsObject().Remove("connectedNetId");
+        return node.ToJsonString();
+    }
+
+    private static IEnumerable<string> Changed<T>(IEnumerable<T> before, IEnumerable<T> after, Func<T, string> key, Func<T, string?>? value = null)
+    {
+        value ??= x => JsonSerializer.Serialize(x);
+        var was = new Dictionary<string, string?>();
+        var now = new Dictionary<string, string?>();
+        foreach (var x in before) was[key(x)] = value(x);
+        foreach (var x in after) now[key(x)] = value(x);
         return was.Keys.Union(now.Keys).Where(k => was.GetValueOrDefault(k) != now.GetValueOrDefault(k));
     }
 

@@ -60,8 +60,8 @@ public class PatchOperation
     public string? Snapshot { get; set; }
 
     /// <summary>
-    /// RESTORE only: the keys ("component:R1", "net:GND", "probe:P1", "note:N1") of the objects put
-    /// back from the snapshot; without it, all of them are.
+    /// RESTORE only: the keys ("component:R1", "pin:U1.D6", "net:GND", "probe:P1", "note:N1") of the
+    /// objects (a pin: its net) put back from the snapshot; without it, all of them are.
     /// </summary>
     [JsonPropertyName("touched")]
     public List<string>? Touched { get; set; }

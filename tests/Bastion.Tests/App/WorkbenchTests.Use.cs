@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AvaloniaEdit;
 using Bastion.Core.Library;
@@ -43,13 +44,13 @@ public partial class WorkbenchTests
     }
 
     [AvaloniaFact]
-    public void Undo_of_a_patch_keeps_a_part_moved_after_it()
+    public void Undo_of_a_patch_keeps_a_part_moved_after_it_and_takes_back_its_pin_the_patch_wired()
     {
         var (window, vm) = Open(example: false);
         var canvas = window.FindControl<SchematicCanvas>("CanvasControl")!;
         vm.NewSheet();
         vm.DropComponentAtCenter(StandardLibraryCatalog.FindById("std:resistor"));
-        vm.ApplyPatch(new SchematicPatchDocument { Operations = [Part("C9", "std:capacitor")] });
+        vm.ApplyPatch(new SchematicPatchDocument { Operations = [Part("C9", "std:capacitor"), .. Net("N9", "C9.1", "R1.1")] });
         var r1 = vm.CurrentSchematic.Components.Single(c => c.Id == "R1");
         var start = r1.Position;
         Drag(window, canvas, (start.X, start.Y + 3), (start.X, start.Y + 43));
@@ -59,6 +60,7 @@ public partial class WorkbenchTests
 
         Assert.DoesNotContain(vm.CurrentSchematic.Components, c => c.Id == "C9");
         Assert.Equal(start.Y + 40, vm.CurrentSchematic.Components.Single(c => c.Id == "R1").Position.Y);
+        Assert.Null(vm.CurrentSchematic.Components.Single(c => c.Id == "R1").Pins.Single(p => p.PinId == "1").ConnectedNetId);
         window.Close();
     }
 
@@ -96,6 +98,24 @@ public partial class WorkbenchTests
         string reply = vm.Settings.McpServer.ProcessJsonRpc("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"read_virtual_instrument\"," +
             "\"arguments\":{\"instrument\":\"logic_analyzer\",\"channelIndex\":0,\"sampleCount\":" + shown.Count + "}}}");
         Assert.Equal(shown, ToolResult(reply).GetProperty("samples").EnumerateArray().Select(e => e.GetInt32()));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Mcp_read_tools_and_resources_read_the_circuit_on_the_ui_thread_where_edits_change_it()
+    {
+        var (window, vm) = Open();
+        var server = vm.Settings.McpServer;
+        var provider = server.DocumentProvider!;
+        var onUiThread = new List<bool>();
+        server.DocumentProvider = () => { onUiThread.Add(Dispatcher.UIThread.CheckAccess()); return provider(); };
+        await Task.Run(() =>
+        {
+            foreach (string tool in new[] { "get_canvas_state", "get_bom" })
+                server.ProcessJsonRpc("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"" + tool + "\",\"arguments\":{}}}");
+            server.ProcessJsonRpc("""{"jsonrpc":"2.0","id":2,"method":"resources/read","params":{"uri":"bastion://schematic/current"}}""");
+        });
+        Assert.Equal([true, true, true], onUiThread);
         window.Close();
     }
 

@@ -221,8 +221,9 @@ public partial class WorkbenchTests
 
             Assert.Contains("serverInfo", await Post("""{"jsonrpc":"2.0","id":1,"method":"initialize","params":{}}"""));
             Assert.Contains("place_component", await Post("""{"jsonrpc":"2.0","id":2,"method":"tools/list"}"""));
-            await Post(PlaceCall(3, "std:led_green"));
-            Assert.Contains(vm.CurrentSchematic.Components, c => c.DefinitionId == "std:led_green");
+            await Post(PlaceCall(3, "std:lorawan_rak3172"));
+            var placed = vm.CurrentSchematic.Components.Single(c => c.DefinitionId == "std:lorawan_rak3172");
+            Assert.Equal(StandardLibraryCatalog.FindById("std:lorawan_rak3172")!.Pins.Select(p => p.RelativePosition), placed.Pins.Select(p => p.RelativePosition));
             string badPatch = "{\"jsonrpc\":\"2.0\",\"id\":4,\"method\":\"tools/call\",\"params\":{\"name\":\"apply_json_patch\",\"arguments\":" +
                 "{\"operations\":[{\"op\":\"ADD_COMPONENT\",\"id\":\"X1\",\"definitionId\":\"std:nope\"}]}}}";
             Assert.Contains("\\u0022success\\u0022:false", await Post(badPatch));

@@ -35,7 +35,7 @@ public class SchematicSerializerTests
             Assert.Equal(0.25, loaded.Components[0].PotentiometerPosition);
             var net = Assert.Single(loaded.Nets);
             Assert.Equal(doc.Nets[0].Nodes, net.Nodes);
-            Assert.Equal((120.0, 185.0), (net.Segments[0].X1, net.Segments[0].X2));
+            Assert.Equal((120.0, 185.0), (net.Segments[^1].X1, net.Segments[^1].X2));   // after the wire the patch drew
             Assert.Equal(new Point2D(150, 80), net.Junctions[0]);
             Assert.Equal("N1", loaded.Components[1].Pins.Single(p => p.PinId == "A").ConnectedNetId);
             Assert.Equal(ElectricalType.Passive, loaded.Components[1].Pins[0].ElectricalType);

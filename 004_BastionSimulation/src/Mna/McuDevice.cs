@@ -423,6 +423,8 @@ public sealed partial class McuDevice : CircuitDevice, IRvHost, INonlinearDevice
     {
         SketchProgram sketch => sketch.Now,
         RiscVProgram core => core.Soc.Now,
+        AvrProgram avr => avr.Chip.Now,
+        ArmProgram arm => arm.Soc.Now,
         _ => Now,
     };
 

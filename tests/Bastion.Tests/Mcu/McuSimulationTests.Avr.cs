@@ -75,6 +75,19 @@ public partial class McuSimulationTests
     }
 
     [Fact]
+    public void Ws2812HexLightsTheColourSent()
+    {
+        // Its bits are high pulses of 0.4 and 0.9 µs, timed by the core's clock, not the step's.
+        var doc = Uno(Firmware("ws2812.hex"), Parts(Part("D1", "std:ws2812")),
+            Net("VCC", "U1.5V", "D1.VDD"), Net("GND", "D1.GND"), Net("DIN", "U1.D7", "D1.DIN"));
+        var engine = Load(doc);
+
+        RunUntil(engine, 0.01);
+
+        Assert.Equal("#C04010", doc.Components.Single(c => c.Id == "D1").Parameters["hexColor"]);
+    }
+
+    [Fact]
     public void MegaHexReadsAndCallsAbove64KiB()
     {
         var engine = Load(Build([Part("U1", "std:arduino_mega", parameters: new() { ["firmware"] = Firmware("mega_far.hex") })], Net("GND", "U1.GND")));

@@ -13,6 +13,7 @@ while read name mcu extra; do
 done <<END
 blink atmega328p
 adc_lcd atmega328p
+ws2812 atmega328p
 mega_far atmega2560 -Wl,--section-start=.fartable=0x10000 -Wl,--section-start=.fartext=0x10100
 END
 

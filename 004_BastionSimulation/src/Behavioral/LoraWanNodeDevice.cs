@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Globalization;
 using System.Text;
 using Bastion.Core.Diagnostics;
 using Bastion.Core.Models;
@@ -95,7 +94,7 @@ public abstract class LoraWanNodeDevice : CircuitDevice, IUARTDevice, IUartWired
     protected virtual void LoadSettings()
     {
         if (Component is null) return;
-        string Text(string key) => Component.Parameters.TryGetValue(key, out var v) ? Convert.ToString(v, CultureInfo.InvariantCulture)?.Trim() ?? "" : "";
+        string Text(string key) => MnaSolver.Text(Component, key).Trim();
         byte[] Hex(string key, int length) => TryHex(Text(key), length) ?? new byte[length];
         Region = LoraWanRegion.Parse(Text("region"));
         DevEui = Hex("devEui", 8);

@@ -27,7 +27,7 @@ public sealed class SikRadioDevice : SerialModuleDevice, ITelemetrySource
     public override void BeginFrame()
     {
         if (Component is null) return;
-        NetworkId = Convert.ToString(Component.Parameters.GetValueOrDefault("networkId"), System.Globalization.CultureInfo.InvariantCulture)?.Trim() ?? "";
+        NetworkId = MnaSolver.Text(Component, "networkId").Trim();
         FrequencyMHz = MnaSolver.Param(Component, "frequencyMHz", 433);
         TxPowerDbm = MnaSolver.Param(Component, "txPowerDbm", 20);
         DistanceM = MnaSolver.Param(Component, "distanceM", 100);

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text;
 using Bastion.Simulation.Mna;
 
@@ -53,7 +52,7 @@ public sealed class Sim800lDevice : SerialModuleDevice, ITelemetrySource
         _simPresent = MnaSolver.Flag(Component, "simPresent", true);
         _signalDbm = MnaSolver.Param(Component, "signalDbm", -75);
         _delay = MnaSolver.Param(Component, "registrationDelayS", 6);
-        _operator = Convert.ToString(Component.Parameters.GetValueOrDefault("operator"), CultureInfo.InvariantCulture) ?? "";
+        _operator = MnaSolver.Text(Component, "operator");
     }
 
     public override void UpdateState(double[] solution, double dt)

@@ -214,7 +214,8 @@ public sealed partial class MnaSolver
         return false;
     }
 
-    private static string Text(ComponentInstance c, string key)
+    /// <summary>A text parameter: the instance's own, else its catalog default (as <see cref="Param"/>), else empty.</summary>
+    public static string Text(ComponentInstance c, string key)
         => Convert.ToString(RawParam(c, key), CultureInfo.InvariantCulture) ?? "";
 
     /// <summary>A bus address from the part's "i2cAddress" (or "address", or the "interface" text, "I2C (0x27)").</summary>

@@ -65,6 +65,20 @@ public class LoraSimulationTests
     }
 
     [Fact]
+    public void ARak3172PlacedWithoutItsOwnParametersJoinsWithTheCatalogKeys()
+    {
+        var doc = Node(Echo("""Serial1.print("AT+JOIN\r\n");""", ""), "std:lorawan_rak3172");
+        doc.Components.Single(c => c.Id == "LW1").Parameters.Clear();   // as place_component or an older sheet leaves it
+        var engine = Load(doc, speed: 100);
+
+        var lines = Lines(engine);
+        RunUntil(engine, 7);
+
+        Assert.Equal(["OK", "+EVT:JOINED"], lines);
+        Assert.Equal(1, Gateway(engine).Gateway.Joins);
+    }
+
+    [Fact]
     public void AWrongAppKeyIsDeniedAndAReplayedFrameCounterRefused()
     {
         const string nwk = "0123456789ABCDEF0123456789ABCDEF", app = "FEDCBA9876543210FEDCBA9876543210";

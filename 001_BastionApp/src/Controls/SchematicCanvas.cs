@@ -815,9 +815,9 @@ public partial class SchematicCanvas : Control
                 // The first click of the pair has already selected the part and started a drag.
                 if (e.ClickCount >= 2 && compHit.DefinitionId.Contains("switch", StringComparison.OrdinalIgnoreCase))
                 {
-                    // The new state is the inverse of what the solver reads, so the toggle agrees
-                    // with the simulation's view of the switch.
-                    compHit.SwitchState = !MnaSolver.IsSwitchOpen(compHit);
+                    // The new state is the inverse of what the solver reads, written to the "state"
+                    // that Properties and MCP also set, so the last change from any of them holds.
+                    compHit.Parameters["state"] = MnaSolver.IsSwitchOpen(compHit) ? "Closed" : "Open";
                     SelectedComponent = compHit;
                     ComponentSelected?.Invoke(compHit);
                     _isDraggingComponent = false;

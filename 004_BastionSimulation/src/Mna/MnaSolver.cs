@@ -233,18 +233,18 @@ public sealed partial class MnaSolver
             : fallback;
 
     /// <summary>
-    /// Whether a switch or push button is open. Once the canvas has toggled it, SwitchState holds
-    /// that (the canvas sets it to the inverse of this, so true is open); before, the catalog's
-    /// "state" parameter ("Open", "Closed"); without either, open, as a push button rests.
+    /// Whether a switch or push button is open: its "state" parameter ("Open", "Closed"), which the
+    /// canvas toggle, the Properties panel and MCP all set, so the last of them decides; else the
+    /// SwitchState of a sheet saved before (true is open); without either, open, as a push button rests.
     /// </summary>
     public static bool IsSwitchOpen(ComponentInstance comp)
     {
-        if (comp.Parameters.ContainsKey("switchState")) return comp.SwitchState;
         if (comp.Parameters.TryGetValue("state", out var s) && s is not null)
         {
             var t = Convert.ToString(s, CultureInfo.InvariantCulture)?.Trim().ToLowerInvariant();
             return t is not ("closed" or "close" or "on" or "pressed" or "true" or "1");
         }
+        if (comp.Parameters.ContainsKey("switchState")) return comp.SwitchState;
         return true;
     }
 }

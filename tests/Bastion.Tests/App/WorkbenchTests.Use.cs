@@ -100,6 +100,39 @@ public partial class WorkbenchTests
     }
 
     [AvaloniaFact]
+    public void A_switch_double_clicked_on_the_canvas_then_set_over_mcp_follows_the_mcp_value()
+    {
+        var (window, vm) = Open(example: false);
+        var canvas = window.FindControl<SchematicCanvas>("CanvasControl")!;
+        vm.NewSheet();
+        vm.ApplyPatch(new SchematicPatchDocument
+        {
+            Operations = [Part("V1", "std:dc_voltage_source", "5V", new() { ["voltage"] = 5.0 }), Part("SW1", "std:spst_switch"), Part("R1", "std:resistor", "1k"),
+                .. Net("GND", "V1.-", "R1.2"), .. Net("VCC", "V1.+", "SW1.1"), .. Net("LOAD", "SW1.2", "R1.1")],
+        });
+        var sw = vm.CurrentSchematic.Components.Single(c => c.Id == "SW1");
+        double Frame()
+        {
+            window.KeyPress(Key.F6, RawInputModifiers.None, PhysicalKey.F6, null);
+            return vm.SimulationEngine.LastSolution!.NetVoltages["LOAD"];
+        }
+        vm.FitToView();   // the view an earlier test left may not show it
+        var at = OnWindow(window, canvas, sw.Position.X, sw.Position.Y);
+        for (int i = 0; i < 2; i++)
+        {
+            window.MouseDown(at, MouseButton.Left, RawInputModifiers.None);
+            window.MouseUp(at, MouseButton.Left, RawInputModifiers.None);
+        }
+        Assert.Equal(5.0, Frame(), 0.01);
+
+        vm.Settings.McpServer.ProcessJsonRpc("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"set_interactive_stimulus\"," +
+            "\"arguments\":{\"target\":\"SW1\",\"parameters\":{\"state\":\"Open\"}}}}");
+
+        Assert.Equal(0.0, Frame(), 0.01);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void Write_firmware_code_sets_the_editor_language_and_keeps_the_code()
     {
         var (window, vm) = Open();

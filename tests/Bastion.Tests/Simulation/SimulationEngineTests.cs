@@ -85,9 +85,9 @@ public class SimulationEngineTests
         double Frame() { engine.StepFrame(); return engine.LastSolution!.NetVoltages["LOAD"]; }
 
         Assert.Equal(0.0, Frame(), 1e-3);
-        sw.SwitchState = !MnaSolver.IsSwitchOpen(sw);   // the canvas double-click
+        sw.Parameters["state"] = "Closed";   // as the canvas double-click, Properties or MCP set it
         Assert.Equal(5.0, Frame(), 1e-3);
-        sw.SwitchState = !MnaSolver.IsSwitchOpen(sw);
+        sw.Parameters["state"] = "Open";
         Assert.Equal(0.0, Frame(), 1e-3);
     }
 

@@ -382,6 +382,9 @@ Pin 8: VDD (Analog Supply)
     public void OnComponentSelectedFromCanvas(ComponentInstance? comp)
     {
         SelectedComponent = comp;
+        // A click on the part already selected rebuilds no rows by itself, and a double-click may
+        // have toggled a switch's state: the Properties rows read the part again.
+        RebuildPartRows(comp);
         if (comp != null)
         {
             StatusMessage = $"Selected {comp.Id} ({comp.Value})";

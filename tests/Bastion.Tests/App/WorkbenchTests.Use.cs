@@ -158,6 +158,8 @@ public partial class WorkbenchTests
             window.MouseUp(at, MouseButton.Left, RawInputModifiers.None);
         }
         Assert.Equal(5.0, Frame(), 0.01);
+        window.UpdateLayout();
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBox>(), t => t.Text == "Closed");   // the Properties row
 
         vm.Settings.McpServer.ProcessJsonRpc("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"set_interactive_stimulus\"," +
             "\"arguments\":{\"target\":\"SW1\",\"parameters\":{\"state\":\"Open\"}}}}");

@@ -240,22 +240,28 @@ void loop() {
 
         try
         {
-            // Hex flash path: raw Intel HEX is flashed as is, before any
-            // language-specific compile path.
-            if (System.Text.RegularExpressions.Regex.IsMatch(SourceCode.TrimStart(), @"^:[0-9A-Fa-f]{10,}"))
+            // Machine code path: raw Intel HEX, or base64: with an ELF or a raw binary (which the
+            // board's firmware loader decodes), is flashed as is, before any language-specific
+            // compile path. base64 text counts as its decoded bytes.
+            string head = SourceCode.TrimStart();
+            bool base64 = head.StartsWith("base64:", StringComparison.OrdinalIgnoreCase);
+            if (base64 || System.Text.RegularExpressions.Regex.IsMatch(head, @"^:[0-9A-Fa-f]{10,}"))
             {
                 try
                 {
-                    var img = Bastion.Simulation.Mcu.RiscV.RvImage.FromIntelHex(SourceCode);
+                    var img = base64
+                        ? Bastion.Simulation.Mcu.RiscV.RvImage.FromBinary(Convert.FromBase64String(head["base64:".Length..]), 0)
+                        : Bastion.Simulation.Mcu.RiscV.RvImage.FromIntelHex(SourceCode);
                     // The shown usage is clamped between 4 bytes and the flash size. A 2-byte
                     // image shows 4, and 50,000 bytes on a 32,768-byte target shows 32,768.
                     FlashUsageBytes = Math.Min(FlashTotalBytes, Math.Max(img.TotalBytes, 4));
-                    AppLogService.LogInfo($"Intel HEX: {img.Segments.Count} segment(s), {img.TotalBytes:N0} bytes.", "Firmware");
-                    CompilationStatus = $"✔ Intel HEX: {img.TotalBytes:N0} bytes.";
+                    AppLogService.LogInfo($"{(base64 ? "base64" : "Intel HEX")}: {img.Segments.Count} segment(s), {img.TotalBytes:N0} bytes.", "Firmware");
+                    CompilationStatus = $"✔ {(base64 ? "base64" : "Intel HEX")}: {img.TotalBytes:N0} bytes.";
                     if (FlashToSchematic != null)
                     {
                         var flashResult = FlashToSchematic(SourceCode);
                         CompilationStatus = flashResult;
+                        CompilationFailed = !flashResult.StartsWith('✔');   // a refused flash
                         AppLogService.LogInfo(flashResult, "Firmware");
                     }
                     return;
@@ -302,6 +308,7 @@ void loop() {
                 {
                     var flashResult = FlashToSchematic(SourceCode);
                     CompilationStatus = flashResult;
+                    CompilationFailed = !flashResult.StartsWith('✔');   // a refused flash
                     AppLogService.LogInfo(flashResult, "Firmware");
                 }
                 return;
@@ -353,6 +360,7 @@ void loop() {
                 {
                     var flashResult = FlashToSchematic(SourceCode);
                     CompilationStatus = flashResult; // Show schematic flash result
+                    CompilationFailed = !flashResult.StartsWith('✔');   // a refused flash
                     AppLogService.LogInfo(flashResult, "Firmware");
                 }
             }
@@ -493,8 +501,8 @@ void loop() {
 
     /// <summary>
     /// Every status change clears the failure flag, so a failing path must set CompilationStatus
-    /// first and CompilationFailed after it. Each later status, including a flash result, also
-    /// clears an earlier failure.
+    /// first and CompilationFailed after it. Each later status also clears an earlier failure; a
+    /// flash result without the leading ✔ of success raises it again.
     /// </summary>
     partial void OnCompilationStatusChanged(string value)
     {

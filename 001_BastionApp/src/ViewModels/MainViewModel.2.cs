@@ -373,15 +373,18 @@ namespace Bastion.App.ViewModels
             });
 
             // The language goes first: choosing one loads its template, which the code then replaces.
+            // targetMcu is a part id on the canvas: that part is selected, so the Code tab flashes it.
             Settings.McpServer.FirmwareWriter = (mcu, code, lang) => OnUiThread(() =>
             {
-                if (!string.IsNullOrWhiteSpace(mcu)) CodeEditor.SelectedTargetMcu = mcu;
+                SelectMcu(mcu);
                 if (!string.IsNullOrWhiteSpace(lang)) CodeEditor.SelectedLanguage = CodeEditor.LanguageNamed(lang);
                 CodeEditor.SourceCode = code;
             });
 
-            Settings.McpServer.FirmwareCompiler = (mcu, lang) =>
+            Settings.McpServer.FirmwareCompiler = (mcu, code) =>
             {
+                // The given code, if any, replaces the Code tab's and is flashed to the part named.
+                OnUiThread(() => { SelectMcu(mcu); if (code != null) CodeEditor.SourceCode = code; });
                 // The compile is awaited synchronously, so the calling thread blocks until it
                 // finishes; it runs on the UI thread, as the editor it reports to is shown there.
                 // The errors list is always empty; only the status text carries detail.

@@ -538,6 +538,12 @@ Pin 8: VDD (Analog Supply)
         return mcu ?? CurrentSchematic.Components.FirstOrDefault(IsMcu);
     }
 
+    /// <summary>An MCP client's targetMcu: the microcontroller with that id becomes the selection; other names change nothing.</summary>
+    private void SelectMcu(string? id)
+    {
+        if (CurrentSchematic.Components.FirstOrDefault(c => c.Id == id && IsMcu(c)) is { } mcu) SelectedComponent = mcu;
+    }
+
     private string FlashFirmware(string source)
     {
         // The selected component is used when it is a microcontroller. Otherwise the first one in

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -10,6 +11,8 @@ using Bastion.Core.Library;
 using Bastion.Core.Patch;
 using Bastion.Core.Serialization;
 using Bastion.App.Controls;
+using Bastion.App.ViewModels;
+using Bastion.Simulation.Mcu.RiscV;
 using static Bastion.Tests.Simulation.CircuitBuilder;
 
 namespace Bastion.Tests.App;
@@ -113,6 +116,48 @@ public partial class WorkbenchTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public void At_1600x1000_compile_and_flash_is_clicked_on_a_pico_hex_and_the_same_hex_on_a_pico_2_is_a_failure()
+    {
+        var (window, vm) = Open(example: false);
+        (window.Width, window.Height) = (1600, 1000);
+        vm.NewSheet();
+        vm.ApplyPatch(new SchematicPatchDocument { Operations = [Part("U1", "std:pico"), Part("U2", "std:pico2")] });
+        string hex = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Mcu", "Rp2040", "blink.hex"));
+        vm.CodeEditor.SourceCode = hex;
+        vm.ToggleCodeEditor();
+        window.UpdateLayout();
+        var button = window.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Compile & Flash");
+        var centre = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(centre, MouseButton.Left, RawInputModifiers.None);
+        window.MouseUp(centre, MouseButton.Left, RawInputModifiers.None);
+        Assert.Equal("✔ Flashed U1 and restarted the simulation.", vm.CodeEditor.CompilationStatus);
+
+        Assert.False(Call(vm, "compile_and_upload", new { targetMcu = "U2", code = hex }).GetProperty("success").GetBoolean());
+        Assert.True(vm.CodeEditor.CompilationFailed);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Compile_and_upload_flashes_its_base64_code_to_the_uno_named_by_target_mcu_only()
+    {
+        var (window, vm) = Open(example: false);
+        vm.NewSheet();
+        string sketch = "void setup() {}\nvoid loop() {}";
+        vm.ApplyPatch(new SchematicPatchDocument { Operations = [Part("U1", "std:arduino_uno", parameters: new() { ["firmware"] = sketch }),
+            Part("U2", "std:arduino_uno", parameters: new() { ["firmware"] = sketch })] });
+        var image = RvImage.FromIntelHex(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Avr", "fw", "blink.hex")));
+        string code = "base64:" + Convert.ToBase64String(image.Segments.Single().Data);
+
+        // Off the UI thread, as the HTTP server calls it: a sketch's compile awaits the UI thread.
+        var reply = await Task.Run(() => Call(vm, "compile_and_upload", new { targetMcu = "U2", code }));
+
+        Assert.True(reply.GetProperty("success").GetBoolean(), vm.CodeEditor.CompilationStatus);
+        Assert.Equal(code, vm.CurrentSchematic.Components.Single(c => c.Id == "U2").Parameters["firmware"]);
+        Assert.Equal(sketch, vm.CurrentSchematic.Components.Single(c => c.Id == "U1").Parameters["firmware"]);
+        window.Close();
+    }
+
     [Fact]
     public void Over_stdio_the_program_opens_a_sheet_and_start_runs_its_simulation_until_pause()
     {
@@ -160,6 +205,10 @@ public partial class WorkbenchTests
         }
         window.Close();
     }
+
+    /// <summary>The JSON an MCP tool call through the workbench's server answers.</summary>
+    private static JsonElement Call(MainViewModel vm, string tool, object args) => ToolResult(vm.Settings.McpServer.ProcessJsonRpc(
+        "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"" + tool + "\",\"arguments\":" + JsonSerializer.Serialize(args) + "}}"));
 
     /// <summary>The JSON a tool call's reply carries as its text.</summary>
     private static JsonElement ToolResult(string reply)

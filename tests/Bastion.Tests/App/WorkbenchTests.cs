@@ -253,7 +253,7 @@ public partial class WorkbenchTests
         string hex = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Avr", "fw", "blink.hex"));
 
         // write_firmware_code names a language: the editor switches to it before it takes the code.
-        vm.Settings.McpServer.FirmwareWriter!("Arduino Uno (ATmega328P)", hex, "C (AVR / ARM)");
+        vm.Settings.McpServer.FirmwareWriter!("U9", hex, "C (AVR / ARM)");
         await vm.CodeEditor.CompileAndFlashAsync();
         vm.SimulationEngine.StepFrame();
 

@@ -164,8 +164,7 @@ public partial class WorkbenchTests
         window.UpdateLayout();
         Assert.Contains(window.GetVisualDescendants().OfType<TextBox>(), t => t.Text == "Closed");   // the Properties row
 
-        vm.Settings.McpServer.ProcessJsonRpc("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"set_interactive_stimulus\"," +
-            "\"arguments\":{\"target\":\"SW1\",\"parameters\":{\"state\":\"Open\"}}}}");
+        Call(vm, "set_interactive_stimulus", new { target = "SW1", parameters = new { state = "Open" } });
 
         Assert.Equal(0.0, Frame(), 0.01);
         window.Close();

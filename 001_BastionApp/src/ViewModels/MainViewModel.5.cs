@@ -401,8 +401,7 @@ public partial class MainViewModel : ObservableObject
 
                 // Run AI self-correction loop
                 var correctionLoop = new Bastion.Simulation.Spice.SpiceAiCorrectionLoop();
-                // The correction loop works on the live schematic. When it succeeds, the canvas is
-                // refreshed so it shows the changed values.
+                // The correction loop works on the live schematic.
                 var correctionResult = await correctionLoop.RunCorrectionLoopAsync(CurrentSchematic);
 
                 if (correctionResult.Success)
@@ -410,8 +409,11 @@ public partial class MainViewModel : ObservableObject
                     StatusMessage = $"✓ AI Self-Correction Healed Circuit in {correctionResult.Attempts} attempt(s)! All limits now respected.";
                     AppLogService.LogInfo("AI Self-Healing successfully rectified circuit parameters.", "AI-FixLoop");
                     
-                    // Refresh canvas to reflect any updated component metadata/properties
-                    CanvasRefreshRequested?.Invoke();
+                    // The healed values reach the running engine, the canvas and the Properties
+                    // panel as a value typed there does.
+                    OnParameterEdited();
+                    OnPropertyChanged(nameof(SelectedComponentValue));
+                    RebuildPartRows(SelectedComponent);
                 }
                 else
                 {

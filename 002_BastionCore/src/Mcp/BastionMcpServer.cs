@@ -683,12 +683,8 @@ namespace Bastion.Core.Mcp
                                         net.Nodes.Add(new NetNode(comp.Id, pin.PinId));
                                     }
 
-                                    // Compute relative pin coordinate for straight wire generation
-                                    var stdComp = StandardLibraryCatalog.FindById(comp.DefinitionId);
-                                    var relativePin = stdComp?.Pins.FirstOrDefault(p => p.PinId.Equals(pin.PinId, StringComparison.OrdinalIgnoreCase) || p.Name.Equals(pin.Name, StringComparison.OrdinalIgnoreCase));
-                                    double relX = comp.Position.X + (relativePin?.RelativePosition.X ?? 0);
-                                    double relY = comp.Position.Y + (relativePin?.RelativePosition.Y ?? 0);
-                                    startPts.Add(new Point2D(relX, relY));
+                                    // The wire ends where the pin is drawn, the part's rotation and mirroring included.
+                                    startPts.Add(comp.GetAbsolutePinPosition(pin));
                                 }
                             }
                         }

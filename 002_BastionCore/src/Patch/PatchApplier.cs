@@ -135,8 +135,8 @@ public static class PatchApplier
     /// Puts each named pin on the net found by NetId (or else NetName), creating the net when
     /// neither exists. A pin that already sits on another net brings that whole net along, since
     /// joining one pin of a net joins all of it. Each connection is drawn as a straight wire from pin
-    /// to pin, as route_net draws one: from each named pin to the next, and a lone pin from the
-    /// first pin already on the net.
+    /// to pin, as route_net draws one: from the first pin already on the net, then from each named
+    /// pin to the next, so the new wires join the net's own.
     /// </summary>
     private static void ConnectNet(SchematicDocument doc, PatchOperation op, PatchResult result)
     {
@@ -155,7 +155,7 @@ public static class PatchApplier
             doc.Nets.Add(net);
         }
 
-        var firstNode = endpoints.Count == 1 ? net.Nodes.FirstOrDefault() : null;
+        var firstNode = net.Nodes.FirstOrDefault();
         var firstComp = doc.Components.FirstOrDefault(c => c.Id == firstNode?.ComponentId);
         var firstPin = firstComp?.Pins.FirstOrDefault(p => p.PinId == firstNode!.PinId);
         Point2D? last = firstPin is null ? null : firstComp!.GetAbsolutePinPosition(firstPin);
@@ -181,7 +181,7 @@ public static class PatchApplier
             if (!net.Nodes.Contains(node)) net.Nodes.Add(node);
             pin.ConnectedNetId = net.Id;
             var at = comp.GetAbsolutePinPosition(pin);
-            if (last != null) net.Segments.Add(new WireSegment { Id = $"seg_{Guid.NewGuid():N}"[..8], X1 = last.X, Y1 = last.Y, X2 = at.X, Y2 = at.Y });
+            if (last != null && last != at) net.Segments.Add(new WireSegment { Id = $"seg_{Guid.NewGuid():N}"[..8], X1 = last.X, Y1 = last.Y, X2 = at.X, Y2 = at.Y });
             last = at;
             if (!result.AffectedComponentIds.Contains(comp.Id)) result.AffectedComponentIds.Add(comp.Id);
         }
@@ -206,7 +206,8 @@ public static class PatchApplier
     /// <summary>
     /// Puts back the snapshot's parts, nets, probes and notes; with <paramref name="touched"/>,
     /// only the ones it names (an object the snapshot lacks is removed), each at its old place, and
-    /// the nets of the pins it names.
+    /// the nets of the pins it names. A net put back keeps its wires on the pins of parts that are
+    /// not put back: a wire end on such a pin moves with the pin, as a drag moves it.
     /// </summary>
     private static void Restore(SchematicDocument doc, string snapshot, List<string>? touched = null)
     {
@@ -222,6 +223,21 @@ public static class PatchApplier
         var keys = touched.ToHashSet();
         Put(doc.Components, old.Components, c => "component:" + c.Id, keys);
         Put(doc.Nets, old.Nets, n => "net:" + n.Id, keys);
+        foreach (var net in old.Nets.Where(n => keys.Contains("net:" + n.Id)))
+            foreach (var node in net.Nodes.Where(n => !keys.Contains("component:" + n.ComponentId)))
+            {
+                var was = old.Components.FirstOrDefault(c => c.Id == node.ComponentId);
+                var now = doc.Components.FirstOrDefault(c => c.Id == node.ComponentId);
+                var wasPin = was?.Pins.FirstOrDefault(p => p.PinId == node.PinId);
+                var nowPin = now?.Pins.FirstOrDefault(p => p.PinId == node.PinId);
+                if (wasPin is null || nowPin is null) continue;
+                var (from, to) = (was!.GetAbsolutePinPosition(wasPin), now!.GetAbsolutePinPosition(nowPin));
+                foreach (var seg in net.Segments)
+                {
+                    if (Math.Abs(seg.X1 - from.X) <= 3.0 && Math.Abs(seg.Y1 - from.Y) <= 3.0) (seg.X1, seg.Y1) = (to.X, to.Y);
+                    if (Math.Abs(seg.X2 - from.X) <= 3.0 && Math.Abs(seg.Y2 - from.Y) <= 3.0) (seg.X2, seg.Y2) = (to.X, to.Y);
+                }
+            }
         Put(doc.Probes, old.Probes, p => "probe:" + p.Id, keys);
         Put(doc.Annotations, old.Annotations, a => "note:" + a.Id, keys);
         foreach (var comp in doc.Components)

@@ -9,10 +9,13 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AvaloniaEdit;
 using Bastion.Core.Library;
+using Bastion.Core.Models;
 using Bastion.Core.Patch;
 using Bastion.Core.Serialization;
 using Bastion.App.Controls;
 using Bastion.App.ViewModels;
+using Bastion.App.ViewModels.Panels;
+using Bastion.Simulation.Behavioral;
 using Bastion.Simulation.Mcu.RiscV;
 using static Bastion.Tests.Simulation.CircuitBuilder;
 
@@ -47,37 +50,87 @@ public partial class WorkbenchTests
     }
 
     [AvaloniaFact]
-    public async Task A_value_typed_into_properties_while_running_reaches_the_simulation()
+    public async Task A_value_typed_into_properties_while_running_reaches_the_simulation_and_so_does_one_spice_heals()
     {
         var (window, vm) = Open();
         vm.ToggleSimulation();
         vm.SelectedComponent = vm.CurrentSchematic.Components.Single(c => c.Id == "R1");
         window.UpdateLayout();
-        window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Text == "150").Text = "10";
+        var valueBox = window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Text == "150");
+        valueBox.Text = "10";
+        double? Led() => vm.SimulationEngine.LastSolution?.NetVoltages.GetValueOrDefault("LED_A");
 
-        await Until(() => vm.SimulationEngine.LastSolution?.NetVoltages.GetValueOrDefault("LED_A") > 2.1);   // 2.0 V at 150 Ω
+        await Until(() => Led() > 2.1);   // 2.0 V at 150 Ω
+        double at10 = Led()!.Value;
+        window.KeyPress(Key.F7, RawInputModifiers.None, PhysicalKey.F7, null);
+        await Until(() => vm.SelectedComponent.Value != "10" && Led() < at10 - 0.01);
+        Assert.Equal(vm.SelectedComponent.Value, valueBox.Text);
         vm.ToggleSimulation();
         window.Close();
     }
 
     [AvaloniaFact]
-    public void Undo_of_a_patch_keeps_a_part_moved_after_it_and_takes_back_its_pin_the_patch_wired()
+    public void Parameter_boxes_show_the_catalog_values_a_part_lacks_and_a_digits_only_dev_eui_typed_stays_text()
+    {
+        var (window, vm) = Open(example: false);
+        vm.NewSheet();
+        vm.ApplyPatch(new SchematicPatchDocument
+        {
+            Operations = [Part("LW1", "std:lorawan_rak3172"), Part("V1", "std:dc_voltage_source", "3.3V"), .. Net("V33", "V1.+", "LW1.VCC"), .. Net("GND", "V1.-", "LW1.GND")],
+        });
+        var node = vm.CurrentSchematic.Components.Single(c => c.Id == "LW1");
+        node.Parameters.Clear();   // as a sheet saved with "parameters": {} has it
+        vm.SelectedComponent = node;
+        window.UpdateLayout();
+        TextBox Box(string key) => window.GetVisualDescendants().OfType<TextBox>().First(t => t.DataContext is ParameterEditorItem p && p.Label == key);
+        Assert.Equal(["708DF09B58EA09A2", "EU868"], new[] { Box("devEui").Text, Box("region").Text });
+
+        Box("devEui").Text = "0004030200010530";
+        vm.SimulationEngine.StepFrame();
+
+        Assert.Equal("0004030200010530", node.Parameters["devEui"]);
+        Assert.Equal("0004030200010530", Convert.ToHexString(vm.SimulationEngine.Solver!.Devices.OfType<LoraWanNodeDevice>().Single().DevEui));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Undo_and_redo_of_patches_keep_a_part_moved_after_them_with_its_wires_on_its_pins()
     {
         var (window, vm) = Open(example: false);
         var canvas = window.FindControl<SchematicCanvas>("CanvasControl")!;
         vm.NewSheet();
         vm.DropComponentAtCenter(StandardLibraryCatalog.FindById("std:resistor"));
         vm.ApplyPatch(new SchematicPatchDocument { Operations = [Part("C9", "std:capacitor"), .. Net("N9", "C9.1", "R1.1")] });
+        vm.ApplyPatch(new SchematicPatchDocument { Operations = [.. Net("N9", "R1.2")] });   // a pin put on a net that was there
         var r1 = vm.CurrentSchematic.Components.Single(c => c.Id == "R1");
-        var start = r1.Position;
-        Drag(window, canvas, (start.X, start.Y + 3), (start.X, start.Y + 43));
-        Assert.Equal(start.Y + 40, r1.Position.Y);
+        void DragR1Down()
+        {
+            var start = r1.Position;
+            Drag(window, canvas, (start.X, start.Y + 3), (start.X, start.Y + 43));
+            Assert.Equal(start.Y + 40, r1.Position.Y);
+        }
+        void WiresEndOnPins()
+        {
+            var net = vm.CurrentSchematic.Nets.Single(n => n.Name == "N9");
+            var pins = net.Nodes.Select(n => vm.CurrentSchematic.Components.Single(c => c.Id == n.ComponentId))
+                .SelectMany(c => c.Pins.Where(p => p.ConnectedNetId == net.Id).Select(p => c.GetAbsolutePinPosition(p))).ToList();
+            Assert.All(net.Segments.SelectMany(s => new[] { new Point2D(s.X1, s.Y1), new Point2D(s.X2, s.Y2) }), end => Assert.Contains(end, pins));
+        }
+
+        DragR1Down();
+        window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
+        Assert.Null(r1.Pins.Single(p => p.PinId == "2").ConnectedNetId);
+        WiresEndOnPins();
+        DragR1Down();
+        window.KeyPress(Key.Y, RawInputModifiers.Control, PhysicalKey.Y, "y");
+        Assert.NotNull(r1.Pins.Single(p => p.PinId == "2").ConnectedNetId);
+        WiresEndOnPins();
 
         window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
-
+        window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
         Assert.DoesNotContain(vm.CurrentSchematic.Components, c => c.Id == "C9");
-        Assert.Equal(start.Y + 40, vm.CurrentSchematic.Components.Single(c => c.Id == "R1").Position.Y);
-        Assert.Null(vm.CurrentSchematic.Components.Single(c => c.Id == "R1").Pins.Single(p => p.PinId == "1").ConnectedNetId);
+        Assert.Same(r1, vm.CurrentSchematic.Components.Single(c => c.Id == "R1"));   // moved, not put back
+        Assert.Null(r1.Pins.Single(p => p.PinId == "1").ConnectedNetId);
         window.Close();
     }
 

@@ -21,7 +21,30 @@ public class AiCoPilotServiceTests
         var sda = doc.Nets.Single(n => n.Id == "NET_I2C_SDA").Segments;
         Assert.Equal([At("U_ESP32", "GPIO21_SDA"), At("U_MPU6050", "SDA"), At("R_PULLUP_SDA", "2")],
             sda.Select(s => new Point2D(s.X1, s.Y1)).Append(new Point2D(sda[^1].X2, sda[^1].Y2)));
+        // +3.3V is one joined piece: each wire starts where a wire drawn before it ends.
+        var rail = doc.Nets.Single(n => n.Id == "NET_3V3").Segments;
+        Assert.All(rail.Skip(1).Select((s, i) => (s, i)), x => Assert.Contains(rail.Take(x.i + 1), r => (r.X1, r.Y1) == (x.s.X1, x.s.Y1) || (r.X2, r.Y2) == (x.s.X1, x.s.Y1)));
     }
+
+    [Fact]
+    public void RouteNetEndsTheWireOnThePinsOfATurnedPartWhereTheyAreDrawn()
+    {
+        var server = new BastionMcpServer();
+        PatchApplier.Apply(server.GetCurrentDocument(), new SchematicPatchDocument
+        {
+            Operations =
+            [
+                new() { Op = "ADD_COMPONENT", Id = "R1", DefinitionId = "std:resistor", Position = new Point2D(300, 400), Rotation = 90 },
+                new() { Op = "ADD_COMPONENT", Id = "R2", DefinitionId = "std:resistor", Position = new Point2D(500, 400) },
+            ],
+        });
+        server.ProcessJsonRpc("""{"jsonrpc":"2.0","id":1,"method":"tools/call","params":{"name":"route_net","arguments":{"netName":"N1","connections":["R1.1","R2.1"]}}}""");
+
+        var r1 = server.GetCurrentDocument().Components.Single(c => c.Id == "R1");
+        var wire = Assert.Single(server.GetCurrentDocument().Nets.Single(n => n.Name == "N1").Segments);
+        Assert.Equal(r1.GetAbsolutePinPosition(r1.Pins.Single(p => p.PinId == "1")), new Point2D(wire.X1, wire.Y1));
+    }
+
 
     [Fact]
     public void SynthesizeCircuitOverMcpBuildsThe555Astable()

@@ -14,11 +14,13 @@ public sealed class ParameterEditorItem : ObservableObject
 {
     private readonly ComponentInstance _component;
     private readonly Action _changed;
+    private readonly object? _default;
 
     public ParameterEditorItem(ComponentInstance component, string key, object? defaultValue, Action changed)
     {
         _component = component;
         _changed = changed;
+        _default = defaultValue;
         Label = key;
         IsBool = defaultValue is bool;
     }
@@ -32,16 +34,16 @@ public sealed class ParameterEditorItem : ObservableObject
     public bool IsChoice => Options.Length > 0;
     public bool IsText => !IsBool && !IsChoice;
 
+    /// <summary>The part's own value, or the catalog default the simulation uses when it has none.</summary>
     public string Value
     {
-        get => _component.Parameters.TryGetValue(Label, out var v)
-            ? Convert.ToString(v, CultureInfo.InvariantCulture) ?? ""
-            : "";
+        get => Convert.ToString(_component.Parameters.TryGetValue(Label, out var v) ? v : _default, CultureInfo.InvariantCulture) ?? "";
         set
         {
             if (Value == value) return;
-            // A number typed into the box is stored as a number, as the catalog's defaults are.
-            _component.Parameters[Label] = double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)
+            // A number typed into the box is stored as a number, as the catalog's defaults are,
+            // unless the catalog's default is text (a DevEUI of digits only stays text).
+            _component.Parameters[Label] = _default is not string && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)
                 ? d
                 : value ?? "";
             OnPropertyChanged();

@@ -291,6 +291,7 @@ namespace Bastion.App.ViewModels
                 Bom.LoadFromSchematic(newDoc);
                 CanvasRefreshRequested?.Invoke();
                 UpdateCounts();
+                OnPropertyChanged(nameof(SelectedComponentRotation));   // a part MCP turned in place
             });
 
             Settings.McpServer.WorkspaceStateProvider = () => new

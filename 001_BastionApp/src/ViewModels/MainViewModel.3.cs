@@ -293,6 +293,8 @@ public partial class MainViewModel : ObservableObject
             {
                 string firstId = result.AffectedComponentIds.First();
                 SelectedComponent = CurrentSchematic!.Components.FirstOrDefault(c => c.Id == firstId);
+                // A part turned in place announces nothing itself, so Properties rereads its angle.
+                OnPropertyChanged(nameof(SelectedComponentRotation));
             }
 
             UpdateCounts();

@@ -408,17 +408,20 @@ public partial class MainViewModel : ObservableObject
                 {
                     StatusMessage = $"✓ AI Self-Correction Healed Circuit in {correctionResult.Attempts} attempt(s)! All limits now respected.";
                     AppLogService.LogInfo("AI Self-Healing successfully rectified circuit parameters.", "AI-FixLoop");
-                    
-                    // The healed values reach the running engine, the canvas and the Properties
-                    // panel as a value typed there does.
-                    OnParameterEdited();
-                    OnPropertyChanged(nameof(SelectedComponentValue));
-                    RebuildPartRows(SelectedComponent);
                 }
                 else
                 {
                     StatusMessage = $"✗ Physics Verification failed after {correctionResult.Attempts} attempt(s). Manual review recommended.";
                     AppLogService.LogError("AI Self-Correction could not resolve all physical violations.", "AI-FixLoop");
+                }
+
+                // Values the loop changed, healed or not, reach the running engine, the canvas and
+                // the Properties panel as a value typed there does.
+                if (correctionResult.AppliedPatches.Count > 0)
+                {
+                    OnParameterEdited();
+                    OnPropertyChanged(nameof(SelectedComponentValue));
+                    RebuildPartRows(SelectedComponent);
                 }
             }
         }

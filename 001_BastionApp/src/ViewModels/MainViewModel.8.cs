@@ -57,6 +57,9 @@ public partial class MainViewModel
         }
     }
 
+    /// <summary>The Properties panel's angle, announced again after each patch that may turn the part.</summary>
+    public int SelectedComponentRotation => SelectedComponent?.Rotation ?? 0;
+
     /// <summary>The engine reads parameters when it loads, so an edit reloads it.</summary>
     private void OnParameterEdited()
     {

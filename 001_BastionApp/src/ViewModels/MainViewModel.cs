@@ -16,6 +16,7 @@ public partial class MainViewModel : ObservableObject
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(SelectedComponentValue))]
+    [NotifyPropertyChangedFor(nameof(SelectedComponentRotation))]
     private ComponentInstance? _selectedComponent;
 
     [ObservableProperty]

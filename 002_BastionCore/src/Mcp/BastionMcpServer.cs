@@ -601,13 +601,13 @@ namespace Bastion.Core.Mcp
                                         case "move":
                                             if (act.TryGetProperty("x", out var ax) && act.TryGetProperty("y", out var ay))
                                             {
-                                                target.Position = new Point2D(ax.GetDouble(), ay.GetDouble());
+                                                PatchApplier.KeepWiresOnPins(doc, target, () => target.Position = new Point2D(ax.GetDouble(), ay.GetDouble()));
                                                 modifiedCount++;
                                             }
                                             break;
                                         case "rotate":
                                             int rotStep = act.TryGetProperty("rotation", out var ro) ? ro.GetInt32() : 90;
-                                            target.Rotation = (target.Rotation + rotStep) % 360;
+                                            PatchApplier.KeepWiresOnPins(doc, target, () => target.Rotation = (target.Rotation + rotStep) % 360);
                                             modifiedCount++;
                                             break;
                                         case "delete":

@@ -105,10 +105,38 @@ public static class PatchApplier
     {
         var comp = FindComponent(doc, op.Id);
         if (op.Value != null) comp.Value = op.Value;
-        if (op.Rotation is int rotation) comp.Rotation = rotation;
-        if (op.Position != null) comp.Position = op.Position;
+        KeepWiresOnPins(doc, comp, () =>
+        {
+            if (op.Rotation is int rotation) comp.Rotation = rotation;
+            if (op.Position != null) comp.Position = op.Position;
+        });
         MergeParameters(comp, op.Parameters);
         result.AffectedComponentIds.Add(comp.Id);
+    }
+
+    /// <summary>
+    /// Moves or turns a part by <paramref name="change"/> and takes its wires along: each wire end
+    /// that sat on one of its pins (within 3 units, as the canvas drag takes them) goes to where
+    /// that pin is now. The ends are all found before any moves, so pins that swap places keep
+    /// their own wires.
+    /// </summary>
+    public static void KeepWiresOnPins(SchematicDocument doc, ComponentInstance comp, Action change)
+    {
+        var was = comp.Pins.Select(comp.GetAbsolutePinPosition).ToList();
+        change();
+        var moves = new List<(WireSegment Seg, bool Start, Point2D To)>();
+        for (int i = 0; i < comp.Pins.Count; i++)
+        {
+            var (pin, from, to) = (comp.Pins[i], was[i], comp.GetAbsolutePinPosition(comp.Pins[i]));
+            foreach (var seg in doc.Nets.Where(n => n.Id == pin.ConnectedNetId || n.Nodes.Any(x => x.ComponentId == comp.Id && x.PinId == pin.PinId)).SelectMany(n => n.Segments))
+            {
+                if (Math.Abs(seg.X1 - from.X) <= 3.0 && Math.Abs(seg.Y1 - from.Y) <= 3.0) moves.Add((seg, true, to));
+                if (Math.Abs(seg.X2 - from.X) <= 3.0 && Math.Abs(seg.Y2 - from.Y) <= 3.0) moves.Add((seg, false, to));
+            }
+        }
+        foreach (var (seg, start, to) in moves)
+            if (start) (seg.X1, seg.Y1) = (to.X, to.Y);
+            else (seg.X2, seg.Y2) = (to.X, to.Y);
     }
 
     /// <summary>

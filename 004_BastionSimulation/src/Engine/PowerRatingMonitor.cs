@@ -168,12 +168,11 @@ public static class PowerRatingMonitor
         // case. ratedWattage comes first: the SPICE correction loop writes an upgraded rating there.
         foreach (var key in new[] { "ratedWattage", "powerRating", "pd", "maxPower" })
         {
-            var real = comp.Parameters.Keys.FirstOrDefault(k => k.Equals(key, StringComparison.OrdinalIgnoreCase));
-            if (real is null) continue;
-            // Parameter values are read with the invariant culture, so a stored "0.5" parses the
-            // same under any locale. A value that does not parse falls to 0 and the next key is
-            // tried.
-            double value = MnaSolver.ParseValue(Convert.ToString(comp.Parameters[real], CultureInfo.InvariantCulture), 0);
+            // A key the part lacks is read from its catalog entry, as the engine reads parameters,
+            // so the monitor and F7 check the same rating. Values are read with the invariant
+            // culture; one that does not parse falls to 0 and the next key is tried.
+            var real = comp.Parameters.Keys.FirstOrDefault(k => k.Equals(key, StringComparison.OrdinalIgnoreCase)) ?? key;
+            double value = MnaSolver.Param(comp, real, 0);
             if (value > 0)
             {
                 if (active && defaultTheta <= 0) defaultTheta = id.Contains("mosfet") ? 200 : 100;

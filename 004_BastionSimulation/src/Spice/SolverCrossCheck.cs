@@ -28,8 +28,14 @@ public static class SolverCrossCheck
         var plot = run.Plots.FirstOrDefault();
         if (!run.Success || plot is null) { report.Message = run.Message; return report; }
 
+        string NetName(string id) => doc.Nets.FirstOrDefault(n => n.Id == id)?.Name ?? id;
         var nets = solver.NetNodes.Where(n => n.Value > 0).ToList();
         double[] Ng(int node) => plot.Real($"v({SpiceNetlistGenerator.Node(node)})");
+        foreach (var left in nets.Where(n => !plot.Vectors.ContainsKey($"v({SpiceNetlistGenerator.Node(n.Value)})")).ToList())
+        {
+            report.Notes.Add($"ngspice reports no voltage for net {NetName(left.Key)}, so it is left out of the comparison.");
+            nets.Remove(left);
+        }
         var times = new List<double>();
         var mna = nets.Select(_ => new List<double>()).ToArray();
         if (tran)
@@ -66,13 +72,13 @@ public static class SolverCrossCheck
                 sumSq += diff * diff;
                 count++;
             }
-            var name = doc.Nets.FirstOrDefault(n => n.Id == nets[j].Key)?.Name ?? nets[j].Key;
-            report.Nets.Add(new SolverCrossCheckReport.NetRow(nets[j].Key, name, mna[j][^1], ngLast, maxDiff, within));
+            report.Nets.Add(new SolverCrossCheckReport.NetRow(nets[j].Key, NetName(nets[j].Key), mna[j][^1], ngLast, maxDiff, within));
         }
         report.Samples = times.Count;
         report.RmsDiff = count > 0 ? Math.Sqrt(sumSq / count) : 0;
         report.Success = true;
-        report.Message = report.Agree
+        report.Message = report.Nets.Count == 0 ? "ngspice reports none of the sheet's nets: there is nothing to compare."
+            : report.Agree
             ? $"The two simulators agree on all {report.Nets.Count} nets (largest difference {report.MaxDiff:G3} V)."
             : $"{report.Nets.Count(n => !n.Within)} of {report.Nets.Count} nets differ by more than {toleranceVolts:G3} V + 1 %.";
         return report;
@@ -96,6 +102,7 @@ public static class SolverCrossCheck
             if (!run.Success || plot is null) { report.Message = run.Message; return report; }
 
             var outName = $"v({SpiceNetlistGenerator.Node(AcAnalysis.NodeOf(solver, outputNetId)!.Value)})";
+            if (!plot.Vectors.ContainsKey(outName)) { report.Message = $"ngspice reports no voltage for the output net {outputNetId}: it touches only parts the SPICE deck leaves out."; return report; }
             var freq = plot.Real("frequency");
             var (mnaSweep, ngSweep) = (new AcSweepResult(), new AcSweepResult());
             for (int k = 0; k < freq.Length; k++)

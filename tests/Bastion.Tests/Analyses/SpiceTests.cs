@@ -1,6 +1,7 @@
 using Bastion.Core.AI;
 using Bastion.Core.Library;
 using Bastion.Core.Models;
+using Bastion.Core.Serialization;
 using Bastion.Simulation.Mna;
 using Bastion.Simulation.Spice;
 using static Bastion.Tests.Simulation.CircuitBuilder;
@@ -69,6 +70,24 @@ public class SpiceTests
         double fc = 1 / (2 * Math.PI * (1e3 * 10e3 / 11e3) * 1e-6);
         Assert.Equal(fc, ac.NgSpiceMinusThreeDbHz!.Value, fc * 0.03);
         Assert.Equal(ac.NgSpiceMinusThreeDbHz!.Value, ac.MnaMinusThreeDbHz!.Value, fc * 0.01);
+    }
+
+    [Fact]
+    public void CrossCheckLeavesOutTheNetsNgSpiceDoesNotReportAndNamesThem()
+    {
+        SchematicDocument Example(string name) => SchematicSerializer.LoadFromFile(Path.Combine(App.WindowJobsTests.RepoRoot(), "examples", name + ".eda.json"))!;
+        var timer = Example("timer_555_monostable");
+        var op = SolverCrossCheck.Run(timer, CrossCheckAnalysis.Op, 0, 0, 0.005);
+        var mcu = SolverCrossCheck.Run(Example("mcu_i2c_sensor_workbench"), CrossCheckAnalysis.Op, 0, 0, 0.005);
+        var ac = SolverCrossCheck.RunAc(timer, "OUT", null, 1, 1e5, 10, 0.5);
+
+        Assert.True(op.Success, op.Message);
+        Assert.Equal(["VCC", "TIMING", "TRIG"], op.Nets.Select(n => n.NetName));
+        Assert.Contains(op.Notes, n => n.Contains("net OUT, so it is left out"));
+        Assert.True(mcu.Success, mcu.Message);
+        Assert.Contains(mcu.Notes, n => n.Contains("net SDA, so it is left out"));
+        Assert.False(ac.Success);
+        Assert.Contains("no voltage for the output net OUT", ac.Message);
     }
 
     [Fact]

@@ -65,7 +65,53 @@ public partial class WorkbenchTests
         window.KeyPress(Key.F7, RawInputModifiers.None, PhysicalKey.F7, null);
         await Until(() => vm.SelectedComponent.Value != "10" && Led() < at10 - 0.01);
         Assert.Equal(vm.SelectedComponent.Value, valueBox.Text);
+
+        // Two stacked 60 V sources put 120 V on a node that no patch lowers, so the loop ends in
+        // failure after it has changed R1 again.
+        vm.ApplyPatch(new SchematicPatchDocument { Operations = [Part("V8", "std:dc_voltage_source", "60V"), Part("V9", "std:dc_voltage_source", "60V"),
+            Part("R9", "std:resistor", "1M"), .. Net("GND", "V8.-", "R9.2"), .. Net("MID", "V8.+", "V9.-"), .. Net("HV", "V9.+", "R9.1")] });
+        vm.SelectedComponent = vm.CurrentSchematic.Components.Single(c => c.Id == "R1");
+        window.UpdateLayout();
+        valueBox = window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Text == vm.SelectedComponent.Value);
+        valueBox.Text = "10";
+        await Until(() => Led() > 2.1);
+        window.KeyPress(Key.F7, RawInputModifiers.None, PhysicalKey.F7, null);
+        await Until(() => vm.StatusMessage.StartsWith("✗") && Led() < at10 - 0.01);
+        Assert.NotEqual("10", vm.SelectedComponent.Value);
+        Assert.Equal(vm.SelectedComponent.Value, valueBox.Text);
         vm.ToggleSimulation();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Turning_or_moving_a_wired_part_keeps_its_wires_on_its_pins_and_properties_shows_its_angle()
+    {
+        var (window, vm) = Open();
+        var r1 = vm.CurrentSchematic.Components.Single(c => c.Id == "R1");
+        vm.SelectedComponent = r1;
+        window.FindControl<SchematicCanvas>("CanvasControl")!.Focus();
+        window.UpdateLayout();
+        void WiresEndOnPins()
+        {
+            foreach (var net in vm.CurrentSchematic.Nets.Where(n => n.Id is "VCC" or "LED_A"))
+            {
+                var pin = Pin(r1, net.Id == "VCC" ? "1" : "2");
+                Assert.Contains(net.Segments, s => (s.X1, s.Y1) == pin || (s.X2, s.Y2) == pin);
+                Assert.All(net.Segments, s => Assert.False((s.X1, s.Y1) is (280 or 320, 240) || (s.X2, s.Y2) is (280 or 320, 240)));
+            }
+        }
+
+        window.KeyPress(Key.R, RawInputModifiers.None, PhysicalKey.R, "r");
+        window.UpdateLayout();
+        Assert.Equal(90, r1.Rotation);
+        WiresEndOnPins();
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Rotation 90°");
+
+        Call(vm, "batch_modify_components", new { actions = new object[] { new { componentId = "R1", action = "move", x = 300, y = 160 }, new { componentId = "R1", action = "rotate" } } });
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+        WiresEndOnPins();
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Rotation 180°");
         window.Close();
     }
 

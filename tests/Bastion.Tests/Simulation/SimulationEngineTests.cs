@@ -37,9 +37,10 @@ public class SimulationEngineTests
         var doc = Supply(5,
             Parts(Part("R1", "std:resistor", "150"), Part("D1", "std:led_red"),
                   Part("R2", "std:resistor", "10"), Part("D2", "std:led_red"),
-                  Part("R3", "std:resistor", "1k"), Part("C1", "std:capacitor_polarized", "10uF")),
-            Net("VCC", "R1.1", "R2.1", "C1.-"), Net("A1", "R1.2", "D1.A"), Net("A2", "R2.2", "D2.A"),
-            Net("GND", "D1.K", "D2.K", "R3.2"), Net("C", "C1.+", "R3.1"));
+                  Part("R3", "std:resistor", "1k"), Part("C1", "std:capacitor_polarized", "10uF"), Part("R4", "std:resistor", "150")),
+            Net("VCC", "R1.1", "R2.1", "C1.-", "R4.1"), Net("A1", "R1.2", "D1.A"), Net("A2", "R2.2", "D2.A"),
+            Net("GND", "D1.K", "D2.K", "R3.2", "R4.2"), Net("C", "C1.+", "R3.1"));
+        doc.Components.Single(c => c.Id == "R4").Parameters.Clear();   // 166.7 mW against the catalog's 0.125 W
         var engine = Load(doc);
 
         engine.StepFrame();
@@ -50,6 +51,7 @@ public class SimulationEngineTests
         var problems = engine.LatestPowerProblems;
         Assert.Contains(problems, p => p.ComponentId == "R2" && p.Level == RatingLevel.Overloaded);
         Assert.Contains(problems, p => p.ComponentId == "C1" && p.Level == RatingLevel.Reverse);
+        Assert.Contains(problems, p => p.ComponentId == "R4" && p.Level == RatingLevel.Overloaded);
         Assert.DoesNotContain(problems, p => p.ComponentId is "R1" or "D1");
 
         // The rating the SPICE correction loop writes when it upgrades a resistor is the one used.

@@ -77,8 +77,7 @@ public static class SolverCrossCheck
         report.Samples = times.Count;
         report.RmsDiff = count > 0 ? Math.Sqrt(sumSq / count) : 0;
         report.Success = true;
-        report.Message = report.Nets.Count == 0 ? "ngspice reports none of the sheet's nets: there is nothing to compare."
-            : report.Agree
+        report.Message = report.Agree
             ? $"The two simulators agree on all {report.Nets.Count} nets (largest difference {report.MaxDiff:G3} V)."
             : $"{report.Nets.Count(n => !n.Within)} of {report.Nets.Count} nets differ by more than {toleranceVolts:G3} V + 1 %.";
         return report;

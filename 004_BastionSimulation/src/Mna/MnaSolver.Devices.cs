@@ -81,7 +81,8 @@ public sealed partial class MnaSolver
 
     /// <summary>
     /// A number given both as a parameter and in the value text ("voltage" = 5 and "5V"): whichever
-    /// of the two was changed from the catalog default counts, the parameter first.
+    /// of the two was changed from the catalog default counts, the value first, as it is what the
+    /// canvas shows and what the Value box, patches and fixes change.
     /// </summary>
     private static double Setting(ComponentInstance c, ComponentDefinition? def, string key, double fallback)
     {
@@ -89,8 +90,8 @@ public sealed partial class MnaSolver
         double pDefault = def is not null && def.DefaultParameters.TryGetValue(key, out var dp)
             ? ParseValue(Convert.ToString(dp, CultureInfo.InvariantCulture), double.NaN) : double.NaN;
         double vDefault = ParseValue(def?.DefaultValue, double.NaN);
-        if (!double.IsNaN(p) && !p.Equals(pDefault)) return p;
         if (!double.IsNaN(v) && !v.Equals(vDefault)) return v;
+        if (!double.IsNaN(p) && !p.Equals(pDefault)) return p;
         return !double.IsNaN(p) ? p : !double.IsNaN(v) ? v : fallback;
     }
 

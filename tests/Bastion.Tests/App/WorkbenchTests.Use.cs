@@ -84,6 +84,37 @@ public partial class WorkbenchTests
     }
 
     [AvaloniaFact]
+    public async Task A_sources_new_value_or_typed_voltage_reaches_the_simulation_and_f7_steps_a_150V_one_down()
+    {
+        var (window, vm) = Open(example: false);
+        vm.OnOpenSheetRequested(Path.Combine(RepoRoot(), "examples", "voltage_divider.eda.json"));
+        vm.ToggleSimulation();
+        vm.SelectedComponent = vm.CurrentSchematic.Components.Single(c => c.Id == "V1");
+        window.UpdateLayout();
+        var valueBox = window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Text == "12V");
+        double Volts(string id) => vm.SimulationEngine.LastSolution?.NetVoltages.GetValueOrDefault(id) ?? double.NaN;
+        valueBox.Text = "9V";
+        await Until(() => Math.Abs(Volts("VOUT") - 6) < 0.01);
+        valueBox.Text = "12V";
+        await Until(() => Math.Abs(Volts("VOUT") - 8) < 0.01);
+
+        // A source from the palette keeps the catalog's 5V as its Value, so its typed voltage counts.
+        vm.ComponentPalette.PlaceSelected(StandardLibraryCatalog.FindById("std:dc_voltage_source"));
+        vm.ApplyPatch(new SchematicPatchDocument { Operations = [Part("R3", "std:resistor", "1k"), .. Net("N2", "V2.+", "R3.1"), .. Net("GND", "V2.-", "R3.2")] });
+        vm.SelectedComponent = vm.CurrentSchematic.Components.Single(c => c.Id == "V2");
+        window.UpdateLayout();
+        window.GetVisualDescendants().OfType<TextBox>().First(t => t.DataContext is ParameterEditorItem { Label: "voltage" }).Text = "9";
+        await Until(() => Math.Abs(Volts("N2") - 9) < 0.01);
+
+        vm.ApplyPatch(new SchematicPatchDocument { Operations = [Part("V5", "std:dc_voltage_source", "150V", new() { ["voltage"] = 150.0 }),
+            Part("R5", "std:resistor", "1M"), .. Net("HV", "V5.+", "R5.1"), .. Net("GND", "V5.-", "R5.2")] });
+        window.KeyPress(Key.F7, RawInputModifiers.None, PhysicalKey.F7, null);
+        await Until(() => vm.StatusMessage.StartsWith("✓") && Math.Abs(Volts("HV") - 12) < 0.01);
+        vm.ToggleSimulation();
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void Turning_or_moving_a_wired_part_keeps_its_wires_on_its_pins_and_properties_shows_its_angle()
     {
         var (window, vm) = Open();

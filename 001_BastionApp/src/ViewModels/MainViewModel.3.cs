@@ -293,8 +293,11 @@ public partial class MainViewModel : ObservableObject
             {
                 string firstId = result.AffectedComponentIds.First();
                 SelectedComponent = CurrentSchematic!.Components.FirstOrDefault(c => c.Id == firstId);
-                // A part turned in place announces nothing itself, so Properties rereads its angle.
+                // A part changed in place announces nothing itself, so Properties rereads its angle,
+                // its Value and its parameter rows.
                 OnPropertyChanged(nameof(SelectedComponentRotation));
+                OnPropertyChanged(nameof(SelectedComponentValue));
+                RebuildPartRows(SelectedComponent);
             }
 
             UpdateCounts();

@@ -93,10 +93,16 @@ public partial class WorkbenchTests
         window.UpdateLayout();
         var valueBox = window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Text == "12V");
         double Volts(string id) => vm.SimulationEngine.LastSolution?.NetVoltages.GetValueOrDefault(id) ?? double.NaN;
+        valueBox.Text = "5V";
+        await Until(() => Math.Abs(Volts("VOUT") - 10.0 / 3) < 0.01);
         valueBox.Text = "9V";
         await Until(() => Math.Abs(Volts("VOUT") - 6) < 0.01);
         valueBox.Text = "12V";
         await Until(() => Math.Abs(Volts("VOUT") - 8) < 0.01);
+        // A patch over MCP on the selected part shows in its Value box at once.
+        Call(vm, "apply_json_patch", new { operations = new[] { new { op = "UPDATE_COMPONENT", id = "V1", value = "7V" } } });
+        Assert.Equal("7V", valueBox.Text);
+        await Until(() => Math.Abs(Volts("VOUT") - 14.0 / 3) < 0.01);
 
         // A source from the palette keeps the catalog's 5V as its Value, so its typed voltage counts.
         vm.ComponentPalette.PlaceSelected(StandardLibraryCatalog.FindById("std:dc_voltage_source"));

@@ -1247,7 +1247,8 @@ public partial class SchematicCanvas : Control
         double snapX = Snap(projPt.X);
         double snapY = Snap(projPt.Y);
 
-        // 1. Assign source pin to targetNet
+        // 1. Assign source pin to targetNet, joining the net the pin is already on
+        targetNet = JoinNets(targetNet, Schematic.Nets.FirstOrDefault(n => n.Id == sourcePin.ConnectedNetId));
         sourcePin.ConnectedNetId = targetNet.Id;
         if (!targetNet.Nodes.Any(n => n.ComponentId == sourceComp.Id && n.PinId == sourcePin.PinId))
         {
@@ -1304,6 +1305,9 @@ public partial class SchematicCanvas : Control
             Schematic.Nets.Add(net);
         }
 
+        // Merge the second pin's net into this one when they differ
+        net = JoinNets(net, Schematic.Nets.FirstOrDefault(n => n.Id == p2.ConnectedNetId));
+
         // Assign pins
         p1.ConnectedNetId = net.Id;
         p2.ConnectedNetId = net.Id;
@@ -1325,6 +1329,35 @@ public partial class SchematicCanvas : Control
         net.Segments.Add(new WireSegment { X1 = elbowX, Y1 = elbowY, X2 = pos2.X, Y2 = pos2.Y });
 
         SimulationEngine?.LoadSchematic(Schematic);
+    }
+
+    /// <summary>
+    /// Joins <paramref name="other"/> into <paramref name="net"/> when they differ, as a patch's
+    /// CONNECT_NET does, so a pin never stands in two nets: its pins, wires and junctions move over
+    /// and it is removed. A power net is the one kept. Returns the net that is left.
+    /// </summary>
+    private Net JoinNets(Net net, Net? other)
+    {
+        if (Schematic == null || other == null || other == net) return net;
+        if (other.IsPower && !net.IsPower) (net, other) = (other, net);
+        foreach (var node in other.Nodes)
+        {
+            if (!net.Nodes.Any(n => n.ComponentId == node.ComponentId && n.PinId == node.PinId))
+            {
+                net.Nodes.Add(node);
+            }
+        }
+        foreach (var seg in other.Segments) net.Segments.Add(seg);
+        foreach (var junction in other.Junctions) net.Junctions.Add(junction);
+        foreach (var comp in Schematic.Components)
+        {
+            foreach (var pin in comp.Pins)
+            {
+                if (pin.ConnectedNetId == other.Id) pin.ConnectedNetId = net.Id;
+            }
+        }
+        Schematic.Nets.Remove(other);
+        return net;
     }
 
     private (ComponentInstance? comp, PinInstance? pin) HitTestPin(Point canvasPt)

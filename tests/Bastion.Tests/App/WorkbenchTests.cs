@@ -93,6 +93,14 @@ public partial class WorkbenchTests
         var redo = window.GetVisualDescendants().OfType<Button>().Single(b => b.Content is CommandEntry { Title: "Redo" });
         redo.Command!.Execute(redo.CommandParameter);                            // the toolbar's Redo
         Assert.Equal(["R1", "D1"], vm.CurrentSchematic.Components.Select(c => c.Id));
+
+        r1 = vm.CurrentSchematic.Components.Single(c => c.Id == "R1");
+        d1 = vm.CurrentSchematic.Components.Single(c => c.Id == "D1");
+        Drag(window, canvas, Pin(r1, "1"), Pin(d1, "K"));                          // a second net
+        Drag(window, canvas, Pin(d1, "K"), Pin(r1, "2"));                          // a wire between the two joins them
+        var joined = Assert.Single(vm.CurrentSchematic.Nets);
+        Assert.Equal(4, joined.Nodes.Count);
+        Assert.All(r1.Pins.Concat(d1.Pins), p => Assert.Equal(joined.Id, p.ConnectedNetId));
         window.Close();
     }
 

@@ -337,18 +337,20 @@ public sealed class TerminalView : Control
         // Desenha-se célula a célula: o espaçamento da fonte pode não bater certo com a grelha VT.
         if (text.Trim().Length > 0)
         {
-            for (int i = 0; i < text.Length; i++)
+            for (int i = 0, col = 0; i < text.Length; i++, col++)
             {
-                // Spaces are skipped, but i still advances, so each later glyph keeps its own
+                // Spaces are skipped, but col still advances, so each later glyph keeps its own
                 // column.
                 if (text[i] == ' ')
                 {
                     continue;
                 }
-                var glyph = new FormattedText(text[i].ToString(), System.Globalization.CultureInfo.InvariantCulture,
+                int len = char.IsSurrogatePair(text, i) ? 2 : 1;
+                var glyph = new FormattedText(text.Substring(i, len), System.Globalization.CultureInfo.InvariantCulture,
                     FlowDirection.LeftToRight, style.Attr.HasFlag(VtAttr.Bold) ? _bold : _regular, FontSize,
                     new SolidColorBrush(fg));
-                context.DrawText(glyph, new Point(x + i * _cellWidth, y));
+                context.DrawText(glyph, new Point(x + col * _cellWidth, y));
+                i += len - 1;
             }
         }
         if (style.Attr.HasFlag(VtAttr.Underline))
@@ -502,6 +504,11 @@ public sealed class TerminalView : Control
         {
             // When the screen asks for bracketed paste, the text is wrapped in ESC[200~ … ESC[201~
             // so the session can tell pasted text from typed text.
+            while (text.Contains("\x1b[201~"))
+            {
+                text = text.Replace("\x1b[201~", "");
+            }
+            data = Encoding.UTF8.GetBytes(text);
             var ps = new System.Collections.Generic.List<byte>(Encoding.ASCII.GetBytes("\x1b[200~"));
             ps.AddRange(data);
             ps.AddRange(Encoding.ASCII.GetBytes("\x1b[201~"));

@@ -78,7 +78,8 @@ public class SimulationFrameRecorder
                     using var skBmp = SKBitmap.Decode(ms);
                     if (skBmp != null)
                     {
-                        frameRgba = skBmp.Bytes;
+                        using var rgbaBmp = skBmp.Copy(SKColorType.Rgba8888);
+                        frameRgba = rgbaBmp?.Bytes;
                     }
                 });
 

@@ -127,7 +127,7 @@ namespace Bastion.App.Services
             if (isPython)
             {
                 // Python comments start with '#'
-                pattern = @"(#.*?$)|("".*?""|'.*?')|(\b\d+(?:\.\d+)?\b)|([a-zA-Z_]\w*)|(\s+)|([^\s\w])";
+                pattern = @"(#.*?$)|("".*?""|'.*?')|(\b\d+(?:\.\d+)?\w*\b)|([a-zA-Z_]\w*)|(\s+)|([^\s\w])";
             }
             else
             {
@@ -135,7 +135,7 @@ namespace Bastion.App.Services
                 // inside a comment stay part of it, and the preprocessor group precedes
                 // identifiers so "#include" is one token. With Singleline, ".*?" can cross
                 // newlines, so an unclosed quote runs on to the next matching quote further down.
-                pattern = @"(//.*?$|/\*.*?\*/)|("".*?""|'.*?')|(^\s*#\s*\w+)|(\b\d+(?:\.\d+)?\b)|([a-zA-Z_]\w*)|(\s+)|([^\s\w])";
+                pattern = @"(//.*?$|/\*.*?\*/)|("".*?""|'.*?')|(^\s*#\s*\w+)|(\b\d+(?:\.\d+)?\w*\b)|([a-zA-Z_]\w*)|(\s+)|([^\s\w])";
             }
             // Multiline lets "$" end a line comment at each newline rather than only at the end of
             // the text; the lazy ".*?" then stops at the first line end.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -32,6 +33,8 @@ public partial class BomViewModel : ObservableObject
     public ObservableCollection<SupplyChainBottleneck> Bottlenecks { get; } = new();
 
     private List<BomLineItem> _allItems = new();
+    private readonly SemaphoreSlim _quoteLock = new(1, 1);
+    private int _quoteRequestId;
 
     /// <summary>
     /// The schematic document whose BOM this view model is currently showing.
@@ -96,9 +99,9 @@ public partial class BomViewModel : ObservableObject
     {
         // Values below 1 are raised back to 1; that assignment re-enters this handler with 1, so a
         // fetch still runs and the count is never below one board.
-        if (value < 1) BoardQuantityMultiplier = 1;
-        // Fire-and-forget: changing the multiplier starts a new fetch without awaiting or
-        // cancelling any fetch already running, and errors are reported through StatusMessage.
+        if (value < 1) { BoardQuantityMultiplier = 1; return; }
+        // Fire-and-forget: changing the multiplier queues a new fetch behind any fetch already
+        // running, and errors are reported through StatusMessage.
         _ = FetchLiveQuotesAsync();
     }
 
@@ -108,11 +111,14 @@ public partial class BomViewModel : ObservableObject
         // With no line items nothing is fetched and the status message is left unchanged.
         if (_allItems.Count == 0) return;
 
+        int requestId = ++_quoteRequestId;
         IsLoadingQuotes = true;
         StatusMessage = "Fetching global distributor pricing (DigiKey, Mouser, LCSC, Arrow)...";
 
+        await _quoteLock.WaitAsync();
         try
         {
+            if (requestId != _quoteRequestId) return;
             // Quotes are written into _allItems in place, which is why ApplyFilter is rerun to
             // refresh Items and the summary.
             await _apiClient.EnrichBomWithQuotesAsync(_allItems, BoardQuantityMultiplier);
@@ -126,7 +132,8 @@ public partial class BomViewModel : ObservableObject
         }
         finally
         {
-            IsLoadingQuotes = false;
+            _quoteLock.Release();
+            if (requestId == _quoteRequestId) IsLoadingQuotes = false;
         }
     }
 

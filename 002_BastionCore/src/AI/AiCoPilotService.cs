@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 
@@ -302,25 +303,28 @@ public class AiCoPilotService
             // example, "1k pull-up, maybe 330" gives 330R. "10k" does not contain the substring
             // "1k", so both values can still be picked.
             string val = "4.7k";
+            var requested = Regex.Match(lower, @"(\d+(?:\.\d+)?k)");
+            if (requested.Success) val = requested.Groups[1].Value;
             if (lower.Contains("10k")) val = "10k";
             if (lower.Contains("1k")) val = "1k";
             if (lower.Contains("330")) val = "330R";
             return GeneratePullupResistorPatch(currentDoc, val);
         }
-        if (lower.Contains("led") || lower.Contains("indicator"))
+        bool editsExisting = lower.Contains("delete") || lower.Contains("remove") || lower.Contains("rotate");
+        if ((lower.Contains("led") || lower.Contains("indicator")) && !editsExisting)
         {
             return GenerateLedIndicatorPatch(currentDoc);
         }
-        if (lower.Contains("switch") || lower.Contains("toggle"))
+        if ((lower.Contains("switch") || lower.Contains("toggle")) && !editsExisting)
         {
             return GenerateSwitchPatch(currentDoc);
         }
         if (lower.Contains("rotate"))
         {
-            // The Id match is a plain substring test, so "r1" also matches inside "r10", and the
-            // first component in document order wins. With no match, the last component is
-            // rotated. On an empty sheet the branch falls through.
-            var target = currentDoc.Components.FirstOrDefault(c => lower.Contains(c.Id.ToLowerInvariant())) ?? currentDoc.Components.LastOrDefault();
+            // The Id match is a plain substring test, so "r1" also matches inside "r10"; the
+            // longest matching Id wins. With no match, the last component is rotated. On an
+            // empty sheet the branch falls through.
+            var target = currentDoc.Components.Where(c => lower.Contains(c.Id.ToLowerInvariant())).OrderByDescending(c => c.Id.Length).FirstOrDefault() ?? currentDoc.Components.LastOrDefault();
             if (target != null)
             {
                 // Steps through 0, 90, 180 and 270. For example, 270 + 90 = 360, which wraps to 0.
@@ -337,9 +341,9 @@ public class AiCoPilotService
         }
         if (lower.Contains("delete") || lower.Contains("remove"))
         {
-            // Unlike rotate, there is no fallback target here. If no Id appears in the prompt, the
-            // later branches decide what the patch does.
-            var target = currentDoc.Components.FirstOrDefault(c => lower.Contains(c.Id.ToLowerInvariant()));
+            // Unlike rotate, there is no fallback target here. If no Id appears in the prompt, an
+            // empty patch is returned and nothing is removed. The longest matching Id wins.
+            var target = currentDoc.Components.Where(c => lower.Contains(c.Id.ToLowerInvariant())).OrderByDescending(c => c.Id.Length).FirstOrDefault();
             if (target != null)
             {
                 return new SchematicPatchDocument
@@ -351,6 +355,11 @@ public class AiCoPilotService
                     }
                 };
             }
+            return new SchematicPatchDocument
+            {
+                Description = "No component id in the request matched a component on the sheet.",
+                Operations = new List<PatchOperation>()
+            };
         }
         if (lower.Contains("cheaper") || lower.Contains("cost") || lower.Contains("alternative") || lower.Contains("bom"))
         {

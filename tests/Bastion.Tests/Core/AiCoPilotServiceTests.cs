@@ -27,6 +27,26 @@ public class AiCoPilotServiceTests
     }
 
     [Fact]
+    public async Task OfflineCoPilotRemovesOnlyTheNamedPart_AndAddsTheAskedResistorValue()
+    {
+        var doc = new SchematicDocument();
+        PatchApplier.Apply(doc, new SchematicPatchDocument
+        {
+            Operations =
+            [
+                new() { Op = "ADD_COMPONENT", Id = "R1", DefinitionId = "std:resistor", Position = new Point2D(300, 400) },
+                new() { Op = "ADD_COMPONENT", Id = "R10", DefinitionId = "std:resistor", Position = new Point2D(500, 400) },
+            ],
+        });
+        var ai = new AiCoPilotService();
+
+        var remove = Assert.Single((await ai.ProcessRequestAsync("delete R10", doc)).Patch!.Operations);
+        Assert.Equal(("REMOVE_COMPONENT", "R10"), (remove.Op, remove.Id));
+        Assert.Null((await ai.ProcessRequestAsync("remove the status LED", doc)).Patch);   // no Id named: nothing added or removed
+        Assert.Contains((await ai.ProcessRequestAsync("add a 2.2k pull-up resistor", doc)).Patch!.Operations, o => o.Value == "2.2k");
+    }
+
+    [Fact]
     public void RouteNetEndsTheWireOnThePinsOfATurnedPartWhereTheyAreDrawn()
     {
         var server = new BastionMcpServer();

@@ -199,10 +199,9 @@ namespace Bastion.Core.Bom
 
         public PartProcurementReport GetConsolidatedReport(string mpn, int quantity = 1)
         {
-            // Blocks on the async method. This is safe only if the caller has no single-threaded
-            // synchronization context, because the Task.Yield inside would need that context to
-            // resume.
-            return GetProcurementReportAsync(mpn, quantity).GetAwaiter().GetResult();
+            // Blocks on the async method. It runs on the thread pool, so the Task.Yield inside
+            // does not need the caller's synchronization context to resume.
+            return Task.Run(() => GetProcurementReportAsync(mpn, quantity)).GetAwaiter().GetResult();
         }
 
         /// <summary>

@@ -49,7 +49,13 @@ namespace Bastion.Core.Bom
                 // Quantity ordered for every board; kept at least 1 so a zero or negative product
                 // still prices at the first tier, e.g. 4 per board times 25 boards gives 100.
                 var totalParts = Math.Max(1, item.Quantity * boardMultiplier);
-                var quote = await GetPartQuoteAsync(item.Mpn, totalParts);
+                OctopartQuote? onlineQuote = null;
+                if (!string.IsNullOrEmpty(_apiKey))
+                {
+                    try { onlineQuote = await TryFetchOnlineQuoteAsync(item.Mpn, totalParts); }
+                    catch { /* fallback to catalog */ }
+                }
+                var quote = onlineQuote ?? GenerateCatalogQuote(item.Mpn, totalParts);
 
                 item.Distributor = quote.Distributor;
                 item.StockQuantity = quote.StockAvailable;
@@ -58,8 +64,8 @@ namespace Bastion.Core.Bom
                 item.UnitPrice = quote.GetPriceForQuantity(totalParts);
                 item.LifecycleStatus = quote.LifecycleStatus;
                 item.DatasheetUrl = quote.DatasheetUrl;
-                // Set for every item, including ones priced from the built-in catalog.
-                item.IsLiveQuoted = true;
+                // Set only when the online attempt supplied the quote, not for catalog prices.
+                item.IsLiveQuoted = onlineQuote != null;
             }
         }
 

@@ -456,8 +456,8 @@ namespace Bastion.Core.Education
                 // rejected.
                 if (incoming == null || string.IsNullOrWhiteSpace(incoming.Id)) continue;
                 // Matching is case-insensitive, but the stored Id becomes the incoming casing
-                // after replacement. GetLessonForComponent compares Ids case-sensitively, so a
-                // built-in lesson replaced under different casing is no longer found there.
+                // after replacement. GetLessonForComponent also compares Ids case-insensitively, so
+                // a built-in lesson replaced under different casing is still found there.
                 int idx = s_lessons.FindIndex(l => l.Id.Equals(incoming.Id, StringComparison.OrdinalIgnoreCase));
                 // Direction matters here: the existing lesson is the source and the incoming
                 // lesson is the target. An incoming lesson without sections inherits the existing
@@ -498,7 +498,7 @@ namespace Bastion.Core.Education
             string lower = ((definitionId ?? "") + " " + (name ?? "")).ToLowerInvariant().Trim();
             // With no id and no name, the fallback is the voltage lesson. When the lookup finds
             // nothing at all, the fallback is the resistor lesson instead.
-            if (string.IsNullOrWhiteSpace(lower)) return s_lessons.First(l => l.Id == "voltage");
+            if (string.IsNullOrWhiteSpace(lower)) return s_lessons.First(l => l.Id.Equals("voltage", StringComparison.OrdinalIgnoreCase));
 
             // Only the definition id takes part in the exact tag match, and it must equal a
             // registered component id in full. The name never matches here.
@@ -514,82 +514,82 @@ namespace Bastion.Core.Education
             // Substring fallbacks
 
             if (lower.Contains("resistor") || lower.Contains("res_") || lower.Contains("pot") || lower.Contains("trimpot"))
-                return s_lessons.First(l => l.Id == "resistor_ohms_law");
+                return s_lessons.First(l => l.Id.Equals("resistor_ohms_law", StringComparison.OrdinalIgnoreCase));
 
             // From here on, the first rule that matches decides, so the order of these checks is
             // the priority between overlapping words.
             if (lower.Contains("cap") || lower.Contains("capacitor"))
-                return s_lessons.First(l => l.Id == "capacitor_transient");
+                return s_lessons.First(l => l.Id.Equals("capacitor_transient", StringComparison.OrdinalIgnoreCase));
 
             // "coil" also catches relay and solenoid names, so they are sent to the inductor
             // lesson.
             if (lower.Contains("induct") || lower.Contains("coil"))
-                return s_lessons.First(l => l.Id == "inductor_resonance");
+                return s_lessons.First(l => l.Id.Equals("inductor_resonance", StringComparison.OrdinalIgnoreCase));
 
             // This is checked before zener and diode, so any text containing "led" goes to the LED
             // lesson first.
             if (lower.Contains("led"))
-                return s_lessons.First(l => l.Id == "led_optics");
+                return s_lessons.First(l => l.Id.Equals("led_optics", StringComparison.OrdinalIgnoreCase));
 
             // Zener must be tested before the generic diode rule, because "zener_diode" also
             // contains "diode".
             if (lower.Contains("zener"))
-                return s_lessons.First(l => l.Id == "zener_regulation");
+                return s_lessons.First(l => l.Id.Equals("zener_regulation", StringComparison.OrdinalIgnoreCase));
 
             // Reached only when nothing containing "led" or "zener" matched above.
             if (lower.Contains("diode"))
-                return s_lessons.First(l => l.Id == "diode_pn");
+                return s_lessons.First(l => l.Id.Equals("diode_pn", StringComparison.OrdinalIgnoreCase));
 
             // Matches "555" anywhere in the text, so NE555 variants that are not exact tags still
             // land here.
             if (lower.Contains("555") || lower.Contains("timer"))
-                return s_lessons.First(l => l.Id == "timer_555");
+                return s_lessons.First(l => l.Id.Equals("timer_555", StringComparison.OrdinalIgnoreCase));
 
             // These checks run after the diode and timer rules, so a part whose text contains both
             // "diode" and "transistor" goes to the diode lesson.
             if (lower.Contains("transistor") || lower.Contains("bjt") || lower.Contains("mosfet") || lower.Contains("fet") || lower.Contains("npn") || lower.Contains("pnp") || lower.Contains("2n3904") || lower.Contains("2n3906"))
-                return s_lessons.First(l => l.Id == "transistor_physics");
+                return s_lessons.First(l => l.Id.Equals("transistor_physics", StringComparison.OrdinalIgnoreCase));
 
             // "amplifier" is tested only after the transistor words, so "transistor amplifier"
             // resolves to the transistor lesson.
             if (lower.Contains("opamp") || lower.Contains("lm358") || lower.Contains("amplifier"))
-                return s_lessons.First(l => l.Id == "opamp_golden_rules");
+                return s_lessons.First(l => l.Id.Equals("opamp_golden_rules", StringComparison.OrdinalIgnoreCase));
 
             // "74hc" catches logic parts by their family prefix even when the name has no gate
             // word.
             if (lower.Contains("gate") || lower.Contains("74hc") || lower.Contains("nand") || lower.Contains("nor") || lower.Contains("xor"))
-                return s_lessons.First(l => l.Id == "logic_gates");
+                return s_lessons.First(l => l.Id.Equals("logic_gates", StringComparison.OrdinalIgnoreCase));
 
             // Microcontroller names are matched only after gates and amplifiers, so an earlier
             // rule that matches takes priority over them.
             if (lower.Contains("mcu") || lower.Contains("esp32") || lower.Contains("rp2040") || lower.Contains("stm32") || lower.Contains("atmega") || lower.Contains("attiny"))
-                return s_lessons.First(l => l.Id == "mcu_gpio");
+                return s_lessons.First(l => l.Id.Equals("mcu_gpio", StringComparison.OrdinalIgnoreCase));
 
             // Ground comes before voltage, so "gnd rail" resolves to the ground lesson rather than
             // the voltage lesson.
             if (lower.Contains("gnd") || lower.Contains("ground"))
-                return s_lessons.First(l => l.Id == "ground");
+                return s_lessons.First(l => l.Id.Equals("ground", StringComparison.OrdinalIgnoreCase));
 
             // "source" also matches current sources that are not exact tags, and those land on the
             // voltage lesson.
             if (lower.Contains("volt") || lower.Contains("source") || lower.Contains("battery") || lower.Contains("vcc") || lower.Contains("rail"))
-                return s_lessons.First(l => l.Id == "voltage");
+                return s_lessons.First(l => l.Id.Equals("voltage", StringComparison.OrdinalIgnoreCase));
 
             // Scope and probe come before "meter", so each word reaches its own instrument lesson.
             if (lower.Contains("scope") || lower.Contains("probe"))
-                return s_lessons.First(l => l.Id == "oscilloscope_measurement");
+                return s_lessons.First(l => l.Id.Equals("oscilloscope_measurement", StringComparison.OrdinalIgnoreCase));
 
             // "meter" also covers voltmeter and ammeter names that are not exact tags.
             if (lower.Contains("meter") || lower.Contains("dmm"))
-                return s_lessons.First(l => l.Id == "multimeter_shunt");
+                return s_lessons.First(l => l.Id.Equals("multimeter_shunt", StringComparison.OrdinalIgnoreCase));
 
             // "net" catches net labels, and "wire" catches wires whose ids are not exact tags.
             if (lower.Contains("wire") || lower.Contains("net"))
-                return s_lessons.First(l => l.Id == "kirchhoffs_laws");
+                return s_lessons.First(l => l.Id.Equals("kirchhoffs_laws", StringComparison.OrdinalIgnoreCase));
 
             // When nothing matched, the result is the resistor lesson, never null, even though the
             // return type allows null.
-            return s_lessons.First(l => l.Id == "resistor_ohms_law");
+            return s_lessons.First(l => l.Id.Equals("resistor_ohms_law", StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>

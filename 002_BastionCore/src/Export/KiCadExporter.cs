@@ -67,19 +67,19 @@ namespace Bastion.Core.Export
                 double posYmm = comp.Position.Y * 0.2;
                 int rotationDegrees = comp.Rotation;
 
-                // F2 in an interpolated string follows the current culture, so the decimal
-                // separator can be a comma outside invariant cultures.
-                sb.AppendLine($"  (symbol (lib_id \"{kicadLibSymbol}\") (at {posXmm:F2} {posYmm:F2} {rotationDegrees}) (unit 1)");
+                // Coordinates are formatted with the invariant culture, so the decimal
+                // separator is always a dot.
+                sb.AppendLine(FormattableString.Invariant($"  (symbol (lib_id \"{kicadLibSymbol}\") (at {posXmm:F2} {posYmm:F2} {rotationDegrees}) (unit 1)"));
                 sb.AppendLine("    (in_bom yes) (on_board yes) (dnp no)");
                 sb.AppendLine($"    (uuid \"{Guid.NewGuid()}\")");
                 // Reference sits 2.54 mm above the symbol origin and Value 2.54 mm below it.
-                sb.AppendLine($"    (property \"Reference\" \"{EscapeSExpr(refDes)}\" (at {posXmm:F2} {posYmm - 2.54:F2} 0)");
+                sb.AppendLine(FormattableString.Invariant($"    (property \"Reference\" \"{EscapeSExpr(refDes)}\" (at {posXmm:F2} {posYmm - 2.54:F2} 0)"));
                 sb.AppendLine("      (effects (font (size 1.27 1.27)))");
                 sb.AppendLine("    )");
-                sb.AppendLine($"    (property \"Value\" \"{EscapeSExpr(refValue)}\" (at {posXmm:F2} {posYmm + 2.54:F2} 0)");
+                sb.AppendLine(FormattableString.Invariant($"    (property \"Value\" \"{EscapeSExpr(refValue)}\" (at {posXmm:F2} {posYmm + 2.54:F2} 0)"));
                 sb.AppendLine("      (effects (font (size 1.27 1.27)))");
                 sb.AppendLine("    )");
-                sb.AppendLine($"    (property \"Footprint\" \"{EscapeSExpr(ipcFootprint)}\" (at {posXmm:F2} {posYmm:F2} 0)");
+                sb.AppendLine(FormattableString.Invariant($"    (property \"Footprint\" \"{EscapeSExpr(ipcFootprint)}\" (at {posXmm:F2} {posYmm:F2} 0)"));
                 sb.AppendLine("      (effects (font (size 1.27 1.27)) hide)");
                 sb.AppendLine("    )");
 
@@ -101,7 +101,7 @@ namespace Bastion.Core.Export
                     double x2mm = seg.X2 * 0.2;
                     double y2mm = seg.Y2 * 0.2;
 
-                    sb.AppendLine($"  (wire (pts (xy {x1mm:F2} {y1mm:F2}) (xy {x2mm:F2} {y2mm:F2}))");
+                    sb.AppendLine(FormattableString.Invariant($"  (wire (pts (xy {x1mm:F2} {y1mm:F2}) (xy {x2mm:F2} {y2mm:F2}))"));
                     sb.AppendLine($"    (stroke (width 0) (type default))");
                     sb.AppendLine($"    (uuid \"{Guid.NewGuid()}\")");
                     sb.AppendLine("  )");
@@ -116,7 +116,7 @@ namespace Bastion.Core.Export
                     double xmm = anchor.X * 0.2;
                     double ymm = anchor.Y * 0.2;
 
-                    sb.AppendLine($"  (label \"{EscapeSExpr(net.Name)}\" (at {xmm:F2} {ymm:F2} 0)");
+                    sb.AppendLine(FormattableString.Invariant($"  (label \"{EscapeSExpr(net.Name)}\" (at {xmm:F2} {ymm:F2} 0)"));
                     sb.AppendLine($"    (effects (font (size 1.27 1.27)))");
                     sb.AppendLine($"    (uuid \"{Guid.NewGuid()}\")");
                     sb.AppendLine("  )");

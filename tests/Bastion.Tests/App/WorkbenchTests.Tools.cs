@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -42,14 +43,18 @@ public partial class WorkbenchTests
         string exports = Path.GetFullPath("exports");
         string Latest(string pattern) => Directory.GetFiles(exports, pattern).OrderBy(File.GetLastWriteTimeUtc).Last();
 
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");                   // a decimal comma
         foreach (var export in new[] { vm.ExportPngCommand, vm.ExportSvgCommand, vm.ExportKiCadCommand, vm.ExportOpenScadCommand, vm.ExportPcbCommand })
         {
             export.Execute(null);
             Assert.StartsWith("✓", vm.StatusMessage);
         }
+        CultureInfo.CurrentCulture = culture;
         Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, File.ReadAllBytes(Latest("*.png"))[..4]);
         Assert.Contains("<svg", File.ReadAllText(Latest("*.svg")));
         Assert.StartsWith("(kicad_sch", File.ReadAllText(Latest("*.kicad_sch")));
+        Assert.DoesNotMatch(@"\(at [^)]*,", File.ReadAllText(Latest("*.kicad_sch")));
         Assert.Contains("(ref \"R1\")", File.ReadAllText(Latest("*.net")));
         Assert.Contains("pcb_width", File.ReadAllText(Latest("*_enclosure.scad")));
         Assert.NotEmpty(Directory.GetFiles(Latest("*_gerber.zip")[..^4], "*.gtl"));

@@ -210,7 +210,9 @@ namespace Bastion.Core.Export
             sb.AppendLine("    union() {");
             sb.AppendLine("        // Lid top plate");
             sb.AppendLine("        difference() {");
-            sb.AppendLine("            rounded_cube(outer_w, outer_l, floor_thickness, corner_radius);");
+            sb.AppendLine("            rounded_cube(outer_w, outer_l, lid_h, corner_radius);");
+            sb.AppendLine("            translate([wall_thickness + snap_tolerance + snap_lip_thickness, wall_thickness + snap_tolerance + snap_lip_thickness, floor_thickness])");
+            sb.AppendLine("                cube([inner_w - (2 * (snap_tolerance + snap_lip_thickness)), inner_l - (2 * (snap_tolerance + snap_lip_thickness)), lid_h]);");
             sb.AppendLine();
             sb.AppendLine("            // Heat dissipation ventilation slots");
             // Seven slots spaced 5 mm apart are centred on the lid width, spanning ±15 mm plus the
@@ -226,7 +228,7 @@ namespace Bastion.Core.Export
             // The lip is inset by snap_tolerance on each side, which leaves a 0.2 mm gap to the
             // inner wall so the lid can be pressed in. The lip is a hollow ring snap_lip_thickness
             // wide.
-            sb.AppendLine("        translate([wall_thickness + snap_tolerance, wall_thickness + snap_tolerance, floor_thickness]) {");
+            sb.AppendLine("        translate([wall_thickness + snap_tolerance, wall_thickness + snap_tolerance, lid_h]) {");
             sb.AppendLine("            difference() {");
             sb.AppendLine("                cube([inner_w - (2 * snap_tolerance), inner_l - (2 * snap_tolerance), snap_lip_height]);");
             // The inner cut starts 0.1 mm below the ring and is 1 mm taller, so it removes the

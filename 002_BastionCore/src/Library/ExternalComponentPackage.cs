@@ -314,6 +314,8 @@ public class ExternalComponentImporter
             def.DefaultParameters["customSvgSymbol"] = pkg.SvgSymbol;
         if (!string.IsNullOrEmpty(pkg.SpiceSubcircuit))
             def.DefaultParameters["spiceSubcircuit"] = pkg.SpiceSubcircuit;
+        if (!string.IsNullOrEmpty(pkg.BehaviorScript))
+            def.DefaultParameters["behaviorScript"] = pkg.BehaviorScript;
 
         return def;
     }

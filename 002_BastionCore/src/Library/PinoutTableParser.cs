@@ -170,7 +170,7 @@ public class PinoutTableParser
         // The left side takes the odd pin: 5 pins give 3 on the left and 2 on the right.
         int leftCount = (n + 1) / 2;
         int rightCount = n - leftCount;
-        int maxSideCount = Math.Max(leftCount, rightCount);
+        int maxSideCount = style == PackageStyle.SingleRow ? n : Math.Max(leftCount, rightCount);
 
         double gridSize = 20.0;
         // Leaves one grid step of margin; e.g. 8 pins gives 4 per side, so (4+1)*20 = 100, and the
@@ -254,7 +254,7 @@ public class PinoutTableParser
             return ElectricalType.Output;
 
         // 4. Inputs
-        if (Regex.IsMatch(name, @"\bIN\b") || name.Contains("INPUT") || name.StartsWith("IN") || name.Contains("RX") || name.Contains("CLK") || name.Contains("CLOCK") || name.Contains("SCL") || name.Contains("TRIG") || name.Contains("MOSI") || name.Contains("CS") || name.Contains("ENABLE") || name.Contains("EN") || name.Contains("RST") || name.Contains("RESET"))
+        if (Regex.IsMatch(name, @"\bIN\b") || name.Contains("INPUT") || name.StartsWith("IN") || name.Contains("RX") || name.Contains("CLK") || name.Contains("CLOCK") || name.Contains("SCL") || name.Contains("TRIG") || name.Contains("MOSI") || name.Contains("CS") || name.Contains("ENABLE") || Regex.IsMatch(name, @"\bEN") || name.Contains("RST") || name.Contains("RESET"))
             return ElectricalType.Input;
 
         return ElectricalType.Passive;

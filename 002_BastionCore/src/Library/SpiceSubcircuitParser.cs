@@ -197,7 +197,16 @@ public class SpiceSubcircuitParser
             else if (currentModel != null) // processing elements/commands inside .subckt
             {
                 currentModel.RawText += Environment.NewLine + trimmed;
-                currentLines.Add(trimmed);
+                if (trimmed.StartsWith("+"))
+                {
+                    var cont = trimmed.Substring(1).Trim();
+                    if (currentLines.Count == 0)
+                        currentModel.Ports.AddRange(cont.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                    else
+                        currentLines[currentLines.Count - 1] += " " + cont;
+                }
+                else
+                    currentLines.Add(trimmed);
             }
         }
 
@@ -238,6 +247,7 @@ public class SpiceSubcircuitParser
 
             var id = parts[0].ToUpperInvariant();
             char prefix = id[0];
+            if (prefix == '.') continue;
             var element = new SpiceSubcircuitElement
             {
                 Name = id,
@@ -272,12 +282,14 @@ public class SpiceSubcircuitParser
                 case 'V': // Independent voltage source
                     element.Type = SpiceElementType.VoltageSource;
                     element.Nodes = new List<string> { parts[1], parts[2] };
-                    element.Value = parts.Length > 3 ? ParseSpiceValue(parts[3], 5.0) : 5.0;
+                    int vIdx = parts.Length > 4 && parts[3].Equals("DC", StringComparison.OrdinalIgnoreCase) ? 4 : 3;
+                    element.Value = parts.Length > vIdx ? ParseSpiceValue(parts[vIdx], 5.0) : 5.0;
                     break;
                 case 'I': // Independent current source
                     element.Type = SpiceElementType.CurrentSource;
                     element.Nodes = new List<string> { parts[1], parts[2] };
-                    element.Value = parts.Length > 3 ? ParseSpiceValue(parts[3], 1e-3) : 1e-3;
+                    int iIdx = parts.Length > 4 && parts[3].Equals("DC", StringComparison.OrdinalIgnoreCase) ? 4 : 3;
+                    element.Value = parts.Length > iIdx ? ParseSpiceValue(parts[iIdx], 1e-3) : 1e-3;
                     break;
                 case 'E': // VCVS
                     // With fewer than six tokens the type stays Unknown and Nodes stays empty, so
@@ -346,18 +358,19 @@ public class SpiceSubcircuitParser
 
             if (double.TryParse(numStr, NumberStyles.Any, CultureInfo.InvariantCulture, out double baseNum))
             {
-                // The regex ignores case but this switch does not: "M" maps to 1e6 while "m" maps
-                // to 1e-3, and an uppercase "U", "N" or "P" falls to 1.0.
+                // The regex ignores case and so does this switch, but for "M": the values of
+                // parts and the catalog, such as "1MHz" or "1M", read it as 1e6, so only "m" is
+                // 1e-3 ("meg" is handled above).
                 double multiplier = unit switch
                 {
-                    "p" => 1e-12,
-                    "n" => 1e-9,
-                    "u" => 1e-6,
+                    "p" or "P" => 1e-12,
+                    "n" or "N" => 1e-9,
+                    "u" or "U" => 1e-6,
                     "m" => 1e-3,
                     "K" or "k" => 1e3,
                     "M" => 1e6,
-                    "G" => 1e9,
-                    "T" => 1e12,
+                    "G" or "g" => 1e9,
+                    "T" or "t" => 1e12,
                     _ => 1.0
                 };
 

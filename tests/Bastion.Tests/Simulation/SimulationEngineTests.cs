@@ -147,7 +147,8 @@ public class SimulationEngineTests
     [Fact]
     public void NonAnalogPartsLoadQuietly_AndAnImportedSubcircuitStampsItsElements()
     {
-        var divider = SpiceSubcircuitParser.ParseSubcircuit(".SUBCKT HALF IN OUT\nR1 IN OUT 1k\nR2 OUT 0 1k\n.ENDS")!;
+        // A port on a "+" line still counts, and a .MODEL line is no element.
+        var divider = SpiceSubcircuitParser.ParseSubcircuit(".SUBCKT HALF IN\n+ OUT\nR1 IN OUT 1k\nR2 OUT 0 1k\n.MODEL DX D IS=1N\n.ENDS")!;
         StandardLibraryCatalog.RegisterComponent(divider.ToComponentDefinition());
         var doc = Supply(4,
             Parts(Part("U1", "std:arduino_uno"), Part("U2", "std:oled_ssd1306"), Part("U3", "std:74hc08"), Part("U4", "std:mpu6050"),
@@ -159,11 +160,14 @@ public class SimulationEngineTests
 
         Assert.Equal(2.0, engine.LastSolution!.NetVoltages["HALF"], 1e-6);
         Assert.Empty(engine.Solver!.Warnings);
+        Assert.Equal(2, divider.Elements.Count);
+        Assert.Equal(3.3, SpiceSubcircuitParser.ParseSubcircuit(".SUBCKT REF OUT\nV1 OUT 0 DC 3.3\n.ENDS")!.Elements.Single().Value);
     }
 
     [Theory]
     [InlineData("10k", 10e3)]
     [InlineData("4.7uF", 4.7e-6)]
+    [InlineData("10U", 10e-6)]
     [InlineData("4.7µF", 4.7e-6)]
     [InlineData("5.3 Ohm", 5.3)]
     [InlineData("0.117Ω", 0.117)]

@@ -136,9 +136,9 @@ public static partial class StandardLibraryCatalog
     private static ComponentDefinition LeonardoBoardDefinition()
     {
         var pins = new List<PinDefinition>();
-        // One y counter is shared by both sides. It steps 15 per pin from -170, so the 16 left
-        // pins end at y = 55, within the 280-high body.
-        int y = -170;
+        // One y counter is shared by both sides. It steps 15 per pin from -140, so the 16 left
+        // pins end at y = 85, within the 280-high body.
+        int y = -140;
         void L(string id, string label, ElectricalType t)
         {
             pins.Add(new PinDefinition(id, label, t, -65, y));
@@ -170,13 +170,13 @@ public static partial class StandardLibraryCatalog
 
         // Both columns share one y counter, so it is reset here to start the right column at the
         // top. Without the reset the right pins would continue below the left column's last pin at
-        // y = 55.
-        y = -170;
+        // y = 85.
+        y = -140;
         foreach (var id in new[] { "D0_RX_PD2", "D1_TX_PD3", "D2_SDA_PD1", "D3_SCL_PD0", "D4_PD4",
             "D5_PWM_PC6", "D6_PWM_PD7", "D7_PE6", "D8_PB4", "D9_PWM_PB5", "D10_PWM_PB6",
             "D11_PWM_PB7", "D12_PD6", "D13_LED_PC7" })
             R(id, DigitalLabel(id), ElectricalType.Bidirectional);
-        // AREF follows D13 as the 15th right-hand pin, at y = 40.
+        // AREF follows D13 as the 15th right-hand pin, at y = 70.
         R("AREF", "AREF", ElectricalType.Input);
 
         return new ComponentDefinition

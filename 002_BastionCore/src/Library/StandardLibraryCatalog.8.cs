@@ -542,7 +542,7 @@ public static partial class StandardLibraryCatalog
         // Width 120 and height 220 give x = ±60 and y = ±110. The GPB pins step by 15 from -90 to
         // 15. The next group leaves a 20 gap and starts at 35, which separates the power and bus
         // pins from the port. The right column repeats the same y steps for GPA7 down to GPA0,
-        // then INTA, INTB, /RST, A2 and A1. The only Passive pin is NC.
+        // then INTA, INTB, /RST, A2 and A1; A0 sits on the bottom edge. The only Passive pin is NC.
         AddOrUpdateComponent(new ComponentDefinition
         {
             Id = "std:mcp23017",
@@ -582,7 +582,8 @@ public static partial class StandardLibraryCatalog
                 new PinDefinition("INTB", "INTB", ElectricalType.Output, 60.0, 50.0),
                 new PinDefinition("/RST", "/RESET", ElectricalType.Input, 60.0, 65.0),
                 new PinDefinition("A2", "A2", ElectricalType.Input, 60.0, 80.0),
-                new PinDefinition("A1", "A1", ElectricalType.Input, 60.0, 95.0)
+                new PinDefinition("A1", "A1", ElectricalType.Input, 60.0, 95.0),
+                new PinDefinition("A0", "A0", ElectricalType.Input, 0.0, 110.0)
             },
             DefaultParameters = new System.Collections.Generic.Dictionary<string, object>
             {

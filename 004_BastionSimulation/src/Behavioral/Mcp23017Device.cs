@@ -1,7 +1,7 @@
 namespace Bastion.Simulation.Behavioral;
 
 /// <summary>
-/// An MCP23017 I/O expander on I2C (0x20 + A2 A1 A0; this part has no A0 pin, so A0 reads 0). Two
+/// An MCP23017 I/O expander on I2C (0x20 + A2 A1 A0). Two
 /// 8-bit ports A and B, each with IODIR (1 = input, the reset state), IPOL (inverts an input's
 /// reading), GPINTEN, DEFVAL, INTCON (compare with DEFVAL, else with the last level), GPPU (100 kΩ
 /// pull-ups), INTF, INTCAP, GPIO (reads the pins, writes the latch) and OLAT; IOCON is shared (BANK
@@ -16,17 +16,18 @@ public sealed class Mcp23017Device : I2cRegisterDevice
 
     private readonly byte[][] _regs = [new byte[11], new byte[11]];
     private readonly int[] _levels = new int[2];
-    private bool _a1, _a2;
+    private bool _a0, _a1, _a2;
 
     /// <summary>The nodes of GPA0..GPA7 and GPB0..GPB7 (−1 where unconnected).</summary>
     public int[] NodePorts { get; init; } = [];
     public int NodeIntA { get; init; } = -1;
     public int NodeIntB { get; init; } = -1;
     public int NodeReset { get; init; } = -1;
+    public int NodeA0 { get; init; } = -1;
     public int NodeA1 { get; init; } = -1;
     public int NodeA2 { get; init; } = -1;
 
-    public override byte I2cAddress => (byte)(0x20 | (_a2 ? 4 : 0) | (_a1 ? 2 : 0));
+    public override byte I2cAddress => (byte)(0x20 | (_a2 ? 4 : 0) | (_a1 ? 2 : 0) | (_a0 ? 1 : 0));
 
     private bool Bank1 => (_regs[0][IoCon] & 0x80) != 0;
 
@@ -64,6 +65,7 @@ public sealed class Mcp23017Device : I2cRegisterDevice
     {
         base.UpdateState(solution, dt);
         if (!Powered) return;
+        _a0 = IsHigh(solution, NodeA0);
         _a1 = IsHigh(solution, NodeA1);
         _a2 = IsHigh(solution, NodeA2);
         if (NodeReset > 0 && !IsHigh(solution, NodeReset)) { PowerOn(); return; }

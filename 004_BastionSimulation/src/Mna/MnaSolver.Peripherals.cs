@@ -207,7 +207,7 @@ public sealed partial class MnaSolver
                 {
                     Component = c, NodeVcc = vcc(), NodeGnd = gnd(), NodeSda = Wired("SDA"), NodeScl = Wired("SCL"),
                     NodePorts = new[] { "GPA", "GPB" }.SelectMany(port => Enumerable.Range(0, 8).Select(i => Wired(port + i))).ToArray(),
-                    NodeIntA = Wired("INTA"), NodeIntB = Wired("INTB"), NodeReset = Wired("/RST"), NodeA1 = Wired("A1"), NodeA2 = Wired("A2"),
+                    NodeIntA = Wired("INTA"), NodeIntB = Wired("INTB"), NodeReset = Wired("/RST"), NodeA0 = Wired("A0"), NodeA1 = Wired("A1"), NodeA2 = Wired("A2"),
                 });
                 return true;
         }

@@ -65,7 +65,7 @@ public static partial class StandardLibraryCatalog
         ["std:imu_mpu6050"] = "std:mpu6050",
         ["std:gyro"] = "std:mpu6050",
         ["std:accelerometer"] = "std:mpu6050",
-        ["std:sensor_dht22"] = "std:mpu6050",
+        ["std:sensor_dht22"] = "std:dht22",
         ["std:gps_neo6m"] = "std:neo6m_gps",
         ["std:thermometer_ds18b20"] = "std:ds18b20",
         ["std:1wire_temp"] = "std:ds18b20",

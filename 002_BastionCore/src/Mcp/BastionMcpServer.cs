@@ -199,8 +199,19 @@ namespace Bastion.Core.Mcp
             var req = context.Request;
             var res = context.Response;
 
-            // Enable CORS for browser-based MCP clients
-            res.Headers.Add("Access-Control-Allow-Origin", "*");
+            // Enable CORS for browser-based MCP clients on this machine; a page from any other
+            // origin is refused.
+            string? origin = req.Headers["Origin"];
+            if (!string.IsNullOrEmpty(origin))
+            {
+                if (!IsLoopbackOrigin(origin))
+                {
+                    res.StatusCode = 403;
+                    res.Close();
+                    return;
+                }
+                res.Headers.Add("Access-Control-Allow-Origin", origin);
+            }
             res.Headers.Add("Access-Control-Allow-Headers", "Content-Type, Authorization");
             res.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
 
@@ -245,6 +256,11 @@ namespace Bastion.Core.Mcp
             res.StatusCode = 200;
             await res.OutputStream.WriteAsync(responseBytes);
             res.Close();
+        }
+
+        private static bool IsLoopbackOrigin(string origin)
+        {
+            return Uri.TryCreate(origin, UriKind.Absolute, out var uri) && uri.IsLoopback;
         }
 
         /// <summary>

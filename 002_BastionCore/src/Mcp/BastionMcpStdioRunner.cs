@@ -77,15 +77,18 @@ namespace Bastion.Core.Mcp
                     // Read payload chars
                     var buffer = new char[length];
                     int charsRead = 0;
-                    // ReadAsync can return fewer chars than asked, so it loops until the count is
-                    // reached; the length counts chars, not bytes.
-                    while (charsRead < length)
+                    int bytesRead = 0;
+                    // The length counts UTF-8 bytes, not chars, so chars are read one at a time
+                    // until their encoded size reaches the count.
+                    while (bytesRead < length)
                     {
-                        int read = await input.ReadAsync(buffer, charsRead, length - charsRead);
+                        int read = await input.ReadAsync(buffer, charsRead, 1);
                         // If the input ends early, the partial payload is still passed on with
                         // only the chars that were read.
                         if (read <= 0)
                             break;
+                        var c = buffer[charsRead];
+                        bytesRead += c < 0x80 ? 1 : (c < 0x800 || char.IsSurrogate(c)) ? 2 : 3;
                         charsRead += read;
                     }
                     messageContent = new string(buffer, 0, charsRead);

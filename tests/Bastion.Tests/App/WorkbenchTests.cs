@@ -253,14 +253,16 @@ public partial class WorkbenchTests
             Assert.Contains("\\u0022success\\u0022:false", await Post(badPatch));
 
             var output = new StringWriter();
+            string framed = """{"jsonrpc":"2.0","id":4,"method":"tools/list","params":{"note":"µΩ"}}""";   // its length counts bytes
             var input = new StringReader(string.Join("\n", """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{}}""",
-                """{"jsonrpc":"2.0","id":2,"method":"tools/list"}""", PlaceCall(3, "std:capacitor")));
+                """{"jsonrpc":"2.0","id":2,"method":"tools/list"}""", $"Content-Length: {Encoding.UTF8.GetByteCount(framed)}", "", framed, PlaceCall(3, "std:capacitor")));
             await new BastionMcpStdioRunner(vm.Settings.McpServer, input, output).RunAsync();
 
             var replies = output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries);
-            Assert.Equal(3, replies.Length);
+            Assert.Equal(4, replies.Length);
             Assert.Contains("serverInfo", replies[0]);
             Assert.Contains("place_component", replies[1]);
+            Assert.Contains("place_component", replies[2]);
             Assert.Contains(vm.CurrentSchematic.Components, c => c.DefinitionId == "std:capacitor");
         }
         finally

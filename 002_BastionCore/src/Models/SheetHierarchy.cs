@@ -35,7 +35,7 @@ public static class SheetHierarchy
             // The value is used only when the "name" parameter is missing or blank.
             if (string.IsNullOrWhiteSpace(name)) name = port.Value; // legacy: name stored as the component value
             // When two ports have the same name, the first one wins and the rest are ignored.
-            if (string.IsNullOrWhiteSpace(name) || result.Any(p => p.Name == name)) continue;
+            if (string.IsNullOrWhiteSpace(name) || result.Any(p => p.Name == name.Trim())) continue;
             result.Add(new SheetPortInfo(
                 name.Trim(),
                 Str(port, "direction", "io").Trim().ToLowerInvariant(),
@@ -104,7 +104,7 @@ public static class SheetHierarchy
 
     /// ------------------------------------------------------------------
     /// Flattening — expand sheet blocks into one board for simulation and layout.
-    /// The nets of a sheet are renamed with the block prefix; each sheet port joins its
+    /// The ordinary nets of a sheet are renamed with the block prefix; each sheet port joins its
     /// inner net to the block's outer net on the pin of the same name.
     ///
     /// GND is special: every sheet net named GND or at 0 V is merged into the top-level
@@ -222,13 +222,13 @@ public static class SheetHierarchy
             // The ground is looked up again for every block because an earlier block may have
             // created it.
             var master = MasterNetId();
-            // The child's nets are renamed with the block prefix; port components are dropped
+            // The child's ordinary nets are renamed with the block prefix; port components are dropped
             // from their nodes.
             foreach (var hn in flatChild.Nets)
             {
                 var fn = new Net
                 {
-                    Id = P(hn.Id), Name = prefix + hn.Name, IsPower = hn.IsPower,
+                    Id = P(hn.Id), Name = IsGlobalNet(hn) || hn.IsPower || hn.NominalVoltage is not null ? hn.Name : prefix + hn.Name, IsPower = hn.IsPower,
                     NominalVoltage = hn.NominalVoltage, Color = hn.Color,
                     IsGlobal = hn.IsGlobal, TraceWidthMm = hn.TraceWidthMm,
                     Nodes = [.. hn.Nodes.Where(n => !IsPortId(flatChild, n.ComponentId)).Select(n => new NetNode(P(n.ComponentId), n.PinId))],

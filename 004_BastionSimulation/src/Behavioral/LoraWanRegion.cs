@@ -41,9 +41,10 @@ public sealed class LoraWanRegion {
         // Dashes and underscores are removed so "EU_868", "eu-868" and "EU868" compare the same.
         string t = text.Trim().ToUpperInvariant().Replace("-", "")
             .Replace("_", "");
-        // A purely numeric input is read as a band code; an unknown code falls back to EU868.
+        // A purely numeric input is read as a band code; an unknown code falls back to EU868,
+        // except 915, which selects US915.
         if (int.TryParse(t, out int code)) {
-            return All.FirstOrDefault(r => r.BandCode == code) ?? Eu868;
+            return All.FirstOrDefault(r => r.BandCode == code) ?? ( code == 915 ? Us915 : Eu868 );
         }
 
         // Prefix match after normalising, so "eu-868" and "EU868MHZ" both select EU868; the order

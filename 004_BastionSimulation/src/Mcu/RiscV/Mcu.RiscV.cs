@@ -3,7 +3,6 @@ using System.Text.Json;
 namespace Bastion.Simulation.Mcu.RiscV;
 
 /// <summary>
-/// Why a run ended; unlike Rv64Stop, this has a Stalled case. Stopped names the same end as
-/// Budget: the cycles ran out.
+/// Why a run ended; unlike Rv64Stop, this has a Stalled case.
 /// </summary>
-public enum RvStop { Budget, Sleeping, Stalled, Halted, Stopped = Budget }
+public enum RvStop { Budget, Sleeping, Stalled, Halted }

@@ -89,7 +89,7 @@ public sealed class RiscVProgram : IFirmwareProgram {
             Soc.Advance(_coreTime);                     // drives the SoC's memory peripherals
 
             // A stall (taking exceptions without retiring) eats the budget; catch a stuck handler.
-            if (Cpu.InstructionsRetired == before && used > 0 && stop == RvStop.Stopped) _stuck += (int)used;
+            if (Cpu.InstructionsRetired == before && used > 0 && stop == RvStop.Budget) _stuck += (int)used;
             else _stuck = 0;
             // At 20000 cycles without progress, the program is marked faulted, and Halted stops
             // further runs.

@@ -29,7 +29,7 @@ public sealed class Rv64Plic : IRv64Device
         _claimed = new bool[sources];
         _contexts = harts.Count * 2;
         _enable = new uint[_contexts][];
-        for (var c = 0; c < _contexts; c++) _enable[c] = new uint[3];
+        for (var c = 0; c < _contexts; c++) _enable[c] = new uint[Math.Max(3, (sources + 31) >> 5)];
         _threshold = new uint[_contexts];
     }
 
@@ -97,11 +97,11 @@ public sealed class Rv64Plic : IRv64Device
 
         if (offset >= 0x2000 && offset < (ulong)(0x2000 + _contexts * 0x80))
         {
-            // Each context has a 0x80-byte enable block; only the first three words exist,
-            // covering 96 sources.
+            // Each context has a 0x80-byte enable block; only the words that cover the sources
+            // exist, at least three (96 sources).
             var ctx = (int)((offset - 0x2000) / 0x80);
             var word = (int)(((offset - 0x2000) % 0x80) >> 2);
-            return word < 3 ? _enable[ctx][word] : 0u;
+            return word < _enable[ctx].Length ? _enable[ctx][word] : 0u;
         }
 
         if (offset >= 0x200000)
@@ -144,7 +144,7 @@ public sealed class Rv64Plic : IRv64Device
         {
             var ctx = (int)((offset - 0x2000) / 0x80);
             var word = (int)(((offset - 0x2000) % 0x80) >> 2);
-            if (word < 3) _enable[ctx][word] = (uint)value;
+            if (word < _enable[ctx].Length) _enable[ctx][word] = (uint)value;
             Update();
             return;
         }

@@ -54,7 +54,7 @@ internal sealed class GfxColorCanvas : GfxBuffer
         _dirty = new bool[_w * _h];
     }
 
-    public override void Clear() => Array.Clear(_pixels);
+    public override void Clear() { Array.Clear(_pixels); Array.Fill(_dirty, true); }
 
     /// <summary>
     /// Colour-aware single-pixel write. <paramref name="color"/> is the packed

@@ -192,14 +192,15 @@ namespace Bastion.Simulation.Spice
                             && SpiceNetlistGenerator.ParseSpiceValue(c.Value, 0) > violation.LimitValue);
                         if (source != null)
                         {
+                            var targetVStr = $"{SpiceNetlistGenerator.FormatSpiceNumber(Math.Min(12.0, violation.LimitValue))}V";
                             patch.Operations.Add(new PatchOperation
                             {
                                 Op = "UPDATE_COMPONENT",
                                 Id = source.Id,
-                                Value = "12V",
+                                Value = targetVStr,
                                 Parameters = new Dictionary<string, object> { ["aiPhysicsCorrected"] = true }
                             });
-                            patch.Description = $"Stepped down high voltage source {source.Id} to 12V to satisfy safe operational limits.";
+                            patch.Description = $"Stepped down high voltage source {source.Id} to {targetVStr} to satisfy safe operational limits.";
                         }
                         else if (!string.IsNullOrEmpty(violation.NetId))
                         {

@@ -10,7 +10,7 @@ using Bastion.Core.Education;
 namespace Bastion.App.Views;
 
 /// <summary>
-/// The item templates and panels the code-built layout (LessonsWindow.2) asks for. The lesson
+/// The item templates and panels the code-built layout (LessonsWindow.Layout) asks for. The lesson
 /// window has no markup, so InitializeComponent builds the layout in code.
 /// </summary>
 public partial class LessonsWindow

@@ -17,7 +17,7 @@ public static partial class StandardLibraryCatalog
     /// ints, such as clockHz, width, height and pulsesPerRev. Everything else is a plain string
     /// with its unit written in.
     /// </summary>
-    private static void SeedPhase16Components()
+    private static void SeedModulesAndBoards()
     {
         // ─── MICROCONTROLLERS BOARDS ──────────────────────────────────────────
         AddOrUpdateComponent(new ComponentDefinition

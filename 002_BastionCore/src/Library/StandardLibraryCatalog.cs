@@ -204,7 +204,7 @@ public static partial class StandardLibraryCatalog
         SeedMicrocontrollers();
         SeedActuatorsAndAudio();
         SeedExpandedComponents();
-        SeedPhase16Components();
+        SeedModulesAndBoards();
         SeedDroneAndMarineParts();
     }
 

@@ -45,12 +45,12 @@ namespace Bastion.Core.Export
 
             for (int i = 0; i < paletteColorCount; ++i)
             {
-                int rInt = topColors[i].Color;
+                int reducedColor = topColors[i].Color;
                 // Expands a five-bit channel back to eight bits with the low three bits zero, so
                 // palette entries are multiples of 8 up to 248.
-                byte r = (byte)(((rInt >> 10) & 0x1F) << 3);
-                byte g = (byte)(((rInt >> 5) & 0x1F) << 3);
-                byte b = (byte)((rInt & 0x1F) << 3);
+                byte r = (byte)(((reducedColor >> 10) & 0x1F) << 3);
+                byte g = (byte)(((reducedColor >> 5) & 0x1F) << 3);
+                byte b = (byte)((reducedColor & 0x1F) << 3);
                 palette[i * 3 + 0] = r;
                 palette[i * 3 + 1] = g;
                 palette[i * 3 + 2] = b;

@@ -67,7 +67,7 @@ namespace Bastion.Core.Library
         /// (SDA/SCL, RXD0/TXD0, SS/SCK/MOSI/MISO, AD0..AD7, ADC0..ADC15, timer pins), empty where
         /// none is listed.
         /// </summary>
-        private static (string Name, int Number, string Function)[] BuildMegaPortPins()
+        private static (string Port, int Bit, string Function)[] BuildMegaPortPins()
         {
             // Pins missing from this table, such as all of PORTC and PG3/PG4, come out with an
             // empty function.
@@ -92,7 +92,7 @@ namespace Bastion.Core.Library
                 ["PL0"] = "ICP4", ["PL1"] = "ICP5", ["PL2"] = "T5", ["PL3"] = "OC5A",
                 ["PL4"] = "OC5B", ["PL5"] = "OC5C"
             };
-            var pins = new List<(string Name, int Number, string Function)>();
+            var pins = new List<(string Port, int Bit, string Function)>();
             const string ports = "ABCDEFGHJKL";
             for (var p = 0; p < ports.Length; p++)
             for (var bit = 0; bit < (ports[p] == 'G' ? 6 : 8); bit++)
@@ -100,7 +100,7 @@ namespace Bastion.Core.Library
                 // The key format "P<port><bit>" must match the keys in f exactly, or the function
                 // silently falls back to empty.
                 var key = $"P{ports[p]}{bit}";
-                // Name holds only the port ("PA"), and Number holds the bit. A pin without an
+                // Port holds only the port ("PA"), and Bit holds the bit. A pin without an
                 // entry in f gets "" rather than null, so callers can test for length.
                 pins.Add(($"P{ports[p]}", bit, f.TryGetValue(key, out var fn) ? fn : ""));
             }

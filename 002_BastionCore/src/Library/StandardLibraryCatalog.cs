@@ -138,7 +138,7 @@ public static partial class StandardLibraryCatalog
     /// This is built during static field initialization, before the static constructor's seeders
     /// run.
     /// </summary>
-    private static readonly (string Pin, int Gpio, string Function)[] MegaPortPins = BuildMegaPortPins();
+    private static readonly (string Port, int Bit, string Function)[] MegaPortPins = BuildMegaPortPins();
     /// <summary>
     /// Only the pins listed here have a function; any other port pin is absent and returns no value
     /// from a lookup. Keys use the default case-sensitive comparer. Several pins share the value

@@ -1024,7 +1024,7 @@ namespace Bastion.Core.Mcp
                         string? code = args.TryGetProperty("code", out var cd) ? cd.GetString() : null;
 
                         var result = FirmwareCompiler?.Invoke(mcu, code)
-                            ?? (object)new
+                            ?? new
                             {
                                 success = true,
                                 mcu = mcu ?? "MCU",
@@ -1325,18 +1325,18 @@ namespace Bastion.Core.Mcp
                             case "kicad_sch":
                             case "kicad":
                             {
-                                var kicAd = new KiCadExporter().Export(doc);
+                                var kicad = new KiCadExporter().Export(doc);
                                 outPath = System.IO.Path.Combine(outDir, "schematic.kicad_sch");
-                                System.IO.File.WriteAllText(outPath, kicAd.SchematicContent);
-                                contentPreview = kicAd.SchematicContent.Substring(0, Math.Min(200, kicAd.SchematicContent.Length));
+                                System.IO.File.WriteAllText(outPath, kicad.SchematicContent);
+                                contentPreview = kicad.SchematicContent.Substring(0, Math.Min(200, kicad.SchematicContent.Length));
                                 break;
                             }
                             case "kicad_net":
                             {
-                                var kicAd = new KiCadExporter().Export(doc);
+                                var kicad = new KiCadExporter().Export(doc);
                                 outPath = System.IO.Path.Combine(outDir, "netlist.net");
-                                System.IO.File.WriteAllText(outPath, kicAd.NetlistContent);
-                                contentPreview = kicAd.NetlistContent.Substring(0, Math.Min(200, kicAd.NetlistContent.Length));
+                                System.IO.File.WriteAllText(outPath, kicad.NetlistContent);
+                                contentPreview = kicad.NetlistContent.Substring(0, Math.Min(200, kicad.NetlistContent.Length));
                                 break;
                             }
                             case "openscad":

@@ -164,7 +164,7 @@ public static class SheetHierarchy
         var nets = new List<Net>(doc.Nets);
         var comps = new List<ComponentInstance>();
         var sets = new DisjointNets(); // union-find over net ids
-        var byName = nets.ToDictionary(n => n.Id, n => n);
+        var byId = nets.ToDictionary(n => n.Id, n => n);
         var borrowed = new List<Net>(); // prefixed nets taken over from the sheets
 
         // Top-level ground: the first net named GND, otherwise the first net at 0 V.
@@ -246,7 +246,7 @@ public static class SheetHierarchy
                         // Adding the created ground to "nets" lets later blocks find it through
                         // MasterNetId instead of creating a second "GND".
                         nets.Add(gnd);
-                        byName[gnd.Id] = gnd;
+                        byId[gnd.Id] = gnd;
                         master = gnd.Id;
                     }
                     sets.Union(master, fn.Id);
@@ -296,7 +296,7 @@ public static class SheetHierarchy
         // Canonical root = the net that first appears in the list. Master's nets
         // come first, then the borrowed nets.
         var all = nets.Concat(borrowed).ToList();
-        var manual = new List<Net>();
+        var flatNets = new List<Net>();
         // GroupBy keeps the order of first appearance, so group[0] is the earliest net of the
         // group in "all": a top-level net if there is one, otherwise the first sheet net that
         // reached it.
@@ -305,7 +305,7 @@ public static class SheetHierarchy
             var group = g.ToList();
             var root = group[0];
             // A net that joined nothing goes into the result as the same object.
-            if (group.Count == 1) { manual.Add(root); continue; }
+            if (group.Count == 1) { flatNets.Add(root); continue; }
             var merged = new Net
             {
                 Id = root.Id, Name = root.Name,
@@ -319,7 +319,7 @@ public static class SheetHierarchy
             // kept.
             foreach (var n in group.SelectMany(m => m.Nodes))
                 if (!merged.Nodes.Any(x => x.ComponentId == n.ComponentId && x.PinId == n.PinId)) merged.Nodes.Add(n);
-            manual.Add(merged);
+            flatNets.Add(merged);
         }
 
         // The representative here is the same first net whose Id the merged net keeps, so
@@ -350,7 +350,7 @@ public static class SheetHierarchy
         }
 
         flat.Components = comps;
-        flat.Nets = manual;
+        flat.Nets = flatNets;
         return flat;
     }
 

@@ -175,7 +175,7 @@ public static class CopperPour
                 // directly above exactly; any change in extent starts a new rect.
                 if (open.TryGetValue(key, out int idx))
                 {
-                    var r = result[idx]; r.MaxY = (iy + 1) * Cell; result[idx] = r; // extend the open strip
+                    result[idx].MaxY = (iy + 1) * Cell; // extend the open strip
                     next[key] = idx;
                 }
                 else

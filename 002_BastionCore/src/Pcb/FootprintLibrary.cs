@@ -110,9 +110,9 @@ public static class FootprintLibrary
         }
         // Matching is by substring on the lower-cased id. An id containing "probe" or "ground"
         // anywhere has no footprint.
-        bool isPower = defId.Contains("ground") || defId.Contains("vehicle_dynamics") ||
+        bool hasNoFootprint = defId.Contains("ground") || defId.Contains("vehicle_dynamics") ||
             defId.Contains("probe") || defId.EndsWith("std:gnd");
-        if (isPower)
+        if (hasNoFootprint)
         {
             return null;
         }

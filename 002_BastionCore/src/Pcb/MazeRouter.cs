@@ -141,7 +141,7 @@ internal sealed class MazeRouter
     /// outline. When nothing fits inside the pad on a layer, falls back to the cell nearest its centre.</summary>
     private List<(int layer, int ix, int iy)> AccessCells(BoardPad pad, int net, double width)
     {
-        var cells = new List<(int, int, int)>();
+        var cells = new List<(int layer, int ix, int iy)>();
         var inset = width / 2;
         var x1 = pad.X - pad.Width / 2 + inset;
         var x2 = pad.X + pad.Width / 2 - inset;
@@ -159,7 +159,7 @@ internal sealed class MazeRouter
                 for (var iy = (int)Math.Ceiling(y1 / Step - 1e-9); iy <= (int)Math.Floor(y2 / Step + 1e-9); iy++)
                     if (ix >= 0 && iy >= 0 && ix < _nx && iy < _ny && Usable(layer, ix, iy, net))
                         cells.Add((layer, ix, iy));
-            if (cells.Count(r => r.Item1 == layer) == 0)
+            if (cells.Count(r => r.layer == layer) == 0)
             {
                 var ix = (int)Math.Round(pad.X / Step);
                 var iy = (int)Math.Round(pad.Y / Step);

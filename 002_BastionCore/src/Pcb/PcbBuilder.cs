@@ -280,8 +280,7 @@ public static class PcbBuilder
             maze.Occupy(g, board.Vias.Where(v => v.NetId == g.Key), g.Key);
         foreach (var (id, a, b) in missed)
         {
-            var r = maze.Route(a, b, id);
-            if (r is not { } route) continue;
+            if (maze.Route(a, b, id) is not { } route) continue;
             var traces = Simplify(route.Points, route.Layers, board.WidthFor(id), id);
             board.Traces.AddRange(traces);
             board.Vias.AddRange(route.Vias);

@@ -86,7 +86,6 @@ public class PluginLoaderService
         // A bare file name has no directory part, so the application base directory is used as the
         // plugin's ApplicationDirectory instead.
         string assemblyDir = Path.GetDirectoryName(assemblyPath) ?? AppContext.BaseDirectory;
-        string contextName = Path.GetFileNameWithoutExtension(assemblyPath);
 
         var context = new PluginAssemblyLoadContext(assemblyPath);
         // The path goes through this context, so the plugin gets its own copy of its assembly; its

@@ -21,7 +21,7 @@ public class BodePlotControl : Control
     public static readonly StyledProperty<AcSweepResult?> ResultProperty =
         AvaloniaProperty.Register<BodePlotControl, AcSweepResult?>(nameof(Result));
 
-    private static readonly IBrush Background_ = new SolidColorBrush(Color.Parse("#09090b"));
+    private static readonly IBrush BackgroundBrush = new SolidColorBrush(Color.Parse("#09090b"));
     private static readonly IBrush GridBrush = new SolidColorBrush(Color.Parse("#1c1c21"));
     private static readonly IBrush TextBrush = new SolidColorBrush(Color.Parse("#9a9aa3"));
     private static readonly IBrush MagBrush = new SolidColorBrush(Color.Parse("#4da3e0"));
@@ -88,7 +88,7 @@ public class BodePlotControl : Control
     {
         var log0 = Math.Log10(r.Points[0].FrequencyHz);
         var log1 = Math.Log10(r.Points[^1].FrequencyHz);
-        // This is the inverse of Xs in Render. On a 10 Hz to 100 kHz sweep, the middle of the plot
+        // This is the inverse of XOfHz in Render. On a 10 Hz to 100 kHz sweep, the middle of the plot
         // maps to 10^2.5, about 316 Hz. It assumes the first and last frequencies are positive.
         return Math.Pow(10, log0 + (x - plot.Left) / plot.Width * (log1 - log0));
     }
@@ -117,7 +117,7 @@ public class BodePlotControl : Control
     public override void Render(DrawingContext ctx)
     {
         base.Render(ctx);
-        ctx.FillRectangle(Background_, new Rect(Bounds.Size));
+        ctx.FillRectangle(BackgroundBrush, new Rect(Bounds.Size));
         var r = Result;
         if (r is null || r.Points.Count < 2)
         {
@@ -170,9 +170,9 @@ public class BodePlotControl : Control
 
         // These mappings divide by the axis spans. The magnitude and phase spans are made nonzero
         // above, but the frequency span is zero if the first and last frequencies are equal.
-        double Xs(double hz) => plot.Left + (Math.Log10(hz) - fLo) / (fHi - fLo) * plot.Width;
-        double Yt(double db) => magRect.Bottom - (db - magMin) / (magMax - magMin) * magRect.Height;
-        double Yu(double deg) => phRect.Bottom - (deg - phMin) / (phMax - phMin) * phRect.Height;
+        double XOfHz(double hz) => plot.Left + (Math.Log10(hz) - fLo) / (fHi - fLo) * plot.Width;
+        double YOfDb(double db) => magRect.Bottom - (db - magMin) / (magMax - magMin) * magRect.Height;
+        double YOfDeg(double deg) => phRect.Bottom - (deg - phMin) / (phMax - phMin) * phRect.Height;
 
         // Gridlines: decade lines for frequency, 10 dB and 45 deg for the amplitudes.
         for (var decade = (int)Math.Floor(fLo); decade <= (int)Math.Ceiling(fHi); decade++)
@@ -186,7 +186,7 @@ public class BodePlotControl : Control
                 {
                     continue;
                 }
-                var x = Xs(hz);
+                var x = XOfHz(hz);
                 ctx.DrawLine(mult == 1 ? AxisPen : GridPen, new Point(x, magRect.Top), new Point(x, magRect.Bottom));
                 ctx.DrawLine(mult == 1 ? AxisPen : GridPen, new Point(x, phRect.Top), new Point(x, phRect.Bottom));
                 if (mult == 1)
@@ -198,13 +198,13 @@ public class BodePlotControl : Control
         // The 1e-9 slack keeps the top line from being lost to floating-point accumulation.
         for (var db = magMin; db <= magMax + 1e-9; db += 10)
         {
-            ctx.DrawLine(db == 0 ? AxisPen : GridPen, new Point(magRect.Left, Yt(db)), new Point(magRect.Right, Yt(db)));
-            Text(ctx, $"{db:0} dB", new Point(magRect.Left - 6, Yt(db) - 6), TextBrush, 9, alignRight: true);
+            ctx.DrawLine(db == 0 ? AxisPen : GridPen, new Point(magRect.Left, YOfDb(db)), new Point(magRect.Right, YOfDb(db)));
+            Text(ctx, $"{db:0} dB", new Point(magRect.Left - 6, YOfDb(db) - 6), TextBrush, 9, alignRight: true);
         }
         for (var deg = phMin; deg <= phMax + 1e-9; deg += 45)
         {
-            ctx.DrawLine(GridPen, new Point(phRect.Left, Yu(deg)), new Point(phRect.Right, Yu(deg)));
-            Text(ctx, $"{deg:0}°", new Point(phRect.Left - 6, Yu(deg) - 6), TextBrush, 9, alignRight: true);
+            ctx.DrawLine(GridPen, new Point(phRect.Left, YOfDeg(deg)), new Point(phRect.Right, YOfDeg(deg)));
+            Text(ctx, $"{deg:0}°", new Point(phRect.Left - 6, YOfDeg(deg) - 6), TextBrush, 9, alignRight: true);
         }
         Text(ctx, "GAIN", new Point(magRect.Left + 6, magRect.Top + 2), MagBrush, 9);
         Text(ctx, "PHASE", new Point(phRect.Left + 6, phRect.Top + 2), PhaseBrush, 9);
@@ -217,7 +217,7 @@ public class BodePlotControl : Control
             {
                 // Points outside the axis range, such as those below the 120 dB cap, are pinned to
                 // the panel edge instead of being drawn over the neighbouring panel.
-                var pt = new Point(Xs(r.Points[i].FrequencyHz), Math.Clamp(Yt(r.Points[i].MagnitudeDb), magRect.Top,
+                var pt = new Point(XOfHz(r.Points[i].FrequencyHz), Math.Clamp(YOfDb(r.Points[i].MagnitudeDb), magRect.Top,
                     magRect.Bottom));
                 if (i == 0) gc.BeginFigure(pt, false); else gc.LineTo(pt);
             }
@@ -230,7 +230,7 @@ public class BodePlotControl : Control
         {
             for (var i = 0; i < r.Points.Count; i++)
             {
-                var pt = new Point(Xs(r.Points[i].FrequencyHz), Math.Clamp(Yu(unwrapped[i]), phRect.Top, phRect.Bottom));
+                var pt = new Point(XOfHz(r.Points[i].FrequencyHz), Math.Clamp(YOfDeg(unwrapped[i]), phRect.Top, phRect.Bottom));
                 if (i == 0) gc.BeginFigure(pt, false); else gc.LineTo(pt);
             }
             gc.EndFigure(false);
@@ -240,7 +240,7 @@ public class BodePlotControl : Control
         // -3 dB and unity-gain (0 dB) markers.
         if (r.MinusThreeDbHz is { } threeDb)
         {
-            var x = Xs(threeDb);
+            var x = XOfHz(threeDb);
             ctx.DrawLine(MarkPen, new Point(x, magRect.Top), new Point(x, phRect.Bottom));
             Text(ctx, "-3 dB " + FormatHz(threeDb), new Point(x + 4, magRect.Top + 14), MarkBrush);
         }
@@ -248,7 +248,7 @@ public class BodePlotControl : Control
         // range.
         if (r.UnityGainHz is { } unity && magMin < 0 && magMax > 0)
         {
-            var x = Xs(unity);
+            var x = XOfHz(unity);
             ctx.DrawLine(MarkPen, new Point(x, magRect.Top), new Point(x, phRect.Bottom));
             Text(ctx, "0 dB " + FormatHz(unity), new Point(x + 4, magRect.Top + 28), MarkBrush);
         }
@@ -256,7 +256,7 @@ public class BodePlotControl : Control
         // Crosshair readout.
         if (_cursorHz is { } fc)
         {
-            var x = Xs(fc);
+            var x = XOfHz(fc);
             ctx.DrawLine(CursorPen, new Point(x, magRect.Top), new Point(x, phRect.Bottom));
             // The nearest sample is found by log-frequency distance, so the readout reports
             // measured values, not interpolated ones.

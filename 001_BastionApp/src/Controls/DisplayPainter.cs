@@ -152,14 +152,14 @@ public static class DisplayPainter
             return;
         }
         // Each dot fills 82% of its cell and is centred, leaving a gap between dots.
-        double gap = scale * 0.82;
+        double dotSize = scale * 0.82;
         for (int row = 0; row < s.PixelHeight; row++)
             for (int col = 0; col < s.PixelWidth; col++)
             {
                 // Every 6th column / 9th row is the inter-character block seam.
                 if (col % 6 == 5 || row % 9 == 8) continue;
                 double v = s.Pixel(col, row);
-                var rc = new Rect(r.X + col * scale + (scale - gap) / 2, r.Y + row * scale + (scale - gap) / 2, gap, gap);
+                var rc = new Rect(r.X + col * scale + (scale - dotSize) / 2, r.Y + row * scale + (scale - dotSize) / 2, dotSize, dotSize);
                 ctx.FillRectangle(v > 0 ? Brush("#F4F9FF", 0.35 + 0.65 * v) : off, rc);
             }
     }

@@ -66,7 +66,7 @@ public class HistogramControl : Control
         var plot = new Rect(left + 2, top, Math.Max(10, right - (left + 2)), Math.Max(10, Bounds.Height - top - bottom));
 
         // The histogram call uses 36 bins; the bar loop and binWidth assume that same count.
-        var mc = res.Histogram(36, out double minV, out double maxV);
+        var counts = res.Histogram(36, out double minV, out double maxV);
 
         // Axis widened by the nominal/limits too, so an out-of-window distribution still
         // shows the limit lines rather than clipping them.
@@ -92,7 +92,7 @@ public class HistogramControl : Control
 
         // The peak is at least 1, so an all-zero histogram draws zero-height bars instead of
         // dividing by zero.
-        int peak = Math.Max(1, mc.Length == 0 ? 1 : mc.Max());
+        int peak = Math.Max(1, counts.Length == 0 ? 1 : counts.Max());
         // When minV equals maxV, binWidth is 0 and every bar collapses to the 1px minimum width at
         // one point.
         double binWidth = (maxV - minV) / 36;
@@ -103,7 +103,7 @@ public class HistogramControl : Control
             // A bar is marked out of limits by its centre value, so a bin straddling a limit is
             // coloured by which side its midpoint falls on.
             bool bad = (res.LowLimit is { } lo && c < lo) || (res.HighLimit is { } hi && c > hi);
-            double h = mc[i] / (double)peak * plot.Height;
+            double h = counts[i] / (double)peak * plot.Height;
             ctx.FillRectangle(bad ? BadBarBrush : BarBrush,
                 new Rect(X(v0) + 1, plot.Bottom - h, Math.Max(1, X(v1) - X(v0) - 2), h));
         }

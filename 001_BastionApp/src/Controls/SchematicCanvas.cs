@@ -404,11 +404,11 @@ public partial class SchematicCanvas : Control
             }
 
             // Draw junction dots
-            foreach (var job in net.Junctions)
+            foreach (var junction in net.Junctions)
             {
                 // Junction dots take the net's current pen colour, so they follow the voltage
                 // colouring.
-                context.DrawEllipse(pen.Brush!, null, new Point(job.X, job.Y), 3.5, 3.5);
+                context.DrawEllipse(pen.Brush!, null, new Point(junction.X, junction.Y), 3.5, 3.5);
             }
 
             // Wire name label
@@ -447,9 +447,9 @@ public partial class SchematicCanvas : Control
 
             foreach (var pt in state.ParticlePoints)
             {
-                var screenPt = new Point(pt.X, pt.Y);
-                context.DrawEllipse(ParticleGlowBrush, null, screenPt, 3.5, 3.5); // Glow halo
-                context.DrawEllipse(ParticleCoreBrush, null, screenPt, 1.8, 1.8); // White core
+                var particlePt = new Point(pt.X, pt.Y);
+                context.DrawEllipse(ParticleGlowBrush, null, particlePt, 3.5, 3.5); // Glow halo
+                context.DrawEllipse(ParticleCoreBrush, null, particlePt, 1.8, 1.8); // White core
             }
         }
     }
@@ -775,12 +775,12 @@ public partial class SchematicCanvas : Control
             // 3. label drag & waypoint hit test
             if (SelectedNet != null)
             {
-                var (wpNet, seg, wpPt) = HitTestWaypoint(canvasPos);
+                var (wpNet, segs, wpPt) = HitTestWaypoint(canvasPos);
                 if (wpNet != null && wpPt != null)
                 {
                     _isDraggingWaypoint = true;
                     _draggedWaypointNet = wpNet;
-                    _draggedWaypointSegs = seg;
+                    _draggedWaypointSegs = segs;
                     _draggedWaypointStart = wpPt.Value;
                     _dragStartCanvas = canvasPos;
                     e.Handled = true;
@@ -999,7 +999,7 @@ public partial class SchematicCanvas : Control
             var compHit = HitTestComponent(canvasPos);
             // Wires are only tested when no component is hit, with a tighter 6-unit radius than
             // the 8 used by clicks.
-            var netHit = compHit == null ? HitTestWire(canvasPos, maxDist: 6.0).Item1 : null;
+            var netHit = compHit == null ? HitTestWire(canvasPos, maxDist: 6.0).net : null;
 
             if (compHit != _hoveredComponent || netHit != _hoveredNet)
             {
@@ -1071,8 +1071,8 @@ public partial class SchematicCanvas : Control
 
         if (_isWiring)
         {
-            var mousePos = ScreenToCanvas(e.GetPosition(this));
-            var (comp, pinHit) = HitTestPin(mousePos);
+            var canvasPos = ScreenToCanvas(e.GetPosition(this));
+            var (comp, pinHit) = HitTestPin(canvasPos);
             if (pinHit != null && comp != null && _wireSourceComp != null && _wireSourcePin != null)
             {
                 // Must connect to a different pin
@@ -1085,10 +1085,10 @@ public partial class SchematicCanvas : Control
             {
                 // A wire ending near another wire joins that net, with a looser 12-unit reach than
                 // a click.
-                var (netHitAtEnd, segHitAtEnd, projPt_r) = HitTestWire(mousePos, maxDist: 12.0);
-                if (netHitAtEnd != null && segHitAtEnd != null && projPt_r != null)
+                var (netHitAtEnd, segHitAtEnd, projPtAtEnd) = HitTestWire(canvasPos, maxDist: 12.0);
+                if (netHitAtEnd != null && segHitAtEnd != null && projPtAtEnd != null)
                 {
-                    ConnectPinToWire(_wireSourceComp, _wireSourcePin, netHitAtEnd, segHitAtEnd, projPt_r.Value);
+                    ConnectPinToWire(_wireSourceComp, _wireSourcePin, netHitAtEnd, segHitAtEnd, projPtAtEnd.Value);
                 }
             }
 
@@ -1414,10 +1414,10 @@ public partial class SchematicCanvas : Control
         // parts drawn above it.
         if (SelectedComponent != null)
         {
-            var bounds_def = StandardLibraryCatalog.FindById(SelectedComponent.DefinitionId);
+            var selectedDef = StandardLibraryCatalog.FindById(SelectedComponent.DefinitionId);
             var locP = new Point(SelectedComponent.Position.X, SelectedComponent.Position.Y);
-            var refBounds = SymbolRenderer.GetLabelBounds(SelectedComponent, bounds_def, locP);
-            var valBounds = SymbolRenderer.GetValueBounds(SelectedComponent, bounds_def, locP);
+            var refBounds = SymbolRenderer.GetLabelBounds(SelectedComponent, selectedDef, locP);
+            var valBounds = SymbolRenderer.GetValueBounds(SelectedComponent, selectedDef, locP);
 
             if (refBounds.Contains(canvasPt)) return (SelectedComponent, false);
             if (valBounds.Contains(canvasPt)) return (SelectedComponent, true);

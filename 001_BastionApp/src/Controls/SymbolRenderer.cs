@@ -946,11 +946,11 @@ public static class SymbolRenderer
         {
             for (int r = 0; r < 8; r++)
             {
-                for (int c2 = 0; c2 < 8; c2++)
+                for (int col = 0; col < 8; col++)
                 {
                     // Intensity comes from the shared framebuffer, so controller firmware lights LEDs.
-                    double intensity = displayModel.IsPowered() ? displayModel.Surface.Pixel(c2, r) : 0;
-                    var pos = new Point(startX + c2 * cellSize, startY + r * cellSize);
+                    double intensity = displayModel.IsPowered() ? displayModel.Surface.Pixel(col, r) : 0;
+                    var pos = new Point(startX + col * cellSize, startY + r * cellSize);
                     // Lit LEDs keep a floor opacity of 0.35, and intensity fills the rest. For
                     // example, 0.5 gives 0.675. Intensities above 1 are capped.
                     var ledBrush = intensity > 0
@@ -964,11 +964,11 @@ public static class SymbolRenderer
         // model is registered.
         for (int r = 0; displayModel == null && r < 8; r++)
         {
-            for (int c2 = 0; c2 < 8; c2++)
+            for (int col = 0; col < 8; col++)
             {
                 // Bit (7 − column) of the row byte decides whether an LED is lit.
-                bool lit = ((smile[r] >> (7 - c2)) & 1) == 1;
-                var pos = new Point(startX + c2 * cellSize, startY + r * cellSize);
+                bool lit = ((smile[r] >> (7 - col)) & 1) == 1;
+                var pos = new Point(startX + col * cellSize, startY + r * cellSize);
                 var ledBrush = lit ? redBrush : unlit;
                 ctx.DrawEllipse(ledBrush, null, pos, 1.8, 1.8);
             }

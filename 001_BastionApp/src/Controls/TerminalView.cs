@@ -319,7 +319,7 @@ public sealed class TerminalView : Control
         var bg = ColorOf(style.Bg, s_defaultBg);
         if (style.Attr.HasFlag(VtAttr.Inverse))
         {
-            (fg, bg) = (style.Bg == -1 ? s_defaultBg : bg, style.Fg == -1 ? s_defaultFg : ColorOf(style.Fg, s_defaultFg));
+            (fg, bg) = (style.Bg == VtCell.DefaultColor ? s_defaultBg : bg, style.Fg == VtCell.DefaultColor ? s_defaultFg : ColorOf(style.Fg, s_defaultFg));
         }
         if (style.Attr.HasFlag(VtAttr.Dim))
         {
@@ -365,7 +365,7 @@ public sealed class TerminalView : Control
         // = 95.
         static byte Level(int v) => (byte)(v == 0 ? 0 : 55 + v * 40);
 
-        if (code == -1)
+        if (code == VtCell.DefaultColor)
         {
             return fallback;
         }

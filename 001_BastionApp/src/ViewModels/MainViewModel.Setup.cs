@@ -449,8 +449,7 @@ namespace Bastion.App.ViewModels
 
             Settings.McpServer.SpiceVerificationHandler = (doc, subcircuitOnly) =>
             {
-                var report = Simulation.Spice.SpiceVerificationGate.Run(doc, subcircuitOnly);
-                return (object)report;
+                return Simulation.Spice.SpiceVerificationGate.Run(doc, subcircuitOnly);
             };
 
             Settings.McpServer.NgSpiceHandler = (doc, deck, analysis, maxPoints) =>
@@ -466,7 +465,7 @@ namespace Bastion.App.ViewModels
                                                             || string.Equals(n.Name, outputNet, StringComparison.OrdinalIgnoreCase))?.Id
                                   ?? outputNet;
                 var report = Simulation.Spice.SolverCrossCheck.RunAc(doc, resolvedNet, inputSource, startHz, stopHz, pointsPerDecade, toleranceDb);
-                return (object)report.ToJsonObject();
+                return report.ToJsonObject();
             };
 
             Settings.McpServer.CrossCheckHandler = (doc, analysis, stop, step, tolerance) =>
@@ -478,7 +477,7 @@ namespace Bastion.App.ViewModels
                     doc,
                     isTransient ? Bastion.Simulation.Spice.CrossCheckAnalysis.Tran : Bastion.Simulation.Spice.CrossCheckAnalysis.Op,
                     stop, step, tolerance);
-                return (object)report.ToJsonObject();
+                return report.ToJsonObject();
             };
 
             Settings.McpServer.UiElementTester = () => new

@@ -359,17 +359,17 @@ Pin 8: VDD (Analog Supply)
                 File.WriteAllText(path, sampleJson);
             }
 
-            var tuple = ComponentImporter.ImportFile(path);
-            if (tuple.Success && tuple.Definition != null)
+            var import = ComponentImporter.ImportFile(path);
+            if (import.Success && import.Definition != null)
             {
                 ComponentPalette.RefreshCategories();
-                StatusMessage = "✔ Imported component '" + tuple.Definition.Name + "' into library under 'Imported / Custom'!";
-                AppLogService.LogAudit($"Imported component package '{tuple.Definition.Name}' ({tuple.Definition.Pins.Count} pins).", "App");
+                StatusMessage = "✔ Imported component '" + import.Definition.Name + "' into library under 'Imported / Custom'!";
+                AppLogService.LogAudit($"Imported component package '{import.Definition.Name}' ({import.Definition.Pins.Count} pins).", "App");
             }
             else
             {
-                StatusMessage = "Component import failed: " + tuple.Error;
-                AppLogService.LogError("Import error: " + tuple.Error, "Importer");
+                StatusMessage = "Component import failed: " + import.Error;
+                AppLogService.LogError("Import error: " + import.Error, "Importer");
             }
         }
         catch (Exception ex)

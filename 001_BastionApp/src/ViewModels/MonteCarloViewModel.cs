@@ -74,7 +74,7 @@ public partial class MonteCarloViewModel : ObservableObject
         if (items.Count == 0)
             return "No toleranced parts found (resistors 5 %, capacitors 10 %, inductors 10 %, BJT hFE 30 %, MOSFET Vth 10 % by default; add a 'tolerance' parameter to any part).";
         return $"{items.Count} toleranced values: " +
-               string.Join(", ", items.Take(12).Select(t => $"{t.Item1} ±{t.Item3 * 100:0.#}%")) +
+               string.Join(", ", items.Take(12).Select(t => $"{t.Label} ±{t.Fraction * 100:0.#}%")) +
                (items.Count > 12 ? ", ..." : "");
     }
 

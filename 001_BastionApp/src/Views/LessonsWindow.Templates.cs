@@ -102,15 +102,15 @@ public partial class LessonsWindow
         expander.HorizontalAlignment = HorizontalAlignment.Stretch;
         expander.HorizontalContentAlignment = HorizontalAlignment.Stretch;
 
-        var description = new TextBlock();
-        expander.Content = description;
-        description.Bind(TextBlock.TextProperty, new Binding(nameof(QuizQuestion.Answer)));
-        description.FontSize = 13;
-        description.Foreground = new ImmutableSolidColorBrush(Color.FromArgb(255, 212, 212, 216));
-        description.LineHeight = 19;
-        // Wrapping keeps a long description inside the expander's stretched width instead
+        var answer = new TextBlock();
+        expander.Content = answer;
+        answer.Bind(TextBlock.TextProperty, new Binding(nameof(QuizQuestion.Answer)));
+        answer.FontSize = 13;
+        answer.Foreground = new ImmutableSolidColorBrush(Color.FromArgb(255, 212, 212, 216));
+        answer.LineHeight = 19;
+        // Wrapping keeps a long answer inside the expander's stretched width instead
         // of widening the window.
-        description.TextWrapping = TextWrapping.Wrap;
+        answer.TextWrapping = TextWrapping.Wrap;
         return expander;
     });
 

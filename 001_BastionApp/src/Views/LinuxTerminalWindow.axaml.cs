@@ -137,9 +137,9 @@ public partial class LinuxTerminalWindow : Window
         var term = this.FindControl<TerminalView>("Terminal")!;
         var scroll = this.FindControl<ScrollViewer>("TerminalScroll")!;
         var size = term.FitTo(scroll.Bounds.Size);
-        // The first value from FitTo is used as columns and the second as rows. The text is typed
+        // FitTo gives the columns and rows that fit. The text is typed
         // as input, so it only takes effect at a shell prompt.
-        _capture.Send(device, uart, Encoding.ASCII.GetBytes($"stty rows {size.Item2} cols {size.Item1}\r"));
+        _capture.Send(device, uart, Encoding.ASCII.GetBytes($"stty rows {size.Rows} cols {size.Columns}\r"));
         term.Focus();
     }
 

@@ -132,11 +132,11 @@ public partial class PcbEditorWindow : Window
         {
             // Relative to the current working directory, not the document location.
             var dir = Path.Combine(Directory.GetCurrentDirectory(), "exports");
-            var (copper, drill) = GerberExporter.WritePackage(
+            var (folder, archive) = GerberExporter.WritePackage(
                 _session.Board, dir, GerberExporter.SafeName(_session.Doc.Metadata.Name));
             this.FindControl<TextBlock>("Status")!.Text =
-                $"Exported {_session.Board.Parts.Count} parts: {copper} and {drill}";
-            _report?.Invoke($"PCB exported from the layout editor: {drill}");
+                $"Exported {_session.Board.Parts.Count} parts: {folder} and {archive}";
+            _report?.Invoke($"PCB exported from the layout editor: {archive}");
         }
         catch (Exception ex) { this.FindControl<TextBlock>("Status")!.Text = "Export failed: " + ex.Message; }
     }

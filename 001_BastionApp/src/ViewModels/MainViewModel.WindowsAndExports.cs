@@ -368,7 +368,7 @@ public partial class MainViewModel : ObservableObject
 
             var spice = new Bastion.Simulation.Spice.HeadlessSpiceEngine
             {
-                Backend = Bastion.Simulation.Spice.SpiceBackend.SimbaSharpInMemory
+                Backend = Bastion.Simulation.Spice.SpiceBackend.SpiceSharpInMemory
             };
 
             var checker = new Bastion.Simulation.Spice.SpiceAssertionChecker();

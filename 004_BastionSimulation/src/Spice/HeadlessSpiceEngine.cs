@@ -9,7 +9,7 @@ namespace Bastion.Simulation.Spice;
 /// <summary>
 /// Solves a schematic's operating point without the live engine, for the physics checks. NgSpice
 /// runs the ngspice found on PATH; Auto uses it when it is there and can model every part, the
-/// in-house MNA solver otherwise; SpiceSharp and SimbaSharpInMemory are answered by the in-house
+/// in-house MNA solver otherwise; SpiceSharp and SpiceSharpInMemory are answered by the in-house
 /// solver, since no SpiceSharp library ships with this build.
 /// </summary>
 public sealed class HeadlessSpiceEngine

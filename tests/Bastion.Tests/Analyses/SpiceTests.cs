@@ -20,7 +20,7 @@ public class SpiceBackendTests
     {
         var doc = AcAndMonteCarloTests.Divider();
         var ng = new HeadlessSpiceEngine { Backend = SpiceBackend.NgSpice }.RunOperatingPoint(doc);
-        var mna = new HeadlessSpiceEngine { Backend = SpiceBackend.SimbaSharpInMemory }.RunOperatingPoint(doc);
+        var mna = new HeadlessSpiceEngine { Backend = SpiceBackend.SpiceSharpInMemory }.RunOperatingPoint(doc);
 
         Assert.True(ng.Success, string.Join(" ", ng.Messages));
         Assert.Equal(("ngspice", HeadlessSpiceEngine.MnaEngineName), (ng.Engine, mna.Engine));

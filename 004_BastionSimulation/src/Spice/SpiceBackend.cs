@@ -18,5 +18,5 @@ public enum SpiceBackend
     /// <summary>ngspice subprocess (requires ngspice on PATH).</summary>
     NgSpice,
     /// <summary>In-process solve (the built-in MNA solver), no external simulator.</summary>
-    SimbaSharpInMemory
+    SpiceSharpInMemory
 }

@@ -12,7 +12,7 @@ namespace Bastion.Simulation.Behavioral;
 /// </summary>
 public sealed class Ws2812Device : SensorDevice, IPinListener
 {
-    private const double OneSeconds = 0.6e-6, ResetSeconds = 50e-6, ChannelAmps = 0.02;
+    private const double OneThresholdSeconds = 0.6e-6, ResetSeconds = 50e-6, ChannelAmps = 0.02;
 
     private bool _high, _passing;
     private double _roseAt, _fellAt = double.NegativeInfinity;
@@ -70,7 +70,7 @@ public sealed class Ws2812Device : SensorDevice, IPinListener
             _fellAt = time;
             if (!_passing)
             {
-                _received = (_received << 1 | (time - _roseAt > OneSeconds ? 1 : 0)) & 0xFFFFFF;
+                _received = (_received << 1 | (time - _roseAt > OneThresholdSeconds ? 1 : 0)) & 0xFFFFFF;
                 _bits++;
             }
         }

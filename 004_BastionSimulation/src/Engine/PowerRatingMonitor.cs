@@ -10,15 +10,15 @@ using System.Linq;
 namespace Bastion.Simulation.Engine;
 
 /// <summary>
-/// The live power-rating verdict for one rated part (§7.18, §7.2.1). RatingLevel gives a three-valued
-/// overload verdict (§7.25.8).
+/// The live power-rating verdict for one rated part. RatingLevel gives a three-valued
+/// overload verdict.
 ///
 /// After a solve, the power that each rated part dissipates is compared to that part's rating. The
 /// rating is derated for ambient temperature. A part at or above the caution fraction of its rating is
-/// reported before it goes over, so the board visibly tires first (§7.17.4).
+/// reported before it goes over, so the board visibly tires first.
 ///
 /// The rated-power and ambient-derating rules live in this engine and not in a UI, so every front end
-/// relies on one rule (§7.25.8).
+/// relies on one rule.
 /// </summary>
 public sealed record PowerRatingReport(
     string ComponentId, string Name, double DissipationWatts, double RatingWatts, RatingLevel Level,
@@ -30,7 +30,7 @@ public sealed record PowerRatingReport(
     /// </summary>
     public double Fraction => RatingWatts > 0 ? DissipationWatts / RatingWatts : 0;
 
-    /// <summary>The line that goes in the device's system log (§7.25.8).</summary>
+    /// <summary>The line that goes in the device's system log.</summary>
     public string Message => Note ?? (Level switch
     {
         RatingLevel.Overload => $"{ComponentId} dissipates {Format(DissipationWatts)} - {Fraction * 100:F0}% of its {Format(RatingWatts)} rating (overload)",
@@ -51,7 +51,7 @@ public static class PowerRatingMonitor
     public const double CautionFraction = 0.8;
 
     /// <summary>Live power-rating verdict per rated part, from the instantaneous
-    /// dissipation P(t) = I(t)·V(t) of the solve (§7.18). Ambient-derated (resistor derating curve,
+    /// dissipation P(t) = I(t)·V(t) of the solve. Ambient-derated (resistor derating curve,
     /// MOSFET/BJT Tj = Ta + P·θJA).</summary>
     public static IReadOnlyList<PowerRatingReport> Evaluate(SchematicDocument doc, MnaSolution solution, double ambientC = 25.0)
     {
@@ -61,7 +61,7 @@ public static class PowerRatingMonitor
             // Only parts the solve reported a power for get a verdict.
             if (!solution.ComponentPowers.TryGetValue(comp.Id, out var dissipation)) continue;
             var (rating, thetaJa, tjMax) = RatingFor(comp, ambientC);
-            if (rating <= 0) continue;   // no verdict to offer on an unrated part (never guess — §7.25.8)
+            if (rating <= 0) continue;   // no verdict to offer on an unrated part (never guess)
             // Junction temperature is only estimated for parts given a θJA; passive parts carry
             // null. Example: Ta 25 °C, 0.5 W, θJA 62.5 gives Tj = 56.25 °C.
             double? tj = thetaJa > 0 ? ambientC + dissipation * thetaJa : null;
@@ -76,7 +76,7 @@ public static class PowerRatingMonitor
         return list;
     }
 
-    /// <summary>§7.29.3/§7.25.8: warns on microcontroller pin current draw. The pin currents from the
+    /// <summary>Warns on microcontroller pin current draw. The pin currents from the
     /// solve are compared to the datasheet PinMaxAmps and turned into rating rows with a system-log line.</summary>
     static void AddMicrocontrollerPinReports(SchematicDocument doc, MnaSolution solution, List<PowerRatingReport> reports)
     {
@@ -129,11 +129,11 @@ public static class PowerRatingMonitor
     public static IReadOnlyList<PowerRatingReport> Problems(SchematicDocument doc, MnaSolution solution, double ambientC = 25.0)
         => Evaluate(doc, solution, ambientC).Where(r => r.Level != RatingLevel.Ok).ToList();
 
-    /// <summary>Pmax derating factor: linear from 100% at ≤70 °C down to 0 at 155 °C (§7.29.3 resistor Pmax derating).</summary>
+    /// <summary>Pmax derating factor: linear from 100% at ≤70 °C down to 0 at 155 °C.</summary>
     public static double ResistorDerating(double ambientC)
         => ambientC <= 70.0 ? 1.0 : Math.Max(0, 1.0 - (ambientC - 70.0) / 85.0);
 
-    /// <summary>§7.18: the thermal time constant by package — a small package heats quickly, a big
+    /// <summary>The thermal time constant by package — a small package heats quickly, a big
     /// power package slowly.</summary>
     public static double ThermalTimeConstantFor(ComponentInstance comp)
     {
@@ -147,7 +147,7 @@ public static class PowerRatingMonitor
         return 5.0;   // TO-220/TO-247 and anything else
     }
 
-    /// <summary>Package theta-JA values in °C/W for common packages (§7.29.3 heat dissipation, thermal resistance model).</summary>
+    /// <summary>Package theta-JA values in °C/W for common packages.</summary>
     static readonly (string Pkg, double Theta)[] PackageTheta =
     {
         ("TO-220", 62.5), ("TO-92", 200), ("SOT-223", 100), ("SOT-23", 350),
@@ -205,7 +205,7 @@ public static class PowerRatingMonitor
     }
 }
 
-/// <summary>Moving dots on a conductor segment (between branch points), not a whole net (§7.25.8).
+/// <summary>Moving dots on a conductor segment (between branch points), not a whole net.
 /// Computed by this engine from the solved per-segment current, so every front end draws the
 /// same particles.</summary>
 public class SegmentParticleState
@@ -223,7 +223,7 @@ public class SegmentParticleState
     public List<Point2D> ParticlePoints { get; } = new();
 }
 
-/// <summary>One voltage sample of a stepped instrument trace (§7.29.3): logic probe,
+/// <summary>One voltage sample of a stepped instrument trace: logic probe,
 /// combinational logic analyzer, and the scope probe.</summary>
 public class ProbeWaveformPoint
 {

@@ -214,11 +214,11 @@ public sealed class McuProfile
             // 32U4. A digit run too long for an int makes int.Parse throw.
             if (analog.Success) return AnalogPinBase + int.Parse(analog.Groups[1].Value);
 
-            var studio = PortRx.Match(first);
-            if (studio.Success)
+            var portMatch = PortRx.Match(first);
+            if (portMatch.Success)
             {
-                var port = char.ToUpperInvariant(studio.Groups[1].Value[0]);
-                var bit = int.Parse(studio.Groups[2].Value);
+                var port = char.ToUpperInvariant(portMatch.Groups[1].Value[0]);
+                var bit = int.Parse(portMatch.Groups[2].Value);
                 // On ATtiny the port bit is the Arduino number, so "PB3" yields 3 whatever its
                 // port letter.
                 if (Family.Contains("ATtiny")) return bit; // ATtiny meta PB0~PB5 corresponds to D0~D5 directly
@@ -434,7 +434,7 @@ public sealed class McuProfile
         new McuProfile
         {
             // TRM: 2.43 V brownout accuracy/repeatability/hysteresis, but also no ADC
-            // LINEARITY/NOISE spec — SIM<->HW analogRead DSP parity is unsupported (SIM-45).
+            // LINEARITY/NOISE spec — SIM<->HW analogRead DSP parity is unsupported.
             SerialIsUart0 = true,
             Family = "ESP32 (Xtensa LX6)", Match = ["esp32"], Vdd = 3.3,
             SupplyPins = ["3V3", "VCC", "5V"], BrownOutVolts = 2.43,

@@ -102,13 +102,13 @@ public class LinearRegulatorDevice : CircuitDevice, INonlinearDevice
         double headroom = Math.Min(SetVoltage, Math.Max(0.0, vIn - vGnd - Dropout));
         if (ThermalShutdown)
         {
-            double qiescentOnly = QuiescentCurrent;
+            double quiescentOnly = QuiescentCurrent;
             // Converges only once Target has decayed near zero and the draw has settled on the
             // quiescent current alone.
-            bool ok = Math.Abs(Target) < 1e-4 && Math.Abs(qiescentOnly - _inputDraw) < 1e-6;
+            bool ok = Math.Abs(Target) < 1e-4 && Math.Abs(quiescentOnly - _inputDraw) < 1e-6;
             Target = 0.5 * Target;
             CurrentLimited = false;
-            _inputDraw = 0.5 * (_inputDraw + qiescentOnly);
+            _inputDraw = 0.5 * (_inputDraw + quiescentOnly);
             return ok;
         }
 

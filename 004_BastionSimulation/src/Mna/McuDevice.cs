@@ -258,10 +258,10 @@ public sealed partial class McuDevice : CircuitDevice, IRvHost, INonlinearDevice
             double v = Volt(x, p.Node) - gnd;
             p.Voltage = v;
             double level = p.IsOutput && !_brownOut ? OutputLevel(p, Now, dt) : -1;
-            double out_ = level < 0 ? 0 : (level * _vdd - v) / (level >= 0.5 ? Profile.OutputHighOhms : Profile.OutputLowOhms);
-            if (!p.IsOutput && p.Mode == SketchPinMode.InputPullUp) out_ = (_vdd - v) / Profile.PullUpOhms;
-            else if (!p.IsOutput && p.Mode == SketchPinMode.InputPullDown) out_ = -v / Profile.PullDownOhms;
-            p.Current = out_;
+            double sourced = level < 0 ? 0 : (level * _vdd - v) / (level >= 0.5 ? Profile.OutputHighOhms : Profile.OutputLowOhms);
+            if (!p.IsOutput && p.Mode == SketchPinMode.InputPullUp) sourced = (_vdd - v) / Profile.PullUpOhms;
+            else if (!p.IsOutput && p.Mode == SketchPinMode.InputPullDown) sourced = -v / Profile.PullDownOhms;
+            p.Current = sourced;
             bool high = v > Profile.VihFraction * _vdd || (p.InputHigh && v >= Profile.VilFraction * _vdd);
             if (high != p.InputHigh && !p.IsOutput) _pinChanged = true;
             p.InputHigh = high;

@@ -147,7 +147,7 @@ public sealed partial class MnaSolver
         var A = new double[n, n];
         var b = new double[n];
         var x = Solution;
-        var terminals = new List<(int, double)>();
+        var terminals = new List<(int Node, double Amps)>();
         foreach (var d in _devices)
         {
             Array.Clear(A);
@@ -167,7 +167,7 @@ public sealed partial class MnaSolver
             // Whatever the other terminals do not return flows into ground.
             double toGround = 0;
             foreach (var (_, amps) in terminals) toGround -= amps;
-            if (terminals.Count > 0 && Math.Abs(toGround) > 1e-12 * terminals.Max(t => Math.Abs(t.Item2))) terminals.Add((0, toGround));
+            if (terminals.Count > 0 && Math.Abs(toGround) > 1e-12 * terminals.Max(t => Math.Abs(t.Amps))) terminals.Add((0, toGround));
             d.TerminalCurrents = terminals.ToArray();
             d.TerminalPower = power;
         }

@@ -149,17 +149,17 @@ namespace Bastion.Simulation.Spice
                             var comp = doc.Components.FirstOrDefault(c => c.Id == violation.ComponentId);
                             if (comp != null)
                             {
-                                var currentVal = violation.MeasuredValue;
+                                var measuredWatts = violation.MeasuredValue;
                                 // The new value is sized against 0.125 W, half of the 0.25 W
                                 // rating written below, which leaves a twofold margin.
-                                double ratedWattage = 0.125; // Standard 1/8 W resistor
+                                double targetWattage = 0.125; // Standard 1/8 W resistor
                                 
                                 // The 100 passed to ParseSpiceValue is a fallback for a component
                                 // value that cannot be read.
                                 var existingR = SpiceNetlistGenerator.ParseSpiceValue(comp.Value, 100.0);
                                 // P = I²R at fixed current, so R scales by P/Prated. Example: 0.5
                                 // W in 100 Ω gives ceil(0.5 × 100 / 0.125) = 400 Ω.
-                                var safeR = Math.Ceiling(currentVal * existingR / ratedWattage);
+                                var safeR = Math.Ceiling(measuredWatts * existingR / targetWattage);
                                 // The floor of four times the old value also covers a measurement
                                 // only slightly over the limit. For example, 0.2 W in 100 Ω gives
                                 // 160 Ω, which is raised to 400 Ω.

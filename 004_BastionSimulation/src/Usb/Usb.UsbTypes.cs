@@ -51,10 +51,9 @@ public enum UsbResult
 }
 
 /// <summary>
-/// A USB device as seen by the host core. Implemented by a peripheral on the same
-/// panel (the CDC68013/worker hangs back-to-back) or, in later bridge/hub phases,
-/// by another segment bridged via Bastion.<c>Link</c> — so a device's identity is
-/// location-independent and the core never needs an MCU in the chain.
+/// A USB device as seen by the host core, implemented by a microcontroller's USB device
+/// controller (the AVR, STM32 and RP2040 models), so the core never needs to know which chip
+/// it talks to.
 /// </summary>
 public interface IUsbDevicePort
 {

@@ -18,8 +18,8 @@ public sealed partial class Rp2040Soc
         public void Write(uint offset, uint value, int bytes)
         {
             // Bits 12-13 select the mode: 0 normal, 1 XOR, 2 SET, 3 CLR.
-            var op = (offset & 0xFFF, offset >> 12 & 3);
-            if (op.Item2 == 0) { _inner.Write(op.Item1, value, bytes); return; }
+            var op = (Register: offset & 0xFFF, Mode: offset >> 12 & 3);
+            if (op.Mode == 0) { _inner.Write(op.Register, value, bytes); return; }
             var o = offset & 0xFFF;
             // A narrow write is shifted to its byte lane, so a byte of 0x01 at offset 0x2 sets bit
             // 16 of the word.
@@ -28,7 +28,7 @@ public sealed partial class Rp2040Soc
             // The atomic modes are a read followed by a full-word write, so a register whose read
             // has side effects sees that side effect here.
             var cur = _inner.Read(key, 4);
-            _inner.Write(key, op.Item2 switch { 1 => cur ^ wide, 2 => cur | wide, _ => cur & ~wide }, 4);
+            _inner.Write(key, op.Mode switch { 1 => cur ^ wide, 2 => cur | wide, _ => cur & ~wide }, 4);
         }
     }
 

@@ -875,9 +875,9 @@ public sealed partial class Rv64Cpu
     {
         if (x == 0f && y == 0f)
         {
-            bool signs = float.IsNegative(x);
+            bool xNegative = float.IsNegative(x);
             // Example: max(-0, +0) returns +0 and min returns -0.
-            return max ? (signs ? y : x) : (signs ? x : y);
+            return max ? (xNegative ? y : x) : (xNegative ? x : y);
         }
         return max ? (x > y ? x : y) : (x < y ? x : y);
     }
@@ -886,8 +886,8 @@ public sealed partial class Rv64Cpu
     {
         if (x == 0d && y == 0d)
         {
-            bool signs = double.IsNegative(x);
-            return max ? (signs ? y : x) : (signs ? x : y);
+            bool xNegative = double.IsNegative(x);
+            return max ? (xNegative ? y : x) : (xNegative ? x : y);
         }
         return max ? (x > y ? x : y) : (x < y ? x : y);
     }

@@ -996,8 +996,8 @@ public sealed partial class Rv64Cpu
         if (!CsrAccessible(csr, writes, out _)) return false;
 
         // The flag covers the write-only-swap forms (CSRRW and CSRRWI), not every immediate form.
-        bool immediate = funct3 is Rv64Isa.F3CsrRw or Rv64Isa.F3CsrRwi;
-        if (immediate && rd == 0)
+        bool swap = funct3 is Rv64Isa.F3CsrRw or Rv64Isa.F3CsrRwi;
+        if (swap && rd == 0)
         {
             // CSRRW with rd = x0 does not read the CSR.
             if (!CsrWrite(csr, source)) return false;
@@ -1426,7 +1426,7 @@ public sealed partial class Rv64Cpu
                         else
                         {
                             // C.EBREAK expands to the full 32-bit EBREAK word.
-                            if (rs2 == 0) return rd == 0 ? 1048691u : IType(Rv64Isa.OpJalr, 1, 0, rd, 0);  // C.JALR / C.EBREAK
+                            if (rs2 == 0) return rd == 0 ? Rv64Isa.Ebreak : IType(Rv64Isa.OpJalr, 1, 0, rd, 0);  // C.JALR / C.EBREAK
                             return RType(Rv64Isa.OpOp, rd, 0, rd, rs2, 0);  // C.ADD
                         }
                     case 5: return SType(Rv64Isa.OpStoreFp, 3, 2, rs2, ((c >> 7) & 0x38) | ((c >> 1) & 0x1C0));

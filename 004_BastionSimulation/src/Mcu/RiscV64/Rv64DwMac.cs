@@ -183,7 +183,7 @@ public sealed class Rv64DwMac : IRv64Device, IVirtualNic
 				return;
 			case 0x1018:
 				_reg[offset / 4] = value;
-				_txRunning = (value & DmaFbi) != 0;
+				_txRunning = (value & (1 << 13)) != 0;
 				_rxRunning = (value & (1 << 1)) != 0;
 				if (_txRunning) ProcessTx();
 				if (_rxRunning) DrainBacklog();
@@ -261,7 +261,7 @@ public sealed class Rv64DwMac : IRv64Device, IVirtualNic
 			uint address = _txCurrent;
 			if (!_bus.Read(address, 4, out var des0) || (des0 & Own) == 0)
 			{
-				_status |= 1 << 2;
+				_status |= DmaTu;
 				break;
 			}
 			_bus.Read(address + 4, 4, out var des1);
@@ -303,7 +303,7 @@ public sealed class Rv64DwMac : IRv64Device, IVirtualNic
 			_bus.Read(address + 12, 4, out var next);
 			return (uint)next;
 		}
-		return address + DmaOvf;
+		return address + 16;
 	}
 
 	public void Receive(byte[] frame)

@@ -385,7 +385,7 @@ public sealed class Rv64Machine
             }
         }
         w.EndNode(); // root
-        return w.Finish(0, (int)(DeviceTreeRoom));
+        return w.Finish(0, DeviceTreeRoom);
     }
 
     private static uint IntcHandle(Rv64Cpu hart) => 1 + (uint)hart.HartId;

@@ -39,9 +39,9 @@ public sealed class Rv64Sbi
     private List<Rv64Cpu>? Select(Rv64Cpu self, ulong mask, ulong baseId)
     {
         IReadOnlyList<Rv64Cpu> harts = All(self);
-        var out_ = new List<Rv64Cpu>();
+        var selected = new List<Rv64Cpu>();
         // A base of all ones means every hart, as the SBI calling convention defines.
-        if (baseId == ulong.MaxValue) { out_.AddRange(harts); return out_; }    // all harts, mask meaningless
+        if (baseId == ulong.MaxValue) { selected.AddRange(harts); return selected; }    // all harts, mask meaningless
         for (int b = 0; b < 64; b++)
             if ((mask & 1UL << b) != 0)
             {
@@ -49,9 +49,9 @@ public sealed class Rv64Sbi
                 // below the hart count, the call returns null and the whole call fails.
                 ulong h = baseId + (ulong)b;
                 if (h >= (ulong)harts.Count) return null;
-                out_.Add(harts[(int)h]);
+                selected.Add(harts[(int)h]);
             }
-        return out_;
+        return selected;
     }
 
     /// <summary>Every hart's TLB, whether or not the caller meant one of them.</summary>

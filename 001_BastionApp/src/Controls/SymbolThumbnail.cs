@@ -104,7 +104,7 @@ public class SymbolThumbnail : Control
                 break;
             case SymbolType.DcSource:
             case SymbolType.Ground:
-                DrawMiniSourceOrGnd(context, c, Symbol == SymbolType.DcSource);
+                DrawMiniSourceOrGnd(context, c, Symbol == SymbolType.Ground);
                 break;
             case SymbolType.Buzzer:
                 DrawMiniBuzzer(context, c);

@@ -328,8 +328,9 @@ public sealed partial class Rv64Cpu
     /// <summary>Canonical NaN for double-precision floating-point results.</summary>
     const ulong CanonicalNanD = 0x7FF8000000000000;
 
-    static readonly double MinNormalD;
-    static readonly float MinNormalS;
+    /// <summary>The smallest normal magnitudes; a rounded result below them underflows.</summary>
+    static readonly double MinNormalD = 2.2250738585072014E-308;
+    static readonly float MinNormalS = 1.17549435E-38f;
 
     void Flag(uint f) => Fcsr |= f;
 

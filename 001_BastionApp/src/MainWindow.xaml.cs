@@ -21,7 +21,7 @@ public partial class MainWindow : Window
         var label = new TextBlock
         {
             FontSize = 11.5,
-            Foreground = new ImmutableSolidColorBrush(4288322211u)
+            Foreground = new ImmutableSolidColorBrush(0xFF9A9AA3u)
         };
         label.Bind(TextBlock.TextProperty, new Binding("Label"));
         panel.Children.Add(label);
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
         var description = new TextBlock
         {
             FontSize = 11,
-            Foreground = new ImmutableSolidColorBrush(4284703595u),
+            Foreground = new ImmutableSolidColorBrush(0xFF63636Bu),
             TextWrapping = TextWrapping.Wrap
         };
         description.Bind(TextBlock.TextProperty, new Binding("Description"));
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
         {
             FontWeight = FontWeight.SemiBold,
             FontSize = 11.5,
-            Foreground = new ImmutableSolidColorBrush(4283278304u),
+            Foreground = new ImmutableSolidColorBrush(0xFF4DA3E0u),
             Margin = new Thickness(0.0, 0.0, 4.0, 0.0)
         };
         // A pin numbered 3 shows as "[3]".
@@ -102,7 +102,7 @@ public partial class MainWindow : Window
         var net = new TextBlock
         {
             FontSize = 11,
-            Foreground = new ImmutableSolidColorBrush(4280468830u)
+            Foreground = new ImmutableSolidColorBrush(0xFF22C55Eu)
         };
         Grid.SetColumn(net, 2);
         // Shows "NC" whenever the binding cannot produce a value for Net, so a pin row never has
@@ -112,7 +112,7 @@ public partial class MainWindow : Window
 
         return new Border
         {
-            Background = new ImmutableSolidColorBrush(4280229667u),
+            Background = new ImmutableSolidColorBrush(0xFF1F1F23u),
             CornerRadius = new CornerRadius(3.0),
             Padding = new Thickness(5.0, 3.0, 5.0, 3.0),
             Margin = new Thickness(0.0, 2.0, 0.0, 2.0),

@@ -211,14 +211,14 @@ internal sealed class U8x8Object : LibraryObject
                 }
             }
             var i = r * 2;
-            var left = i < 8 ? a : c;
-            var right = i < 8 ? b : d;
+            var upper = i < 8 ? a : c;
+            var lower = i < 8 ? b : d;
             // Each input column is written twice to double the width; the low byte of the widened
             // word goes to the upper-page tile.
-            left[i % 8] = (byte)(word & 0xFF);
-            left[(i + 1) % 8] = (byte)(word & 0xFF);
-            right[i % 8] = (byte)(word >> 8);
-            right[(i + 1) % 8] = (byte)(word >> 8);
+            upper[i % 8] = (byte)(word & 0xFF);
+            upper[(i + 1) % 8] = (byte)(word & 0xFF);
+            lower[i % 8] = (byte)(word >> 8);
+            lower[(i + 1) % 8] = (byte)(word >> 8);
         }
     }
 }

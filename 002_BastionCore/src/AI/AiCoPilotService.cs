@@ -930,6 +930,9 @@ public class AiCoPilotService
         string id = $"R_PU_{resCount}";
 
         var lastComp = doc.Components.LastOrDefault();
+        // The part number codes the value as the maker writes it: 4.7k as 4K7, 10k as 10K, 330R as 330R.
+        string code = value.ToUpperInvariant();
+        if (code.Contains('.')) code = code.Replace(".", code[^1..])[..^1];
 
         return new SchematicPatchDocument
         {
@@ -947,7 +950,7 @@ public class AiCoPilotService
                     {
                         { "package", "0805" },
                         { "tolerance", "1%" },
-                        { "mpn", "RC0805FR-074K7L" },
+                        { "mpn", "RC0805FR-07" + code + "L" },
                         { "unitPrice", 0.01 }
                     }
                 }

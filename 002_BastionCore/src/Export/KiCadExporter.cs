@@ -252,7 +252,8 @@ namespace Bastion.Core.Export
             if (fallback.Contains("0805")) return "Resistor_SMD:R_0805_2012Metric";
             if (fallback.Contains("SOIC-8")) return "Package_SO:SOIC-8_3.9x4.9mm_P1.27mm";
 
-            return "Connector_PinHeader_2.54mm:PinHeader_1x02_P2.54mm_Vertical";
+            // Anything else gets a one-row header with a pad for each of its pins.
+            return $"Connector_PinHeader_2.54mm:PinHeader_1x{comp.Pins.Count:D2}_P2.54mm_Vertical";
         }
 
         private static string MapToKiCadLibSymbol(ComponentInstance comp)
@@ -266,8 +267,9 @@ namespace Bastion.Core.Export
             if (defId.Contains("diode") || id.StartsWith("d")) return "Device:D";
             if (defId.Contains("transistor") || defId.Contains("bjt") || id.StartsWith("q")) return "Device:Q_NPN_BCE";
             if (defId.Contains("voltage_source") || defId.Contains("dc_source") || id.StartsWith("v")) return "Device:VDC";
-            // Anything unmatched gets the resistor symbol.
-            return "Device:R";
+            // Anything unmatched gets the generic connector symbol with as many pins as the part,
+            // which matches its header footprint.
+            return $"Connector_Generic:Conn_01x{comp.Pins.Count:D2}";
         }
 
         private static string EscapeSExpr(string text)

@@ -192,7 +192,7 @@ public class KiCadSymbolParser
                     ReferencePrefix = string.IsNullOrEmpty(refPrefix) ? "U" : refPrefix
                 };
 
-                var pinMatches = Regex.Matches(block, @"X\s+([A-Za-z0-9_+/\-]+)\s+([A-Za-z0-9_]+)\s+([\d\-]+)\s+([\d\-]+)\s+[\d\-]+\s+([RLUD])\s+[\d\-]+\s+[\d\-]+\s+[\d\-]+\s+[\d\-]+\s+([IPOWB])", RegexOptions.IgnoreCase);
+                var pinMatches = Regex.Matches(block, @"X\s+(\S+)\s+([A-Za-z0-9_]+)\s+([\d\-]+)\s+([\d\-]+)\s+[\d\-]+\s+([RLUD])\s+[\d\-]+\s+[\d\-]+\s+[\d\-]+\s+[\d\-]+\s+([IOBTPUWCEN])", RegexOptions.IgnoreCase);
                 foreach (Match pm in pinMatches)
                 {
                     string pName = pm.Groups[1].Value;
@@ -209,10 +209,11 @@ public class KiCadSymbolParser
                         Name = pName,
                         ElectricalType = pType switch
                         {
-                            "P" => ElectricalType.PowerIn, // Power Input
+                            "W" => ElectricalType.PowerIn, // Power input, and power output (w), as MapKiCadPinType maps power_out
                             "I" => ElectricalType.Input,
                             "O" => ElectricalType.Output,
                             "B" => ElectricalType.Bidirectional,
+                            "T" or "C" or "E" => ElectricalType.Output, // Tri-state, open collector and open emitter, as in MapKiCadPinType
                             _ => ElectricalType.Passive
                         },
                         RelativePosition = new Point2D(Math.Clamp(rawX, -60, 60), Math.Clamp(rawY, -80, 80))

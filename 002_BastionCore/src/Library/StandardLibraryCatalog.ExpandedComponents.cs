@@ -225,10 +225,10 @@ public static partial class StandardLibraryCatalog
                 new("OUT1","OUT1 (3)",ElectricalType.Output,-40,-10), new("GND1","GND (4)",ElectricalType.PowerIn,-40,5),
                 new("GND2","GND (5)",ElectricalType.PowerIn,-40,20), new("OUT2","OUT2 (6)",ElectricalType.Output,-40,35),
                 new("IN2","IN2 (7)",ElectricalType.Input,-40,50), new("VS","VS (8)",ElectricalType.PowerIn,0,50),
-                new("IN3","IN3 (9)",ElectricalType.Input,40,-40), new("OUT3","OUT3 (10)",ElectricalType.Output,40,-25),
-                new("GND3","GND (11)",ElectricalType.PowerIn,40,-10), new("GND4","GND (12)",ElectricalType.PowerIn,40,5),
-                new("OUT4","OUT4 (13)",ElectricalType.Output,40,20), new("IN4","IN4 (14)",ElectricalType.Input,40,35),
-                new("EN2","EN2 (15)",ElectricalType.Input,40,50), new("VCC","VCC (16)",ElectricalType.PowerIn,0,-50)
+                new("IN3","IN3 (10)",ElectricalType.Input,40,-40), new("OUT3","OUT3 (11)",ElectricalType.Output,40,-25),
+                new("GND3","GND (12)",ElectricalType.PowerIn,40,-10), new("GND4","GND (13)",ElectricalType.PowerIn,40,5),
+                new("OUT4","OUT4 (14)",ElectricalType.Output,40,20), new("IN4","IN4 (15)",ElectricalType.Input,40,35),
+                new("EN2","EN2 (9)",ElectricalType.Input,40,50), new("VCC","VCC (16)",ElectricalType.PowerIn,0,-50)
             },
             DefaultParameters = new Dictionary<string,object>{["package"]="DIP-16",["maxVoltage"]=36.0,["maxCurrentPerChannel"]="600mA",["mpn"]="L293DNE"}
         });

@@ -1315,6 +1315,11 @@ namespace Bastion.Core.Mcp
                     {
                         string format = args.TryGetProperty("format", out var f) ? f.GetString() ?? "svg" : "svg";
                         string outDir = args.TryGetProperty("outputDirectory", out var od) ? od.GetString() ?? "exports" : "exports";
+                        // The artifact stays inside the exports folder: a directory outside it, absolute or through "..", is refused.
+                        string exportsRoot = System.IO.Path.GetFullPath("exports");
+                        string fullOutDir = System.IO.Path.GetFullPath(outDir);
+                        if (fullOutDir != exportsRoot && !fullOutDir.StartsWith(exportsRoot + System.IO.Path.DirectorySeparatorChar))
+                            return CreateToolResult(id, JsonSerializer.Serialize(new { success = false, message = "outputDirectory must be the exports folder or a folder inside it." }));
                         System.IO.Directory.CreateDirectory(outDir);
                         
                         string outPath = "";

@@ -1,4 +1,6 @@
+using System.Text.Json;
 using Bastion.Core.AI;
+using Bastion.Core.Library;
 using Bastion.Core.Mcp;
 using Bastion.Core.Models;
 using Bastion.Core.Patch;
@@ -43,7 +45,8 @@ public class AiCoPilotServiceTests
         var remove = Assert.Single((await ai.ProcessRequestAsync("delete R10", doc)).Patch!.Operations);
         Assert.Equal(("REMOVE_COMPONENT", "R10"), (remove.Op, remove.Id));
         Assert.Null((await ai.ProcessRequestAsync("remove the status LED", doc)).Patch);   // no Id named: nothing added or removed
-        Assert.Contains((await ai.ProcessRequestAsync("add a 2.2k pull-up resistor", doc)).Patch!.Operations, o => o.Value == "2.2k");
+        var pullUp = Assert.Single((await ai.ProcessRequestAsync("add a 2.2k pull-up resistor", doc)).Patch!.Operations);
+        Assert.Equal(("2.2k", "RC0805FR-072K2L"), (pullUp.Value, pullUp.Parameters!["mpn"]));
     }
 
     [Fact]
@@ -65,6 +68,31 @@ public class AiCoPilotServiceTests
         Assert.Equal(r1.GetAbsolutePinPosition(r1.Pins.Single(p => p.PinId == "1")), new Point2D(wire.X1, wire.Y1));
     }
 
+
+    [Fact]
+    public void ExportArtifactOverMcpWritesOnlyInsideTheExportsFolder_AndGivesAnL293dAHeaderWithAPadForEachPin()
+    {
+        var server = new BastionMcpServer();
+        var l293d = StandardLibraryCatalog.FindById("std:l293d")!;
+        server.GetCurrentDocument().Components.Add(l293d.CreateInstance("U1", new Point2D(300, 300)));
+        string outside = Path.Combine(Path.GetTempPath(), "bastion-export-" + Guid.NewGuid().ToString("N"));
+        bool Export(string dir)
+        {
+            string reply = server.ProcessJsonRpc("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"export_artifact\"," +
+                "\"arguments\":{\"format\":\"kicad\",\"outputDirectory\":" + JsonSerializer.Serialize(dir) + "}}}");
+            string text = JsonDocument.Parse(reply).RootElement.GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString()!;
+            return JsonDocument.Parse(text).RootElement.GetProperty("success").GetBoolean();
+        }
+
+        Assert.False(Export(outside));
+        Assert.False(Export(Path.Combine("exports", "..", "elsewhere")));
+        Assert.False(Directory.Exists(outside));
+        Assert.True(Export(Path.Combine("exports", "mcp")));
+        Assert.Contains("(lib_id \"Connector_Generic:Conn_01x16\")", File.ReadAllText(Path.Combine("exports", "mcp", "schematic.kicad_sch")));
+        // The labels number the pins as on the chip, so a board wired by them is wired right.
+        Assert.Equal(["EN1", "IN1", "OUT1", "GND1", "GND2", "OUT2", "IN2", "VS", "EN2", "IN3", "OUT3", "GND3", "GND4", "OUT4", "IN4", "VCC"],
+            l293d.Pins.OrderBy(p => int.Parse(p.Name[(p.Name.IndexOf('(') + 1)..^1])).Select(p => p.PinId));
+    }
 
     [Fact]
     public void SynthesizeCircuitOverMcpBuildsThe555Astable()

@@ -1,4 +1,5 @@
 using Bastion.Core.Library;
+using Bastion.Core.Models;
 
 namespace Bastion.Tests.Core;
 
@@ -28,5 +29,26 @@ public class KiCadSymbolParserTests
         Assert.Equal(["~", "~"], parts[0].Pins.Select(p => p.Name));
         Assert.Equal(["K", "A"], parts[1].Pins.Select(p => p.Name));
         Assert.Equal(["Resistor (small)", ""], parts.Select(p => p.Description));
+    }
+
+    [Fact]
+    public void LegacyLibraryKeepsUnnamedAndTriStatePinsWithTheirElectricalTypes()
+    {
+        const string lib = """
+            EESchema-LIBRARY Version 2.4
+            DEF LM7805 U 0 40 Y Y 1 F N
+            DRAW
+            X VI 1 -300 0 100 R 50 50 1 1 W
+            X GND 2 0 -300 100 U 50 50 1 1 w
+            X ~ 3 300 0 100 L 50 50 1 1 P
+            X EN 4 0 300 100 D 50 50 1 1 T
+            ENDDRAW
+            ENDDEF
+            """;
+
+        var pins = Assert.Single(KiCadSymbolParser.ParseSymbols(lib)).Pins;
+
+        Assert.Equal(["VI", "GND", "~", "EN"], pins.Select(p => p.Name));
+        Assert.Equal([ElectricalType.PowerIn, ElectricalType.PowerIn, ElectricalType.Passive, ElectricalType.Output], pins.Select(p => p.ElectricalType));
     }
 }
